@@ -1,0 +1,12 @@
+using Cysharp.Threading.Tasks;
+using Map.FieldItem.ConveyorSlotStructs;
+
+namespace Map.FieldItem
+{
+    /// <summary>コンベアの送る側インターフェース</summary>
+    public interface IConveyorSlotPusher
+    {
+        /// <summary>アイテムをConveyorへ渡す。</summary>
+        PushResult Push(bool isPullerEmpty, float movementAmount);
+    }
+}

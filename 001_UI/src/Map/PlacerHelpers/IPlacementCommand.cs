@@ -1,0 +1,31 @@
+using Cysharp.Threading.Tasks;
+using DG.Tweening;
+using Map.PlacerHelpers.PlacementCommands;
+using Map.PortalPresentation.Core;
+using UI.SelectableWindow;
+using UI.SelectableWindow.Managers;
+using UI.SelectableWindow.Windows;
+using UISounds;
+using UnityEngine;
+using Scene;
+using GameState;
+
+namespace Map.PlacerHelpers
+{
+    /// <summary>
+    /// チュートリアル設置で、要求された1件を実際に設置する処理を表す。
+    /// </summary>
+    public interface IPlacementCommand
+    {
+        /// <summary>
+        /// Places one requested object using the managers passed in; await the returned task before
+        /// running the next command.
+        /// </summary>
+        UniTask ExecuteAsync(
+            GridManager gridManager,
+            UniqueObjectPlacers uniqueObjectPlacers,
+            MapObjectPlacer mapObjectPlacer,
+            UI.SelectableWindow.Managers.InventoryUIManager invUIManager,
+            GameMode gameMode);
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+using R3;
+using Tutorial.GuideAction;
+using UnityEngine;
+
+namespace Tutorial
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class GuideManager
+    {
+    }
+}

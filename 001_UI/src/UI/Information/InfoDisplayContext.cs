@@ -1,0 +1,9 @@
+namespace UI.Information
+{
+    public enum InfoDisplayContext
+    {
+        Runtime,
+
+        Catalog
+    }
+}

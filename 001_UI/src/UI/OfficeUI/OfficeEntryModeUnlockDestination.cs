@@ -1,0 +1,8 @@
+namespace UI.OfficeUI
+{
+    internal enum OfficeEntryModeUnlockDestination
+    {
+        SpecialMissionLucifer,
+        FactoryDevelopment
+    }
+}

@@ -1,0 +1,22 @@
+using R3;
+using UI.Interaction;
+using UnityEngine;
+using UnityEngine.Serialization;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+using Localization;
+
+namespace UI.SelectableWindow.Cell
+{
+    public enum PactDescriptionInteractionMode
+    {
+        ExternalHost,
+        LocalPactCell
+    }
+
+    public enum PactDescriptionPrimaryAction
+    {
+        None,
+        NavigateReferencedPact
+    }
+}

@@ -1,0 +1,9 @@
+namespace UI.ViewWithCells.Order
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class DemandsView
+    {
+    }
+}

@@ -1,0 +1,43 @@
+using Telemetry;
+using Localization;
+using Utility;
+using Utility.ZALRALIAApp;
+using Utility.CommonGameMap;
+using ES3Internal;
+using Unlocks;
+using Unlocks.Perks;
+using Utility.SaveData.BinarySerializer;
+using UI.Common;
+using ES3Types;
+using Materials.CellProperties;
+
+namespace Utility.SaveData
+{
+    internal enum EncyclopediaCategory
+    {
+        Pact,
+        Fam,
+        Item,
+        Buff,
+        Biome,
+        UniqueObject,
+        Harvestable,
+        Tax
+    }
+
+    public enum PactHistoryDisplayMode
+    {
+        Normal,
+        Overview
+    }
+
+    /// <summary>
+    /// FollowLocaleDefault leaves the choice to the current locale; Prohibit and Allow override it.
+    /// </summary>
+    public enum UserCreatedCompanyNamePreference
+    {
+        FollowLocaleDefault,
+        Prohibit,
+        Allow
+    }
+}
