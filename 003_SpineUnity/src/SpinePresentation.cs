@@ -644,8 +644,8 @@ namespace Spine.Unity {
 		public float Delay { get; }
 		public float TrackTime { get; }
 		public float TrackEnd { get; }
-		public SpinePresentationSegment (string name, bool loop = false, float delay = 0f, float mixDuration = -1f, float trackTime = 0f, float trackEnd = float.MaxValue)
-			: this(SpineSegmentKind.Animation, name, loop, delay, mixDuration, trackTime, trackEnd) { }
+		public SpinePresentationSegment (string name, bool loop = false, float delay = 0f, float mixDuration = -1f, float trackTime = 0f, float length = float.MaxValue)
+			: this(SpineSegmentKind.Animation, name, loop, delay, mixDuration, trackTime, length) { }
 		private SpinePresentationSegment (SpineSegmentKind kind, string name, bool loop, float delay, float mix, float time, float end) {
 			Kind = kind; Name = name; Loop = loop; Delay = delay; MixDuration = mix; TrackTime = time; TrackEnd = end;
 		}

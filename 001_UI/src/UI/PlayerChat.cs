@@ -17,7 +17,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.Localization;
-using Zenject;
 
 namespace UI
 {

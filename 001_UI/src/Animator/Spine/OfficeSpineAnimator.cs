@@ -62,7 +62,7 @@ namespace Animator.Spine
         /// <summary>
         /// Unsubscribe before subscribe, so calling Initialize again never adds a second handler.
         /// </summary>
-        public void Initialize(SkeletonAnimation skeletonAnimation, bool playEntryVoice = true)
+        public void Initialize(SkeletonAnimation skeletonAnimation, bool playEntryOnStart = true)
         {
             CancelEntryAnimation();
             _pendingEntryVoiceId = null;
@@ -71,7 +71,7 @@ namespace Animator.Spine
             ZalraliaSceneManager.VoiceStarted -= OnVoiceStarted;
             ZalraliaSceneManager.VoiceStarted += OnVoiceStarted;
             _presentation.SetState((int)Tracks.Light, _plans.Single("ef", false), SpineStateTransition.Reset);
-            PlayRandomEntryAnimation(playEntryVoice);
+            PlayRandomEntryAnimation(playEntryOnStart);
         }
 
         private void PlayRandomEntryAnimation(bool playEntryVoice)
@@ -145,7 +145,7 @@ namespace Animator.Spine
                 new SpineTrackPlan(new SpinePresentationSegment(
                     animation.Name,
                     false,
-                    duration: animation.Duration)),
+                    trackTime: animation.Duration)),
                 SpineStateTransition.Reset);
             _presentation.TryPlay((int)Tracks.Mouth, _plans.Single(animation.Name, false), out _entryOperation);
         }

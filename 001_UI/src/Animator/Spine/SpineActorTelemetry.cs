@@ -32,7 +32,7 @@ namespace Animator.Spine
         {
             ErrorTelemetryRuntime.CaptureObservedFailure(
                 "Spine actor isolated failure.",
-                new InvalidOperationException(diagnostic));
+                new InvalidOperationException(diagnostic), default);
         }
     }
 }

@@ -187,7 +187,7 @@ namespace Animator.Spine
             return RequestedAnimation == animName;
         }
 
-        protected void SetState(string name, bool loop,
+        protected void SetState(string name, bool loop = false,
             SpineStateTransition transition = SpineStateTransition.Reset)
         {
             RequestedAnimation = name;

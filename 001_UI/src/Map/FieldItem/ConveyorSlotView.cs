@@ -1,7 +1,6 @@
 using Utility.ZALRALIAApp;
 using UnityEngine;
 using UnityEngine.Pool;
-using UnityEngine.SocialPlatforms;
 
 namespace Map.FieldItem
 {

@@ -5,7 +5,6 @@ using GameState;
 using Map.MapObjects.PureClass;
 using R3;
 using UnityEngine.Rendering;
-using UnityEngine.UIElements;
 
 namespace UI.Cursor
 {

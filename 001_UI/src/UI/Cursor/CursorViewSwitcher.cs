@@ -9,7 +9,6 @@ using Map;
 using Map.MapObjects.PureClass;
 using R3;
 using UnityEngine.Rendering;
-using UnityEngine.UIElements;
 
 namespace UI.Cursor
 {

@@ -8,7 +8,6 @@ using Unlocks;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Addressable;
-using Zenject;
 
 namespace UI.OfficeUI
 {

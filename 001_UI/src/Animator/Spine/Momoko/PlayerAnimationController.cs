@@ -274,7 +274,7 @@ namespace Animator.Spine.Momoko
             }
         }
 
-        public SpinePresentationResult SetAnim(PlayerSpineTrack track, string animName, bool isBack, bool loop)
+        public SpinePresentationResult SetAnim(PlayerSpineTrack track, string animName, bool isBack, bool loop = true)
         {
             return _presentation.State(
                 (int)track,

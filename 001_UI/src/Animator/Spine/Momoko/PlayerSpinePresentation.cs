@@ -6,7 +6,7 @@ namespace Animator.Spine.Momoko
     /// Splits the player's Spine tracks into a body channel for tracks 0 to 2 and a facial channel
     /// for tracks 3 to 7.
     /// </summary>
-    public sealed class PlayerSpinePresentation
+    public sealed partial class PlayerSpinePresentation
     {
         private const int Mouth = (int)PlayerAnimationController.PlayerSpineTrack.Mouth;
         private readonly SpinePresentationWriter _body;
@@ -56,7 +56,7 @@ namespace Animator.Spine.Momoko
                 afterCurrent
                     ? SpineStateTransition.AfterCurrent
                     : SpineStateTransition.ForceImmediate,
-                forwardFlip: !afterCurrent);
+                interrupt: !afterCurrent);
         }
     }
 }

@@ -9,7 +9,6 @@ using DG.Tweening;
 using UI.Interaction;
 using Unity.Properties;
 using UnityEngine;
-using UnityEngine.Playables;
 
 namespace UI.OfficeUI.Cards
 {

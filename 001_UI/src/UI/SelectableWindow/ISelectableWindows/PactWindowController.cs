@@ -19,7 +19,6 @@ using UnityEngine.EventSystems;
 using Utility.ObjectInformation;
 using Utility.ZALRALIAApp;
 using Utility.SaveData;
-using Zenject;
 
 namespace UI.SelectableWindow.ISelectableWindows
 {
