@@ -3,6 +3,7 @@ using Cysharp.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ObbeVo;
 
 /// <summary>
 /// Shows the stored error log on start, if there is one, and lets the user copy it or close it;

@@ -66,6 +66,9 @@ namespace Spine.Unity
 		public string Name { get; }
 		public int EventKeyCount { get; }
 		SpineAnimationMetadata (SpineAnimationInfo info) { Name = info.Name; EventKeyCount = info.EventKeyCount; }
-		public static implicit operator SpineAnimationMetadata (SpineAnimationInfo info) { return info == null ? null : new SpineAnimationMetadata(info); }
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SpineAnimationInfo, SpineAnimationMetadata> cache =
+			new System.Runtime.CompilerServices.ConditionalWeakTable<SpineAnimationInfo, SpineAnimationMetadata>();
+		/// <summary>One metadata object per animation info (null stays null).</summary>
+		public static implicit operator SpineAnimationMetadata (SpineAnimationInfo info) { return info == null ? null : cache.GetValue(info, i => new SpineAnimationMetadata(i)); }
 	}
 }

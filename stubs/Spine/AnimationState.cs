@@ -258,7 +258,11 @@ namespace Spine
 				if (current.MixingFrom != null) {
 					current.MixTime += d;
 					for (var from = current.MixingFrom; from != null; from = from.MixingFrom) from.TrackTime += d * from.TimeScale;
-					if (current.MixTime >= current.MixDuration) EndChain(current.MixingFrom);
+					if (current.MixTime >= current.MixDuration) {
+						// Completions crossed in this last step of the mix are still raised before the mixed-out entries end.
+						for (var from = current.MixingFrom; from != null; from = from.MixingFrom) { QueueCompletions(from); from.appliedTime = from.TrackTime; }
+						EndChain(current.MixingFrom);
+					}
 				}
 			}
 			Drain();

@@ -32,17 +32,15 @@ namespace UnityEngine
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Game_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "game-standin");
-        public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0";
+        public static string version { get { var v = Environment.GetEnvironmentVariable("GAME_APP_VERSION"); return string.IsNullOrEmpty(v) ? "1.0.0" : v; } }
         public static string unityVersion => "6000.0.0f1";
-        public static string buildGUID => (Assembly.GetEntryAssembly() ?? typeof(Application).Assembly).ManifestModule.ModuleVersionId.ToString("N");
+        public static string buildGUID => (Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "Game") ?? Assembly.GetEntryAssembly() ?? typeof(Application).Assembly).ManifestModule.ModuleVersionId.ToString("N");
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused { get; private set; } = true;
         public static bool genuine => true;
         public static bool genuineCheckAvailable => false;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;

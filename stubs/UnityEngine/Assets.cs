@@ -9,8 +9,6 @@ namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
-        internal static readonly List<ScriptableObject> Live = new List<ScriptableObject>();
-        public ScriptableObject() { lock (Live) Live.Add(this); }
         public static ScriptableObject CreateInstance(string className)
         {
             var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className, false)).FirstOrDefault(x => x != null)
@@ -37,7 +35,6 @@ namespace UnityEngine
             Lifecycle.SendScriptable(this, "OnDisable");
             Lifecycle.SendScriptable(this, "OnDestroy");
             _destroyed = true;
-            lock (Live) Live.Remove(this);
         }
     }
 
@@ -50,7 +47,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { _bytes = bytes ?? Array.Empty<byte>(); }
         public string text => _text ??= DecodeText(_bytes);
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
         static string DecodeText(byte[] b)
         {
@@ -115,6 +111,5 @@ namespace UnityEngine
             EngineLoop.Defer(() => { GC.Collect(); op.Complete(); });
             return op;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

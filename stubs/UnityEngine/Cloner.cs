@@ -51,13 +51,14 @@ namespace UnityEngine
         {
             var go = GameObject.CreateBare(src.NameCore, src._transform is RectTransform);
             go.SetActiveSelfRaw(src.activeSelf);
-            go.layer = src.layer; go.tag = src.tag; go.hideFlags = src.hideFlags; go.isStatic = src.isStatic;
+            go.layer = src.layer; go.tag = src.tag; go.hideFlags = src.hideFlags;
             map[src] = go;
             map[src._transform] = go._transform;
             foreach (var c in src.ComponentList)
             {
                 if (c._destroyed || c is Transform) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                if (c is Behaviour sb) ((Behaviour)copy).SetEnabledRaw(sb.enabled);
                 go.AttachCloned(copy);
                 map[c] = copy;
             }
@@ -121,7 +122,7 @@ namespace UnityEngine
         static bool Copyable(FieldInfo f)
         {
             if (f.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
-            if (IsStub(f.DeclaringType)) return !IsEventType(f.FieldType);
+            if (IsStub(f.DeclaringType) && !typeof(MonoBehaviour).IsAssignableFrom(f.DeclaringType)) return !IsEventType(f.FieldType);
             if (f.IsInitOnly || f.IsLiteral) return false;
             if (!(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) return false;
             return Serializable(f.FieldType, 0);
@@ -143,11 +144,13 @@ namespace UnityEngine
 
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
+            if (src is ISerializationCallbackReceiver before) { try { before.OnBeforeSerialize(); } catch (Exception e) { Debug.LogException(e); } }
             foreach (var f in FieldsOf(src.GetType()))
             {
                 try { f.SetValue(dst, Copy(f.GetValue(src), f.FieldType, map, 0)); }
                 catch (Exception) { }
             }
+            if (dst is ISerializationCallbackReceiver after) { try { after.OnAfterDeserialize(); } catch (Exception e) { Debug.LogException(e); } }
         }
 
         static object Copy(object value, Type declared, Dictionary<object, object> map, int depth)

@@ -60,6 +60,7 @@ namespace UnityEngine
                 if (!_destroyed && _gameObject != null && _gameObject.activeInHierarchy) Lifecycle.EnabledChanged(this, value);
             }
         }
+        internal void SetEnabledRaw(bool value) { _enabled = value; }
         public bool isActiveAndEnabled => !_destroyed && _enabled && _gameObject != null && _gameObject.activeInHierarchy && (_awakeCalled || !(this is MonoBehaviour));
     }
 

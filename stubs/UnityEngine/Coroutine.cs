@@ -130,7 +130,6 @@ namespace UnityEngine
         internal float _progress;
         public bool isDone => _isDone;
         public float progress => _isDone ? 1f : _progress;
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {

@@ -88,8 +88,6 @@ namespace UnityEngine
         public static void LogFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Log, context, format, args);
         public static void LogWarning(object message) => s_Logger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => s_Logger.Log(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, null, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, context, format, args);
         public static void LogError(object message) => s_Logger.Log(LogType.Error, message);
         public static void LogError(object message, Object context) => s_Logger.Log(LogType.Error, message, context);
         public static void LogErrorFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Error, null, format, args);

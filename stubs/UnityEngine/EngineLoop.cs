@@ -175,8 +175,6 @@ namespace UnityEngine
             foreach (var go in GameObject.AllObjects.ToArray()) if (!go._destroyed && go._transform._parent == null) { try { go.DestroyNow(); } catch (Exception e) { Debug.LogException(e); } }
             foreach (var go in GameObject.AllObjects.ToArray()) go._destroyed = true;
             GameObject.AllObjects.Clear();
-            foreach (var so in ScriptableObject.Live.ToArray()) so._destroyed = true;
-            ScriptableObject.Live.Clear();
             Lifecycle.Behaviours.Clear();
             Coroutines.Clear();
             PendingDestroy.Clear();

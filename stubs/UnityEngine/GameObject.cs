@@ -13,6 +13,7 @@ namespace UnityEngine
         internal Transform _transform;
         bool _activeSelf = true;
         internal Scene _scene;
+        internal bool _destroying;
         int _layer;
         string _tag = "Untagged";
 
@@ -48,7 +49,6 @@ namespace UnityEngine
         public Transform transform { get { ThrowIfDestroyed(); return _transform; } }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public int layer { get => _layer; set => _layer = value; }
         public string tag { get => _tag; set => _tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
         public bool CompareTag(string tag) => _tag == tag;
@@ -97,7 +97,6 @@ namespace UnityEngine
         internal IEnumerable<Component> Live => ComponentList.Where(c => !c._destroyed);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (var c in ComponentList) if (!c._destroyed && type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) => Live.FirstOrDefault(c => c.GetType().Name == type || c.GetType().FullName == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
@@ -143,15 +142,16 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (_destroyed) return;
-            bool wasActive = activeInHierarchy;
-            for (int i = _transform.ChildList.Count - 1; i >= 0; i--) _transform.ChildList[i].gameObject.DestroyNow();
-            if (wasActive) Lifecycle.HierarchyActivationChanged(this, false, false);
+            if (_destroyed || _destroying) return;
+            _destroying = true;
+            if (activeInHierarchy) Lifecycle.HierarchyActivationChanged(this, false);
             foreach (var c in ComponentList.ToArray().Reverse()) if (!(c is Transform)) c.DestroyNow();
+            for (int i = _transform.ChildList.Count - 1; i >= 0; i--) if (i < _transform.ChildList.Count) _transform.ChildList[i].gameObject.DestroyNow();
             _transform.DetachForDestroy();
             _transform._destroyed = true;
             _destroyed = true;
-            AllObjects.Remove(this);
+            if (++s_DeadCount > 512 && s_DeadCount > AllObjects.Count / 4) { AllObjects.RemoveAll(g => g._destroyed); s_DeadCount = 0; }
         }
+        static int s_DeadCount;
     }
 }

@@ -11,6 +11,7 @@ namespace UnityEngine
     {
         static readonly ConcurrentDictionary<(Type, string, int), MethodInfo> Cache = new ConcurrentDictionary<(Type, string, int), MethodInfo>();
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        static int s_Dead;
 
         internal static MethodInfo FindMethod(Type type, string name, int args)
         {
@@ -83,7 +84,7 @@ namespace UnityEngine
             b.StopAllCoroutines();
             if (b._awakeCalled) Call(b, "OnDestroy");
             b.CancelDestroyToken();
-            Behaviours.Remove(b);
+            if (++s_Dead > 512 && s_Dead > Behaviours.Count / 4) { Behaviours.RemoveAll(x => x._destroyed); s_Dead = 0; }
         }
         internal static void EnabledChanged(Behaviour c, bool enabled)
         {
@@ -91,7 +92,7 @@ namespace UnityEngine
             if (enabled) AwakeAndEnable(b); else Disable(b);
         }
 
-        internal static void HierarchyActivationChanged(GameObject go, bool active, bool allowAwake = true)
+        internal static void HierarchyActivationChanged(GameObject go, bool active)
         {
             if (active)
             {

@@ -18,7 +18,7 @@ namespace UnityEngine
 
         public Object()
         {
-            if (this is Component || this is GameObject || this is ScriptableObject) return;
+            if (this is Component || this is GameObject) return;
             lock (s_Assets) { if (s_Assets.Count > 256 && s_Assets.Count % 256 == 0) s_Assets.RemoveAll(w => !w.TryGetTarget(out _)); s_Assets.Add(new WeakReference<Object>(this)); }
         }
         internal static List<Object> LiveAssets()
@@ -108,11 +108,9 @@ namespace UnityEngine
                     yield return (T)(object)c;
                 }
             }
-            if (includeInactive && !typeof(Component).IsAssignableFrom(type) && type != typeof(GameObject))
-                foreach (var a in LiveAssets()) if (type.IsInstanceOfType(a)) yield return (T)(object)a;
-            if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(Object))
-                foreach (var so in ScriptableObject.Live.ToArray())
-                    if (!so._destroyed && type.IsInstanceOfType(so)) yield return (T)(object)so;
+            if (!typeof(Component).IsAssignableFrom(type) && type != typeof(GameObject))
+                foreach (var a in LiveAssets())
+                    if (type.IsInstanceOfType(a) && (includeInactive || a is ScriptableObject)) yield return (T)(object)a;
         }
         public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();

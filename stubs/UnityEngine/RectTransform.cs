@@ -6,7 +6,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f);
         Vector2 _anchoredPosition, _sizeDelta = new Vector2(100f, 100f), _pivot = new Vector2(0.5f, 0.5f);
@@ -81,9 +80,8 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        void GetLocalCorners(Vector3[] fourCornersArray)
         {
-            if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetLocalCorners with an array that is null or has less than 4 elements."); return; }
             var r = rect;
             fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
             fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);

@@ -10,16 +10,14 @@ namespace UnityEngine
         internal static bool _inFixedStep;
 
         public static float time => _inFixedStep ? (float)_fixedTime : (float)_time;
-        public static double timeAsDouble => _inFixedStep ? _fixedTime : _time;
         public static float deltaTime => _inFixedStep ? fixedDeltaTime : _deltaTime;
         public static float unscaledTime => (float)_unscaledTime;
         public static double unscaledTimeAsDouble => _unscaledTime;
         public static float unscaledDeltaTime => _unscaledDeltaTime;
-        public static float smoothDeltaTime => _deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => (float)_fixedTime;
         public static float fixedUnscaledTime => (float)_fixedUnscaledTime;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        internal static float maximumDeltaTime = 1f / 3f;
         public static float timeScale
         {
             get => _timeScale;

@@ -80,13 +80,7 @@ namespace UnityEngine
             for (var t = this; t != null; t = t._parent) v = t._localRotation * Vector3.Scale(t._localScale, v);
             return v;
         }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (_parent != null) v = _parent.InverseTransformVector(v);
-            return InvScale(Quaternion.Inverse(_localRotation) * v, _localScale);
-        }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        Vector3 TransformDirection(Vector3 d) => rotation * d;
         static Vector3 InvScale(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
         public Matrix4x4 localToWorldMatrix
@@ -97,7 +91,6 @@ namespace UnityEngine
                 return _parent == null ? m : _parent.localToWorldMatrix * m;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
@@ -177,14 +170,12 @@ namespace UnityEngine
                 _localScale = InvScale(ws, ps);
                 position = wp;
             }
-            else OnParentChangedKeepLocal();
             Lifecycle.Message(_gameObject, "OnTransformParentChanged", true);
             if (old != null) Lifecycle.ChildrenChanged(old);
             if (p != null) Lifecycle.ChildrenChanged(p);
             bool nowActive = _gameObject.activeInHierarchy;
             if (wasActive != nowActive) Lifecycle.HierarchyActivationChanged(_gameObject, nowActive);
         }
-        internal virtual void OnParentChangedKeepLocal() { }
         internal void SetSceneRecursive(Scene s)
         {
             _gameObject._scene = s;
@@ -192,7 +183,7 @@ namespace UnityEngine
         }
         internal void DetachForDestroy()
         {
-            if (_parent != null) { _parent.ChildList.Remove(this); if (!_parent._destroyed) Lifecycle.ChildrenChanged(_parent); }
+            if (_parent != null) { _parent.ChildList.Remove(this); if (!_parent._destroyed && !_parent._gameObject._destroying) Lifecycle.ChildrenChanged(_parent); }
             else _gameObject?._scene.Roots?.Remove(this);
             _parent = null;
         }

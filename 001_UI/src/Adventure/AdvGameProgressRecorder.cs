@@ -40,7 +40,7 @@ namespace Adventure
             }
 
             // 初期ポイントがadvの地点(最初の戦闘)場合だけ、初期バイオームのクリア状況を更新する。
-            if (StaticStateHolders.CurrentGameMode.Get == GameMode.Adv)
+            if (StaticStateHolders.CurrentGameMode.Get == GameMode.NormalGame)
             {
                 var initialPointData = StaticStateHolders.CurrentInitialPointData.Get(StaticStateHolders.CurrentGameMode.Get);
                 if (initialPointData != null)

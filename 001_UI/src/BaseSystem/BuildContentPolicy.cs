@@ -160,7 +160,7 @@ namespace BaseSystem
 			ThrowIfGameModeUnavailable(gameMode);
 			ThrowIfDifficultyUnavailable(difficulty);
 
-			if (gameMode is GameMode.Main or GameMode.Reckoning)
+			if (gameMode is GameMode.NormalGame or GameMode.Reckoning)
 			{
 				ThrowIfPatronSelectionUnavailable(patrons);
 			}

@@ -1,4 +1,4 @@
-using BaseSystem.Utility.Localization;
+using Utility.Localization;
 using Cysharp.Threading.Tasks;
 using System;
 using UnityEngine;

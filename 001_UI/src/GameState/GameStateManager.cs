@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using Adventure;
 using Animator;
-using Audio;
 using Buff.BuffManagerHelpers;
 using Buff;
 using BaseSystem;
@@ -12,8 +11,6 @@ using Cysharp.Threading.Tasks;
 using GameRule.SpecialMission;
 using GameRule;
 using Harvestable;
-using InGameTips;
-using Input.PlayerAction.MapInteraction.TileInteraction;
 using Input.PlayerAction;
 using Input;
 using Items.Orders;
@@ -586,7 +583,7 @@ namespace GameState
 
             switch (StaticStateHolders.CurrentGameMode.Get)
             {
-                case GameMode.MainGame:
+                case GameMode.NormalGame:
                 case GameMode.TutorialGame:
                 {
                     _winLoseNotifier.RegisterOnWin(new DifficultyUnlockManager());
@@ -1169,7 +1166,7 @@ namespace GameState
         {
             switch (resolution)
             {
-                case PactOfferResolution.Picked: return "Picked";
+                case PactOfferResolution.Selected: return "Picked";
                 case PactOfferResolution.Skipped: return "Skipped";
                 case PactOfferResolution.Rerolled: return "Rerolled";
                 default:

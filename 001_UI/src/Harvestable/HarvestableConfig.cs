@@ -1,5 +1,4 @@
 using Map.MapObjects.PureClass;
-using Map.TileField;
 using Unlocks.Perks;
 
 namespace Harvestable

@@ -29,7 +29,7 @@ namespace Harvestable
         /// </summary>
         public static bool IsTypeSafe(HarvestableType type)
         {
-            return type is >= HarvestableType.ProtectOre and <= HarvestableType.ProtectOriharucon;
+            return type is >= HarvestableType.Safe1 and <= HarvestableType.Safe8;
         }
 
         /// <summary>

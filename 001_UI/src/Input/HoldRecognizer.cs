@@ -1,6 +1,7 @@
 using Cysharp.Threading.Tasks;
 using System;
 using System.Threading;
+using R3;
 using UI.Interaction;
 using UI.Tips;
 using UnityEngine;

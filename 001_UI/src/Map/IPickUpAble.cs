@@ -2,7 +2,6 @@ using Items;
 using Items.ValueCountSettings;
 using JetBrains.Annotations;
 using Map.FieldItem;
-using start.Tutorial;
 using Utility;
 using Action = System.Action;
 

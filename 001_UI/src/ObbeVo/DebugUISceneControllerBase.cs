@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Scene;
+using Initializer = Scene.Initializer;
 using UnityEngine;
 
 namespace ObbeVo

@@ -1,7 +1,6 @@
 using BaseSystem;
 using Items.Equip;
 using Fams.EditIfFamAdd;
-using UI.Orders.OrderArchiveWindow;
 
 namespace Pact
 {

@@ -8,9 +8,7 @@ using Items.Craft;
 using Items.Tag;
 using Map;
 using Map.GridManagerHelpers;
-using Menu.Save.Chapter1;
 using Pact.MasterData;
-using SharedVariables;
 using Utage;
 
 namespace Pact

@@ -3,8 +3,6 @@ using Cysharp.Threading.Tasks;
 using GameState;
 using Items;
 using Items.Delivery;
-using Items.LimitFlags;
-using Pact.PactPools;
 using R3;
 
 namespace Pact

@@ -7,9 +7,7 @@ using Map;
 using Map.GridManagerHelpers;
 using Pact.MasterData;
 using Pact.PactPoolHelpers;
-using PactQuests;
 using R3;
-using UI.Pause;
 using UnityEngine;
 
 namespace Pact

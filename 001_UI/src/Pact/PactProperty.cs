@@ -8,8 +8,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using System.Threading;
-using UICanvas;
-using UICanvas.ScrollView;
 
 namespace Pact
 {

@@ -1,8 +1,8 @@
 using BaseSystem;
+using Cysharp.Threading.Tasks;
 using GameState;
 using Items.Delivery;
 using Items.ValueCountSettings;
-using UICanvas.MapView;
 
 namespace Pact
 {

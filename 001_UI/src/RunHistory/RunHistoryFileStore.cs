@@ -855,8 +855,8 @@ namespace RunHistory
                 Telemetry.ErrorDiagnostics.Begin(
                     Telemetry.DiagnosticDomain.Storage,
                     isLifecycle
-                        ? Telemetry.DiagnosticOperationKind.RunHistoryLifecycleWrite
-                        : Telemetry.DiagnosticOperationKind.RunHistoryCurrentWrite,
+                        ? Telemetry.DiagnosticOperationKind.LifecycleSave
+                        : Telemetry.DiagnosticOperationKind.RunSave,
                     0,
                     0,
                     isLifecycle

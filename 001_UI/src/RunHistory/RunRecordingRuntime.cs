@@ -760,9 +760,9 @@ namespace RunHistory
             // Capped only in full-release builds for non-tutorial games at Difficulty_11 or
             // higher.
             bool isLeaderboardCapped = BaseSystem.BuildDefinition.CurrentBuild ==
-                                       BaseSystem.BuildDefinition.Build.FULL_RELEASE &&
+                                       BaseSystem.BuildDefinition.BuildType.Common &&
                                        gameMode != GameMode.TutorialGame &&
-                                       difficulty >= Difficulty.Difficulty_11;
+                                       difficulty >= Difficulty.Hell1;
 
             return new RunStartContext(
                 BaseSystem.BuildDefinition.GetCurrentVersion(),

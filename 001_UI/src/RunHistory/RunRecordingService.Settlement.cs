@@ -622,7 +622,7 @@ namespace RunHistory
             if (!TryParseDefinedEnumId(
                     run.difficultyId,
                     out GameState.Difficulty difficulty)
-                || difficulty <= GameState.Difficulty.Normal)
+                || difficulty <= GameState.Difficulty.Takeover)
             {
                 throw new RunHistoryConflictException(
                     "A statistics-eligible Run has an invalid Difficulty ID.");

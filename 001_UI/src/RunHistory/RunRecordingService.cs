@@ -592,7 +592,7 @@ namespace RunHistory
                             + ", Schema=" + result.FoundSchemaVersion
                             + ", Reason=" + result.FailureReason);
 
-                    case RunHistoryFileReadStatus.Conflict:
+                    case RunHistoryFileReadStatus.UnexpectedFailure:
                     case RunHistoryFileReadStatus.IoFailure:
                         throw new RunHistoryStartException(
                             RunHistoryStartFailure.IoFailure,

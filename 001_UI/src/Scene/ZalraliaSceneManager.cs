@@ -866,7 +866,7 @@ namespace Scene
             // screen untouched.
             BuildContentPolicy.ThrowIfGameModeUnavailable(gameMode);
             // Saved patrons count only in Story and Reckoning. Other modes are checked with none.
-            var gameOwnedPatrons = gameMode == GameMode.Story ||
+            var gameOwnedPatrons = gameMode == GameMode.NormalGame ||
                                    gameMode == GameMode.Reckoning
                 ? ZalraliaSaveDataAccessor.GetPatrons()
                 : Array.Empty<Patron>();

@@ -51,12 +51,12 @@ namespace Sounds
             var highestRarity = GetHighestRarity(pactPool);
             if (!highestRarity.HasValue) return;
 
-            Scene.ZalraliaSceneManager.PlayVoiceRandom(GetOfferVoiceIds(highestRarity.Value));
+            global::Scene.ZalraliaSceneManager.PlayVoiceRandom(GetOfferVoiceIds(highestRarity.Value));
         }
 
         public static void PlayRoll()
         {
-            Scene.ZalraliaSceneManager.PlayVoiceRandom(RollVoiceIds);
+            global::Scene.ZalraliaSceneManager.PlayVoiceRandom(RollVoiceIds);
         }
 
         private static BaseSystem.Rarity? GetHighestRarity(PactPool pactPool)

@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UI;
 using UI.Information.Hover;
-using UI.InterfaceWindow;
 using UI.Interaction;
 using UI.SelectableWindow.Cell;
 using UI.SelectableWindow.Managers.Craft;

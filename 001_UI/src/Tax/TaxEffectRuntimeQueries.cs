@@ -81,7 +81,7 @@ namespace Tax
         {
             // The current game effect view never shows expected counts, even for count-based
             // effects.
-            if (windowContext == TaxWindowContext.CurrentGameEffect) return "-";
+            if (windowContext == TaxWindowContext.InGame) return "-";
             if (!TryGetExpectedPenaltyCount(effectID, slotIndex, out var expected)) return "-";
             // N0 adds group separators in the current culture, e.g. 12000 shows as "12,000" in
             // English.

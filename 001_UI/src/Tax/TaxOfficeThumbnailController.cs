@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using TMPro; using UI.ButtonEventSystem; using UI.Interaction; using R3; using UnityEngine; using UnityEngine.Events; using UnityEngine.UI; using Utility.Localization; using Cysharp.Threading.Tasks;
+using System; using System.Collections.Generic; using TMPro; using UI.Interaction; using R3; using UnityEngine; using UnityEngine.Events; using UnityEngine.UI; using Utility.Localization; using Cysharp.Threading.Tasks;
 namespace Tax
 {
     /// <summary>

@@ -448,7 +448,7 @@ namespace Tax
             // The entry is removed on the first event for that request whatever its type, so a
             // message that never starts drops its remark.
             _dialoguesByNoticeRequestId.Remove(displayEvent.RequestId);
-            if (displayEvent.EventType == CenterMessageDisplayEventType.Started)
+            if (displayEvent.EventType == CenterMessageDisplayEventType.ReadableHalfway)
             {
                 InGameDialogueService.ShowByUsage(pendingDialogue.UsageID, pendingDialogue.Patron);
             }

@@ -1,4 +1,3 @@
-using Items.Inventories;
 using Items.Tag;
 
 namespace Tax

@@ -54,7 +54,7 @@ namespace Telemetry {
 		internal DiagnosticOperationToken Begin(DiagnosticDomain domain, DiagnosticOperationKind kind, long parentId = 0, int generation = 0, int resourceId = 0, int threadRole = 0) {
 			// Ids start at 1, so an id of 0 marks an empty or untracked token everywhere else.
 			long id = Interlocked.Increment(ref _operationSequence);
-			return new(id, domain, kind, DiagnosticStage.Started, parentId, generation, 0, threadRole, resourceId, 0, -1, -1);
+			return new(id, domain, kind, DiagnosticStage.Begin, parentId, generation, 0, threadRole, resourceId, 0, -1, -1);
 		}
 		internal void TrackContent(DiagnosticOperationToken operation) {
 			if(operation.id == 0 || operation.domain != DiagnosticDomain.Content) return;
@@ -183,7 +183,7 @@ namespace Telemetry {
 					error.environment = _slots[capture.slot].environment.Clone();
 					error.context = _slots[capture.slot].context.Clone();
 				} else {
-					DiagnosticProviderStatus status = capture.slot == -2 ? DiagnosticProviderStatus.Unavailable : DiagnosticProviderStatus.Dead;
+					DiagnosticProviderStatus status = capture.slot == -2 ? DiagnosticProviderStatus.Unknown : DiagnosticProviderStatus.Failed;
 					error.environment = new() {
 						osStatus = status,
 						graphicsStatus = status,
@@ -264,7 +264,7 @@ namespace Telemetry {
 			} else if(exists && incident.activeContentCount > 1)
 				source = 3;
 			detail.probeId = 3;
-			detail.probeStatus = exists && incident.contentCapacityExceeded == 0 ? DiagnosticProviderStatus.Alive : DiagnosticProviderStatus.Dead;
+			detail.probeStatus = exists && incident.contentCapacityExceeded == 0 ? DiagnosticProviderStatus.Ready : DiagnosticProviderStatus.Failed;
 			detail.probeValues = [1, exists ? incident.activeContentCount : 0, source];
 			DiagnosticOperation operation = error.operation;
 			return IncidentKey(DiagnosticIncidentKind.ContentCorrelation, operation?.resourceId ?? 0, operation?.generation ?? 0, source);
@@ -276,7 +276,7 @@ namespace Telemetry {
 			long delta = changed ? Math.Max(0, capture.uptimeMs - incident.audioChangeUptimeMs) : -1;
 			int system = error.context?.audio is { Length: >= 5 } audio ? error.context.audio[4] : 0;
 			detail.probeId = 3;
-			detail.probeStatus = exists ? DiagnosticProviderStatus.Alive : DiagnosticProviderStatus.Dead;
+			detail.probeStatus = exists ? DiagnosticProviderStatus.Ready : DiagnosticProviderStatus.Failed;
 			detail.probeValues = [2, changed ? incident.audioDeviceWasChanged : 0, delta, changed ? incident.audioChangeSequence : 0, system];
 			return IncidentKey(DiagnosticIncidentKind.AudioTransition, changed ? (int)incident.audioChangeSequence : 0, system, changed ? 1 : 0);
 		}
@@ -290,10 +290,10 @@ namespace Telemetry {
 			// error's environment.
 			bool correlated = incident.sequence > 0 && incident.epoch == epoch;
 			detail.probeId = 3;
-			detail.probeStatus = correlated ? incident.status : DiagnosticProviderStatus.Unavailable;
+			detail.probeStatus = correlated ? incident.status : DiagnosticProviderStatus.Unknown;
 			detail.probeValues = correlated
 				? [3, incident.sequence, incident.epoch, (uint)incident.removedReason, (int)incident.memoryStatus, incident.budgetBand, incident.usageBand, incident.availableBand]
-				: [3, 0, epoch, 0, (int)DiagnosticProviderStatus.Unavailable, -1, -1, -1];
+				: [3, 0, epoch, 0, (int)DiagnosticProviderStatus.Unknown, -1, -1, -1];
 			return IncidentKey(DiagnosticIncidentKind.GraphicsFault, epoch, correlated ? incident.sequence : 0, correlated ? 1 : 0);
 		}
 		private static long IncidentKey(DiagnosticIncidentKind kind, int first, int second, int third) {

@@ -292,7 +292,7 @@ namespace Telemetry
             else
             {
                 RunAnalyticsPayloadV2ReadResult read = RunAnalyticsPayloadV2Codec.Read(bodyBytes);
-                if (read.Status != RunAnalyticsPayloadV2ReadStatus.Success) return false;
+                if (read.Status != RunAnalyticsPayloadV2ReadStatus.ValidSupported) return false;
                 payload = read.Value;
                 payloadSchemaVersion = 2;
             }

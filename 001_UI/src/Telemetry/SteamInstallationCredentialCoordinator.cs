@@ -103,8 +103,8 @@ namespace Telemetry
 
                 return new SteamInstallationCredentialResult(
                     hadExistingCredential
-                        ? SteamInstallationCredentialStatus.Renewed
-                        : SteamInstallationCredentialStatus.Issued,
+                        ? SteamInstallationCredentialStatus.Refreshed
+                        : SteamInstallationCredentialStatus.Acquired,
                     hasUsableCredential: true,
                     exchangeResult.ExpiresAtUtc);
             }

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using R3;
-using Tutorial.GuideAction;
 using UnityEngine;
 
 namespace Tutorial

@@ -14,7 +14,7 @@ using Unlocks;
 using UI.Interaction;
 using UI.Encyclopedia;
 using UI.Settings;
-using UI.Stats;
+using Stats;
 using UI.Tips;
 using UI.OfficeUI;
 using Unlocks.Perks;
@@ -594,7 +594,7 @@ namespace UI
             // leaves them pending for next time, and the later notices are skipped.
             if (await _tipsUIController.ShowNotificationAsync(
                     CreateSpecialMissionUnlockNotice(newUnlocks), TipsPresentation.Corner, ct)
-                != TipResult.Completed)
+                != TipsDisplayResult.Completed)
                 return false;
 
             for (int i = 0; i < newUnlocks.Count; i++)

@@ -1,7 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
 using Input.PlayerAction;
-using UI.Event;
 using UI.LandPurchaseUI;
 using UnityEngine;
 using UnityEngine.Events;
@@ -130,7 +129,7 @@ namespace UI
             // other origin uses the standard context.
             InGameWindowPresentationContext presentationContext = origin == FactoryReviewOrigin.Result
                 ? InGameWindowPresentationContext.ResultOverlay
-                : InGameWindowPresentationContext.Standard;
+                : InGameWindowPresentationContext.Gameplay;
             if (presentationContext == InGameWindowPresentationContext.ResultOverlay)
             {
                 _resultOverlayScope = TemporaryResultOverlayScope.Apply(transform, presentationContext, resultUIRoot);
@@ -160,7 +159,7 @@ namespace UI
         {
             // From preparation land the back button reads as returning to pact selection; from
             // anywhere else it reads as close.
-            _backButtonLocalizer.SetEntry(origin == FactoryReviewOrigin.PreparationLand ? BackToPactMessageKey : CloseMessageKey);
+            _backButtonLocalizer.SetEntry(origin == FactoryReviewOrigin.Pact ? BackToPactMessageKey : CloseMessageKey);
         }
 
         private static void SetEditActionsEnabled(bool isEnabled)

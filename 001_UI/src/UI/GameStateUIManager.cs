@@ -1,14 +1,9 @@
 using System.Threading;
-using Card;
 using Cysharp.Threading.Tasks;
 using Input.PlayerAction;
 using Items.Delivery;
-using Progress.Core;
-using Progress.Events;
-using Progress.Norma;
 using Sounds;
-using UI.Animator;
-using UI.Event;
+using Animator;
 using UI.SelectableWindow.Managers;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using ADV.Base;
 using UI.Interaction;
 using UI.SelectableWindow.Cell;
-using UI.Systems.Memo;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -240,7 +238,7 @@ namespace UI
                 : (_selectedIndex + direction + _cells.Count) % _cells.Count;
 
             SelectIndex(nextIndex);
-            UI.Sounds.UISoundPlayer.Instance?.PlayCursorSE(direction > 0);
+            Sounds.UISoundPlayer.Instance?.PlayCursorSE(direction > 0);
         }
 
         private void SelectIndex(int index)

@@ -1,5 +1,4 @@
 using System;
-using Effects;
 using UI.Tips;
 using UnityEngine;
 

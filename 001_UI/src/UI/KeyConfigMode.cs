@@ -1,10 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Input;
-using Localization;
 using Telemetry;
-using UI.Common;
-using UI.Localization;
-using UI.Option;
 using UI.Settings;
 using UI.SelectableWindow;
 using UI.SelectableWindow.Cell;

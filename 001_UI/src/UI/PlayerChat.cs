@@ -1,16 +1,12 @@
 using Cysharp.Threading.Tasks;
 using Input;
-using Localization;
 using Telemetry;
 using Utility;
 using Utility.ZALRALIAApp;
 using Utility.SaveData;
-using Utility.Addressable;
 using R3;
 using R3.Triggers;
-using UI.Common;
 using UI.Interaction;
-using UI.Pact;
 using UI.OfficeUI;
 using UnityEngine;
 using UnityEngine.EventSystems;

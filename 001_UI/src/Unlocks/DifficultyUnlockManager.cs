@@ -93,7 +93,7 @@ namespace Unlocks
             }
 
             // 契約途中の配布で現在難易度の所属が変わるため、開始時点で可否を固定する。
-            if (StaticStateHolders.CurrentGameMode.Get != GameMode.Contract)
+            if (StaticStateHolders.CurrentGameMode.Get != GameMode.NormalGame)
             {
                 _hasCapturedContext = true;
                 return;

@@ -104,7 +104,7 @@ namespace Unlocks
             var missionType = GameState.GameStateManager.GetMissionType();
             // Missions outside the Iris to Aruze range are marked captured but not applicable, so
             // the win records nothing for them.
-            if (missionType < MissionType.Iris || missionType > MissionType.Aruze)
+            if (missionType < MissionType.SpreadingWasteland || missionType > MissionType.LineMaster)
             {
                 _hasCapturedContext = true;
                 return;

@@ -2,8 +2,6 @@ using Unlocks.Perks;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.ZALRALIAApp;
-using UI.Common;
-using UI.Localization;
 
 namespace Utility
 {

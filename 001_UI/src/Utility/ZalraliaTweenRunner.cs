@@ -13,7 +13,7 @@ namespace Utility
         /// token must be cancellable.
         /// </summary>
         public static async UniTask RunAsync(
-            Component lifetimeOwner,
+            this Component lifetimeOwner,
             CancellationToken cancellationToken,
             Func<Tween> createTween)
         {

@@ -39,7 +39,6 @@ namespace UnityEngine.LowLevel
             return new PlayerLoopSystem { type = null, subSystemList = subs };
         }
 
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => CreateDefault();
         public static PlayerLoopSystem GetCurrentPlayerLoop() => Copy(s_Current);
         public static void SetPlayerLoop(PlayerLoopSystem loop)
         {

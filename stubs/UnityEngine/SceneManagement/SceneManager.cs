@@ -16,10 +16,7 @@ namespace UnityEngine.SceneManagement
         internal List<Transform> Roots => Data?.Roots;
         public int handle => m_Handle;
         public string name => Data?.Name;
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.Name + ".unity";
         public bool isLoaded => Data != null && Data.Loaded;
-        public int buildIndex => Data?.BuildIndex ?? -1;
-        public int rootCount => Roots?.Count(t => !t._destroyed) ?? 0;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => Roots == null ? Array.Empty<GameObject>() : Roots.Where(t => !t._destroyed).Select(t => t.gameObject).ToArray();
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
@@ -73,10 +70,7 @@ namespace UnityEngine.SceneManagement
             s_DontDestroy = Create("DontDestroyOnLoad", false).Handle;
         }
 
-        public static int sceneCount => s_Order.Count;
-        public static int loadedSceneCount => s_Order.Count(s => s.Loaded);
         public static Scene GetActiveScene() => new Scene(s_Active);
-        public static Scene GetSceneAt(int index) => new Scene(s_Order[index].Handle);
         public static Scene GetSceneByName(string name)
         {
             var d = s_Order.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase) || s.Name == System.IO.Path.GetFileNameWithoutExtension(name ?? ""));
@@ -93,13 +87,6 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var op = LoadSceneAsync(sceneName, mode);
-            var p = s_Pending.First(x => x.Op == op);
-            p.FramesLeft = 0;
-        }
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
@@ -107,8 +94,6 @@ namespace UnityEngine.SceneManagement
             s_Pending.Add(new PendingOp { Op = op, Name = sceneName, Load = true, Mode = mode, FramesLeft = FramesPerLoad });
             return op;
         }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-            => sceneBuildIndex >= 0 && sceneBuildIndex < s_Order.Count ? LoadSceneAsync(s_Order[sceneBuildIndex].Name, mode) : null;
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
         public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
@@ -131,13 +116,6 @@ namespace UnityEngine.SceneManagement
             var dd = new Scene(s_DontDestroy);
             t.SetSceneRecursive(dd);
             dd.Roots.Add(t);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go == null || !scene.IsValid() || go._transform._parent != null) return;
-            go._scene.Roots?.Remove(go._transform);
-            go._transform.SetSceneRecursive(scene);
-            scene.Roots.Add(go._transform);
         }
 
         static void DestroySceneObjects(SceneData d)

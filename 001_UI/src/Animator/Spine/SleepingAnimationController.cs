@@ -79,12 +79,12 @@ namespace Animator.Spine
         {
             var horizontal = _horizontalInput;
             var vertical = _verticalInput;
-            if (vertical == VerticalInput.Stop)
+            if (vertical == VerticalInput.Neutral)
             {
-                return horizontal == HorizontalInput.Stop ? "act_idle" : "act_dash_horizontal";
+                return horizontal == HorizontalInput.Neutral ? "act_idle" : "act_dash_horizontal";
             }
 
-            var directional = horizontal == HorizontalInput.Stop ? "vertical" : "diagonal";
+            var directional = horizontal == HorizontalInput.Neutral ? "vertical" : "diagonal";
             var change = vertical == VerticalInput.South ? "_down" : "_up";
             _animNameStringBuilder.Clear();
             return _animNameStringBuilder.Append("act_dash_").Append(directional).Append(change).ToString();

@@ -3,7 +3,6 @@ using Buff.BuffManagerHelpers;
 using Items.Delivery;
 using Items.ValueCountSettings;
 using Map.Ownership;
-using StandStation_Utility;
 using UnityEngine;
 
 namespace Buff.Buffs

@@ -2,7 +2,6 @@ using BaseSystem;
 using Buff.BuffBases;
 using Buff.BuffManagerHelpers;
 using Items.Orders.OrderManagerHelpers;
-using StandStation_Utility;
 using Utility.ZALRALIAApp;
 
 namespace Buff.Buffs

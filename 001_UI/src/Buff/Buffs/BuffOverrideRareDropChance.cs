@@ -4,7 +4,6 @@ using Buff.BuffBases;
 using Buff.BuffManagerHelpers;
 using Buff.Interface;
 using Harvestable;
-using Map.MapManage;
 using Map.MapObjects.PureClass;
 using ObservableCollections;
 using UnityEngine;

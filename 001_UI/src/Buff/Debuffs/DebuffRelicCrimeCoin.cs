@@ -3,7 +3,6 @@ using Buff.BuffManagerHelpers;
 using Buff.Interface;
 using Items.Delivery;
 using Items.ValueCountSettings;
-using StandStation_Utility;
 using UnityEngine;
 
 namespace Buff.Debuffs

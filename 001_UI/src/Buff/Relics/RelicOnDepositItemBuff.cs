@@ -5,7 +5,6 @@ using Fams;
 using Items.Delivery;
 using Items.ValueCountSettings;
 using Player;
-using StandStation_Utility;
 using System.Collections.Generic;
 
 namespace Buff.Relics

@@ -1,7 +1,6 @@
 using Buff.BuffBases;
 using Buff.BuffManagerHelpers;
 using Items.ValueCountSettings;
-using Localize;
 using Map.Ownership;
 
 namespace Buff.Relics

@@ -1,9 +1,7 @@
-using Fams.CSV;
 using Fams.EditIfFamAdd;
 using Map.MapObjects.IOPort;
 using Newtonsoft.Json;
 using Player;
-using StoryUseData;
 using UnityEngine;
 
 namespace Fams.ParamModification
@@ -19,31 +17,33 @@ namespace Fams.ParamModification
         /// これはそれに該当する
         /// </summary>
         public FamCommonParamsOnBoot(
-            string prefabAddress,
-            string previewAddress,
-            float scaleAdjust,
-            string summonItemID,
+            string pivotPath,
+            string previewPath,
+            float WorkSpeedBase,
+            string verbName,
             int inventoryCells,
             int cellCapacity,
             IOPattern ioPattern,
-            bool isAnimateCarryingItem,
-            float workSpeedBase,
-            float workSpeedAdd,
-            float workSpeedMultiple)
+            bool isAlwaysReceive = false,
+            float WorkSpeedMultiple = 1f,
+            float workSpeedAdd = 0f,
+            float scaleAdjust = 1f,
+            bool isAnimateCarryingItem = false)
         {
-            PrefabAddress = prefabAddress;
-            PreviewAddress = previewAddress;
+            PrefabAddress = pivotPath;
+            PreviewAddress = previewPath;
             ScaleAdjust = scaleAdjust;
-            SummonItemID = summonItemID;
+            SummonItemID = verbName;
+            IsAlwaysReceive = isAlwaysReceive;
             // Only inventory cells are clamped to the allowed range; cell capacity and work speeds
             // are stored as given.
             InventoryCells = Player.ZALRALIAParamLimits.ClampInt(inventoryCells, Player.ZALRALIAParamLimits.FAM_INVENTORY_CELLS_MIN, Player.ZALRALIAParamLimits.FAM_INVENTORY_CELLS_MAX);
             CellCapacity = cellCapacity;
             IOPattern = ioPattern;
             IsAnimateCarryingItem = isAnimateCarryingItem;
-            WorkSpeedBase = workSpeedBase;
+            this.WorkSpeedBase = WorkSpeedBase;
             WorkSpeedAdd = workSpeedAdd;
-            WorkSpeedMultiple = workSpeedMultiple;
+            this.WorkSpeedMultiple = WorkSpeedMultiple;
         }
 
         public string PrefabAddress { get; init; }
@@ -52,6 +52,7 @@ namespace Fams.ParamModification
         public string SummonItemID { get; init; }
         public IOPattern IOPattern { get; init; }
         public bool IsAnimateCarryingItem { get; init; }
+        public bool IsAlwaysReceive { get; init; }
         public float WorkSpeedBase { get; init; }
         /// <summary>
         /// These four have public setters so they can change after construction; the setter skips

@@ -12,7 +12,6 @@ using GameState;
 using Map;
 using Map.GridManagerHelpers;
 using Pact;
-using Pact.Database;
 using Utility.StringFormatter;
 
 namespace GameRule.SpecialMission

@@ -1,10 +1,8 @@
 using System;
 using Cysharp.Threading.Tasks;
-using Grid.Construct;
 using Map.Ownership;
 using GameState;
 using R3;
-using InGameUI.InGame;
 using UI.LandPurchaseUI;
 using UI.Interaction;
 using UnityEngine;

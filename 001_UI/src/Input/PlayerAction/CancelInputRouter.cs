@@ -1,5 +1,4 @@
 using System;
-using InGameUI.InGame;
 using UI.Interaction;
 using UnityEngine;
 

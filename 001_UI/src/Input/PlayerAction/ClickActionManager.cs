@@ -1,14 +1,10 @@
 using UnityEngine;
-using Input.PlayerAction.ItemAction;
 using Items.Equip;
 using UI.Cursor;
 using Cysharp.Threading.Tasks;
-using Items.Equip.ItemEditMethod;
-using Fams.FamActionObject.Building;
 using Map.MapObjects.PureClass;
 using Map;
 using Cysharp.Threading.Tasks.Linq;
-using Utility.Inputs;
 using UI.Interaction;
 
 namespace Input.PlayerAction
@@ -174,14 +170,14 @@ namespace Input.PlayerAction
             }
 
             if (GameState.ZALRALIATimeScale.IsPausing()
-                && !mapInteractionInputRouter.RequestMapInteractionExitPause(context, trackCoordinatorAcquisition: false))
+                && !mapInteractionInputRouter.RequestMapInteractionExitPause(context))
                 return true;
             if (_equipActionHandler.TryConsumeCastingCancelAction()) return true;
 
             if (!_equipActionHandler.IsVacuum()
                 && _mapObjectClickHandler.MainAction(
-                    () => mapInteractionInputRouter.RequestMapInteractionExitPause(context, trackCoordinatorAcquisition: false))
-                    != MapObjectClickHandler.MainActionStep.NotHandled)
+                    () => mapInteractionInputRouter.RequestMapInteractionExitPause(context))
+                    != MapInteractionResult.None)
                 return true;
 
             return false;

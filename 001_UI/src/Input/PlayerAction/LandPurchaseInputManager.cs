@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using Map.NatureObject;
 using Map.Ownership;
 using Sounds;
 using System;
@@ -79,7 +78,7 @@ namespace Input.PlayerAction
                     HandleConfirmStarted(request);
                     return UIOperationResult.Executed;
                 },
-                onPhaseCanceled: HandleConfirmCanceled);
+                cancel: HandleConfirmCanceled);
             // The session must exist before ApplyActionRegistration uses it to set presentation.
             _inputSession = _inputView.BeginPresentation();
             ApplyActionRegistration();

@@ -1,8 +1,6 @@
 using System.Linq;
 using Map;
-using Map.NatureObject;
 using R3;
-using UI.Common;
 using UI.Cursor;
 using UI.Interaction;
 using UnityEngine;

@@ -1,13 +1,9 @@
 using System;
 using UnityEngine.InputSystem;
-using Input.GameAction;
 using UnityEngine.InputSystem.LowLevel;
-using Input.KeyConfig;
-using Input.KeyConfig.ZalraliaControlDisplay;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine;
 using Utility.SaveData;
-using Input.UIInput;
 
 namespace Input.PlayerAction
 {

@@ -6,12 +6,10 @@ using Cysharp.Threading.Tasks;
 using GameState;
 using Input.CameraMoverAction;
 using Map.Directions;
-using Navigation;
 using Player;
 using R3;
 using R3.Triggers;
 using R3.Unity;
-using ShipState;
 using UI.Cursor;
 using UI.Interaction;
 using UnityEngine;
@@ -93,10 +91,10 @@ namespace Input.PlayerAction
             
             if (_sleepingAnim)
             {
-                _sleepingAnim.SetVerticalInput(isInputSouth ? VerticalInput.Down :
-                    isInputNorth ? VerticalInput.Up : VerticalInput.None);
-                _sleepingAnim.SetHorizontalInput(isInputWest ? HorizontalInput.Left :
-                    isInputEast ? HorizontalInput.Right : HorizontalInput.None);
+                _sleepingAnim.SetVerticalInput(isInputSouth ? VerticalInput.South :
+                    isInputNorth ? VerticalInput.North : VerticalInput.Neutral);
+                _sleepingAnim.SetHorizontalInput(isInputWest ? HorizontalInput.West :
+                    isInputEast ? HorizontalInput.East : HorizontalInput.Neutral);
             }
 
             isAnyInput = isInputWest ||

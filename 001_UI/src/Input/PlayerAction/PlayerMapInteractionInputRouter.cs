@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ShipState;
 using UI.Interaction;
 using UI.Tips;
 using UnityEngine;

@@ -38,7 +38,7 @@ namespace Input.PlayerAction
             if (GameState.GameStateManager.Instance && Scene.ZalraliaSceneManager.GetNowOperateType() ==
                 Scene.ZalraliaSceneManager.OperateType.Gamepad)
                 position = GameState.GameStateManager.Instance.GetCursorPointer().transform.position;
-            return _query.Capture(new UIPointerSample(position));
+            return _query.Capture(new UIPointerSample(position, mouse.deviceId, mouse.displayIndex.ReadValue()));
         }
 
         private static Selectable GetTopSelectable(in UIPointerSnapshot snapshot)

@@ -13,7 +13,7 @@ namespace Items.Craft
 /// </summary>
 public sealed class RecipeTemporaryModifierService
 {
-    private readonly Items.Craft.RecipeManagers _recipeManagers;
+    private readonly RecipeManagers _recipeManagers;
     private readonly Dictionary<Recipe, RecipeSnapshot> _snapshots = new();
     private readonly Dictionary<string, RecipeModifier> _activeModifiers = new();
     /// <summary>
@@ -21,7 +21,7 @@ public sealed class RecipeTemporaryModifierService
     /// </summary>
     private long _nextRegistrationOrder;
 
-    public RecipeTemporaryModifierService(Items.Craft.RecipeManagers recipeManagers)
+    public RecipeTemporaryModifierService(RecipeManagers recipeManagers)
     {
         _recipeManagers = recipeManagers;
     }

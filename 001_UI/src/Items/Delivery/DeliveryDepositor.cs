@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Effects;
 using Items;
 using Items.Tag;
 using Items.ValueCountSettings;

@@ -1,17 +1,12 @@
 using System.Collections.Generic;
 using Map.MapObjects.Mono;
-using Effects;
 using Items;
 using Items.Tag;
 using UnityEngine;
 using Utility;
 using Utility.SaveData;
-using static Utility.ResourcesUtility;
-using Map.MapObjects.Action;
 using Map.MapObjects.PureClass;
-using Map.MapObjects.PureClass.AdvancedPower;
 using Tax;
-using Unlocks.Cash;
 
 namespace Items.Delivery
 {
@@ -28,8 +23,8 @@ namespace Items.Delivery
             _tagDict = new Dictionary<string, int>();
             var difficulty = GameState.StaticStateHolders.CurrentDifficulty.Get;
             int rollerCount = 15;
-            if (difficulty >= GameState.Difficulty.Easy) rollerCount = 10;
-            if (difficulty >= GameState.Difficulty.Hard) rollerCount = 5;
+            if (difficulty >= GameState.Difficulty.NewCustomer) rollerCount = 10;
+            if (difficulty >= GameState.Difficulty.BusinessPartner) rollerCount = 5;
             _tagDict.TryAdd("Roller", rollerCount);
             foreach (var (tag, count) in Unlocks.Perks.PerkEffectService.GetInitialTags())
             {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Buff;
-using Buff.BuffType;
 using Buff.Interface;
 using Items.ValueCountSettings;
 using ObservableCollections;

@@ -730,7 +730,7 @@ namespace Items.Equip
 
             // The overlay follows the mode even before init; the cursor is refreshed only after
             // init, since refreshing needs the put-exit equip.
-            _overlayPutExitMode.SetVisible(mode != Map.PlacerHelpers.TransporterSummonProcessor.PutExitModeState.Normal);
+            _overlayPutExitMode.SetVisible(mode != Map.PlacerHelpers.TransporterSummonProcessor.PutExitModeState.Inactive);
 
             if (!_isInitialized) return;
 

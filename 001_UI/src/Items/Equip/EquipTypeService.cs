@@ -5,7 +5,7 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Items.Inventory;
 using UI.SelectableWindow.Managers;
-using Item;
+using Items.Equip.EditIfEquipsAdd.Equips;
 using Items.Equip.EditIfEquipsAdd;
 using Items.Equip.EditIfEquipsAdd.Equips.SummonCatalysts;
 

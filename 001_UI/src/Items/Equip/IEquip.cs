@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using JetBrains.Annotations;
 using Map.MapObjects.PureClass;
-using start.Tutorial;
 using UI.Cursor;
 
 namespace Items.Equip

@@ -66,7 +66,7 @@ namespace Items.Orders
                 return State; // 明示的に完了している場合はそのまま返す
             }
 
-            State = Demand.IsSatisfied() ? OrderState.Met : OrderState.Unmet;
+            State = Demand.IsSatisfied() ? OrderState.Achievable : OrderState.Unmet;
             return State;
         }
 

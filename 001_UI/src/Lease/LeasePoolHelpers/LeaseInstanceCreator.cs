@@ -6,7 +6,6 @@ using Items.Delivery;
 using Items.Inventory;
 using Items.ValueCountSettings;
 using Lease.Leases;
-using PlayerSystem.BlockOpeners.Elements.ElementsDetails;
 
 namespace Lease.LeasePoolHelpers
 {

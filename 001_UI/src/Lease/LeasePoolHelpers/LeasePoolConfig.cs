@@ -2,7 +2,6 @@ using BaseSystem;
 using Items;
 using Items.Inventory;
 using Lease.Leases;
-using PlayerSystem.BlockOpeners.Elements.ElementsDetails;
 
 namespace Lease.LeasePoolHelpers
 {

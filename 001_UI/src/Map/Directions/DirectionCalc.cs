@@ -107,7 +107,7 @@ namespace Map.Directions
             return DIR_ROTATE[index];
         }
 
-        public static Direction4 GetOpposite(Direction4 mainDir)
+        public static Direction4 GetOpposite(this Direction4 mainDir)
         {
             if (mainDir is Direction4.Invalid or Direction4.Num)
             {

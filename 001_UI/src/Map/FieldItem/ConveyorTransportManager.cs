@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using Utility;
 using UnityEngine;
-using BaseSystem.Daytimes;
-using BaseSystem.Pause;
 using Items.Inventory;
 using Items.Inventory.Crafting;
 using Items.ValueCountSettings;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using Map.FieldItem.ConveyorSlotStructs;
 
 namespace Map.FieldItem
 {

@@ -252,7 +252,7 @@ namespace Map.GridManagerHelpers
                     ParsePositiveInt(ReadRequired(table, cell, "Count"), $"{TutorialFixedObjectTable}.Count"),
                     ParseEnum<TutorialPlacementMode>(ReadRequired(table, cell, "PlacementMode"), $"{TutorialFixedObjectTable}.PlacementMode"),
                     string.IsNullOrEmpty(childText) ? (int?)null : ParseNonNegativeInt(childText, $"{TutorialFixedObjectTable}.ChildX"),
-                    kind == TutorialObjectKind.HarvestableObject ? ParseHarvestable(objectId, TutorialFixedObjectTable) : HarvestableType.Undefined);
+                    kind == TutorialObjectKind.Harvestable ? ParseHarvestable(objectId, TutorialFixedObjectTable) : HarvestableType.Undefined);
             }
         }
 
@@ -408,7 +408,7 @@ namespace Map.GridManagerHelpers
                     // FixedChild places a single harvestable into a given child cell, so the count
                     // must be 1 and ChildX must be present. ChildX is already known to be
                     // non-negative.
-                    if (definition.ObjectKind != TutorialObjectKind.HarvestableObject || definition.Count != 1 || !definition.ChildX.HasValue)
+                    if (definition.ObjectKind != TutorialObjectKind.Harvestable || definition.Count != 1 || !definition.ChildX.HasValue)
                     {
                         throw new InvalidOperationException($"{TutorialFixedObjectTable}: FixedChild requires one Harvestable and ChildX.");
                     }
@@ -419,7 +419,7 @@ namespace Map.GridManagerHelpers
                     break;
 
                 case TutorialPlacementMode.Random:
-                    if (definition.ObjectKind != TutorialObjectKind.HarvestableObject || definition.ChildX.HasValue)
+                    if (definition.ObjectKind != TutorialObjectKind.Harvestable || definition.ChildX.HasValue)
                     {
                         throw new InvalidOperationException($"{TutorialFixedObjectTable}: Random currently supports Harvestable without ChildX.");
                     }

@@ -25,7 +25,7 @@ namespace Map.GridManagerHelpers
             // with none or several fails here.
             InitialLandSelectionRuleDefinition rule = repository.InitialLandRules.Single();
             if (rule.SelectionMethod !=
-                InitialLandSelectionMethod.WeightedCandidateWithoutReplacement)
+                InitialLandSelectionMethod.RandomWithoutReplacement)
             {
                 throw new InvalidOperationException(
                     $"Unsupported initial land selection method: {rule.SelectionMethod}"

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Map.MapObjects;
-using Map.MapObjects.AstarGrids;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 

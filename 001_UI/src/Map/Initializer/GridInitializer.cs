@@ -68,7 +68,7 @@ namespace Map.Initializer
             var indexData = GameState.StaticStateHolders.CurrentInitialPointData.Get(gameMode);
             // In these modes a missing or undefined starting biome is replaced by a planned one,
             // and that plan is written back for the game.
-            if (gameMode is GameState.GameMode.Cooperation or GameState.GameMode.Reckoning)
+            if (gameMode is GameState.GameMode.NormalGame or GameState.GameMode.Reckoning)
             {
                 if (indexData == null || indexData.biomeType is BiomeType.Undefined or BiomeType.Num)
                 {

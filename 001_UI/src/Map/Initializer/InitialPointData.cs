@@ -76,7 +76,7 @@ namespace Map.Initializer
             // biome as usual.
             if (definitions.Count == 0)
             {
-                GridDataPlanner.SelectHarvestableData(biomeType, harvestableInfo, distance);
+                GridManagerHelpers.GridDataPlanner.SelectHarvestableData(biomeType, harvestableInfo, distance);
                 return;
             }
             foreach (var definition in definitions)

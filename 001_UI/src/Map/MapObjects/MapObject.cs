@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Grid;
 using GameState;
-using Icon;
-using Logger;
 using Newtonsoft.Json.Linq;
 using R3;
 using Map.FieldItem;
-using Map.MapObjects.UI;
 using UnityEngine;
 using Utility.Localization;
 

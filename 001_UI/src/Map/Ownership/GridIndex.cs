@@ -1,5 +1,4 @@
 using R3;
-using Grid;
 using UnityEngine;
 
 namespace Map.Ownership

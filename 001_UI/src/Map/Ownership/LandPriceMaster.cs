@@ -32,8 +32,8 @@ namespace Map.Ownership
 
             switch (difficulty)
             {
-                case GameState.Difficulty.Easy:
-                case GameState.Difficulty.Normal:
+                case GameState.Difficulty.NewCustomer:
+                case GameState.Difficulty.Associate:
                     MultiplierPerPurchase = 3;
                     break;
                 default:

@@ -1,5 +1,4 @@
 using Buff.Interface;
-using Grid;
 using Items.Delivery;
 using Items.ValueCountSettings;
 using Map.Biome;

@@ -1,11 +1,7 @@
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Map.PlacerHelpers.PlacementCommands;
-using Map.PortalPresentation.Core;
 using UI.SelectableWindow;
 using UI.SelectableWindow.Managers;
-using UI.SelectableWindow.Windows;
-using UISounds;
 using UnityEngine;
 using Scene;
 using GameState;

@@ -48,7 +48,7 @@ namespace Map.PlacerHelpers
                     DiagnosticOperationKind.PivotRent,
                     ErrorDiagnostics.Current.id,
                     _diagnosticGeneration)
-                .At(DiagnosticStage.InstantiateAsync,
+                .At(DiagnosticStage.HandleIssued,
                     activeRents > 1
                         ? DiagnosticFlags.ConcurrentExecution
                         : DiagnosticFlags.None);
@@ -89,7 +89,7 @@ namespace Map.PlacerHelpers
 
                 // If Clear ran while the load was pending, the generation differs and the stale
                 // flag is set; the instance is still tracked and returned.
-                asyncDiagnostics = asyncDiagnostics.At(DiagnosticStage.RentValidate,
+                asyncDiagnostics = asyncDiagnostics.At(DiagnosticStage.AwaitResumed,
                     asyncDiagnostics.flags |
                     (_diagnosticGeneration != asyncDiagnostics.generation
                         ? DiagnosticFlags.StaleTaskSuppressed

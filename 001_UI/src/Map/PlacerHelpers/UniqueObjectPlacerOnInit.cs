@@ -2,12 +2,11 @@ using System;
 using System.Threading;
 using AddressableSystems;
 using Cysharp.Threading.Tasks;
-using Items.Buff.RelicInstances;
 using Map.FieldItem;
 using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.UniqueObjects;
 using UnityEngine;
-using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.MapObjects.ChildGrid>>;
+using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.ChildGrid>>;
 
 namespace Map.PlacerHelpers
 {
@@ -33,7 +32,7 @@ namespace Map.PlacerHelpers
         /// Stageload直後に同期呼出で使用
         /// </summary>
         public void InitializeWithGameMode(GameState.GameMode mode, 
-            Grid.ParentGrid initialGrid, GridManager gridManager, MapObjectPlacer placer)
+            ParentGrid initialGrid, GridManager gridManager, MapObjectPlacer placer)
         {
             // Stored before any placement so a delivery box created later is handed the same
             // transport manager as the grid.
@@ -57,7 +56,7 @@ namespace Map.PlacerHelpers
         /// <summary>
         /// 通常プレイ用の配置
         /// </summary>
-        private void PlaceNormalGame(Grid.ParentGrid initialGrid, GridManager gridManager, 
+        private void PlaceNormalGame(ParentGrid initialGrid, GridManager gridManager, 
             MapObjectPlacer placer)
         {
             // Guards against placing before LoadObjectsAsync has created the box; without it a
@@ -73,7 +72,7 @@ namespace Map.PlacerHelpers
         /// <summary>
         /// チュートリアル用の配置
         /// </summary>
-        private void PlaceTutorialGame(Grid.ParentGrid initialGrid, GridManager gridManager, 
+        private void PlaceTutorialGame(ParentGrid initialGrid, GridManager gridManager, 
             MapObjectPlacer placer)
         {
             // The tutorial currently uses the same layout as normal play, so it has the same

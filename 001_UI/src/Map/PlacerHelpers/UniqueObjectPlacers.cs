@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Grid;
 using Items.Delivery;
 using Items.IDemands;
 using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.UniqueObjects;
 using Unity.VisualScripting;
 using UnityEngine;
-using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.MapObjects.ChildGrid>>;
+using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.ChildGrid>>;
 
 namespace Map.PlacerHelpers
 {
@@ -25,9 +24,9 @@ namespace Map.PlacerHelpers
         {
             // The executors are added as components on the grid manager's GameObject, so they live
             // and die with it.
-            var onDepositConvertTagExecutor = gridManager.AddComponent<OnDepositConvertTagExecutor>();
-            var onDepositRecordExecutor = gridManager.AddComponent<OnDepositRecordExecutor>();
-            var onDepositLotteryExecutor = gridManager.AddComponent<OnDepositLotteryExecutor>();
+            var onDepositConvertTagExecutor = gridManager.gameObject.AddComponent<OnDepositConvertTagExecutor>();
+            var onDepositRecordExecutor = gridManager.gameObject.AddComponent<OnDepositRecordExecutor>();
+            var onDepositLotteryExecutor = gridManager.gameObject.AddComponent<OnDepositLotteryExecutor>();
             var executors = new DeliveryDepositorExecutors(
                 onDepositConvertTagExecutor, 
                 onDepositRecordExecutor,

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Farm.Map;
 using Pact;
 using Pact.MasterData;
 using Pact.Pacts.GetItemPacts;

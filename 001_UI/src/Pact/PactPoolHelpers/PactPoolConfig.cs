@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Farm.Map;
 using Pact.MasterData;
 
 namespace Pact.PactPoolHelpers

@@ -1,4 +1,3 @@
-using Pact.PactPoolExecuteRecorders;
 
 namespace Pact.PactPoolHelpers
 {

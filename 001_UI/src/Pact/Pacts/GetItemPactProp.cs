@@ -5,9 +5,7 @@ using GameState;
 using Player;
 using Cysharp.Threading.Tasks;
 using BaseSystem;
-using Harvest.Logics;
 
-using Harvest.Updater;
 using Items.ValueCountSettings;
 
 

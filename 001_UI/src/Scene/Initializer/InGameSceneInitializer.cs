@@ -18,7 +18,6 @@ using Harvestable;
 using DG.Tweening;
 using Input;
 using Input.PlayerAction;
-using Input.PlayerAction.Handlers;
 using Items;
 using Items.Craft;
 using Items.Delivery;
@@ -31,7 +30,6 @@ using Items.Orders.OrderManagerHelpers;
 using Items.Quests;
 using Items.Tag;
 using Items.ValueCountSettings;
-using LandPurchaseSystem;
 using Lease;
 using Lease.LeasePoolHelpers;
 using Lease.LeaseProgressIncrease;
@@ -52,7 +50,6 @@ using Telemetry;
 using Tax;
 using UI;
 using UI.Cursor;
-using UI.DailyReport;
 using UI.Encyclopedia;
 using UI.InGameDialogue;
 using UI.Interaction;
@@ -68,7 +65,6 @@ using UI.Trade;
 using Unlocks.Perks;
 using Utility.SaveData;
 using Utility;
-using EventSystems;
 using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.UI;
@@ -184,7 +180,7 @@ namespace Scene.Initializer
 
             // The stats collector and the demand ledger are components or disposables on the game
             // state manager's object, so they live exactly as long as that manager.
-            var statsCollector = _gameStateManager.AddComponent<StatsCollector>();
+            var statsCollector = _gameStateManager.gameObject.AddComponent<StatsCollector>();
             statsCollector.CreateInstance();
             var onCompleteCraftExecutor = statsCollector.CreateOnCompleteCraftExecutor();
             var demandProgressLedger = new DemandProgressLedger(_gameStateManager, onCompleteCraftExecutor)
@@ -355,8 +351,8 @@ namespace Scene.Initializer
 
             // The tutorial draws the ToyTig pick type instead of Birthday orders.
             var birthdayPickType = GetCurrentGameMode() == GameMode.TutorialGame
-                ? OrderPickType.ToyTig
-                : OrderPickType.Birthday;
+                ? OrderPickType.Tutorial
+                : OrderPickType.NormalGame;
             // 特殊ミッションのマスタを反映する
             if (GetCurrentGameMode() == GameMode.SpecialMission)
             {
@@ -604,7 +600,7 @@ namespace Scene.Initializer
             // The tween pool capacity is raised to 1250 tweeners and 625 sequences up front, which
             // avoids growing it at run time.
             DOTween.SetTweensCapacity(10 * 125, 5 * 125);
-            var copyPasteInputManager = _clickActionManager.AddComponent<CopyPasteInputManager>();
+            var copyPasteInputManager = _clickActionManager.gameObject.AddComponent<CopyPasteInputManager>();
             copyPasteInputManager.Initialize(
                 _equipActionHandler.GetCursorHitChecker(),
                 gridManager.GetMapObjectDictionary(),

@@ -14,11 +14,8 @@ using Input;
 using Items;
 using Map;
 using Map.Biome;
-using Map.GridDataElements;
 using Map.Initializer;
 using Map.GridManagerHelpers;
-using Map.GridSystem;
-using MissionSystem;
 using Spine;
 using Spine.Unity;
 using TMPro;
@@ -27,23 +24,14 @@ using Unlocks;
 using Unlocks.Perks;
 using UI;
 using UI.Encyclopedia;
-using UI.UpdateUI;
 using UI.OfficeUI;
 using UI.Perks;
-using UI.Telop;
-using UI.WindowToggle;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Utility.Localization;
-using Utility.DebugAssert;
-using Utility.DebugLogger;
-using Utility.InputMethodGlyphSet;
-using Utility.LevelDesignInitialization;
-using Utility.Platform;
 using Utility.SaveData;
-using Utility.VersionInfo;
 using StringFormatter = Utility.StringFormatter;
 using InGameMissionSpecialMissionInitializer = GameRule.SpecialMission.SpecialMissionInitializer;
 using UIPerkNotificationUI = UI.Perks.PerkNotificationUI;
@@ -910,7 +898,7 @@ namespace Scene.Initializer
             }
 
             var rule = GridCreationMaster.InitialLandRules.Single();
-            if (rule.SelectionMethod != InitialLandSelectionMethod.UniqueWeightedBiomeSelection)
+            if (rule.SelectionMethod != InitialLandSelectionMethod.RandomWithoutReplacement)
             {
                 throw new InvalidOperationException(
                     $"Unsupported initial land selection method: {rule.SelectionMethod}");

@@ -5,14 +5,11 @@ using Input;
 using Input.PlayerAction;
 using UI;
 using UI.Interaction;
-using UI.Sound;
 using UI.Settings;
 using Utility.SaveData;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Audio;
 using Utility.Localization;
-using Utility.SpriteData;
 using Utility.StringFormatter;
 
 namespace Scene.TitleScene

@@ -1,6 +1,5 @@
 using BaseSystem;
 using System;
-using UI.Sound;
 using UnityEngine;
 using UnityEngine.UI;
 using Cysharp.Threading.Tasks;

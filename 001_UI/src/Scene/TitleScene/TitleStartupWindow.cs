@@ -5,8 +5,6 @@ using AddressableSystems;
 using Cysharp.Threading.Tasks;
 using Telemetry;
 using UI.Interaction;
-using UI.SubsidyWindow;
-using UI.TutorialWindow;
 using UnityEngine;
 using UnityEngine.UI;
 

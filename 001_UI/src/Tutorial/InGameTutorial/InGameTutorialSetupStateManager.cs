@@ -80,7 +80,7 @@ namespace Tutorial.InGameTutorial
                         HandleConfirmStarted(request);
                         return UIOperationResult.Executed;
                     },
-                    canceled: HandleConfirmCanceled);
+                    cancel: HandleConfirmCanceled);
                 // The presentation session is kept so every later SetPresentation call targets
                 // this same session.
                 _inputSession = _inputView.BeginPresentation();
@@ -210,7 +210,7 @@ namespace Tutorial.InGameTutorial
                 _inputView.SetPresentation(
                     _inputSession,
                     _gameSequence == GameSequence.InitContract
-                        ? UIPresentationPhase.Full
+                        ? UIPresentationPhase.Visible
                         : UIPresentationPhase.Hidden);
                 _inputView.SelectionTarget.SetPresentation(_inputSession, canInput);
                 // A fresh context object replaces the old one on every toggle.

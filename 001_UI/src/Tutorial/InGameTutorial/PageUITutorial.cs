@@ -1,9 +1,7 @@
 using System;
 using System.Text;
-using Adventure.LittleWitchForest;
 using Cysharp.Threading.Tasks;
 using UI;
-using UI.Zalralia;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -37,7 +37,7 @@ namespace Tutorial.InGameTutorial
             var objects = GridCreationMaster.GetTutorialObjects(address)
                 .Where(definition => definition.ObjectKind == TutorialObjectKind.Harvestable)
                 .Where(definition =>
-                    definition.PlacementMode == TutorialPlacementMode.MaintainConfigured ||
+                    definition.PlacementMode == TutorialPlacementMode.FixedChild ||
                     definition.PlacementMode == TutorialPlacementMode.Random)
                 .ToArray();
             if (objects.Length == 0)
@@ -67,7 +67,7 @@ namespace Tutorial.InGameTutorial
             return data;
         }
 
-        public static void PlaceInitialPortals(GridManager gridManager)
+        public static void PlaceInitialPortals(Map.GridManager gridManager)
         {
             if (gridManager == null)
             {

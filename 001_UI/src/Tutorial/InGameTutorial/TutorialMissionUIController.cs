@@ -10,7 +10,6 @@ using Cysharp.Threading.Tasks;
 using UI;
 using UI.Interaction;
 using UI.TutorialUI;
-using UI.Tutorial;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

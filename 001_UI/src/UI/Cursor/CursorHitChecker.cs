@@ -14,7 +14,6 @@ namespace UI.Cursor
     using static UnityEngine.Object;
     using CursorHitInformation;
     using Input.PlayerAction;
-    using LCLManager;
     using PositionTrackerUIs;
     using Scene;
     using UnityEngine;

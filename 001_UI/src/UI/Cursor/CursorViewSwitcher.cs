@@ -4,7 +4,6 @@ using GameState;
 using UI.Cursor.CursorHitInformation;
 using UI.Cursor.Preview;
 using Input.PlayerAction;
-using Manager;
 using Map;
 using Map.MapObjects.PureClass;
 using R3;
@@ -14,7 +13,6 @@ namespace UI.Cursor
 {
     using static DG.Tweening.DOTween;
     using static UnityEngine.Object;
-    using LCLManager;
     using Scene;
     using UnityEngine;
     using UnityEngine.InputSystem;

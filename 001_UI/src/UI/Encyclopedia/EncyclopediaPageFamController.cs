@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using BaseSystem;
-using Crafter;
 using Cysharp.Threading.Tasks;
 using Fams;
 using Items.Craft;

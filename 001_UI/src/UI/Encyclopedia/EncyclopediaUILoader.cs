@@ -64,7 +64,7 @@ namespace UI.Encyclopedia
                 _encyclopediaPrefabAddress);
             // Without a known context there is no session host, and the loader stays uninitialized
             // and rejects every open.
-            _sessionHost = context == EncyclopediaSceneContext.Unknown
+            _sessionHost = context == EncyclopediaSceneContext.None
                 ? null
                 : new CommonOverlayEncyclopediaSessionHost(context, canOpen);
             _closeRequestHandler = closeRequestHandler;

@@ -1,5 +1,3 @@
-using Map.MapObjects.Components.Core;
-using Map.MapObjects.Components.Timing;
 using UnityEngine;
 using UnityEngine.Localization;
 using Utility.Localization;

@@ -53,7 +53,7 @@ namespace UI.Information
 			// Summon catalysts show only icon and name, with no tags.
 			if (type == Item.Type.SummonCatalyst) return;
 			
-			ItemTagValueMode mode = displayContext == InfoDisplayContext.Catalog ? ItemTagValueMode.Storable : ItemTagValueMode.Runtime;
+			ItemTagValueMode mode = displayContext == InfoDisplayContext.Catalog ? ItemTagValueMode.Initial : ItemTagValueMode.Runtime;
 			
 			List<(string, int)> tags = ItemParamGetter.GetTags(itemID, mode);
 			// Reads exactly three entries, so GetTags must return at least three; "None" marks an

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Items.Tag;
 using UI.Interaction;
-using UI.Slide;
 using UnityEngine;
 using UnityEngine.Localization;
 

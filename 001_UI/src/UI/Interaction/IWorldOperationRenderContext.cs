@@ -1,7 +1,6 @@
 using Input;
 using R3;
 using UnityEngine;
-using Utility.GridMap;
 
 namespace UI.Interaction
 {

@@ -64,7 +64,7 @@ namespace UI.Interaction
         }
 
         /// <summary>Creates a display clone after validating that the template holds no input components.</summary>
-        public static T CreateDisplay<T>(T template, Transform parent, bool worldPositionStays = false) where T : Component
+        public static T CreateDisplay<T>(this T template, Transform parent, bool worldPositionStays = false) where T : Component
         {
             if (!template) throw new ArgumentNullException(nameof(template));
             if (!parent) throw new ArgumentNullException(nameof(parent));

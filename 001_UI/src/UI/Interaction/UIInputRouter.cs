@@ -1,6 +1,5 @@
 using Cysharp.Threading.Tasks;
 using Input;
-using UI.Common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;

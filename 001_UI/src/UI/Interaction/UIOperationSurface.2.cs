@@ -1,7 +1,6 @@
 using Input;
 using R3;
 using Telemetry;
-using UI.Common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using Utility.ObjectInformation;
 using Utility.ZALRALIAApp;
 
 namespace UI.Lease

@@ -25,7 +25,7 @@ namespace UI.Lease
             _previousConveyorCount = Math.Max(0, initialConveyorCount);
             State = hasAcknowledgedLeaseFeature
                 ? LeaseDepletionGuideState.Completed
-                : LeaseDepletionGuideState.ArmedForDepletion;
+                : LeaseDepletionGuideState.Monitoring;
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace UI.Lease
 
             // Fires only on a fall from a positive count to 0; starting at 0 and staying at 0
             // never triggers.
-            bool depletedNow = State == LeaseDepletionGuideState.ArmedForDepletion &&
+            bool depletedNow = State == LeaseDepletionGuideState.Monitoring &&
                                _previousConveyorCount > 0 &&
                                currentConveyorCount == 0;
             _previousConveyorCount = currentConveyorCount;

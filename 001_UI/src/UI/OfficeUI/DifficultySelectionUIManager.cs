@@ -1,7 +1,5 @@
 using System;
 using Animator;
-using Audio;
-using BackEnd;
 using Cysharp.Threading.Tasks;
 using GameState;
 using Input;
@@ -126,7 +124,7 @@ namespace UI.OfficeUI
             await UniTask.WhenAll(clickDuration, confirmVoice);
             // Falls back to Easy when no DifficultySetter could be found.
             ZalraliaSceneManager.LoadInGame(gameMode,
-                _difficultySetter ? _difficultySetter.ToSetDifficulty : Difficulty.Easy);
+                _difficultySetter ? _difficultySetter.ToSetDifficulty : Difficulty.NewCustomer);
         }
 
         public void SetSpecialMission(GameRule.SpecialMission.MissionType missionType)

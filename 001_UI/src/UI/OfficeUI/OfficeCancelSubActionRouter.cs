@@ -64,14 +64,14 @@ namespace UI.OfficeUI
             }
         }
 
-        public void SetActive(IOfficeCancelSubActionTarget target, bool active)
+        public void SetActive(IOfficeCancelSubActionTarget target, bool enabled)
         {
             if (target == null) throw new ArgumentNullException(nameof(target));
             // Any earlier registration is disposed first, so a target never holds two.
             if (_registrations.TryGetValue(target, out var previous))
                 previous.Dispose();
             _registrations.Remove(target);
-            if (!active) return;
+            if (!enabled) return;
             if (target is not MonoBehaviour owner || !owner)
                 throw new InvalidOperationException(
                     "Office Cancel requires an authored UI owner.");

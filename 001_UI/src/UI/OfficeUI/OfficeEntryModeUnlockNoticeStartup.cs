@@ -1,7 +1,5 @@
 using UnityEngine;
 using TMPro;
-using Audio;
-using Status;
 using Utility.Localization;
 using UI.Interaction;
 

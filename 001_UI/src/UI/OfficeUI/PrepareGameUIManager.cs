@@ -1,7 +1,6 @@
 using System;
 using Adventure.EpisodeManagement;
 using BaseSystem;
-using BaseSystem.Character;
 using Cysharp.Threading.Tasks;
 using Map.Initializer;
 using R3;

@@ -1,13 +1,8 @@
-using Building.FactoryEntry;
 using Cysharp.Threading.Tasks;
-using Localization;
-using Sound;
-using UI.DevelopFactory;
 using UI.Perks;
 using Unlocks;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Addressable;
 
 namespace UI.OfficeUI
 {

@@ -7,10 +7,8 @@ using Items;
 using Map.Biome;
 using R3;
 using TMPro;
-using UI.Attention;
 using UI.SelectableWindow;
 using UI.SelectableWindow.Cell;
-using UI.SelectableWindow.Selection;
 using UnityEngine;
 using UnityEngine.UI;
 using Unlocks;
@@ -19,6 +17,7 @@ using Utility;
 using Utility.Localization;
 using Utility.SaveData;
 using Utility.StringFormatter;
+using ValueCountSettings = Items.ValueCountSettings;
 
 namespace UI.Perks
 {

@@ -1,5 +1,4 @@
 using Input;
-using Map.Grids;
 using Map.MapObjects.PureClass;
 using System.Collections.Generic;
 using UI.Interaction;

@@ -1,4 +1,3 @@
-using UI.Common;
 using System;
 using System.Collections.Generic;
 using UI.SelectableWindow.Managers;

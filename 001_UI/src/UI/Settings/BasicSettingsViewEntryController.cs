@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Cysharp.Text;
 using Input;
-using Localization;
 using Telemetry;
 using Utility;
 using Utility.ZALRALIAApp;
@@ -9,7 +8,6 @@ using Utility.SaveData;
 using R3;
 using R3.Triggers;
 using System.Threading;
-using UI.Common;
 using UI.Settings;
 using UnityEngine;
 using UnityEngine.Localization.Settings;

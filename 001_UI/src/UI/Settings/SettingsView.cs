@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using R3;
 using TMPro;
-using UI.Common;
 using UI.Interaction;
 using UnityEngine;
 using UnityEngine.Events;

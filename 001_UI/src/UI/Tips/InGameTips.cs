@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using GameRule.SpecialMission;
 using GameState;
 using TMPro;
-using UI.Presentation.InGameResult;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Localization;

@@ -1,14 +1,8 @@
 using Cysharp.Threading.Tasks;
 using R3;
-using Sound;
 using Utility;
 using Input;
 using UI.Interaction;
-using UI.ProgressBar;
-using UI.Utility;
-using UI.Common;
-using UI.Option;
-using Utility.Addressable;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;

@@ -76,7 +76,7 @@ namespace UI.Tips
             // A notice cut off by a request that is not a notice reports
             // ReplacedByUrgentNotification; any other interruption reports Canceled.
             CancelAll(interrupted != null && interrupted.IsNotification && !request.IsNotification
-                ? TipsDisplayResult.ReplacedByUrgentNotification
+                ? TipsDisplayResult.InterruptedByTips
                 : TipsDisplayResult.Canceled);
             _current = request;
             // Linked so that cancelling the request or destroying this component both stop the

@@ -16,7 +16,6 @@ using Map;
 using Utility.StringFormatter;
 using Items.ValueCountSettings;
 using BaseSystem;
-using Items.Biography;
 using Utility.ZALRALIAApp;
 using Utility.Localization;
 

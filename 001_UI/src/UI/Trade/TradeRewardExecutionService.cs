@@ -101,7 +101,7 @@ namespace UI.Trade
 
             switch (tradeObject.Property.TradeType)
             {
-                case TradeObjectType.Enterprise:
+                case TradeObjectType.TradePact:
                 case TradeObjectType.TradeRecipe:
                     return EconomyFailure.None;
             }
@@ -179,7 +179,7 @@ namespace UI.Trade
             Action commitRecipeReward = null;
             switch (tradeObject.Property.TradeType)
             {
-                case TradeObjectType.Enterprise:
+                case TradeObjectType.TradePact:
                     if (_pactManager == null ||
                         !_repository.TryGetPactReward(tradeObject.ID, out var pactReward))
                         return result;
@@ -259,7 +259,7 @@ namespace UI.Trade
             }
             // The pact branch has already committed inside the pool callback; every other type
             // commits here.
-            if (tradeObject.Property.TradeType != TradeObjectType.Enterprise)
+            if (tradeObject.Property.TradeType != TradeObjectType.TradePact)
             {
                 if (!Guard())
                     return EconomyExecutionResult.Failed(EconomyFailure.Unavailable);

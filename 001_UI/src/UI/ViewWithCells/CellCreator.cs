@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Items.Tag;
-using Items.Tag.ScriptableObject;
 using UI.Interaction;
 using UI.SelectableWindow.Cell;
-using UI.SelectableWindow.Parameter;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -350,7 +350,7 @@ namespace Unlocks.Perks
             {
                 // Only values strictly between Undefined and Count are accepted; sentinel or
                 // out-of-range values are dropped.
-                if (mission > MissionType.Undefined && mission < MissionType.Count)
+                if (mission > MissionType.Undefined && mission < MissionType.Num)
                 {
                     context.UnlockedSpecialMissions.Add(mission);
                 }

@@ -72,7 +72,7 @@ namespace Unlocks.Perks
             bool isReleased = definition.ReleaseCondition.IsUnlocked();
             PerkUnlockCandidateBiomeEffectState state = isReleased
                 ? PerkUnlockCandidateBiomeEffectState.Released
-                : PerkUnlockCandidateBiomeEffectState.Waiting;
+                : PerkUnlockCandidateBiomeEffectState.Active;
             status = new PerkUnlockCandidateBiomeEffectStatus(
                 perk.PerkID,
                 definition.Biome,

@@ -97,7 +97,7 @@ namespace Utility.SaveData
 
             // Disabling stores NotOwned instead of removing the key, so the perk still has an
             // explicit entry.
-            _perkStates[perkID] = enabled ? PerkState.Owned : PerkState.NotOwned;
+            _perkStates[perkID] = enabled ? PerkState.Enabled : PerkState.Disabled;
         }
 
         public void SetShownOfficeEntryPerkNoticeIDs(string[] perkIDs)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BaseSystem;
-using static GameState;
+using GameState;
 using static BaseSystem.BuildDefinition;
 
 namespace Utility.SaveData

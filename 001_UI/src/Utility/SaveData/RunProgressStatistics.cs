@@ -257,7 +257,7 @@ namespace Utility.SaveData
             if (!TryParseDefinedEnumId<GameState.Difficulty>(
                     key.difficultyId,
                     out GameState.Difficulty difficulty)
-                || difficulty < GameState.Difficulty.Normal)
+                || difficulty < GameState.Difficulty.Hell1)
             {
                 throw new InvalidDataException(
                     "Run statistic Difficulty ID is not eligible or canonical.");

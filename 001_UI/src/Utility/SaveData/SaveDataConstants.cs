@@ -1,15 +1,10 @@
 using Telemetry;
-using Localization;
 using Utility;
 using Utility.ZALRALIAApp;
-using Utility.CommonGameMap;
 using ES3Internal;
 using Unlocks;
 using Unlocks.Perks;
-using Utility.SaveData.BinarySerializer;
-using UI.Common;
 using ES3Types;
-using Materials.CellProperties;
 
 namespace Utility.SaveData
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using Utility.Telemetry;
+using Telemetry;
 
 namespace Utility.SaveData
 {

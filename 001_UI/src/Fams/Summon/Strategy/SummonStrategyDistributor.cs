@@ -23,7 +23,7 @@ namespace Fams.Summon.Strategy
         readonly PutDirection _putDirection;
         Action<FamType> _onSummonEnabled;
         public readonly IOPattern ioPattern;
-        readonly ConveyorTransportManager _conveyorTransportManager;
+        readonly Map.FieldItem.ConveyorTransportManager _conveyorTransportManager;
         public ISummonStrategy SummonStrategy => _summonStrategy;
 
         public SummonStrategyDistributor(
@@ -104,7 +104,7 @@ namespace Fams.Summon.Strategy
             // cursor hit.
             CursorHitSnapshot hitSnapshot = cursorHitChecker.CreateSnapshot();
             var conveyorReplacementMode = GetConveyorReplacementMode(hitSnapshot);
-            if (conveyorReplacementMode == ConveyorReplacementMode.None)
+            if (conveyorReplacementMode == ConveyorReplacementMode.Denied)
             {
                 return false;
             }

@@ -60,7 +60,7 @@ namespace Items.Equip.EditIfEquipsAdd
             {
                 FamType famType = kvp.Key;
                 // Error is not a summonable type and gets no equip.
-                if (famType == FamType.Error)
+                if (famType == FamType.None)
                 {
                     continue;
                 }

@@ -1,7 +1,6 @@
 using System;
 using UI;
 using UI.SelectableWindow.Managers;
-using UI.SelectableWindow.Windows;
 using UnityEngine;
 
 

@@ -1,5 +1,4 @@
 using Map.MapObjects.PureClass.UniqueObjects;
-using Map.Ticking.TickEvent;
 using UI.Trade;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
 using EditorExtensions;
-using Map.FamObjects.Mono;
 using Map.MapObjects;
 using Map.MapObjects.IOPort;
 using Map.MapObjects.IOPort.ConnectionManagerHelpers;
@@ -9,7 +8,6 @@ using Map.MapObjects.IOPort.Interfaces;
 using Map.MapObjects.Mono;
 using Map.MapObjects.Mono.Port;
 using Map.MapObjects.PureClass.FamObjects;
-using Map.MapObjects.PureClass.StateMachines;
 using Sounds;
 using UnityEngine;
 using R3;

@@ -6,7 +6,6 @@ using EditorExtensions;
 using Fams.EditIfFamAdd;
 using Fams.ParamModification;
 using Fams.Summon.UnSummon;
-using Fams.Work;
 using Items;
 using Items.Inventory;
 using Items.ValueCountSettings;

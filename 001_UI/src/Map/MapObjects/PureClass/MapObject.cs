@@ -1,5 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
+using DG.Tweening;
 using UnityEngine;
 using Map.MapObjects.Mono;
 using Map.PlacerHelpers;

@@ -1,7 +1,6 @@
 using System.Text;
 using Cysharp.Threading.Tasks;
 using Buff.BuffManagerHelpers;
-using Utility.Extensions;
 using Utility.Localization;
 
 namespace Pact.Pacts.GetBuffPacts

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Buff.BuffManagerHelpers;
-using Utility.Extensions;
 using Utility.Localization;
 
 namespace Pact.Pacts.GetBuffPacts

@@ -1,10 +1,8 @@
 using System.Globalization;
 using Buff.BuffManagerHelpers;
-using EventEvaluator;
 using Items.Tag;
 using Items.ValueCountSettings;
 using UnityEngine;
-using Utility.Extensions;
 using Utility.Localization;
 
 namespace Pact.Pacts.GetBuffPacts

@@ -3,7 +3,6 @@ using Cysharp.Threading.Tasks;
 using Items.ValueCountSettings;
 using Map.Ownership;
 using Utility.Localization;
-using Utility.Extensions;
 
 namespace Pact.Pacts.GetBuffPacts
 {

@@ -4,7 +4,6 @@ using Buff.BuffManagerHelpers;
 using Items.Tag;
 using Items.ValueCountSettings;
 using Utility.Localization;
-using Utility.Extensions;
 
 namespace Pact.Pacts.GetBuffPacts
 {
@@ -52,8 +51,8 @@ namespace Pact.Pacts.GetBuffPacts
                 TagParamGetter.GetDesc(
                     TagID,
                     TryGetCatalogDescriptionContext(out _)
-                        ? TagDescriptionValueMode.Preview
-                        : TagDescriptionValueMode.CurrentRuntime));
+                        ? TagDescriptionValueMode.Generic
+                        : TagDescriptionValueMode.Runtime));
 
         protected string GenerateAcquisitionDescription()
         {

@@ -5,7 +5,6 @@ using Fams.EditIfFamAdd;
 using Items.Tag;
 using Items.ValueCountSettings;
 using Utility.Localization;
-using Utility.Extensions;
 using UnityEngine;
 namespace Pact.Pacts.GetBuffPacts
 {

@@ -46,7 +46,7 @@ namespace Pact.Pacts.GetBuffPacts
             // In the catalog, the tag description uses catalog values instead of the player's
             // current tag state.
             var tagValueMode = TryGetCatalogDescriptionContext(out _)
-                ? Items.Tag.TagDescriptionValueMode.Catalog
+                ? Items.Tag.TagDescriptionValueMode.Generic
                 : Items.Tag.TagDescriptionValueMode.Runtime;
 
             return GetBuffPact.AppendEffectDescription(

@@ -4,7 +4,6 @@ using Items;
 using Items.Inventory;
 using Items.ValueCountSettings;
 using Utility.Localization;
-using Utility.Extensions;
 using System.Text;
 
 namespace Pact.Pacts.GetItemPacts

@@ -5,7 +5,6 @@ using Items.Inventory;
 using Buff.BuffManagerHelpers;
 using Items;
 using Items.ValueCountSettings;
-using Utility.Extensions;
 using Utility.Localization;
 namespace Pact.Pacts.GetItemPacts
 {

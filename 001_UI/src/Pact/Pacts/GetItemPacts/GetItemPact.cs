@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using Items;
 using Items.Inventory;
 using System.Text;
-using Utility.Extensions;
 using Utility.Localization;
 
 namespace Pact.Pacts.GetItemPacts

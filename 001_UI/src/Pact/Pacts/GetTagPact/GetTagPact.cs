@@ -4,7 +4,6 @@ using Items.Delivery;
 using Items.Tag;
 using Items.ValueCountSettings;
 using Utility.Localization;
-using Utility.Extensions;
 
 namespace Pact.Pacts.GetTagPact
 {

@@ -10,7 +10,6 @@ using Items.Tag;
 using Map.GridManagerHelpers;
 using UnityEngine;
 using Utility.Localization;
-using Utility.Extensions;
 
 namespace Pact.Pacts.HarvestBonusPacts
 {

@@ -7,7 +7,6 @@ using Harvestable;
 using Map.GridManagerHelpers;
 using Utility.ZALRALIAApp;
 using Utility.Localization;
-using Utility.Extensions;
 
 namespace Pact.Pacts.HarvestBonusPacts
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Items;
-using Utility.Extensions;
 using Utility.Localization;
 using System;
 
@@ -26,7 +25,7 @@ namespace Pact.Pacts.ItemParamPacts
         /// Convenience overload that wraps a single effect in a one-element list.
         /// </summary>
         public ItemParamPact(ItemParamModifyEffect effect, PactProperty property, string descKey  ) : this(
-            new(){effect}, property, descKey)
+            new List<ItemParamModifyEffect>{effect}, property, descKey)
         {
         }
         

@@ -74,7 +74,7 @@ namespace Pact.Pacts.ItemParamPacts
         /// is a separate effect, so one item matching twice would be raised twice.
         /// </summary>
         internal static ParameterizedItemParamPact CreateAddTag568(PactProperty property) => new(
-            new()
+            new List<ItemParamModifyEffect>()
             {
                 new ItemParamModifyEffect(
                     new SearchByItemIDAndKind("Cobalt", "Chemical"),

@@ -6,7 +6,6 @@ using BaseSystem;
 using Cysharp.Threading.Tasks;
 using GameState;
 using Items.Delivery;
-using Items.Inventory.InventoryCore;
 using Items.ValueCountSettings;
 using Map.MapObjects.PureClass;
 using Player;

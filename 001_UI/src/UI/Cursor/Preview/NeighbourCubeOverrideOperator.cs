@@ -40,7 +40,7 @@ namespace UI.Cursor.Preview
 
             var dir = _putDirection.GetDirection();
             var famType = _getCurrentFamType();
-            if (famType == FamType.Null) return;
+            if (famType == FamType.None) return;
             var ioPorts = PutPreviewCreator.FetchFamIOPorts(famType, dir);
 
             for (int i = 0; i < 4; i++)

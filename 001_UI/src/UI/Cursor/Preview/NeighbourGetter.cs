@@ -1,6 +1,5 @@
 using Map;
 using Map.Directions;
-using Map.ForMono;
 using Map.GridManagerHelpers;
 using Map.MapObjects.IOPort;
 using Map.MapObjects.Mono;

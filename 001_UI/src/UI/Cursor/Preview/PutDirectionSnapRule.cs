@@ -8,7 +8,6 @@ using R3.Triggers;
 using UnityEngine;
 using Utility;
 using Utility.ZALRALIAApp;
-using Utility.Addressable;
 
 namespace UI.Cursor.Preview
 {

@@ -407,7 +407,7 @@ namespace UI.Information.Hover
             _currentPactKey = pactKey;
             // Live refresh runs only for gameplay snapshots that ask for it. Catalog views stay
             // static.
-            _refreshPactWhileVisible = displayContext == InfoDisplayContext.Gameplay && snapshot.RequiresRefresh;
+            _refreshPactWhileVisible = displayContext == InfoDisplayContext.Runtime && snapshot.RequiresRefresh;
 
             if (thumbnail.transform is RectTransform thumbnailRect)
             {

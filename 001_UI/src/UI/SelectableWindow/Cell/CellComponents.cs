@@ -98,7 +98,7 @@ namespace UI.SelectableWindow.Cell
             // key.
             if ((uint)index <= 10)
             {
-                _inputShortcut.Bind((Input.GameActions)((int)Input.GameActions.Cell01 + index),
+                _inputShortcut.Bind((Input.GameActions)((int)Input.GameActions.DigitOneAction + index),
                                      UIOperationPhase.Performed,
                                      _ =>
                 {

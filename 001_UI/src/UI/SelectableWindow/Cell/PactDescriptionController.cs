@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using Localization;
 
 namespace UI.SelectableWindow.Cell
 {

@@ -107,8 +107,8 @@ namespace UI.SelectableWindow.Cell
                 reference,
                 consumePrimaryClick: true,
                 reference.Kind == PactInfoReferenceKind.Pact
-                    ? PactDescriptionPrimaryAction.InspectPact
-                    : PactDescriptionPrimaryAction.InspectMaterial);
+                    ? PactDescriptionPrimaryAction.NavigateReferencedPact
+                    : PactDescriptionPrimaryAction.None);
         }
     }
 }

@@ -2,9 +2,6 @@ using Animator;
 using Items;
 using Sounds;
 using UI.SelectableWindow;
-using UI.SelectableWindow.Context;
-using UI.SelectableWindow.Context.Action.ItemAction;
-using UI.Window;
 using UnityEngine;
 using UnityEngine.UI;
 

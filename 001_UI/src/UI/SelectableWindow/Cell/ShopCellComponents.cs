@@ -5,10 +5,8 @@ using Items.Delivery;
 using Items;
 using Items.ValueCountSettings;
 using UI;
-using UI.InformationWindow.Context;
 using UI.SelectableWindow;
 using UI.SelectableWindow.Cell;
-using UI.SelectableWindow.Context.Action.ItemAction;
 
 namespace UI.SelectableWindow.Cell
 {

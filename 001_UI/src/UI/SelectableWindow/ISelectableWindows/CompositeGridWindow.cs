@@ -4,7 +4,7 @@ using Input.PlayerAction;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UI.Tips;
-using UI.Harvestable;
+using Harvestable;
 using Sounds;
 
 namespace UI.SelectableWindow.ISelectableWindows

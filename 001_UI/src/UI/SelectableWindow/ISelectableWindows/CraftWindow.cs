@@ -325,7 +325,7 @@ namespace UI.SelectableWindow.ISelectableWindows
             // parameter.
             FamRuntimeParam.OnAnyChanged
                 .Where(param =>
-                    param.ParamName == FamParamName.WorkSpeedPerSec &&
+                    param.ParamName == FamParamName.WorkSpeed &&
                     param.ManagingFamType == referring.GetFamType())
                 .Subscribe(_ => rateDisplayDirty.OnNext(Unit.Default))
                 .AddTo(subscriptions);
@@ -334,7 +334,7 @@ namespace UI.SelectableWindow.ISelectableWindows
             {
                 FamObject.OnAnyLocalParamChanged
                     .Where(change =>
-                        change.ParamName == FamParamName.WorkSpeedPerSec &&
+                        change.ParamName == FamParamName.WorkSpeed &&
                         ReferenceEquals(change.FamObject, referringFamObject))
                     .Subscribe(_ => rateDisplayDirty.OnNext(Unit.Default))
                     .AddTo(subscriptions);

@@ -407,7 +407,7 @@ namespace UI.SelectableWindow.ISelectableWindows
                 {
                     PactOfferResolution selectedResolution =
                         pact is Pact.Pacts.SkipChoosePact
-                            ? PactOfferResolution.AdvancedBySkipPact
+                            ? PactOfferResolution.Skipped
                             : PactOfferResolution.Selected;
                     if (!PactOfferTelemetry.ResolveSelected(
                         selectedOfferHandle,

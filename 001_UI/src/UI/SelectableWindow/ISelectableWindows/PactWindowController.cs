@@ -1,22 +1,16 @@
 using Cysharp.Threading.Tasks;
 using R3;
 using R3.Triggers;
-using Sound;
 using Telemetry;
 using UI;
-using UI.Common;
 using UI.Interaction;
-using UI.Localization;
 using UI.OfficeUI;
 using UI.Settings;
 using UI.Tips;
 using UI.SelectableWindow.Cell;
-using UI.SelectableWindow.Cell.PactCell;
-using UI.SelectableWindow.Cell.PactCell.RuntimeEffect;
 using Unlocks.Perks;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using Utility.ObjectInformation;
 using Utility.ZALRALIAApp;
 using Utility.SaveData;
 

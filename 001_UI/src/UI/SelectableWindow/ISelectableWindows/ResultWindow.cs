@@ -262,7 +262,7 @@ namespace UI.SelectableWindow.ISelectableWindows
 
             // The && binds the two pattern tests: both the mode and the build type must match.
             return gameMode is GameMode.NormalGame or GameMode.SpecialMission or GameMode.Reckoning &&
-                   buildType is BuildDefinition.BuildType.Normal or BuildDefinition.BuildType.Demo;
+                   buildType is BuildDefinition.BuildType.Common or BuildDefinition.BuildType.Demo;
         }
 
         private static bool ShouldShowTaxStatementButton() =>

@@ -1,6 +1,3 @@
-using UI.Common;
-using UI.SelectableWindow.Common.Managers;
-using UI.SelectableWindow.Definition;
 using UI.SelectableWindow.ISelectableWindows;
 using UnityEngine;
 using UnityEngine.UI;

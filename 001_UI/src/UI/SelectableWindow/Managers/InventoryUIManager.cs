@@ -6,7 +6,6 @@ using R3;
 using System;
 using System.Collections.Generic;
 using TMPro;
-using UI.Common;
 
 namespace UI.SelectableWindow.Managers
 {

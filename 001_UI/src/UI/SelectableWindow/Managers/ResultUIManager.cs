@@ -11,17 +11,16 @@ using Pact;
 using Unlocks;
 using Sounds;
 using TMPro;
-using UI.InGameUI;
 using UI.PactHistory;
 using UI.SelectableWindow.Cell;
 using UI.SelectableWindow.ISelectableWindows;
 using Utility;
 using Utility.Localization;
-using Utility.Property;
 using Utility.SaveData;
 using Animator;
 using UnityEngine;
 using UnityEngine.UI;
+using StringFormatter = Utility.StringFormatter;
 
 namespace UI.SelectableWindow.Managers
 {
@@ -267,7 +266,7 @@ namespace UI.SelectableWindow.Managers
         {
             // Demo shares the NormalGame layout. Exactly one of the three groups is shown and
             // accepts raycasts.
-            var isNormalGame = buildType is BuildDefinition.BuildType.NormalGame or BuildDefinition.BuildType.Demo;
+            var isNormalGame = buildType is BuildDefinition.BuildType.Common or BuildDefinition.BuildType.Demo;
             _canvasGroupNormalGame.alpha = isNormalGame ? 1 : 0;
             _canvasGroupNormalGame.blocksRaycasts = isNormalGame;
             var isExhibition = buildType == BuildDefinition.BuildType.Exhibition;
@@ -298,7 +297,7 @@ namespace UI.SelectableWindow.Managers
 
             switch (_buildType)
             {
-                case BuildDefinition.BuildType.NormalGame:
+                case BuildDefinition.BuildType.Common:
                 case BuildDefinition.BuildType.Demo:
                 {
                     _canvasGroupNormalGame.alpha = 1;
@@ -338,7 +337,7 @@ namespace UI.SelectableWindow.Managers
         {
             // Only NormalGame builds tint by the difficulty that was played. Demo and other builds
             // always use the NewCustomer tone.
-            return buildType == BuildDefinition.BuildType.NormalGame ? playedDifficulty : Difficulty.NewCustomer;
+            return buildType == BuildDefinition.BuildType.Common ? playedDifficulty : Difficulty.NewCustomer;
         }
 
         internal static Color GetResultBlendedImageColor(Difficulty difficulty, Color authoredColor)

@@ -85,7 +85,7 @@ namespace Map.MapObjects.IOPort.ConnectionManagerHelpers
 
                 // Each direction ends in exactly one Connect or Disconnect, so a stale link is
                 // dropped once the port, the neighbour or compatibility goes away.
-                if (currentIO == IOType.Non)
+                if (currentIO == IOType.None)
                 {
                     _executor.Disconnect(currentObj, direction);
                     continue;

@@ -1,4 +1,3 @@
-using Entities.Interfaces;
 using GameState;
 using UnityEngine;
 

@@ -11,20 +11,14 @@ using Items.Inventory.Crafting;
 using Items.ValueCountSettings;
 using Map.Directions;
 using Map.FieldItem;
-using Map.MapObjects.Interfaces;
 using Map.MapObjects.IOPort;
 using Map.MapObjects.IOPort.Interfaces;
 using Map.MapObjects.Mono.Fam;
 using Sounds;
 using Stats;
-using UI.Info;
 using UI.SelectableWindow.Managers;
-using Map.MapCursor.MapCursorManagers;
 using UnityEngine;
 using UnityEngine.Tilemaps;
-using Players.Gathering;
-using Tag;
-using Tag.Holdables;
 
 
 namespace Map.MapObjects.PureClass.FamObjects

@@ -98,7 +98,7 @@ namespace Map.MapObjects.PureClass.UniqueObjects
                 string.IsNullOrWhiteSpace(_spriteAddress))
                 throw new InvalidOperationException(
                     $"Portal presentation requires a Sprite address: {_portalID}");
-            if (_layoutMode == PortalPresentationLayoutMode.LegacyUniformScale)
+            if (_layoutMode == PortalPresentationLayoutMode.LegacyExact)
             {
                 if (!IsFinitePositive(_legacyUniformScale))
                     throw new InvalidOperationException(
@@ -122,7 +122,7 @@ namespace Map.MapObjects.PureClass.UniqueObjects
             if (_layoutMode == PortalPresentationLayoutMode.HorizontalList)
                 throw new InvalidOperationException(
                     $"Portal horizontal layout requires a Sprite collection: {_portalID}");
-            if (_layoutMode == PortalPresentationLayoutMode.LegacyUniformScale)
+            if (_layoutMode == PortalPresentationLayoutMode.LegacyExact)
                 return new PortalRewardTransform(Vector3.one * _legacyUniformScale, _legacyLocalPosition);
 
             var bounds = sprite.bounds;

@@ -7,6 +7,7 @@ using Items.Delivery;
 using Items.IDemands;
 using Items.IRewards;
 using R3;
+using ValueCountSettings = Items.ValueCountSettings;
 
 namespace Map.MapObjects.PureClass.UniqueObjects
 {

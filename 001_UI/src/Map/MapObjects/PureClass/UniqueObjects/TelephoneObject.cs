@@ -7,6 +7,7 @@ using Items.Tag;
 using Map.MapObjects.Mono;
 using RunHistory;
 using UnityEngine;
+using ValueCountSettings = Items.ValueCountSettings;
 
 namespace Map.MapObjects.PureClass.UniqueObjects
 {

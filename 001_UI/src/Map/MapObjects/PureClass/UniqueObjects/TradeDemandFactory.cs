@@ -4,6 +4,7 @@ using Items.IDemands;
 using Items.Inventory;
 using Items.Tag;
 using Map.GridManagerHelpers;
+using ValueCountSettings = Items.ValueCountSettings;
 
 namespace Map.MapObjects.PureClass.UniqueObjects
 {

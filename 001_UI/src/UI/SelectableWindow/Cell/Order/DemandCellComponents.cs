@@ -5,9 +5,7 @@ using TMPro;
 using Items.Delivery;
 using Items.IDemands;
 using Items.ValueCountSettings;
-using UI.InformationWindow.Context;
 using UI.SelectableWindow.Cell;
-using UI.SelectableWindow.Context.Action.ItemAction;
 using Utility.ZALRALIAApp;
 using Utility.StringFormatter;
 

@@ -1,8 +1,9 @@
-using Effect.UIEffect;
 using Items;
 using Items.IRewards;
 using Items.Orders;
 using Utility;
+using ValueCountSettings = Items.ValueCountSettings;
+using StringFormatter = Utility.StringFormatter;
 
 namespace UI.SelectableWindow.Cell.Order
 {

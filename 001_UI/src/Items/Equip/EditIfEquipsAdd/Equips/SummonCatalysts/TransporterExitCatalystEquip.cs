@@ -90,7 +90,7 @@ namespace Items.Equip.EditIfEquipsAdd.Equips.SummonCatalysts
             // then rolled back.
             int putExitModeGeneration = processor.PutExitModeGeneration;
 
-            if (putExitMode == TransporterSummonProcessor.PutExitModeState.None)
+            if (putExitMode == TransporterSummonProcessor.PutExitModeState.Inactive)
             {
                 BaseSystem.MessageSpawner.Instance?.SpawnFailed("InvalidDestination");
                 return null;

@@ -9,7 +9,6 @@ using Items.Craft;
 using Items.Inventory.Crafting;
 using Items.Inventory;
 using Stats;
-using Items.Inventory.Requests;
 
 namespace Map.MapObjects.PureClass.FamObjects.CrafterHelpers
 {

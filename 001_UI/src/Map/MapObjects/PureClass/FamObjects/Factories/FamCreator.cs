@@ -1,7 +1,6 @@
 using Map.Directions;
 using Fams.EditIfFamAdd;
 using Items;
-using Items.AddressableAssets.ItemSO;
 using Map;
 using Map.FieldItem;
 using Map.MapObjects;

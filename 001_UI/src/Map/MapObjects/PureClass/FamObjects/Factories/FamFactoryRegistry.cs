@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Animator.Spine;
 using Fams;
 using Map.Directions;
-using Map.MapObjects.Interfaces;
+using Fams.EditIfFamAdd;
 using Map.MapObjects.Mono.Fam;
 using Sounds;
 using Items.Inventory;
