@@ -42,9 +42,13 @@ namespace GameStart
 			foreach (var phase in PhaseOrder)
 				foreach (var hook in hooks.Where(h => h.Attribute.loadType == phase))
 				{
+					bool quitBefore = EngineLoop.HasQuit;
+					Console.WriteLine($"[start] {phase}: {hook.Method.DeclaringType.FullName}.{hook.Method.Name}");
 					// The engine logs a hook's exception and goes on with the next one.
 					try { hook.Method.Invoke(null, null); }
 					catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+					if (EngineLoop.HasQuit && !quitBefore)
+						Console.WriteLine($"[start] the game called Application.Quit({EngineLoop.ExitCode}) in {hook.Method.DeclaringType.Name}.{hook.Method.Name}");
 				}
 			int steps = 0;
 			while (!EngineLoop.HasQuit && steps < maxFrames)

@@ -21,7 +21,7 @@ namespace R3
             return AddTo(disposable, R3.Triggers.ObservableTriggerExtensions.DestroyToken(gameObject));
         }
 
-        static T AddTo<T>(T disposable, CancellationToken token) where T : IDisposable
+        public static T AddTo<T>(this T disposable, CancellationToken token) where T : IDisposable
         {
             if (token.IsCancellationRequested) { disposable.Dispose(); return disposable; }
             token.UnsafeRegister(static d => ((IDisposable)d).Dispose(), disposable);

@@ -43,9 +43,10 @@ namespace Steamworks
             return true;
         }
 
-        // No callbacks are ever queued by the stand-in, so there is nothing to dispatch.
+        // Delivers the results queued by SteamUserStats and SteamUser (SteamUserStats.cs).
         public static void RunCallbacks()
         {
+            SteamCallbackQueue.Dispatch();
         }
 
         public static void Shutdown()

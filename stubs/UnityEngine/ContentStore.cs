@@ -63,7 +63,7 @@ namespace UnityEngine
         }
 
         internal static bool IsPlaceholder(Type t) =>
-            t.Name is "Sprite" or "Texture" or "Texture2D" or "AudioClip" or "VideoClip" or "Material" or "RenderTexture" or "Font" or "TMP_FontAsset";
+            (t.Namespace == "UnityEngine" || t.Namespace == "UnityEngine.Video") && t.Name is "Sprite" or "Texture" or "Texture2D" or "AudioClip" or "VideoClip" or "Material";
 
         public static Object LoadAsset(string address, Type type)
         {

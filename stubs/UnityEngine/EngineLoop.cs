@@ -36,7 +36,7 @@ namespace UnityEngine
 
         public static void Step()
         {
-            if (Time._frameCount == 0 && !IsMainThread) MainThreadId = Thread.CurrentThread.ManagedThreadId;
+            MainThreadId = Thread.CurrentThread.ManagedThreadId;
             float unscaled = FrameSeconds;
             float scaled = Math.Min(unscaled, Time.maximumDeltaTime) * Time.timeScale;
             Time._frameCount++;

@@ -33,7 +33,24 @@ namespace UnityEngine
             {
                 var p = base.CreateProperty(member, memberSerialization);
                 p.Readable = true; p.Writable = true;
+                if (p.PropertyType == typeof(string) && p.ValueProvider != null) p.ValueProvider = new EmptyForNull(p.ValueProvider);
                 return p;
+            }
+            protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
+            {
+                var props = base.CreateProperties(type, memberSerialization);
+                foreach (var p in props.ToArray())
+                {
+                    if (!(p.DeclaringType?.GetField(p.UnderlyingName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is FieldInfo f)) continue;
+                    foreach (Serialization.FormerlySerializedAsAttribute old in f.GetCustomAttributes(typeof(Serialization.FormerlySerializedAsAttribute), false))
+                    {
+                        if (string.IsNullOrEmpty(old.oldName) || props.Any(x => x.PropertyName == old.oldName)) continue;
+                        var alias = base.CreateProperty(f, memberSerialization);
+                        alias.PropertyName = old.oldName; alias.Readable = false; alias.Writable = true;
+                        props.Add(alias);
+                    }
+                }
+                return props;
             }
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
@@ -58,6 +75,14 @@ namespace UnityEngine
                     return CreateObjectContract(objectType);
                 return base.CreateContract(objectType);
             }
+        }
+
+        sealed class EmptyForNull : IValueProvider
+        {
+            readonly IValueProvider _inner;
+            public EmptyForNull(IValueProvider inner) { _inner = inner; }
+            public object GetValue(object target) => _inner.GetValue(target) ?? "";
+            public void SetValue(object target, object value) => _inner.SetValue(target, value);
         }
 
         static readonly JsonSerializerSettings Settings = new JsonSerializerSettings

@@ -97,9 +97,17 @@ namespace UnityEngine
             if (active)
             {
                 if (!go.activeInHierarchy) return;
-                foreach (var c in go.ComponentList.ToArray()) if (c is MonoBehaviour b && !b._destroyed) AwakeAndEnable(b);
+                foreach (var c in go.ComponentList.ToArray())
+                {
+                    if (go._destroyed || !go.activeInHierarchy) return;
+                    if (c is MonoBehaviour b && !b._destroyed) AwakeAndEnable(b);
+                }
                 var children = go._transform.ChildList.ToArray();
-                foreach (var ch in children) if (!ch._destroyed && ch._gameObject.activeSelf) HierarchyActivationChanged(ch._gameObject, true);
+                foreach (var ch in children)
+                {
+                    if (go._destroyed || !go.activeInHierarchy) return;
+                    if (!ch._destroyed && ch._gameObject.activeSelf) HierarchyActivationChanged(ch._gameObject, true);
+                }
             }
             else
             {

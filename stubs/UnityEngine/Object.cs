@@ -53,7 +53,7 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && _destroyed);
         public override int GetHashCode() => _instanceId;
-        public override string ToString() => _destroyed ? "null" : $"{_name} ({GetType().FullName})";
+        public override string ToString() => _destroyed ? "null" : $"{NameCore} ({GetType().FullName})";
 
         // ---- Instantiate ----
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);

@@ -90,10 +90,10 @@ namespace Adventure
 
             advEngineController.JumpScenario(
                 definition.ScenarioLabel,
-                onBegin: Begin,
+                onStart: Begin,
                 onBeginCommand: session.HandleBeginCommand,
-                onFinished: () => Finish(true),
-                onAbort: () => Finish(false));
+                onComplete: () => Finish(true),
+                onFailed: () => Finish(false));
 
             // Reports whether onBegin ran synchronously inside JumpScenario, not whether the
             // scenario finished.

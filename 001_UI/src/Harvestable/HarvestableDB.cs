@@ -64,7 +64,7 @@ namespace Harvestable
         {
             _configs = new Dictionary<HarvestableType, HarvestableConfig>();
             _configsBig = new Dictionary<HarvestableType, HarvestableConfig>();
-            HarvestableConfig[] harvestableConfigs = HarvestableInstanceCreator.CreateInstance();
+            List<HarvestableConfig> harvestableConfigs = HarvestableInstanceCreator.CreateInstance();
             foreach (HarvestableConfig harvestableConfig in harvestableConfigs)
             {
                 HarvestableType harvestableType = harvestableConfig.Type;

@@ -36,7 +36,7 @@ namespace ObbeVo
             // The before and after counts come from the recorder, so the message shows the real
             // change rather than the amount requested.
             var beforeCount = recorder.GetCount(_tagID);
-            recorder.AddRecord(new TagCount(_tagID, _amount), cost: 1, StatsCashReason.Other);
+            recorder.AddRecord(new TagCount(_tagID, _amount), addTimes: 1, StatsCashReason.Other);
             var afterCount = recorder.GetCount(_tagID);
             return new DebugUIExecutionResult($"{_tagID}:{beforeCount} to {afterCount}");
         }

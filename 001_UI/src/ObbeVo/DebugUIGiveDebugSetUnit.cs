@@ -63,7 +63,7 @@ namespace ObbeVo
                                                          && tag.type == ItemTag.Type.Resource
                                                          && tag.tagID != "Cash").OrderBy(tag => tag.tagID))
             {
-                recorder.AddRecord(new TagCount(tag.tagID, ResourceAddAmount), cost: 1, StatsCashReason.Other);
+                recorder.AddRecord(new TagCount(tag.tagID, ResourceAddAmount), addTimes: 1, StatsCashReason.Other);
                 resourceCount++;
             }
 

@@ -154,8 +154,8 @@ namespace ObbeVo
                             .RequestFinalizeActiveRun(
                                 RunHistory.GameEndReason.Interrupted,
                                 elapsedGameplaySeconds,
-                                stats: null,
-                                finalizedAtUtc: errorDetectedAtUtc)
+                                finalStatsSnapshot: null,
+                                endedAtUtc: errorDetectedAtUtc)
                             .Completion;
                     }
                 }

@@ -29,9 +29,9 @@ namespace Pact
         {
             _property = property;
             _usage = new PactUsage(
-                usedCount: 0,
-                isUnlocked: true,
-                initialDuplicateOfferCount: 0
+                UsedCount: 0,
+                IsUnlocked: true,
+                OnStartApplyCount: 0
             );
         }
 
@@ -386,14 +386,14 @@ namespace Pact
         private string FormatDescription(string description)
         {
             _description = description ?? string.Empty;
-            return Utility.StringFormatter.TableLinkReplacer.ReplaceAllLinks(_description, useTagConvert: true);
+            return Utility.StringFormatter.TableLinkReplacer.ReplaceAllLinks(_description, useLinkDecoration: true);
         }
 
         public string GetFlavourText()
         {
             return Utility.StringFormatter.TableLinkReplacer.ReplaceAllLinks(
                 Utility.Localization.LocalizedTextGetter.GetPactData(_property.flavourKey),
-                useTagConvert: true
+                useLinkDecoration: true
             );
         }
 

@@ -189,7 +189,7 @@ namespace Pact
 
             string flavourText = TableLinkReplacer.ReplaceAllLinks(
                 LocalizedTextGetter.GetPactData(definition.FlavourKey),
-                useTagConvert: true);
+                useLinkDecoration: true);
             // The flavour text replaces any flavour set by the card, so the catalog shows the
             // master flavour even on the "-" fallback.
             PactDescriptionPresentation descriptionPresentation =

@@ -108,15 +108,15 @@ namespace Pact
                 new List<Patron>(_characters),
                 new Items.ValueCountSettings.TagCount("Stamp", 1),
                 choiceCount,
-                isProcessHelper: false,
-                randamized: false,
+                isRefillAfterPick: false,
+                enableRoll: false,
                 poolID: poolID,
                 executeType: PactPoolExecuteType.TakeN,
-                takeCount: takeCount,
-                fixedPactIDs: pactIDs,
+                executeArg: takeCount,
+                pactIDs: pactIDs,
                 masterRepository: _masterRepository,
-                ignoreIfAlreadyGranted: false,
-                isPersistentForTakeN: true);
+                usePatronFilter: false,
+                usePactIDOrder: true);
 
             return new PactPool(config, _questManager, GetMainPactPoolForFactory, _gridStreamingLoader);
         }

@@ -105,6 +105,22 @@ namespace Pact
 
     public readonly struct PactOfferResolvedEvent
     {
+        /// <summary>
+        /// The results are copied, so a later change to the caller's sequence does not reach
+        /// subscribers. A null sequence becomes an empty array.
+        /// </summary>
+        internal PactOfferResolvedEvent(
+            int offerOrder,
+            PactOfferResolution resolution,
+            int? selectedOptionIndex,
+            IEnumerable<PactIgnoredBonusGrantResult> bonusGrantResults)
+        {
+            OfferOrder = offerOrder;
+            Resolution = resolution;
+            SelectedOptionIndex = selectedOptionIndex;
+            BonusGrantResults = bonusGrantResults?.ToArray() ?? Array.Empty<PactIgnoredBonusGrantResult>();
+        }
+
         public int OfferOrder { get; }
 
         public PactOfferResolution Resolution { get; }

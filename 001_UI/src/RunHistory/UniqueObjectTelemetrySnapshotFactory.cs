@@ -85,7 +85,7 @@ namespace RunHistory
                     new UniqueObjectDemandTelemetrySnapshot(
                         "CashCost",
                         "Cash",
-                        configuredCount: property.CostInitial)
+                        null, property.CostInitial)
                 },
                 new[]
                 {
@@ -193,11 +193,11 @@ namespace RunHistory
                     TradeCountsDemandDefinition counts => new UniqueObjectDemandTelemetrySnapshot(
                         counts.DemandType.ToString(),
                         counts.TargetID,
-                        configuredCount: counts.Count),
+                        null, counts.Count),
                     TradeRecipeDemandDefinition recipe => new UniqueObjectDemandTelemetrySnapshot(
                         TradeDemandKind.Recipe.ToString(),
                         recipe.RecipeID,
-                        configuredCount: 1),
+                        null, 1),
                     _ => null
                 })
                 .Where(snapshot => snapshot != null)
@@ -239,7 +239,7 @@ namespace RunHistory
             // Any other reward type is recorded by type name and id only, with no count.
             return new[]
             {
-                new UniqueObjectRewardTelemetrySnapshot(reward.GetType().Name, reward.GetRewardID())
+                new UniqueObjectRewardTelemetrySnapshot(reward.GetType().Name, reward.GetRewardID(), null)
             };
         }
 
@@ -297,7 +297,7 @@ namespace RunHistory
                         snapshot = new UniqueObjectRewardTelemetrySnapshot(
                             "Pact",
                             pactReward.PactID,
-                            grantedRewardId: granted ? pactReward.PactID : null);
+                            null, grantedId: granted ? pactReward.PactID : null);
                     }
                     break;
                 case UniqueObjectSpawnType.TradeRecipe:
@@ -306,7 +306,7 @@ namespace RunHistory
                         snapshot = new UniqueObjectRewardTelemetrySnapshot(
                             "Recipe",
                             recipeReward.RecipeID,
-                            grantedRewardId: granted ? recipeReward.RecipeID : null);
+                            null, grantedId: granted ? recipeReward.RecipeID : null);
                     }
                     break;
                 case UniqueObjectSpawnType.TradeFam:

@@ -53,7 +53,7 @@ namespace Sounds
         /// <summary>
         /// Registers only if the controller already exists at the time of the call.
         /// </summary>
-        public void Initialize(Func<Vector2Int> getGridAddress, Func<int> getDirection, int priority)
+        public void Initialize(Func<Vector2Int> getGridAddress, Func<int> getDirection, int priority = 0)
         {
             _getGridAddress = getGridAddress;
             _getDirection = getDirection;

@@ -202,7 +202,7 @@ namespace Sounds
             var op = ObserveClip(ErrorDiagnostics.Begin(
                 DiagnosticDomain.Media,
                 DiagnosticOperationKind.VoicePlay,
-                correlationId: Math.Max(0, _playRequestVersion)
+                generation: Math.Max(0, _playRequestVersion)
             ), clip, DiagnosticStage.Play);
             using var scope = ErrorDiagnostics.Enter(op);
             try
@@ -268,7 +268,7 @@ namespace Sounds
             var loadOperation = ErrorDiagnostics.Begin(
                 DiagnosticDomain.Media,
                 DiagnosticOperationKind.VoiceLoad,
-                correlationId: Math.Max(0, _playRequestVersion)
+                generation: Math.Max(0, _playRequestVersion)
             );
             // The cache is keyed by the exact address string, so two strings that differ only in
             // case or spacing load and hold separate handles.
@@ -346,7 +346,7 @@ namespace Sounds
             var unloadOperation = ErrorDiagnostics.Begin(
                 DiagnosticDomain.Media,
                 DiagnosticOperationKind.VoiceLoad,
-                correlationId: Math.Max(0, _playRequestVersion)
+                generation: Math.Max(0, _playRequestVersion)
             ).At(DiagnosticStage.Unload, 0, _handles.Count, -1);
             var unloadScope = ErrorDiagnostics.Enter(unloadOperation);
             try

@@ -135,7 +135,7 @@ namespace Stats
                 // past it again.
                 if (delta > 0)
                 {
-                    OnHarvestExecutor.ExecuteHarvestOnce(delta);
+                    OnHarvestExecutor.ExecuteHarvestOnce(delta, false);
                     _total += delta;
                 }
 

@@ -212,7 +212,7 @@ namespace Tax
                         _openPosition,
                         0.6f,
                         300f,
-                        popupOutOfBounds: true));
+                        useLocal: true));
 
                 // Close, OnDisable or OnDestroy during the popup bumps the generation or
                 // deactivates the object, so interaction is only enabled if this session is still

@@ -185,7 +185,7 @@ namespace Telemetry
                 // cannot pass as evidence.
                 if (ErrorTelemetryCodec.TryDeserializeEvent(bytes,
                         _context.BuildVariant, DateTimeOffset.UtcNow,
-                        out var error, out var reason) != ErrorTelemetryIssueReason.None)
+                        out var error, out var reason) != ErrorTelemetryReadStatus.Valid)
                     throw new InvalidDataException("Invalid isolated diagnostic: " + reason);
                 evidence.Add(new DiagnosticEventEvidence
                 {

@@ -84,7 +84,7 @@ namespace Telemetry
             // Only a successful exchange for this same installation, with version 1, a future
             // expiry and a well-formed credential, is ever written. Anything else leaves the
             // existing file untouched.
-            if (exchangeResult.Status != SteamCredentialAttemptStatus.Success ||
+            if (exchangeResult.Status != SteamCredentialExchangeStatus.Success ||
                 !string.Equals(exchangeResult.InstallationId, expectedInstallationId, StringComparison.Ordinal) ||
                 !SteamCredentialProtocolValidation.IsCanonicalVersion4Uuid(expectedInstallationId) ||
                 exchangeResult.CredentialVersion != 1 ||

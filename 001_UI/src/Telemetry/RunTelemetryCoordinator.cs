@@ -101,7 +101,7 @@ namespace Telemetry
                 {
                     return false;
                 }
-                RunHistory.RunHistoryRecordCatalog catalog =
+                RunHistory.RunHistoryCompletedCatalog catalog =
                     CreateRunHistoryStore().ReadCompletedCatalog();
                 foreach (RunHistory.RunHistoryFileReadResult<RunHistory.RunRecordV1> source
                          in catalog.SupportedFiles)

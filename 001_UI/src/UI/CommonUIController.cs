@@ -713,7 +713,7 @@ namespace UI
             {
                 if (!(_overlayCoordinator?.IsSessionActive == true))
                 {
-                    _pactUIManager.TryOpenReference(false);
+                    _pactUIManager.TryOpenReference(false, false);
                     return;
                 }
             }
@@ -901,7 +901,7 @@ namespace UI
                         break;
                     case CommonUIOverlayContent.Stats:
                         await _statsWindowController.OpenAsync(
-                            returnToPactSelection: returnToPactSelection);
+                            InGameWindowPresentationContext.Gameplay, null, null, returnToPactSelection: returnToPactSelection);
                         opened = _statsWindowController.IsVisible;
                         break;
                 }
@@ -1085,7 +1085,7 @@ namespace UI
                 if (gameStateManager)
                     await gameStateManager.RequestEnd(GameEndReason.ReturnedToTitle).Completion;
                 else
-                    await RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.Interrupted).Completion;
+                    await RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.Interrupted, null).Completion;
             }
             catch (Exception exception)
             {

@@ -104,7 +104,7 @@ namespace UI
                     () => _session.IsOpen,
                     Close,
                     CancelTargetLayer.Window,
-                    priority: null);
+                    acceptsInput: null);
 
                 return true;
             }

@@ -93,7 +93,7 @@ namespace UI
                 throw new InvalidOperationException("Key Config item requires its authored input Button.");
             }
 
-            operationButton.InitializeDynamic(view);
+            operationButton.InitializeDynamic(view, null);
         }
 
         public void Initialize(GameActions action, KeyConfigMode mode, IKeyConfigInputCaptureHost inputCaptureHost)

@@ -24,6 +24,11 @@ namespace Utility
         /// the options.
         /// </summary>
         public string DisplayText => LocalizedTextGetter.GetMessageData(MessageKey);
+
+        /// <summary>
+        /// The mode's enum name, the same text the settings pull-down gets for the saved mode.
+        /// </summary>
+        public string Value => Mode.ToString();
     }
 
     public static class ScreenModeSettings

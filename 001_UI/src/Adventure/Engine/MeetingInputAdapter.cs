@@ -3,7 +3,6 @@ using UI.Interaction;
 using UnityEngine;
 using UnityEngine.Events;
 using Utage;
-using Input = MeltelinEngine.Input;
 
 namespace Adventure.Engine
 {
@@ -62,7 +61,7 @@ namespace Adventure.Engine
                     _engine.Config.ConfiguredForceSkip = true;
                     return UIOperationResult.Executed;
                 },
-                onCanceled: _ => {
+                cancel: _ => {
                     StopSkip();
                 });
             _meetingTarget.Bind(

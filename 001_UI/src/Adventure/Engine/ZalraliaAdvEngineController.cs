@@ -7,7 +7,6 @@ using Utage;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
-using Input = MeltelinEngine.Input;
 
 namespace Adventure.Engine
 {

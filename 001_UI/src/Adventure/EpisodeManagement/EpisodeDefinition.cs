@@ -65,9 +65,10 @@ namespace Adventure.EpisodeManagement
         }
 
         /// <summary>
-        /// Utage label of the episode's scenario, e.g. "*Lucifer_too_kind".
+        /// Utage scenario label, the plain id (e.g. "Lucifer_too_kind"), as the scenario data is
+        /// looked up without the leading '*'.
         /// </summary>
-        public string ScenarioLabel => "*" + episodeId.Value;
+        public string ScenarioLabel => episodeId.Value;
 
         /// <summary>
         /// AdvTitle table key; titles are stored under the '*'-prefixed id.

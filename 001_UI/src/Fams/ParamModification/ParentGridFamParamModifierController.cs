@@ -71,7 +71,7 @@ namespace Fams.ParamModification
             // Any change other than Add, such as a removal, strips the modifier from that fam.
             if (!(change.MapObject is FamObject famObject) || !_activeParentGrids.Contains(change.ParentGrid)) return;
 
-            if (change.Kind == GridManagerHelpers.MapObjectDictionaryChangeKind.Add)
+            if (change.Kind == Map.GridManagerHelpers.MapObjectChangeKind.Added)
                 RefreshFam(famObject);
             else
                 famObject.RemoveLocalParamModifier(_effectKey);

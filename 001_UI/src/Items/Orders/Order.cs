@@ -89,7 +89,7 @@ namespace Items.Orders
             }
 
             var result = EconomyExchange.TryExecute(new IDemand[] { Demand }, reward,
-                onSuccess: () => { State = OrderState.Completed; },
+                markCommitted: () => { State = OrderState.Completed; },
                 expenseReason: Items.Delivery.StatsCashReason.OrderExpense,
                 incomeReason: Items.Delivery.StatsCashReason.OrderIncome);
             // After a failure, the state is worked out again from the demand, so it can become Met

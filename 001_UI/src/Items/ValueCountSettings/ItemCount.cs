@@ -38,6 +38,14 @@ namespace Items.ValueCountSettings
             SetCount(cloneFrom.Count);
         }
 
+        /// <summary>
+        /// Key comes from ItemParamGetter, as in SetItemID, so Key and ItemID start in step.
+        /// </summary>
+        public ItemCount(string itemID, int count) : base(ItemParamGetter.GetItemIDKey(itemID), count)
+        {
+            ItemID = itemID;
+        }
+
         protected ItemCount(ItemCount original) : base(original)
         {
             ItemID = original.ItemID;

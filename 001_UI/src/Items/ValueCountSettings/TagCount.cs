@@ -30,6 +30,11 @@ namespace Items.ValueCountSettings
             SetCount(0);
         }
 
+        public TagCount(string tagID, int count) : base(new TagID(tagID), count)
+        {
+            TagID = tagID;
+        }
+
         protected TagCount(TagCount original) : base(original)
         {
             TagID = original.TagID;

@@ -166,7 +166,7 @@ namespace Map.Initializer
                 // Areas not created yet, such as deferred ones, are skipped.
                 if (parent == null) continue;
                 await _gridManager.MapObjectPlacer.PlaceFixedObjectsAsync(
-                    parent, data.fixedPlacements, GameState.StaticStateHolders.CurrentGameMode.Get, ct, immediate: false);
+                    parent, data.fixedPlacements, GameState.StaticStateHolders.CurrentGameMode.Get, ct, yieldBetweenPlacements: true);
             }
         }
 

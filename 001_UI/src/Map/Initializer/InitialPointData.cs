@@ -83,7 +83,7 @@ namespace Map.Initializer
             {
                 // Random harvestables are merged into harvestableInfo; everything else stays a
                 // fixed placement.
-                if (definition.ObjectKind == SpecialMissionObjectKind.Harvestable
+                if (definition.ObjectKind == SpecialMissionFixedObjectKind.Harvestable
                     && definition.PlacePointType == SpecialMissionPlacePointType.Random)
                 {
                     AddHarvestable(definition.HarvestableType, definition.SpawnCount);

@@ -181,7 +181,7 @@ namespace Map.PlacerHelpers
             var diagnosticToken = ErrorDiagnostics.Current;
             ErrorDiagnostics.Mark(diagnosticToken.At(DiagnosticStage.Rent,
                 lease.IsRented ? DiagnosticFlags.Success : DiagnosticFlags.Failure,
-                generation: lease.Generation));
+                newCount: lease.Generation));
             // worldPositionStays is false, so the instance keeps its local pose under the new
             // parent.
             instance.transform.SetParent(parent, false);
@@ -286,7 +286,7 @@ namespace Map.PlacerHelpers
                 var lease = GetOrAddLease(instance);
                 ErrorDiagnostics.Mark(diagnosticToken.At(DiagnosticStage.Return,
                     lease.IsRented ? DiagnosticFlags.Success : DiagnosticFlags.Failure,
-                    generation: lease.Generation));
+                    newCount: lease.Generation));
                 // A second Return of the same instance fails here, so it is never pushed twice.
                 if (!lease.TryEndRent())
                 {
@@ -362,7 +362,7 @@ namespace Map.PlacerHelpers
                     DiagnosticDomain.Placement,
                     DiagnosticOperationKind.PivotRent,
                     generation: _diagnosticGeneration)
-                .At(DiagnosticStage.Clear, count: _addressByInstance.Count);
+                .At(DiagnosticStage.Clear, newCount: _addressByInstance.Count);
             using var diagnosticScope =
                 ErrorDiagnostics.Enter(diagnosticToken);
             try

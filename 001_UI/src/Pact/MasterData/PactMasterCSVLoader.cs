@@ -686,18 +686,18 @@ namespace Pact.MasterData
             // Main keeps the sheet order and gets master data applied. Other pools are shuffled
             // instead.
             return new PactPoolConfig(
-                liberations: executablePatrons,
-                numberOfGeneratedBonus: new Items.ValueCountSettings.TagCount("Stamp", 1),
+                patrons: executablePatrons,
+                cost: new Items.ValueCountSettings.TagCount("Stamp", 1),
                 choiceCount: setting.ChoiceCount,
                 isRefillAfterPick: setting.IsRefillAfterPick,
                 enableRoll: setting.EnableRoll,
-                poolName: runtimePoolID,
+                poolID: runtimePoolID,
                 executeType: setting.ExecuteType,
-                executeCount: setting.ExecuteArg,
+                executeArg: setting.ExecuteArg,
                 pactIDs: pactIDs,
-                repository: repository,
-                applyMasterDataToPacts: isMainPool,
-                shufflePactIDs: !isMainPool);
+                masterRepository: repository,
+                usePatronFilter: isMainPool,
+                usePactIDOrder: !isMainPool);
         }
     }
 }

@@ -3,7 +3,7 @@ using UnityEngine.InputSystem;
 
 namespace Scene.Initializer {
     internal static class BootFailureControls {
-        internal static (bool copy, bool quit, float pageDelta) Read(Layout layout, float screenHeight, Mouse mouse, Keyboard keyboard, Gamepad gamepad) {
+        internal static (bool CopyRequested, bool QuitRequested, float WheelDelta) Read(Layout layout, float screenHeight, Mouse mouse, Keyboard keyboard, Gamepad gamepad) {
             var copy = keyboard != null && keyboard.cKey.wasPressedThisFrame;
             var quit = keyboard != null && keyboard.escapeKey.wasPressedThisFrame;
             var pageDelta = 0f;

@@ -47,6 +47,13 @@ namespace Scene.Initializer {
         internal int ObservedFileCount { get { lock (_gate) return _files.Count; } }
         internal int Revision { get { lock (_gate) return _revision; } }
         internal Exception FirstFailure { get { lock (_gate) return _firstFailure; } }
+        /// <summary>
+        /// Once a failure is recorded, or the session's lifetime has ended, further startup work
+        /// stops with BootLoadAbortedException, which RecordFailure does not report as a failure.
+        /// </summary>
+        internal void ThrowIfStopped() {
+            if (IsStopped || _lifetime.IsCancellationRequested) throw new BootLoadAbortedException();
+        }
 
         internal void Plan(params string[] names) {
             lock (_gate) foreach (var name in names) _steps.TryAdd(name, "not started");

@@ -133,7 +133,7 @@ namespace Scene.Initializer
         const int InitialGridLoadRadius = 3;
         GridStreamingLoader? _streamingLoader;
         IDisposable? _wandSkillTipSubscription;
-        RunRecordingSession _runRecordingSession = null!;
+        RunRecordingSession _runRecordingSession = default;
         [SerializeField, FormerlySerializedAs("_openButtonActivator")] private UI.Lease.OpenButtonActivator _leaseButton = null!;
         [SerializeField] private OrderTimer _orderTimer = null!;
         protected override async UniTask SceneInitializeAsync(CancellationToken ct)
@@ -245,10 +245,10 @@ namespace Scene.Initializer
             await _commonUIController.InitializeAsync(
                 ct,
                 _windowSwitcher,
-                canRetryTutorial: GetCurrentGameMode() != GameMode.TutorialGame,
-                encyclopediaContext: EncyclopediaSceneContext.InGame,
-                gameStateManager: _gameStateManager,
-                commonUINavigationScope: CommonUINavigationScope.Full,
+                showBackToOfficeButton: GetCurrentGameMode() != GameMode.TutorialGame,
+                encyclopediaSceneContext: EncyclopediaSceneContext.InGame,
+                tipsPauseOwner: _gameStateManager,
+                navigationScope: CommonUINavigationScope.Full,
                 backgroundCanvasGroup: _commonUIBackgroundCanvasGroup);
             _gameStateManager.SetCommonUIOverlayTerminalHandler(_commonUIController);
             var taxWindowController = TaxSceneBootstrap.InitializeInGame(_taxWindowController, _taxButtonController);

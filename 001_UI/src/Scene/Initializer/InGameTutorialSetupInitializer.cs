@@ -39,7 +39,7 @@ namespace Scene.Initializer
 			System.GC.Collect();
 			// Menu navigation is limited to the game menu, and the tutorial state manager serves
 			// as the shared state machine.
-			await _commonUIController.InitializeAsync(ct, commonUIBackgroundCanvasGroup: _commonUIBackgroundCanvasGroup, navigationScope: CommonUINavigationScope.GameMenuOnly, sharedStateMachine: _stateManager);
+			await _commonUIController.InitializeAsync(ct, backgroundCanvasGroup: _commonUIBackgroundCanvasGroup, navigationScope: CommonUINavigationScope.GameMenuOnly, gameMenuInputOverrideOwner: _stateManager);
 
 			// ItemDB のタグを初期化
 			foreach(var item in ItemDB.GetAll())

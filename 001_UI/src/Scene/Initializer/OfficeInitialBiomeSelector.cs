@@ -11,6 +11,23 @@ namespace Scene.Initializer
     public static class OfficeInitialBiomeSelector
     {
         /// <summary>
+        /// A saved selection is reused only if it still has pointCount distinct biomes and every
+        /// one of them is among the current candidates; otherwise a new one is drawn.
+        /// </summary>
+        public static bool IsValidSavedSelection(
+            BiomeType[] saved,
+            int pointCount,
+            BiomeType[] candidates)
+        {
+            if (saved == null || candidates == null || saved.Length != pointCount)
+                return false;
+
+            var candidateSet = new HashSet<BiomeType>(candidates);
+            return saved.Distinct().Count() == saved.Length
+                && saved.All(candidateSet.Contains);
+        }
+
+        /// <summary>
         /// Returns pointCount distinct biomes sorted by enum value. Fixed requests are placed
         /// first, cheapest level first, and the rest is filled from the remaining candidates.
         /// </summary>

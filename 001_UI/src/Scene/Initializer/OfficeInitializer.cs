@@ -217,8 +217,8 @@ namespace Scene.Initializer
 
             await _commonUIController.InitializeAsync(
                 ct,
-                cancelSubActionRouter: _cancelSubActionRouter,
-                currentSceneContext: EncyclopediaSceneContext.Office,
+                externalCancelSubActionHandler: _cancelSubActionRouter,
+                encyclopediaSceneContext: EncyclopediaSceneContext.Office,
                 navigationScope: CommonUINavigationScope.Full,
                 backgroundCanvasGroup: _commonUIBackgroundCanvasGroup);
 

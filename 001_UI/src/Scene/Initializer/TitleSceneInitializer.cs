@@ -54,7 +54,7 @@ namespace Scene.Initializer
         {
             ct.ThrowIfCancellationRequested();
             await LocalizationInitializer.InitializeAsync(ct);
-            await _settingsView.InitializeAsync(ct, playVoice: false);
+            await _settingsView.InitializeAsync(ct);
             // Preloaded here because the quit only waits a fixed time and a voice still loading
             // could be cut short.
             await ZalraliaSceneManager.PreloadVoicesAsync(ct, ApplicationQuitVoiceIds);

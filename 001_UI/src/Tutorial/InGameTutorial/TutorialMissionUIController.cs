@@ -35,7 +35,7 @@ namespace Tutorial.InGameTutorial
         UIInputOwner GenerationOwner => _generationView.GenerationOwner;
 
         // dependency
-        ActionTagTextBinding _rewardTextBinding = new();
+        ActionTagTextBinding _rewardTextBinding;
 
         [SerializeField]
         CellMissionController[] _cellMissions = default!;

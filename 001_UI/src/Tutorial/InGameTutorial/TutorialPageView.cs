@@ -15,10 +15,10 @@ namespace Tutorial.InGameTutorial
     {
         [SerializeField]
         TextMeshProUGUI _tmpHeader = default!;
-        ActionTagTextBinding _headerBinding = new();
+        ActionTagTextBinding _headerBinding;
         [SerializeField]
         PageBodyScrollView _bodyScrollView = default!;
-        ActionTagTextBinding _bodyBinding = new();
+        ActionTagTextBinding _bodyBinding;
 
         [SerializeField]
         Image _image = default!;

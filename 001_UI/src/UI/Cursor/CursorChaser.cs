@@ -24,7 +24,7 @@ namespace UI.Cursor
         private void Update()
         {
             // マウス操作のときだけ追従する
-            if(ZalraliaSceneManager.GetNowOperateType() == ZalraliaSceneManager.OperateType.Mouse)
+            if(ZalraliaSceneManager.GetNowOperateType() == ZalraliaSceneManager.OperateType.KeyboardAndMouse)
             {
                 // カーソルの座標系
                 Vector2 cursorPosition = Mouse.current.position.ReadValue();

@@ -208,6 +208,32 @@ namespace UI.Encyclopedia
         }
 
         /// <summary>
+        /// Wires every filter clone's PactFilterNavigation to its index: patrons in button order,
+        /// rarities in display order, so moves follow the layout instead of Unity's automatic
+        /// navigation.
+        /// </summary>
+        public void RefreshNavigation()
+        {
+            var patrons = this._patronButtons.Values.Select(button => button.Button).ToArray();
+            var rarities = PactEncyclopediaDataSource.RarityDisplayOrder
+                .Select(rarity => this._rarityToggles[rarity].Toggle)
+                .ToArray();
+            var patronIndex = 0;
+            foreach (var button in this._patronButtons.Values)
+            {
+                var index = patronIndex++;
+                button.GetComponent<PactFilterNavigation>().Configure(direction => this.HandlePatronMove(index, patrons, rarities, direction));
+            }
+
+            var rarityIndex = 0;
+            foreach (var rarity in PactEncyclopediaDataSource.RarityDisplayOrder)
+            {
+                var index = rarityIndex++;
+                this._rarityToggles[rarity].GetComponent<PactFilterNavigation>().Configure(direction => this.HandleRarityMove(index, patrons, rarities, direction));
+            }
+        }
+
+        /// <summary>
         /// Treats the patron list as a row-major grid with constraintCount columns, clamped to at
         /// least 1. For example, with 4 columns, index 5 moving Up gives 1 and moving Down gives 9.
         /// </summary>

@@ -49,7 +49,7 @@ namespace UI.Encyclopedia
         {
             pactID = null;
             if (!TryGetReference(snapshot, linkID, out var reference) ||
-                reference.Kind != PactInfoCatalog.ReferenceKind.Pact)
+                reference.Kind != PactInfoReferenceKind.Pact)
             {
                 return false;
             }

@@ -21,7 +21,7 @@ namespace UI.Interaction
         }
 
         /// <summary>Creates a detached component, fully configures the clone before validation, initialization and publication.</summary>
-        public static T Create<T>(UIInputOwner owner, T template, Transform parent, Action<T> configure, bool worldPositionStays = false) where T : Component
+        public static T Create<T>(UIInputOwner owner, T template, Transform parent, Action<T> configure, bool worldPositionStays = false, bool setActive = true) where T : Component
         {
             // Validates the owner before touching the template so a stale owner never produces a
             // clone; it is validated again after configure because configure may run arbitrary
@@ -50,7 +50,7 @@ namespace UI.Interaction
                 Initialize(owner, instance.gameObject);
                 configure(instance);
                 owner.Validate();
-                instance.gameObject.SetActive(true);
+                instance.gameObject.SetActive(setActive);
                 return instance;
             }
             catch

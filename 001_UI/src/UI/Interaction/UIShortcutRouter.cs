@@ -9,6 +9,12 @@ namespace UI.Interaction
     /// <summary>登録された操作対象から、見え・登録世代・session・描画順をもとにActionの受け手を裁定する。描画順を比較できない場合は実行せず拒否する。</summary>
     public sealed class UIShortcutRouter : IDisposable
     {
+        public UIShortcutRouter()
+        {
+            _order = new UIVisualOrderService();
+            _viewportValidation = new UIViewportValidationService(_order, _diagnostics.OnNext);
+        }
+
         public UIOperationCapture CaptureNavigation(IUIOperationTarget target)
         {
             foreach (var registration in _targets.ToArray())

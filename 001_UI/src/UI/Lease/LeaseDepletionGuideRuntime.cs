@@ -62,6 +62,26 @@ namespace UI.Lease
                 .AddTo(_subscriptions);
         }
 
+        /// <summary>
+        /// Every cell change re-reads the conveyor count; a fall to 0 arms the delay, and the wait
+        /// loop is started unless one is already running.
+        /// </summary>
+        void OnInventoryCellChanged(InventoryCellChangeEvent change)
+        {
+            if (_isDisposed || !_gameStateManager)
+            {
+                return;
+            }
+
+            bool startedWaiting = _stateMachine.ObserveConveyorCount(
+                _inventory.GetCount("Summon-Conveyor"),
+                _gameStateManager.GetElapsedGameplaySeconds());
+            if (startedWaiting && !_isWaitRunning)
+            {
+                WaitAndTryOpenAsync(_lifetimeToken).Forget();
+            }
+        }
+
         async UniTask WaitAndTryOpenAsync(CancellationToken cancellationToken)
         {
             _isWaitRunning = true;

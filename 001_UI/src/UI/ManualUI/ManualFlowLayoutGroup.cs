@@ -59,7 +59,7 @@ namespace UI.ManualUI
         public override void CalculateLayoutInputHorizontal()
         {
             base.CalculateLayoutInputHorizontal();
-            var width = padding.horizontal;
+            float width = padding.horizontal;
             for (var i = 0; i < rectChildren.Count; i++)
             {
                 width += LayoutUtility.GetPreferredWidth(rectChildren[i]) + (i == 0 ? 0f : _spacing);
@@ -134,7 +134,7 @@ namespace UI.ManualUI
         public override void CalculateLayoutInputVertical()
         {
             BuildRows();
-            var height = padding.vertical;
+            float height = padding.vertical;
             foreach (var row in _rows)
             {
                 height += row.height;
@@ -145,7 +145,7 @@ namespace UI.ManualUI
 
         public override void SetLayoutVertical()
         {
-            var y = padding.top;
+            float y = padding.top;
             foreach (var row in _rows)
             {
                 for (var i = row.start; i < row.end; i++)
@@ -168,7 +168,7 @@ namespace UI.ManualUI
         public Rect GetRowRect(int index)
         {
             var row = _rows[index];
-            var y = padding.top;
+            float y = padding.top;
             for (var i = 0; i < index; i++)
             {
                 y += _rows[i].height + RowSpacing;

@@ -105,9 +105,9 @@ namespace UI.OfficeUI
 
             foreach (var childCondition in compositeCondition.Conditions)
             {
-                foreach (var specialMissionCondition in GetSpecialMissionConditions(childCondition))
+                foreach (var nestedCondition in GetSpecialMissionConditions(childCondition))
                 {
-                    yield return specialMissionCondition;
+                    yield return nestedCondition;
                 }
             }
         }

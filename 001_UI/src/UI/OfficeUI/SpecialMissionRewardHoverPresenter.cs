@@ -212,11 +212,11 @@ namespace UI.OfficeUI
             // rewards reach here.
             var state = new AdvEpisodeRuntimeState(
                 episode,
-                isAvailable: false,
-                isNew: false,
+                isUnlocked: false,
+                isRead: false,
                 ADV_UNLOCK_EVALUATOR.GetConditionText(episode, false),
-                showConditionText: true,
-                hasNewBadge: true);
+                showInHistory: true,
+                revealLockedTitle: true);
             cell.SetLockedReward(state);
         }
 

@@ -94,7 +94,7 @@ namespace UI.Perks
                 return;
             }
 
-            Sprite unlockedSprite = perk.GetSprite(useUnlocked: true);
+            Sprite unlockedSprite = perk.GetSprite(useUnlockedVariant: true);
             Image image = GetImage();
             // Without an overlay image, a base image or an unlocked sprite there is nothing to
             // cross-fade, so the unlocked sprite is applied at once.
@@ -147,7 +147,7 @@ namespace UI.Perks
             {
                 if (this && ReferenceEquals(_perk, perk))
                 {
-                    SetImageSprite(perk.GetSprite(useUnlocked: true));
+                    SetImageSprite(perk.GetSprite(useUnlockedVariant: true));
                     ResetUnlockedVariantImage();
                 }
             }

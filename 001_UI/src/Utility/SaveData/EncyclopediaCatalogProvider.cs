@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BaseSystem;
 using Pact;
 using Pact.MasterData;
@@ -17,6 +18,91 @@ namespace Utility.SaveData
     /// </summary>
     public static class EncyclopediaCatalogProvider
     {
+        /// <summary>
+        /// 有効な図鑑全体集合を作る。マスタが読み込まれる前は作らずfalseを返す。
+        /// Every category is gated by the build the same way, so an ID that only an excluded
+        /// patron brings is left out.
+        /// </summary>
+        public static bool TryCreateActiveCatalog(out EncyclopediaSaveDataV1 catalog)
+        {
+            catalog = null;
+            if (!IsReady()) return false;
+            catalog = EncyclopediaSaveDataV1.Canonicalize(new EncyclopediaSaveDataV1
+            {
+                pactIDs = CreatePactIDs().ToArray(),
+                famCatalystItemIDs = CreateFamCatalystItemIDs().ToArray(),
+                itemIDs = CreateItemIDs().ToArray(),
+                buffTagIDs = CreateBuffTagIDs().ToArray(),
+                biomeIDs = CreateBiomeIDs().ToArray(),
+                uniqueObjectIDs = CreateUniqueObjectIDs().ToArray(),
+                harvestableTypeIDs = CreateHarvestableTypeIDs().ToArray(),
+                taxEffectIDs = global::Tax.TaxEffectRegistry.EffectIDs.ToArray(),
+            });
+            return true;
+        }
+
+        /// <summary>全カテゴリの元になるマスタとDBがすべて読み込み済みか。</summary>
+        private static bool IsReady() =>
+            PactMaster.IsInitialized
+            && TradeObjectMaster.IsInitialized
+            && TelephoneMaster.IsInitialized
+            && GridCreationMaster.IsInitialized
+            && SpecialMissionMaster.IsInitialized
+            && Harvestable.HarvestableDB.Instance != null
+            && ItemDB.GetAll().Count > 0
+            && TagDB.GetAll().Count > 0;
+
+        /// <summary>ビルドに含まれるパトロンの召喚触媒ID。</summary>
+        private static HashSet<string> CreateFamCatalystItemIDs()
+        {
+            var ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var pair in Patrons.SUMMON_CATALYST)
+            {
+                if (BuildContentPolicy.IsPatronIncluded(pair.Key))
+                    ids.Add(pair.Value);
+            }
+            return ids;
+        }
+
+        /// <summary>アイテム図鑑が表示するResourceのID。</summary>
+        private static HashSet<string> CreateItemIDs()
+        {
+            var ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var item in ItemDB.GetAll())
+            {
+                if (item && item.type == Item.Type.Resource)
+                    ids.Add(item.itemID);
+            }
+            return ids;
+        }
+
+        /// <summary>バフ図鑑の対象となるタグID。</summary>
+        private static HashSet<string> CreateBuffTagIDs()
+        {
+            var ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var tag in TagDB.GetAll())
+            {
+                if (IsEncyclopediaBuff(tag))
+                    ids.Add(tag.tagID);
+            }
+            return ids;
+        }
+
+        /// <summary>
+        /// ビルドに含まれるパトロンのバイオーム。Discovery stores biomes by enum name, so the
+        /// catalog does too.
+        /// </summary>
+        private static HashSet<string> CreateBiomeIDs()
+        {
+            var ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var pair in BiomeTypes.PATRON)
+            {
+                if (BuildContentPolicy.IsPatronIncluded(pair.Value))
+                    ids.Add(pair.Key.ToString());
+            }
+            return ids;
+        }
+
         /// <summary>ビルドに含まれる図鑑対象のPactIDを集める。</summary>
         private static HashSet<string> CreatePactIDs()
         {

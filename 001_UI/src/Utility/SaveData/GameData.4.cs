@@ -846,7 +846,7 @@ namespace Utility.SaveData
         private static bool IsValidSpecialMission(SpecialMission.MissionType missionType)
         {
             // Both bounds are exclusive, so None and Max are never stored.
-            return missionType > SpecialMission.MissionType.None && missionType < SpecialMission.MissionType.Max;
+            return missionType > SpecialMission.MissionType.Undefined && missionType < SpecialMission.MissionType.Num;
         }
 
         private static bool IsValidAdvProgressPatron(Patron patron)

@@ -77,7 +77,7 @@ namespace Utility.SaveData
     internal sealed class ProgressSaveDataV1ToV2Migration : SaveDataMigration<ProgressSaveDataV1, ProgressSaveDataV2>
     {
         internal ProgressSaveDataV1ToV2Migration()
-            : base(SaveDataDomain.Progress, sourceVersion: 1, destinationVersion: 2)
+            : base(SaveDataDomain.Progress, fromSchemaVersion: 1, toSchemaVersion: 2)
         {
         }
 

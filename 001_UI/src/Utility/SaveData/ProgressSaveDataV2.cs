@@ -82,7 +82,7 @@ namespace Utility.SaveData
         private const int V2AppliedRunIdCapacity = 128;
 
         internal ProgressSaveDataV2ToV3Migration()
-            : base(SaveDataDomain.Progress, sourceVersion: 2, destinationVersion: 3)
+            : base(SaveDataDomain.Progress, fromSchemaVersion: 2, toSchemaVersion: 3)
         {
         }
 

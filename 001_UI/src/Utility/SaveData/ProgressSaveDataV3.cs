@@ -76,7 +76,7 @@ namespace Utility.SaveData
         SaveDataMigration<ProgressSaveDataV3, ProgressSaveDataV4>
     {
         internal ProgressSaveDataV3ToV4Migration()
-            : base(SaveDataDomain.Progress, sourceVersion: 3, destinationVersion: 4)
+            : base(SaveDataDomain.Progress, fromSchemaVersion: 3, toSchemaVersion: 4)
         {
         }
 

@@ -149,7 +149,7 @@ namespace Utility.SaveData
         SaveDataMigration<ProgressSaveDataV4, ProgressSaveDataV5>
     {
         internal ProgressSaveDataV4ToV5Migration()
-            : base(SaveDataDomain.Progress, sourceVersion: 4, destinationVersion: 5)
+            : base(SaveDataDomain.Progress, fromSchemaVersion: 4, toSchemaVersion: 5)
         {
         }
 

@@ -197,7 +197,7 @@ namespace Utility.SaveData
                 // absent and writes revision 1.
                 return new VersionedSaveLoadResult<TCurrent>(
                     payload,
-                    wasCreatedByDefault: true,
+                    requiresSave: true,
                     revision: 0L);
             }
 
@@ -213,9 +213,8 @@ namespace Utility.SaveData
             {
                 _diagnosticOperation = ErrorDiagnostics.Begin(
                     DiagnosticDomain.Storage,
-                    DiagnosticOperationKind.Save,
-                    level: 0,
-                    attempt: 34 + (int)_domain);
+                    DiagnosticOperationKind.Save)
+                    .WithAttempt(34 + (int)_domain);
             }
 
             // The clamp keeps the increment from overflowing int at its maximum.
@@ -238,7 +237,7 @@ namespace Utility.SaveData
 
         private void ObserveSaveStage(DiagnosticStage stage)
         {
-            _diagnosticOperation = _diagnosticOperation.At(stage, level: 0);
+            _diagnosticOperation = _diagnosticOperation.At(stage);
             ErrorDiagnostics.Mark(_diagnosticOperation);
         }
 
@@ -367,7 +366,7 @@ namespace Utility.SaveData
                 _isReadyForWrites = true;
                 return new VersionedSaveLoadResult<TCurrent>(
                     verifiedTempCandidate.Payload,
-                    wasCreatedByDefault: false,
+                    requiresSave: false,
                     revision: nextRevision);
             }
             finally

@@ -115,7 +115,7 @@ namespace Fams.Summon.UnSummon
                     var depositResult = depositor.DepositWithoutConvert(paidItemCount);
                     // A partial deposit counts as failure, because space was already confirmed
                     // above.
-                    if (!depositResult.success || depositResult.remainingCount > 0)
+                    if (!depositResult.Item1 || depositResult.Item2 > 0)
                     {
                         throw new System.InvalidOperationException(
                             "Catalyst deposit failed after capacity validation.");

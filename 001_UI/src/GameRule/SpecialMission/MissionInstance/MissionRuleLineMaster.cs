@@ -26,7 +26,7 @@ namespace GameRule.SpecialMission.MissionInstance
         {
             if (_recipeManagers == null) return;
 
-            foreach (var recipe in _recipeManagers.GetAllRuntimeRecipes(Crafter))
+            foreach (var recipe in _recipeManagers.GetAllRuntimeRecipes(CrafterKind.Crafter))
             {
                 ApplyLineRecipe(recipe);
             }

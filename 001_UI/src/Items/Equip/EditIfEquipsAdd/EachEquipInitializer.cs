@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Items.Equip.EditIfEquipsAdd.Equips;
 using Items.Inventory;
 using Cysharp.Threading.Tasks;

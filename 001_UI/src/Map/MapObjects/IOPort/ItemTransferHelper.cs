@@ -23,7 +23,7 @@ namespace Map.MapObjects.IOPort
 
         public static bool TryOutputAny(InventoryManager inventoryFrom, InventoryManager inventoryTo)
         {
-            return TryTransferItem(inventoryFrom, (itemID) => inventoryTo.GetDepositor().Deposit(itemID, 1).result);
+            return TryTransferItem(inventoryFrom, (itemID) => inventoryTo.GetDepositor().Deposit(itemID, 1).Item1);
         }
 
         // 共通処理を抽出したヘルパー関数
@@ -71,7 +71,7 @@ namespace Map.MapObjects.IOPort
 
         public static bool TryReceive(InventoryManager inventory, ItemCount itemCount)
         {
-            return inventory.GetDepositor().Deposit(itemCount).result;
+            return inventory.GetDepositor().Deposit(itemCount).Item1;
         }
 
         /// <summary>

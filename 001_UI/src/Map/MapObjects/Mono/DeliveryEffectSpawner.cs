@@ -81,7 +81,7 @@ namespace Map.MapObjects.Mono
         public void Initialize(
             Func<Vector2Int> getGridAddress,
             Func<int> getDirection,
-            int priority)
+            int priority = 0)
         {
             _getGridAddress = getGridAddress;
             _getDirection = getDirection;

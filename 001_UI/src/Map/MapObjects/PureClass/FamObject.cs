@@ -122,7 +122,7 @@ namespace Map.MapObjects.PureClass
 
         public virtual bool HasAny()
         {
-            return GetInventory().GetDB().GetAnyContainsIndex().founded;
+            return GetInventory().GetDB().GetAnyContainsIndex().Item1;
         }
 
         #region SkillInterface

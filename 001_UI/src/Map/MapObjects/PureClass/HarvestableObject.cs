@@ -47,6 +47,39 @@ namespace Map.MapObjects.PureClass
 
         #endregion Harvestable
 
+        /// <summary>
+        /// Every side is a harvest output, so the facing it is built with never changes which
+        /// neighbour can receive. Drops rolled during one frame are handed out together and then
+        /// leave the producer's queue.
+        /// </summary>
+        public HarvestableObject(HarvestableObjectArgs args)
+            : base(new MapObjectParameters(args.Name, args.Pivot),
+                new ConnectableObjParams(IOPattern.AllHarvestOut, Direction4.North, args.conveyorTransportManager))
+        {
+            _type = args.Type;
+            _harvestableManager = new HarvestableManager(pivot, GetDirections(), args.Parameters);
+            _harvestPreviewHandler = new HarvestPreviewHandler(pivot.GetComponentInChildren<ItemPreviewMono>(true));
+            _effectExecutor = pivot.GetComponentInChildren<HarvestableEffectExecutorMono>(true);
+            _mainRenderer = pivot.GetComponentInChildren<MainRenderer>(true);
+            if (pivot.TryGetComponent(out Sounds.HarvestableSEPlayer sePlayer))
+            {
+                sePlayer.Initialize(GetGlobalAddressOrZero, 0);
+            }
+
+            var dropQueue = _harvestableManager.GetResourceProducer().dropQueue;
+            dropQueue.ObserveAdd()
+                .ChunkFrame(1)
+                .Subscribe(addEvents =>
+                {
+                    OnHarvestItemsAdded(addEvents);
+                    for (var i = 0; i < addEvents.Length; i++)
+                    {
+                        dropQueue.TryDequeue(out _);
+                    }
+                })
+                .AddTo(pivot);
+        }
+
         public override void RotateDirection(int clockwiseSteps)
         {
         }

@@ -7,9 +7,9 @@ using Items;
 using Items.Inventory;
 using Items.ValueCountSettings;
 using Item = Items.Item;
-using TagIDManager = Items.Tag.TagIDManager;
+using TagIDManager = Items.Tag.TagIDs;
 using TagParamGetter = Items.Tag.TagParamGetter;
-using CharacterTableCSVManager = Items.Tag.CharacterTableCSVManager;
+using CharacterTableCSVManager = Utility.Localization.LocalizedTextGetter;
 using LocalizedTextGetter = Utility.Localization.LocalizedTextGetter;
 
 namespace Pact.Pacts.AllFamPact

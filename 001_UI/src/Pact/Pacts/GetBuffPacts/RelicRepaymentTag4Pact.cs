@@ -24,11 +24,11 @@ namespace Pact.Pacts.GetBuffPacts
 
         public RelicRepaymentTag4Pact(BuffTagsRecorder buffTagsRecorder)
             : this(buffTagsRecorder, new PactProperty(
-                propertyKey: new StringBuilder().Append(Id).Append("Pact").ToString(),
-                repayable: true,
-                patronType: BaseSystem.Patron.Mammon,
-                sourceItemID: Id,
-                rarity: Rarity.Common))
+                nameKey: new StringBuilder().Append(Id).Append("Pact").ToString(),
+                Reusable: true,
+                Patron: BaseSystem.Patron.Mammon,
+                SpriteAddress: Id,
+                Rarity: Rarity.Common))
         {
         }
 

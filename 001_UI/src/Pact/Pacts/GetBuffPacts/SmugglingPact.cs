@@ -20,11 +20,11 @@ namespace Pact.Pacts.GetBuffPacts
 
         public SmugglingPact(BuffTagsRecorder buffTagsRecorder, LandPurchaseManager landPurchaseManager)
             : this(buffTagsRecorder, landPurchaseManager, new PactProperty(
-                propertyKey: "Smuggling",
-                repayable: true,
-                patronType: Patron.Mammon,
-                sourceItemID: "SmugglingPact",
-                rarity: Rarity.Rare))
+                nameKey: "Smuggling",
+                Reusable: true,
+                Patron: Patron.Mammon,
+                SpriteAddress: "SmugglingPact",
+                Rarity: Rarity.Rare))
         {
 
         }

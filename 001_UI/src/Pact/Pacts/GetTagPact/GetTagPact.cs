@@ -59,8 +59,8 @@ namespace Pact.Pacts.GetTagPact
         public override UniTask ExecuteEffect()
         {
             // Each execution adds exactly one delivery of AddCount.
-            recorder.AddRecord(_addTagCount, deliveryCount: 1,
-                purpose: StatsCashReason.PactEffectIncome);
+            recorder.AddRecord(_addTagCount, addTimes: 1,
+                statsCashReason: StatsCashReason.PactEffectIncome);
             return UniTask.CompletedTask;
         }
     }

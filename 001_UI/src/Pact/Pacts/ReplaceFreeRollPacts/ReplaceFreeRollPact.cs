@@ -75,7 +75,7 @@ namespace Pact.Pacts.ReplaceFreeRollPacts
                     ? "-"
                     : TableLinkReplacer.CreatePactLink(
                         _toSetPact.GetName(),
-                        _toSetPact.GetPactID()));
+                        _toSetPact.GetPactID(), true));
         }
 
         public override async UniTask PrepareEffectAsync(CancellationToken cancellationToken)

@@ -24,8 +24,8 @@ namespace UI.Cursor.Preview
         /// </summary>
         public static bool IsCraftableFamType(Fams.EditIfFamAdd.FamType famType)
             => Fams.FamRegistry.Map.TryGetValue(famType, out var pair) &&
-               pair.kind != null &&
-               typeof(Map.MapObjects.PureClass.ICraftAble).IsAssignableFrom(pair.kind);
+               pair.Object != null &&
+               typeof(Map.MapObjects.PureClass.ICraftAble).IsAssignableFrom(pair.Object);
 
         public static bool IsPrioritizedTransportInputType(System.Type? mapObjectType)
         {
@@ -100,7 +100,7 @@ namespace UI.Cursor.Preview
         /// already has the required port type, except for the input rules, which then refuse to
         /// snap.
         /// </summary>
-        public static bool TryGetSnapFacingDirection(PutDirectionSnapRule rule, IOPattern? ioPattern,
+        public static bool TryGetSnapFacingDirection(PutDirectionSnapRule rule, IOPattern ioPattern,
             Direction4 portDirection, Direction4 baseFacingDirection, out Direction4 facingDirection)
         {
             facingDirection = Direction4.Invalid;
@@ -140,7 +140,7 @@ namespace UI.Cursor.Preview
         /// whose port on portDirection matches. Example: preferred North, the third candidate is
         /// South.
         /// </summary>
-        public static bool TryGetFacingDirection(IOPattern? ioPattern, Direction4 portDirection,
+        public static bool TryGetFacingDirection(IOPattern ioPattern, Direction4 portDirection,
             IOType requiredPortType, Direction4 preferredFacingDirection, out Direction4 facingDirection,
             bool allowAlternativeFacingDirections = true, IOType? requiredOppositePortType = null)
         {

@@ -7,7 +7,6 @@ using BaseSystem;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using UI.Interaction;
-using Unity.Properties;
 using UnityEngine;
 
 namespace UI.OfficeUI.Cards

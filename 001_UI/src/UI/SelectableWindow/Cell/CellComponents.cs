@@ -82,7 +82,7 @@ namespace UI.SelectableWindow.Cell
             _inputShortcut.Surface.SetRenderContext(view.Canvas, view.Raycaster);
             if (_inputShortcut is UIShortcutButton button)
             {
-                button.Initialize(view.Router, select, selected: selected);
+                button.Initialize(view.Router, select, candidate: selected);
             }
             else
             {

@@ -389,7 +389,7 @@ namespace UI.SelectableWindow.Managers
                         ZalraliaTweenRunner.RunAsync(
                             this,
                             cancellationToken,
-                            () => UIAnimator.PopupFromAbove(transform)),
+                            () => UIAnimator.PopupFromAbove(transform, Vector3.zero)),
                         ZalraliaTweenRunner.RunAsync(
                             _backgroundBlocker,
                             cancellationToken,
@@ -400,7 +400,7 @@ namespace UI.SelectableWindow.Managers
                 await ZalraliaTweenRunner.RunAsync(
                     this,
                     cancellationToken,
-                    () => UIAnimator.PopupFromAbove(transform));
+                    () => UIAnimator.PopupFromAbove(transform, Vector3.zero));
             }
             finally
             {

@@ -48,6 +48,27 @@ namespace Map.MapObjects.PureClass.FamObjects
 
         public CarryingRangeMono CarryingRangeMono { get; }
 
+        /// <summary>
+        /// The carried load lives in its own inventory, sized like the pick-up inventory, so what
+        /// is on the way never mixes with what waits to be picked up. The walking renderer is the
+        /// object of the animation controller, which carries the skeleton.
+        /// </summary>
+        public TransporterObject(FamObjectArgs args) : base(
+            new FamObjectParams(TypeOfFam.ToString(), args.Pivot, args.Inv, TypeOfFam,
+                args.CommonParamsOnBoot, args.WorkScheduler),
+            new ConnectableObjParams(args.CommonParamsOnBoot.IOPattern, args.PutDirection, args.transportManager))
+        {
+            _deliveryInventory = new InventoryManager(
+                pivot.name + "Delivery",
+                args.CommonParamsOnBoot.InventoryCells,
+                args.CommonParamsOnBoot.CellCapacity,
+                false);
+            _animController = pivot.GetComponentInChildren<TransporterAnimationController>(true);
+            _renderer = _animController ? _animController.gameObject : null;
+            CarryingRangeMono = pivot.GetComponentInChildren<CarryingRangeMono>(true);
+            _lastAnimationSpeed = float.NaN;
+        }
+
         private int GetTakeCount()
         {
             GetParamBundle().TryGetParam(FamParamName.PickUpCount, out var param);

@@ -63,7 +63,7 @@ namespace Map.MapObjects.PureClass.FamObjects
         /// </summary>
         public override void RotateDirection(int clockwiseSteps)
         {
-            UISoundPlayer.Instance?.PlayFailedSE(withWhoosh: true);
+            UISoundPlayer.Instance?.PlayFailedSE(true);
         }
 
         protected WorkerObject(FamObjectArgs args, FamType famType) : base(

@@ -331,7 +331,7 @@ namespace UI.SelectableWindow.Managers.Craft
 
             if (!Pact.PactInfoReferenceResolver.TryCreateRecipeValueReference(
                     value,
-                    sourceRecipeIndex: 0,
+                    sourceIndex: 0,
                     out var candidate)) return false;
             if (!session.TryGetReference(candidate, out var reference)) return false;
 

@@ -90,7 +90,7 @@ namespace Map.MapObjects.PureClass.FamObjects.CrafterHelpers
                     return false;
                 }
 
-                deposited = depositor.Deposit(itemCount.ItemID, itemCount.Count).success;
+                deposited = depositor.Deposit(itemCount.ItemID, itemCount.Count).Item1;
             }
             else if (result is TagCount tagCount)
             {

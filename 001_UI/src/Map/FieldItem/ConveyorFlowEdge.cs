@@ -1,0 +1,28 @@
+using Map.Directions;
+
+namespace Map.FieldItem
+{
+    /// <summary>搬送元から搬送先への1本の流れ。</summary>
+    public readonly struct ConveyorFlowEdge
+    {
+        public ConveyorFlowEdge(
+            ConveyorFlowEndpoint from,
+            ConveyorFlowEndpoint to,
+            Direction4 flowDirection,
+            bool isLoop,
+            bool isSplitterBranch)
+        {
+            From = from;
+            To = to;
+            FlowDirection = flowDirection;
+            IsLoop = isLoop;
+            IsSplitterBranch = isSplitterBranch;
+        }
+
+        public ConveyorFlowEndpoint From { get; }
+        public ConveyorFlowEndpoint To { get; }
+        public Direction4 FlowDirection { get; }
+        public bool IsLoop { get; }
+        public bool IsSplitterBranch { get; }
+    }
+}

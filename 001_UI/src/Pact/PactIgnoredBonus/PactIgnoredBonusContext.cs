@@ -1,0 +1,19 @@
+using Pact;
+
+namespace PactConstants
+{
+    /// <summary>
+    /// 見送られた契約1枠分の情報。ボーナスの報酬を作るときに渡される。
+    /// </summary>
+    public sealed class PactIgnoredBonusContext
+    {
+        public PactIgnoredBonusContext(int slotIndex, PactBase ignoredPact)
+        {
+            SlotIndex = slotIndex;
+            IgnoredPact = ignoredPact;
+        }
+
+        public int SlotIndex { get; }
+        public PactBase IgnoredPact { get; }
+    }
+}

@@ -1,0 +1,168 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BaseSystem;
+using Harvestable;
+using Map;
+using Map.Biome;
+using Map.GridManagerHelpers;
+using Map.MapObjects;
+using Map.MapObjects.Mono;
+using Map.MapObjects.PureClass;
+using Map.MapObjects.PureClass.UniqueObjects;
+using Map.Tilemaps;
+using R3;
+using UnityEngine;
+using VolumetricFogAndMist2;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class MapTests
+    {
+        private sealed class UniqueTestObject : MapObject, IUniqueObject
+        {
+            public UniqueTestObject(GameObject pivot) : base(new MapObjectParameters("UniqueTestObject", pivot)) { }
+            public Rarity Rarity => Rarity.Common;
+            public Patron Patron => Patron.Gehenna;
+            public string ID => "UniqueTest";
+        }
+
+        private static ChildGrid CreateChildGrid(ParentGrid parentGrid, Vector2Int localAddress)
+        {
+            // A child-grid cube prefab with its meshes wired, as the scene asset would have it.
+            var cubePrefab = new GameObject("ChildGridCubePrefab");
+            cubePrefab.SetActive(false);
+            var cube = cubePrefab.AddComponent<ChildGridCubeMono>();
+            foreach (var field in typeof(ChildGridCubeMono).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                         .Where(field => field.FieldType == typeof(MeshRenderer)))
+            {
+                var mesh = new GameObject(field.Name);
+                mesh.transform.SetParent(cubePrefab.transform);
+                field.SetValue(cube, mesh.AddComponent<MeshRenderer>());
+            }
+
+            VolumetricFog Fog(string name) => new GameObject(name).AddComponent<VolumetricFog>();
+            return ChildGrid.CreateAsync(parentGrid, localAddress, Vector3.zero, new GameObject("Anchor"),
+                Fog("Unexplored"), Fog("Own"), Fog("Edge"), cubePrefab).GetAwaiter().GetResult();
+        }
+
+        [Fact]
+        public void MapObjectDictionary_RegistersByCellAndParentGrid_AndDestroyPivotFreesTheCell()
+        {
+            EngineLoop.Reset();
+            var parentGrid = new ParentGrid(new Vector2Int(1, 0), BiomeType.Forest, GridManager.ParentGridSize, 2, null);
+            ChildGrid cell = CreateChildGrid(parentGrid, new Vector2Int(1, 1));
+            var dictionary = new MapObjectDictionary(new GameObject("Tilemaps").AddComponent<TilemapManager>());
+            var changes = new List<MapObjectDictionaryChange>();
+            dictionary.OnMapObjectChanged.Subscribe(changes.Add);
+
+            var placed = new UniqueTestObject(new GameObject("Pivot"));
+            placed.MoveToGrid(cell);
+            dictionary.AddNew(placed);
+
+            Assert.Same(placed, dictionary.GetMapObject(cell.GlobalAddress));
+            Assert.True(cell.IsOccupied);
+            Assert.Equal(new MapObject[] { placed }, dictionary.GetMapObjectsOnParentGrid(parentGrid));
+            Assert.Equal(new[] { parentGrid }, dictionary.GetParentGridsContainingUniqueObject("UniqueTest"));
+
+            placed.DestroyPivot();
+
+            Assert.Null(dictionary.GetMapObject(cell.GlobalAddress));
+            Assert.False(cell.IsOccupied);
+            Assert.True(placed.IsReleased);
+            Assert.Equal(0, dictionary.GetUniqueObjectCount(parentGrid, "UniqueTest"));
+            Assert.Equal(new[] { MapObjectChangeKind.Added, MapObjectChangeKind.Removed }, changes.Select(change => change.Kind));
+            Assert.All(changes, change => Assert.Same(parentGrid, change.ParentGrid));
+        }
+
+        private static UniqueObjectSpawnSelector CreateSelector(
+            UniqueObjectSpawnCandidateProvider provider, params UniqueObjectRarityDefinition[] rarityRows)
+        {
+            return new UniqueObjectSpawnSelector(
+                new Dictionary<UniqueObjectSpawnType, UniqueObjectSpawnCandidateProvider>
+                    { [UniqueObjectSpawnType.TradeTag] = provider },
+                new[] { new UniqueObjectSpawnTypeDefinition(UniqueObjectSpawnType.TradeTag, -1, 1f) },
+                new UniqueObjectRarityTableRepository(rarityRows),
+                _ => true,
+                _ => true,
+                new System.Random(7));
+        }
+
+        [Fact]
+        public void SpawnSelector_TakesTheRarityOfTheDistanceBand()
+        {
+            var provider = new UniqueObjectSpawnCandidateProvider(UniqueObjectSpawnType.TradeTag);
+            var near = new UniqueObjectSpawnCandidate(UniqueObjectSpawnType.TradeTag, "Near", Rarity.Common, null);
+            var far = new UniqueObjectSpawnCandidate(UniqueObjectSpawnType.TradeTag, "Far", Rarity.Legendary, null);
+            provider.Add(near);
+            provider.Add(far);
+            var selector = CreateSelector(provider,
+                new UniqueObjectRarityDefinition(0, 1f, 0f, 0f, 0f, 0f),
+                new UniqueObjectRarityDefinition(4, 0f, 0f, 0f, 0f, 1f));
+
+            // (3, -2) is 5 away and falls in the band starting at 4; (1, 2) is 3 away, band 0.
+            Assert.True(selector.TryTakeCandidateForType(UniqueObjectSpawnType.TradeTag, new Vector2Int(3, -2), out var first));
+            Assert.Same(far, first);
+            Assert.True(selector.TryTakeCandidateForType(UniqueObjectSpawnType.TradeTag, new Vector2Int(1, 2), out var second));
+            Assert.Same(near, second);
+        }
+
+        [Fact]
+        public void CandidateProvider_RestoresAFailedTake_ButNotAWithdrawnID()
+        {
+            var provider = new UniqueObjectSpawnCandidateProvider(UniqueObjectSpawnType.TradeTag);
+            provider.Add(new UniqueObjectSpawnCandidate(UniqueObjectSpawnType.TradeTag, "A", Rarity.Common, null));
+            provider.Add(new UniqueObjectSpawnCandidate(UniqueObjectSpawnType.TradeTag, "B", Rarity.Common, null));
+            var selector = CreateSelector(provider, new UniqueObjectRarityDefinition(0, 1f, 0f, 0f, 0f, 0f));
+
+            Assert.True(selector.TryTakeCandidate(Vector2Int.zero, out var taken));
+            Assert.Equal(1, provider.GetAvailableCount(Rarity.Common));
+            provider.Restore(taken);
+            Assert.Equal(2, provider.GetAvailableCount(Rarity.Common));
+
+            Assert.True(selector.TryTakeCandidate(Vector2Int.zero, out var placed));
+            provider.Remove(placed.ObjectID);
+            provider.Restore(placed);
+            Assert.Equal(1, provider.GetAvailableCount(Rarity.Common));
+            Assert.True(selector.TryTakeCandidate(Vector2Int.zero, out var last));
+            Assert.NotEqual(placed.ObjectID, last.ObjectID);
+            Assert.False(selector.TryTakeCandidate(Vector2Int.zero, out _));
+        }
+
+        [Fact]
+        public void TradeRepository_LooksUpDemandsRewardsAndSpawnCandidates()
+        {
+            var pactTrade = new TradeObjectPropertyDefinition("TradeA", TradeObjectType.TradePact, Rarity.Rare, Patron.Lucifer, null);
+            var tagTrade = new TradeObjectPropertyDefinition("TradeB", TradeObjectType.TradeTag, Rarity.Common, Patron.Mammon, null);
+            var delivery = new TradeCountsDemandDefinition("D1", TradeDemandType.Delivery, TradeDemandTargetKind.Item, "Iron", 3);
+            var stock = new TradeCountsDemandDefinition("D2", TradeDemandType.Stock, TradeDemandTargetKind.Tag, "Cash", 5);
+            var repository = new TradeObjectMasterRepository(
+                new List<TradeObjectPropertyDefinition> { pactTrade, tagTrade },
+                new List<(string TradeID, TradeDemandDefinition Demand)> { ("TradeA", delivery), ("TradeB", stock), ("TradeA", stock) },
+                new List<TradePactRewardDefinition> { new("TradeA", "SomePact") },
+                new List<TradeRecipeRewardDefinition>(),
+                new List<TradeValueCountRewardDefinition>(),
+                new List<TradeValueCountRewardDefinition> { new("TradeB", "Cash", 2) });
+
+            Assert.Equal(new TradeDemandDefinition[] { delivery, stock }, repository.GetDemands("TradeA"));
+            Assert.Empty(repository.GetDemands("Unknown"));
+            Assert.True(repository.TryGetPactReward("TradeA", out var pactReward));
+            Assert.Equal("SomePact", pactReward.PactID);
+            Assert.False(repository.TryGetTagReward("TradeA", out _));
+            Assert.True(repository.TryGetTagReward("TradeB", out var tagReward));
+            Assert.Equal(2, tagReward.Count);
+            Assert.False(repository.HasReward("Unknown"));
+            Assert.Equal(new[] { pactTrade }, repository.GetSpawnCandidates(TradeObjectType.TradePact, Rarity.Rare));
+            Assert.Empty(repository.GetSpawnCandidates(TradeObjectType.TradePact, Rarity.Common));
+        }
+
+        [Fact]
+        public void UniqueObjectIDs_MapSafeIDsToTheirHarvestableAndPatron()
+        {
+            Assert.Equal(HarvestableType.Safe3, UniqueObjectIDs.TryGetHarvestableType(Patrons.SAFE[Patron.Beelzebub]));
+            Assert.Equal(HarvestableType.Undefined, UniqueObjectIDs.TryGetHarvestableType("PortalOnPurchaseTag1"));
+            Assert.Equal((int)Patron.Beelzebub, UniqueObjectIDs.GetSafeIndex("Safe3"));
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using BaseSystem;
+using Scene.Initializer;
+using Steamworks;
+using Utility.SaveData;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	public class StartTests
+	{
+		private static string FreshPersistentFolder()
+		{
+			EngineLoop.Reset();
+			var dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH", dir);
+			return dir;
+		}
+
+		[Fact]
+		public void StartEndsAtTheSteamOwnershipGuardAndQuits()
+		{
+			FreshPersistentFolder();
+			GameStart.Program.Run(600);
+			Assert.True(EngineLoop.HasQuit);
+			Assert.Equal(0, EngineLoop.ExitCode);
+			Assert.False(SteamLaunchGuard.IsSteamInitialized);
+			Assert.Null(UnityEngine.Object.FindFirstObjectByType<OnBootLoader>());
+		}
+
+		[Fact]
+		public void OwnedAppBootsToSaveInitializationAndTheStartupInitializer()
+		{
+			FreshPersistentFolder();
+			SteamStandIn.SetOwnedForTests(true);
+			GameStart.Program.Run(3);
+			Assert.False(EngineLoop.HasQuit);
+			Assert.True(SteamLaunchGuard.IsSteamInitialized);
+			Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<OnBootLoader>());
+			// The save files were loaded (or created) under the storage root, which resolves once a process.
+			Assert.False(ZalraliaSaveDataAccessor.GetIsTutorialEnd());
+			Assert.True(Directory.Exists(Path.Combine(ApplicationStorageContext.PersistentDataRoot, "SaveData")));
+		}
+	}
+}
