@@ -175,7 +175,12 @@ namespace Utage
             if (label[0] == '*') label = label.Substring(1);
             foreach (var scenario in scenarios.Values)
                 if (scenario.Labels.ContainsKey(label)) return scenario;
-            return null;
+            // The real scenarios live in the engine's assets: a label no book names is an empty scenario,
+            // so a jump to it records its label and ends.
+            var empty = new AdvScenarioData(label);
+            empty.Labels[label] = new AdvScenarioLabelData(label);
+            scenarios[label] = empty;
+            return empty;
         }
 
         public AdvScenarioLabelData FindScenarioLabelData(string label)

@@ -35,13 +35,21 @@ namespace Game.Tests
 		{
 			FreshPersistentFolder();
 			SteamStandIn.SetOwnedForTests(true);
-			GameStart.Program.Run(3);
-			Assert.False(EngineLoop.HasQuit);
-			Assert.True(SteamLaunchGuard.IsSteamInitialized);
-			Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<OnBootLoader>());
-			// The save files were loaded (or created) under the storage root, which resolves once a process.
-			Assert.False(ZalraliaSaveDataAccessor.GetIsTutorialEnd());
-			Assert.True(Directory.Exists(Path.Combine(ApplicationStorageContext.PersistentDataRoot, "SaveData")));
+			try
+			{
+				GameStart.Program.Run(3);
+				Assert.False(EngineLoop.HasQuit);
+				Assert.True(SteamLaunchGuard.IsSteamInitialized);
+				Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<OnBootLoader>());
+				// The save files were loaded (or created) under the storage root, which resolves once a process.
+				Assert.False(ZalraliaSaveDataAccessor.GetIsTutorialEnd());
+				Assert.True(Directory.Exists(Path.Combine(ApplicationStorageContext.PersistentDataRoot, "SaveData")));
+			}
+			finally
+			{
+				// Quitting shuts Steam down as the game does on exit, so no later test sees it initialized.
+				Application.Quit();
+			}
 		}
 	}
 }
