@@ -16,8 +16,6 @@ namespace Spine.Unity
 		public bool SupportsActorExecution => GetType() == typeof(SkeletonRenderer);
 		/// <summary>The mesh the actor's steps are uploaded into.</summary>
 		internal Mesh ActorMesh => actorMesh;
-		/// <summary>The materials of the last committed mesh, one per submesh.</summary>
-		internal Material[] ActorMaterials => actorMaterials;
 		internal int ActorMeshNotifications { get; private set; }
 
 		/// <summary>The movement of this transform since the last capture (zero on the first), for the skeleton's physics.</summary>

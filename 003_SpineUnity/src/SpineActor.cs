@@ -267,7 +267,7 @@ namespace Spine.Unity {
 				if (context.Generation != generation && context.JobState == SpineActorJobState.Running) return false;
 				// Any other non-Available state means the context is still owned by an earlier
 				// step of this generation, which is treated as fatal.
-				if (context.JobState != SpineActorJobState.Available) { Fail("Actor context still owned by an earlier step."); return false; }
+				if (context.JobState != SpineActorJobState.Ready) { Fail("Actor context still owned by an earlier step."); return false; }
 				float delta = explicitDelta ?? (component.unscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
 				if (component.DeltaTimeOverride != null) component.DeltaTimeOverride(component, ref delta);
 				// The component time scale is applied after the delta override, so the override

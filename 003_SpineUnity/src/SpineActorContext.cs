@@ -654,7 +654,7 @@ namespace Spine.Unity
                     entry.Delay <= 0 && entry.IsComplete;
                 // An empty last segment ends only by disposal or handoff.
                 bool terminal = handoff || terminalDisposed[track] || (last.Kind != SpineSegmentKind.Empty && (terminalComplete[track] || endedEntry));
-                result.OperationRevision = operationRevisions[track]; result.OperationStatus = terminal ? SpineOperationStatus.Terminal : SpineOperationStatus.Started;
+                result.OperationRevision = operationRevisions[track]; result.OperationStatus = terminal ? SpineOperationStatus.Completed : SpineOperationStatus.Playing;
                 result.Handoff = handoff; result.Terminal = last; result.Directional = plan.Directional;
                 presentation.Results[track] = result;
                 if (terminal)

@@ -30,7 +30,6 @@ namespace Spine.Unity
 	public enum SpineActorJobState
 	{
 		Ready = 0,
-		Available = Ready,
 		Queued = 1,
 		Running = 2,
 		Completed = 3,
@@ -63,9 +62,8 @@ namespace Spine.Unity
 	/// <summary>Budget-relevant facts of one animation, read from the actor's metadata.</summary>
 	public sealed class SpineAnimationMetadata
 	{
-		public string Name { get; }
 		public int EventKeyCount { get; }
-		SpineAnimationMetadata (SpineAnimationInfo info) { Name = info.Name; EventKeyCount = info.EventKeyCount; }
+		SpineAnimationMetadata (SpineAnimationInfo info) { EventKeyCount = info.EventKeyCount; }
 		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SpineAnimationInfo, SpineAnimationMetadata> cache =
 			new System.Runtime.CompilerServices.ConditionalWeakTable<SpineAnimationInfo, SpineAnimationMetadata>();
 		/// <summary>One metadata object per animation info (null stays null).</summary>

@@ -82,7 +82,7 @@ namespace Spine.Unity {
 			// Off the main thread, after the session closed or on fault, returns a default writer
 			// that IsWriterValid never accepts.
 			if (!OnMain || !sessionOpen || actor.IsFaulted || (int)channel < 0 || (int)channel >= writers.Length) return default(SpinePresentationWriter);
-			if (channel != SpinePresentationChannel.Playback && channel != SpinePresentationChannel.Face && trackMask != 0)
+			if (channel != SpinePresentationChannel.Body && channel != SpinePresentationChannel.Face && trackMask != 0)
 				throw new ArgumentException("Only animation owners can bind tracks.", "trackMask");
 			// Each track bit may belong to one channel only; rebinding the same channel may keep
 			// its own bits.
@@ -216,7 +216,7 @@ namespace Spine.Unity {
 				track.Pending = handle;
 				track.PendingPlan = plan;
 				track.Revision = handle.Revision;
-				track.PendingTransition = policy == SpineOperationPolicy.FinishCurrentThen ? SpineStateTransition.FinishCurrent : SpineStateTransition.Immediate;
+				track.PendingTransition = policy == SpineOperationPolicy.FinishCurrentThen ? SpineStateTransition.AfterCurrent : SpineStateTransition.Immediate;
 				// A cancellation still waiting for the worker carries over as an interrupt so the
 				// new play also cuts in.
 				track.Interrupt = track.CancellationPending;
@@ -350,7 +350,7 @@ namespace Spine.Unity {
 		}
 
 		internal SpinePresentationResult SetTimeScale (SpinePresentationWriter writer, float value) {
-			if (!IsWriterValid(writer) || writer.Channel != SpinePresentationChannel.Playback) return Reject(SpinePresentationResult.RejectedStale);
+			if (!IsWriterValid(writer) || writer.Channel != SpinePresentationChannel.Body) return Reject(SpinePresentationResult.RejectedStale);
 			if (!SpineActorLimits.Finite(value) || value < 0f) return Reject(SpinePresentationResult.Invalid);
 			if (timeScale == value) return SamePose();
 			timeScale = value;

@@ -5,8 +5,6 @@ namespace Spine.Unity
 	public enum SpinePresentationResult
 	{
 		Accepted = 0,
-		/// <summary>Same as Accepted: the request was taken.</summary>
-		Success = Accepted,
 		Unchanged = 1,
 		Applied = 2,
 		Invalid = 3,
@@ -22,15 +20,11 @@ namespace Spine.Unity
 	public enum SpinePresentationChannel
 	{
 		/// <summary>Owns body animation tracks.</summary>
-		Playback = 0,
-		Body = Playback,
-		Animation = Playback,
+		Body = 0,
 		/// <summary>Owns facial animation tracks.</summary>
 		Face = 1,
-		Facial = Face,
 		/// <summary>Skin, scale and direction.</summary>
 		Appearance = 2,
-		Direction = Appearance,
 		Color = 3,
 		Alpha = 4,
 	}
@@ -48,14 +42,12 @@ namespace Spine.Unity
 		PreserveCurrent = 5,
 		/// <summary>Let the current entry finish, then play the plan after it.</summary>
 		AfterCurrent = 6,
-		FinishCurrent = AfterCurrent,
 	}
 
 	/// <summary>How a one-shot operation treats one already running on the track. Valid values are 0..2.</summary>
 	public enum SpineOperationPolicy
 	{
 		Replace = 0,
-		Default = Replace,
 		RejectWhileRunning = 1,
 		FinishCurrentThen = 2,
 	}
@@ -65,9 +57,7 @@ namespace Spine.Unity
 	{
 		Accepted = 0,
 		Playing = 1,
-		Started = Playing,
 		Completed = 2,
-		Terminal = Completed,
 		Cancelled = 3,
 		Rejected = 4,
 		Faulted = 5,

@@ -173,18 +173,6 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true)
             => Instantiate(key, prefab => Object.Instantiate(prefab, parent, instantiateInWorldSpace));
 
-        public static void Release<TObject>(TObject obj)
-        {
-            if (obj == null) return;
-            if (obj is GameObject go && s_instances.ContainsKey(go)) { ReleaseInstance(go); return; }
-            if (s_byResult.TryGetValue(obj, out var list) && list.Count > 0)
-            {
-                list[list.Count - 1].Release();
-                return;
-            }
-            Debug.LogError("Addressables.Release was called on an object that Addressables was not previously aware of.  Thus nothing is being released");
-        }
-
         public static void Release(AsyncOperationHandle handle)
         {
             if (!handle.IsValid())
@@ -217,8 +205,6 @@ namespace UnityEngine.AddressableAssets
     {
         public object Key { get; }
         public Type Type { get; }
-
-        public InvalidKeyException(object key) : this(key, typeof(object)) { }
         public InvalidKeyException(object key, Type type) : base($"No Location found for Key={key}, Type={type}") { Key = key; Type = type; }
     }
 }

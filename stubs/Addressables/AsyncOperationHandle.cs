@@ -100,8 +100,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal readonly int Version;
         // Completed subscribers, so that a removal finds the wrapper made for the same delegate.
         private static readonly Dictionary<(AddressablesOperation, Action<AsyncOperationHandle>), Action<AddressablesOperation>> s_wrappers = new();
-
-        internal AsyncOperationHandle(AddressablesOperation op) { Op = op; Version = op?.Version ?? 0; }
         internal AsyncOperationHandle(AddressablesOperation op, int version) { Op = op; Version = version; }
 
         public bool IsValid() => Op != null && Op.Version == Version && Op.ReferenceCount > 0;
@@ -119,7 +117,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Checked.Status;
         public object Result => Checked.Result;
         public Exception OperationException => Checked.Exception;
-        public Task<object> Task => Checked.Task;
 
         public event Action<AsyncOperationHandle> Completed
         {
@@ -153,10 +150,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         internal readonly AddressablesOperation Op;
         internal readonly int Version;
-        private static readonly Dictionary<(AddressablesOperation, Action<AsyncOperationHandle<TObject>>), Action<AddressablesOperation>> s_wrappers = new();
 
         internal AsyncOperationHandle(AddressablesOperation op) { Op = op; Version = op?.Version ?? 0; }
-        internal AsyncOperationHandle(AddressablesOperation op, int version) { Op = op; Version = version; }
 
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.Op, handle.Version);
 
@@ -189,30 +184,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         {
             var result = await task.ConfigureAwait(false);
             return result is TObject t ? t : default;
-        }
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add
-            {
-                var op = Checked;
-                var handler = value;
-                var version = Version;
-                Action<AddressablesOperation> wrapper = o => { s_wrappers.Remove((op, handler)); handler(new AsyncOperationHandle<TObject>(o, version)); };
-                s_wrappers[(op, value)] = wrapper;
-                op.AddCallback(wrapper);
-            }
-            remove
-            {
-                if (Op != null && s_wrappers.Remove((Op, value), out var wrapper)) Op.RemoveCallback(wrapper);
-            }
-        }
-
-        public TObject WaitForCompletion()
-        {
-            if (!IsValid()) return default;
-            Op.RunNow();
-            return Result;
         }
 
         public override int GetHashCode() => Op == null ? 0 : Op.GetHashCode() * 17 + Version;

@@ -7,7 +7,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
     {
         string InternalId { get; }
         string PrimaryKey { get; }
-        Type ResourceType { get; }
     }
 
     internal sealed class ResourceLocation : IResourceLocation

@@ -45,27 +45,13 @@ namespace DG.Tweening
     {
         public static void Kill(this Tween t, bool complete = false) => t?.KillCore(complete);
 
-        public static void Complete(this Tween t)
-        {
-            if (t == null || !t.active || t.loops < 0) return;
-            t.Goto(t.FullDuration);
-        }
-
         public static T Play<T>(this T t) where T : Tween
         {
             if (t != null && t.active) t.playing = true;
             return t;
         }
 
-        public static T Pause<T>(this T t) where T : Tween
-        {
-            if (t != null && t.active) t.playing = false;
-            return t;
-        }
-
         public static bool IsActive(this Tween t) => t != null && t.active;
-        public static bool IsPlaying(this Tween t) => t != null && t.active && t.playing && !t.complete;
-        public static bool IsComplete(this Tween t) => t != null && t.complete;
         public static float Duration(this Tween t, bool includeLoops = true)
             => t == null ? 0f : includeLoops ? (t.loops < 0 ? float.PositiveInfinity : t.duration * t.loops) : t.duration;
     }

@@ -39,9 +39,6 @@ namespace DG.Tweening
         public static Tweener DOScale(this Transform target, Vector3 endValue, float duration)
             => new ValueTweener<Vector3>(() => target.localScale, v => target.localScale = v, endValue, duration, Lerp.V3, target);
 
-        public static Tweener DOScale(this Transform target, float endValue, float duration)
-            => DOScale(target, new Vector3(endValue, endValue, endValue), duration);
-
         public static Tweener DOScaleX(this Transform target, float endValue, float duration)
             => new ValueTweener<float>(() => target.localScale.x, v => { var s = target.localScale; s.x = v; target.localScale = s; }, endValue, duration, Lerp.F, target);
 

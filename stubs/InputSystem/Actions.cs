@@ -126,7 +126,6 @@ namespace UnityEngine.InputSystem
         public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(_value, this);
         public bool IsPressed() => enabled && _pressed;
         public bool WasPressedThisFrame() => enabled && _pressedUpdate == InputState.UpdateCount && _pressedUpdate > 0;
-        public bool WasReleasedThisFrame() => _releasedUpdate == InputState.UpdateCount && _releasedUpdate > 0;
 
         public override string ToString() => actionMap != null ? $"{actionMap.name}/{name}" : name;
 
@@ -377,11 +376,6 @@ namespace UnityEngine.InputSystem
         internal InputAction FindAction(string nameOrId)
             => _actions.FirstOrDefault(a => string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase));
 
-        public void Enable()
-        {
-            foreach (var a in _actions) a.Enable();
-        }
-
         public void Disable()
         {
             foreach (var a in _actions) a.Disable();
@@ -435,14 +429,6 @@ namespace UnityEngine.InputSystem
         [SerializeField] private List<InputActionMap> m_ActionMaps = new();
 
         internal IReadOnlyList<InputActionMap> actionMaps => m_ActionMaps;
-
-        // Public for tests: the stand-in has no asset files, so an asset is built in code.
-        public InputActionMap AddActionMap(string name)
-        {
-            var map = new InputActionMap(name) { asset = this };
-            m_ActionMaps.Add(map);
-            return map;
-        }
 
         public void Disable()
         {

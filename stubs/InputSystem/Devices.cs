@@ -82,8 +82,6 @@ namespace UnityEngine.InputSystem
             return key;
         }
 
-        public KeyControl this[string keyName] => _keys.TryGetValue(keyName, out var k) ? k : null;
-
         public KeyControl spaceKey => _keys["space"];
         public KeyControl escapeKey => _keys["escape"];
         public KeyControl cKey => _keys["c"];

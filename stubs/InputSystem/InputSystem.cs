@@ -108,10 +108,7 @@ namespace UnityEngine.InputSystem.LowLevel
         None = 0,
         Dynamic = 1 << 0,
         Fixed = 1 << 1,
-        BeforeRender = 1 << 2,
-        Editor = 1 << 3,
         Manual = 1 << 4,
-        Default = Dynamic | Fixed | Editor,
     }
 
     // The input update: queued control changes are applied at the start of the next frame (EarlyUpdate),
@@ -172,8 +169,6 @@ namespace UnityEngine.InputSystem.Layouts
     {
         public InputControlAttribute() { }
         public string layout { get; set; }
-        public string name { get; set; }
-        public string displayName { get; set; }
     }
 }
 

@@ -15,14 +15,6 @@ namespace UnityEngine.Localization
 
         public LocalizedString() { }
 
-        public LocalizedString(string tableReference, TableEntryReference entryReference)
-        {
-            m_TableReference = tableReference;
-            TableEntryReference = entryReference;
-        }
-
-        public string TableReference { get => m_TableReference; set => m_TableReference = value; }
-
         public TableEntryReference TableEntryReference
         {
             get => !string.IsNullOrEmpty(m_TableEntryKey) ? (TableEntryReference)m_TableEntryKey : (TableEntryReference)m_TableEntryKeyId;

@@ -8,7 +8,6 @@ namespace ObservableCollections
 
     public interface IObservableCollection<T> : IReadOnlyCollection<T>
     {
-        object SyncRoot { get; }
         event NotifyCollectionChangedEventHandler<T> CollectionChanged;
     }
 
@@ -28,7 +27,6 @@ namespace ObservableCollections
         public static NotifyCollectionChangedEventArgs<T> Add(T item, int index) => new(NotifyCollectionChangedAction.Add, item, default, index, -1);
         public static NotifyCollectionChangedEventArgs<T> Remove(T item, int index) => new(NotifyCollectionChangedAction.Remove, default, item, -1, index);
         public static NotifyCollectionChangedEventArgs<T> Replace(T newItem, T oldItem, int index) => new(NotifyCollectionChangedAction.Replace, newItem, oldItem, index, index);
-        public static NotifyCollectionChangedEventArgs<T> Move(T item, int newIndex, int oldIndex) => new(NotifyCollectionChangedAction.Move, item, item, newIndex, oldIndex);
         public static NotifyCollectionChangedEventArgs<T> Reset() => new(NotifyCollectionChangedAction.Reset, default, default, -1, -1);
     }
 

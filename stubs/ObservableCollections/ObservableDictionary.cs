@@ -10,8 +10,6 @@ namespace ObservableCollections
         readonly Dictionary<TKey, TValue> dictionary;
 
         public ObservableDictionary() { dictionary = new Dictionary<TKey, TValue>(); }
-        public ObservableDictionary(IEqualityComparer<TKey> comparer) { dictionary = new Dictionary<TKey, TValue>(comparer); }
-        public ObservableDictionary(IEnumerable<KeyValuePair<TKey, TValue>> collection) { dictionary = new Dictionary<TKey, TValue>(collection); }
 
         public object SyncRoot { get; } = new object();
         public event NotifyCollectionChangedEventHandler<KeyValuePair<TKey, TValue>> CollectionChanged;
@@ -55,16 +53,6 @@ namespace ObservableCollections
             }
         }
 
-        public bool TryAdd(TKey key, TValue value)
-        {
-            lock (SyncRoot)
-            {
-                if (dictionary.ContainsKey(key)) return false;
-                Add(key, value);
-                return true;
-            }
-        }
-
         public void Add(KeyValuePair<TKey, TValue> item) => Add(item.Key, item.Value);
 
         public bool Remove(TKey key)
@@ -73,16 +61,6 @@ namespace ObservableCollections
             {
                 if (!dictionary.Remove(key, out var old)) return false;
                 Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new(key, old), -1));
-                return true;
-            }
-        }
-
-        public bool Remove(TKey key, out TValue value)
-        {
-            lock (SyncRoot)
-            {
-                if (!dictionary.Remove(key, out value)) return false;
-                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new(key, value), -1));
                 return true;
             }
         }

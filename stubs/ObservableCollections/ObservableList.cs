@@ -10,7 +10,6 @@ namespace ObservableCollections
         readonly List<T> list;
 
         public ObservableList() { list = new List<T>(); }
-        public ObservableList(int capacity) { list = new List<T>(capacity); }
         public ObservableList(IEnumerable<T> collection) { list = new List<T>(collection); }
 
         public object SyncRoot { get; } = new object();
@@ -76,17 +75,6 @@ namespace ObservableCollections
                 T item = list[index];
                 list.RemoveAt(index);
                 Raise(NotifyCollectionChangedEventArgs<T>.Remove(item, index));
-            }
-        }
-
-        public void Move(int oldIndex, int newIndex)
-        {
-            lock (SyncRoot)
-            {
-                T item = list[oldIndex];
-                list.RemoveAt(oldIndex);
-                list.Insert(newIndex, item);
-                Raise(NotifyCollectionChangedEventArgs<T>.Move(item, newIndex, oldIndex));
             }
         }
 

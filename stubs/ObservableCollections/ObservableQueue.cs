@@ -43,17 +43,6 @@ namespace ObservableCollections
             }
         }
 
-        public T Peek() { lock (SyncRoot) return queue.Peek(); }
-
-        public void Clear()
-        {
-            lock (SyncRoot)
-            {
-                queue.Clear();
-                CollectionChanged?.Invoke(NotifyCollectionChangedEventArgs<T>.Reset());
-            }
-        }
-
         public IEnumerator<T> GetEnumerator()
         {
             T[] snapshot;

@@ -10,9 +10,6 @@ namespace R3.Triggers
         public static Observable<Unit> OnDestroyAsObservable(this Component component)
             => component ? FromToken(DestroyToken(component)) : Observable.Return(Unit.Default);
 
-        public static Observable<Unit> OnDestroyAsObservable(this GameObject gameObject)
-            => gameObject ? FromToken(DestroyToken(gameObject)) : Observable.Return(Unit.Default);
-
         static Observable<Unit> FromToken(CancellationToken token)
             => Observable.Create<Unit>(observer =>
             {

@@ -20,7 +20,6 @@ namespace Spine
 	{
 		public float[] Frames { get; protected set; } = new float[0];
 		public virtual int FrameCount => Frames.Length;
-		public float Duration => Frames.Length == 0 ? 0 : Frames[Frames.Length - 1];
 	}
 
 	public partial class EventTimeline : Timeline

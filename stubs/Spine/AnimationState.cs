@@ -45,7 +45,6 @@ namespace Spine
 		public TrackEntry MixingTo { get; internal set; }
 		/// <summary>True once the track time has reached the animation's duration (one full cycle for loops).</summary>
 		public bool IsComplete => TrackTime >= Animation.Duration;
-		public float AnimationTime => Animation.Duration <= 0 ? 0 : Loop ? TrackTime % Animation.Duration : Math.Min(TrackTime, Animation.Duration);
 
 		internal void Raise (AnimationState.EventType type, Event e) {
 			switch (type) {

@@ -12,13 +12,11 @@ namespace Spine
 		public ExposedList () : this(4) { }
 		public ExposedList (int capacity) { Items = new T[Math.Max(capacity, 0)]; }
 		public int Capacity => Items.Length;
-		public T this[int index] { get { if ((uint)index >= (uint)Count) throw new ArgumentOutOfRangeException(nameof(index)); return Items[index]; } set { if ((uint)index >= (uint)Count) throw new ArgumentOutOfRangeException(nameof(index)); Items[index] = value; } }
 		public void EnsureCapacity (int capacity) { if (Items.Length < capacity) Array.Resize(ref Items, Math.Max(capacity, Items.Length * 2)); }
 		public void Add (T item) { EnsureCapacity(Count + 1); Items[Count++] = item; }
 		public void Resize (int count) { EnsureCapacity(count); if (count < Count) Array.Clear(Items, count, Count - count); Count = count; }
 		public void Clear () { Array.Clear(Items, 0, Count); Count = 0; }
 		public int IndexOf (T item) { return Array.IndexOf(Items, item, 0, Count); }
-		public bool Remove (T item) { int i = IndexOf(item); if (i < 0) return false; Count--; Array.Copy(Items, i + 1, Items, i, Count - i); Items[Count] = default; return true; }
 		public IEnumerator<T> GetEnumerator () { for (int i = 0; i < Count; i++) yield return Items[i]; }
 		IEnumerator IEnumerable.GetEnumerator () { return GetEnumerator(); }
 	}
@@ -64,7 +62,6 @@ namespace Spine
 	public partial class SkeletonData
 	{
 		public string Name;
-		public float X, Y, Width, Height;
 		public ExposedList<BoneData> Bones { get; } = new ExposedList<BoneData>();
 		public ExposedList<SlotData> Slots { get; } = new ExposedList<SlotData>();
 		public ExposedList<Skin> Skins { get; } = new ExposedList<Skin>();
@@ -128,7 +125,6 @@ namespace Spine
 
 	public partial class VertexAttachment : Attachment
 	{
-		public int[] Bones;
 		public float[] Vertices = new float[0];
 		public int WorldVerticesLength { get; set; }
 		public VertexAttachment (string name) : base(name) { }
@@ -146,13 +142,11 @@ namespace Spine
 	public partial class TextureRegion
 	{
 		public float u, v, u2, v2;
-		public int width, height, degrees;
 	}
 
 	public partial class AtlasPage
 	{
 		public string name;
-		public int width, height;
 		public object rendererObject;
 		public AtlasPage Clone () { return (AtlasPage)MemberwiseClone(); }
 	}
@@ -161,7 +155,6 @@ namespace Spine
 	{
 		public AtlasPage page;
 		public string name;
-		public int x, y, index = -1;
 		public string[] names;
 		public int[][] values;
 		public AtlasRegion Clone () { return (AtlasRegion)MemberwiseClone(); }

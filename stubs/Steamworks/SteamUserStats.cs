@@ -9,7 +9,6 @@ namespace Steamworks
     {
         k_EResultNone = 0,
         k_EResultOK = 1,
-        k_EResultFail = 2,
         k_EResultInvalidParam = 8,
     }
 

@@ -6,7 +6,6 @@ namespace Steamworks
     [Serializable]
     public struct AppId_t : IEquatable<AppId_t>, IComparable<AppId_t>
     {
-        public static readonly AppId_t Invalid = new AppId_t(0u);
         public uint m_AppId;
 
         public AppId_t(uint value)

@@ -33,7 +33,6 @@ namespace TMPro
         }
 
         public void SetText(string sourceText) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
 
         public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; TextChanged(); } }
         public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; TextChanged(); } }

@@ -7,7 +7,6 @@ namespace Cysharp.Threading.Tasks
 {
     public static class AddressablesAsyncExtensions
     {
-        public static UniTask.Awaiter GetAwaiter(this AsyncOperationHandle handle) => ToUniTask(handle).GetAwaiter();
 
         public static UniTask<T>.Awaiter GetAwaiter<T>(this AsyncOperationHandle<T> handle) => ToUniTask(handle).GetAwaiter();
 

@@ -23,6 +23,5 @@ namespace Cysharp.Threading.Tasks
 
         public bool TrySetResult(T result) => promise.TrySucceed(result);
         public bool TrySetException(Exception exception) => promise.TryFault(exception ?? throw new ArgumentNullException(nameof(exception)));
-        public bool TrySetCanceled(CancellationToken cancellationToken = default) => promise.TryCancel(cancellationToken);
     }
 }

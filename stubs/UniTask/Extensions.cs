@@ -69,9 +69,6 @@ namespace Cysharp.Threading.Tasks
     {
         public static CancellationTokenRegistration RegisterWithoutCaptureExecutionContext(this CancellationToken cancellationToken, Action<object> callback, object state)
             => cancellationToken.UnsafeRegister(callback, state);
-
-        public static CancellationTokenRegistration RegisterWithoutCaptureExecutionContext(this CancellationToken cancellationToken, Action callback)
-            => cancellationToken.UnsafeRegister(s => ((Action)s)(), callback);
     }
 
     public static class Progress

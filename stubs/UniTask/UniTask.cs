@@ -66,20 +66,6 @@ namespace Cysharp.Threading.Tasks
 
         public static implicit operator UniTask(UniTask<T> self) => self.promise == null ? UniTask.CompletedTask : new UniTask(self.promise);
 
-        public UniTask<(bool IsCanceled, T Result)> SuppressCancellationThrow()
-        {
-            var p = promise;
-            if (p == null) return new UniTask<(bool, T)>((false, result));
-            var r = new UniTaskPromise<(bool, T)>();
-            p.OnCompleted(() =>
-            {
-                if (p.Status == UniTaskStatus.Succeeded) r.TrySucceed((false, p.GetResult()));
-                else if (p.Status == UniTaskStatus.Canceled) r.TrySucceed((true, default));
-                else r.TryFault(p.Error);
-            });
-            return new UniTask<(bool, T)>(r);
-        }
-
         public override string ToString() => promise == null ? $"UniTask({result})" : $"UniTask({Status})";
 
         public readonly struct Awaiter : ICriticalNotifyCompletion

@@ -9,7 +9,7 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
+        public enum ScrollbarVisibility { Permanent = 0, AutoHideAndExpandViewport = 2 }
 
         [System.Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }

@@ -9,7 +9,7 @@ namespace Utage
 {
     public enum AdvColumnName
     {
-        Command, Arg1, Arg2, Arg3, Arg4, Arg5, Arg6, ArgEX, Text, PageCtrl, Voice, WindowType, DisplayName,
+        Command, DisplayName,
     }
 
     public interface IAdvCommandTexts

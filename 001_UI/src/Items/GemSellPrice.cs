@@ -6,6 +6,6 @@ namespace Items
     /// </summary>
     public static class GemSellPrice
     {
-        public const int MIN_SELL_RATE = 1;
+        public const int MIN_SELL_RATE = Buff.Buffs.BuffOnDeliveryPatronResources.MinimumCashPrice;
     }
 }

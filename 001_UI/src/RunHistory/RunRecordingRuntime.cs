@@ -757,7 +757,7 @@ namespace RunHistory
                 .ToArray();
             RunStartTaxSlot[] taxSlots = CaptureTaxSlots(gameMode, difficulty);
             IReadOnlyList<string> perkIDs = Unlocks.Perks.PerkEffectService.GetActivePerkIDsForCurrentRun();
-            // Capped only in full-release builds for non-tutorial games at Difficulty_11 or
+            // Capped only in Common builds for non-tutorial games at Hell1 or
             // higher.
             bool isLeaderboardCapped = BaseSystem.BuildDefinition.CurrentBuild ==
                                        BaseSystem.BuildDefinition.BuildType.Common &&

@@ -1,7 +1,6 @@
 // The rest of the game's ErrorTelemetryRuntimeHost: turns one captured log into the V2 error event the outbox stores.
 using System;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Telemetry
@@ -60,9 +59,7 @@ namespace Telemetry
 
         private static string Fingerprint(string logType, string message, string stackTrace)
         {
-            using var sha = SHA256.Create();
-            byte[] hash = sha.ComputeHash(Utf8.GetBytes(logType + "\n" + message + "\n" + stackTrace));
-            return Convert.ToHexString(hash).ToLowerInvariant();
+            return RunHistory.RunHistoryJsonCodec.CalculateSha256(Utf8.GetBytes(logType + "\n" + message + "\n" + stackTrace));
         }
 
         private static string Storable(string text, int maximumBytes)

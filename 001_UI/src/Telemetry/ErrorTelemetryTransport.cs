@@ -1,11 +1,8 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Networking;
 
@@ -20,7 +17,6 @@ namespace Telemetry
     {
         private const int RequestTimeoutSeconds = 30;
         private const int MaximumResponseBytes = 16 * 1024;
-        private static readonly UTF8Encoding STRICT_UTF8 = new UTF8Encoding(false, true);
 
         /// <summary>
         /// Null when the base URL failed validation; every upload then reports a configuration
@@ -103,7 +99,7 @@ namespace Telemetry
                     request.responseCode,
                     responseBody,
                     batch.batchId,
-                    TryParseRetryAfter(request.GetResponseHeader("Retry-After")));
+                    RunTelemetryTransport.TryParseRetryAfter(request.GetResponseHeader("Retry-After")));
             }
             finally
             {
@@ -121,7 +117,7 @@ namespace Telemetry
             if (responseBody.Length > MaximumResponseBytes)
                 return new ErrorTelemetryUploadResult(ErrorTelemetryUploadStatus.InvalidResponse);
             JObject response;
-            bool parsed = TryParseObject(responseBody, out response);
+            bool parsed = RunTelemetryTransport.TryParseObject(responseBody, out response);
             if (statusCode == 200 || statusCode == 201)
             {
                 if (parsed &&
@@ -136,9 +132,8 @@ namespace Telemetry
 
             // The body's error code is used only when it is a short safe code; otherwise the
             // status stands in, for example "http_503".
-            string error = parsed && response["error"]?.Type == JTokenType.String &&
-                IsSafeErrorCode(response.Value<string>("error"))
-                ? response.Value<string>("error")
+            string error = RunTelemetryTransport.TryReadSafeError(responseBody, out string safeError)
+                ? safeError
                 : "http_" + statusCode.ToString(CultureInfo.InvariantCulture);
             switch (statusCode)
             {
@@ -176,54 +171,6 @@ namespace Telemetry
                 return false;
             basePath = uri.GetLeftPart(UriPartial.Path).TrimEnd('/');
             return true;
-        }
-
-        /// <summary>
-        /// Plain positive seconds only, capped at one hour; the HTTP-date form gives null.
-        /// </summary>
-        private static TimeSpan? TryParseRetryAfter(string value)
-        {
-            if (!long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out long seconds) || seconds < 1)
-                return null;
-            return TimeSpan.FromSeconds(Math.Min(seconds, 3600));
-        }
-
-        private static bool IsSafeErrorCode(string value)
-        {
-            if (string.IsNullOrWhiteSpace(value) || value.Length > 64)
-                return false;
-            foreach (char character in value)
-                if (!(character >= 'a' && character <= 'z' || character >= '0' && character <= '9' || character == '_'))
-                    return false;
-            return true;
-        }
-
-        private static bool TryParseObject(byte[] body, out JObject root)
-        {
-            root = null;
-            if (body.Length == 0)
-                return false;
-            try
-            {
-                using (var reader = new StringReader(STRICT_UTF8.GetString(body)))
-                using (var json = new JsonTextReader(reader) { DateParseHandling = DateParseHandling.None })
-                {
-                    JToken token = JToken.ReadFrom(json, new JsonLoadSettings
-                    {
-                        CommentHandling = CommentHandling.Ignore,
-                        DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Error
-                    });
-                    if (json.Read())
-                        return false;
-                    root = token as JObject;
-                    return root != null;
-                }
-            }
-            catch
-            {
-                root = null;
-                return false;
-            }
         }
     }
 }

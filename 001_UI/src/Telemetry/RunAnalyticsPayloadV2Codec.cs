@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -57,15 +56,7 @@ namespace Telemetry
         /// </summary>
         internal static string CalculateSha256(byte[] bytes)
         {
-            if (bytes == null) throw new ArgumentNullException(nameof(bytes));
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(bytes);
-                var builder = new StringBuilder(hash.Length * 2);
-                foreach (byte value in hash)
-                    builder.Append(value.ToString("x2", CultureInfo.InvariantCulture));
-                return builder.ToString();
-            }
+            return RunHistory.RunHistoryJsonCodec.CalculateSha256(bytes);
         }
 
         /// <summary>

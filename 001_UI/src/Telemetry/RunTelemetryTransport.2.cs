@@ -547,7 +547,7 @@ namespace Telemetry
             return value ? "true" : "false";
         }
 
-        private static TimeSpan? TryParseRetryAfter(string value)
+        internal static TimeSpan? TryParseRetryAfter(string value)
         {
             // NumberStyles.None accepts plain digits only: no sign, no whitespace, no separators.
             // The HTTP-date form of Retry-After, as well as 0 or negative values, therefore give
@@ -563,7 +563,7 @@ namespace Telemetry
             return TimeSpan.FromSeconds(Math.Min(seconds, 3600));
         }
 
-        private static bool TryReadSafeError(byte[] body, out string error)
+        internal static bool TryReadSafeError(byte[] body, out string error)
         {
             error = null;
             if (!TryParseObject(body, out JObject value)
@@ -606,7 +606,7 @@ namespace Telemetry
             return unseen.Count == 0;
         }
 
-        private static bool TryParseObject(byte[] body, out JObject root)
+        internal static bool TryParseObject(byte[] body, out JObject root)
         {
             root = null;
             // An empty body is never an object, so callers fall back to status-based handling.

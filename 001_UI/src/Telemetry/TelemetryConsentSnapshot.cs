@@ -10,16 +10,11 @@ namespace Telemetry
     {
         internal bool HasDecision { get; }
         internal bool IsEnabled { get; }
-        /// <summary>
-        /// Set only while enabled: when the current consent window began.
-        /// </summary>
-        internal DateTimeOffset? EnabledAtUtc { get; }
 
         internal TelemetryConsentSnapshot(bool hasDecision, bool isEnabled, DateTimeOffset? enabledAtUtc)
         {
             HasDecision = hasDecision;
             IsEnabled = isEnabled;
-            EnabledAtUtc = enabledAtUtc;
         }
     }
 }

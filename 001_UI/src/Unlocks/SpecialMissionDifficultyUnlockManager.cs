@@ -102,7 +102,7 @@ namespace Unlocks
             var clearedDifficulty = StaticStateHolders.CurrentDifficulty.Get;
             BaseSystem.BuildContentPolicy.ThrowIfDifficultyUnavailable(clearedDifficulty);
             var missionType = GameState.GameStateManager.GetMissionType();
-            // Missions outside the Iris to Aruze range are marked captured but not applicable, so
+            // Missions outside the SpreadingWasteland to LineMaster range are marked captured but not applicable, so
             // the win records nothing for them.
             if (missionType < MissionType.SpreadingWasteland || missionType > MissionType.LineMaster)
             {

@@ -17,9 +17,9 @@ namespace Spine.Unity
 		FullUpdate = 6,
 	}
 
-	public enum UpdateTiming { ManualUpdate = 0, InUpdate = 1, InFixedUpdate = 2, InLateUpdate = 3 }
+	public enum UpdateTiming { ManualUpdate = 0, InUpdate = 1, InFixedUpdate = 2 }
 
-	public enum SettingsTriState { Disable = 0, Enable = 1, UseGlobalSetting = 2 }
+	public enum SettingsTriState { Disable = 0, UseGlobalSetting = 2 }
 
 	[AttributeUsage(AttributeTargets.Field)]
 	public partial class SpineAnimation : PropertyAttribute

@@ -9,7 +9,6 @@ namespace Spine.Unity
 {
 	public partial class BlendModeMaterials
 	{
-		public bool applyAdditiveMaterial;
 		/// <summary>Assigns blend-mode materials to the data's attachments; the stand-in has none, so slots keep their regions.</summary>
 		public void ApplyMaterials (SkeletonData skeletonData) { if (skeletonData == null) throw new ArgumentNullException(nameof(skeletonData)); }
 	}

@@ -158,7 +158,7 @@ namespace Animator.Spine
             {
                 // The missing effect renders fully only once its clip has started.
                 if (_missingSpine
-                    && _missingPresentation.TryPlay(Track, Plans.Single("missing", false), out _) == SpinePresentationResult.Success)
+                    && _missingPresentation.TryPlay(Track, Plans.Single("missing", false), out _) == SpinePresentationResult.Accepted)
                 {
                     ((SkeletonAnimationBase)_missingSpine).Renderer.UpdateMode = UpdateMode.FullUpdate;
                 }

@@ -34,7 +34,6 @@ namespace Fams.ParamModification
             PreviewAddress = previewPath;
             ScaleAdjust = scaleAdjust;
             SummonItemID = verbName;
-            IsAlwaysReceive = isAlwaysReceive;
             // Only inventory cells are clamped to the allowed range; cell capacity and work speeds
             // are stored as given.
             InventoryCells = Player.ZALRALIAParamLimits.ClampInt(inventoryCells, Player.ZALRALIAParamLimits.FAM_INVENTORY_CELLS_MIN, Player.ZALRALIAParamLimits.FAM_INVENTORY_CELLS_MAX);
@@ -52,7 +51,6 @@ namespace Fams.ParamModification
         public string SummonItemID { get; init; }
         public IOPattern IOPattern { get; init; }
         public bool IsAnimateCarryingItem { get; init; }
-        public bool IsAlwaysReceive { get; init; }
         public float WorkSpeedBase { get; init; }
         /// <summary>
         /// These four have public setters so they can change after construction; the setter skips

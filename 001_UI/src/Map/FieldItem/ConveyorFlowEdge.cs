@@ -14,15 +14,9 @@ namespace Map.FieldItem
         {
             From = from;
             To = to;
-            FlowDirection = flowDirection;
-            IsLoop = isLoop;
-            IsSplitterBranch = isSplitterBranch;
         }
 
         public ConveyorFlowEndpoint From { get; }
         public ConveyorFlowEndpoint To { get; }
-        public Direction4 FlowDirection { get; }
-        public bool IsLoop { get; }
-        public bool IsSplitterBranch { get; }
     }
 }

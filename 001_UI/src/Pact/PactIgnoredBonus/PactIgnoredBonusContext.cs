@@ -9,11 +9,9 @@ namespace PactConstants
     {
         public PactIgnoredBonusContext(int slotIndex, PactBase ignoredPact)
         {
-            SlotIndex = slotIndex;
             IgnoredPact = ignoredPact;
         }
 
-        public int SlotIndex { get; }
         public PactBase IgnoredPact { get; }
     }
 }

@@ -349,7 +349,7 @@ namespace Scene.Initializer
             await UniTask.WhenAll(mapObjectPlacementFlushTasks);
             LogInitializationStep("MapObject placement flush");
 
-            // The tutorial draws the ToyTig pick type instead of Birthday orders.
+            // The tutorial draws the Tutorial pick type instead of NormalGame orders.
             var birthdayPickType = GetCurrentGameMode() == GameMode.TutorialGame
                 ? OrderPickType.Tutorial
                 : OrderPickType.NormalGame;

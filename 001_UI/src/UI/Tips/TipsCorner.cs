@@ -74,7 +74,7 @@ namespace UI.Tips
             }
             TipsPresentationRequest interrupted = _current;
             // A notice cut off by a request that is not a notice reports
-            // ReplacedByUrgentNotification; any other interruption reports Canceled.
+            // InterruptedByTips; any other interruption reports Canceled.
             CancelAll(interrupted != null && interrupted.IsNotification && !request.IsNotification
                 ? TipsDisplayResult.InterruptedByTips
                 : TipsDisplayResult.Canceled);

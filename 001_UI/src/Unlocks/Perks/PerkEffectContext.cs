@@ -348,7 +348,7 @@ namespace Unlocks.Perks
         {
             foreach (MissionType mission in _missionTypes)
             {
-                // Only values strictly between Undefined and Count are accepted; sentinel or
+                // Only values strictly between Undefined and Num are accepted; sentinel or
                 // out-of-range values are dropped.
                 if (mission > MissionType.Undefined && mission < MissionType.Num)
                 {

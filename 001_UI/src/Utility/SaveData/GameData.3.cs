@@ -95,7 +95,7 @@ namespace Utility.SaveData
                 return;
             }
 
-            // Disabling stores NotOwned instead of removing the key, so the perk still has an
+            // Disabling stores Disabled instead of removing the key, so the perk still has an
             // explicit entry.
             _perkStates[perkID] = enabled ? PerkState.Enabled : PerkState.Disabled;
         }

@@ -845,7 +845,7 @@ namespace Utility.SaveData
 
         private static bool IsValidSpecialMission(SpecialMission.MissionType missionType)
         {
-            // Both bounds are exclusive, so None and Max are never stored.
+            // Both bounds are exclusive, so Undefined and Num are never stored.
             return missionType > SpecialMission.MissionType.Undefined && missionType < SpecialMission.MissionType.Num;
         }
 

@@ -38,7 +38,7 @@ namespace Animator.Spine.Momoko
             }
 
             _face = actor.Presentation.Bind(
-                SpinePresentationChannel.Facial,
+                SpinePresentationChannel.Face,
                 faceTrackMask);
         }
 

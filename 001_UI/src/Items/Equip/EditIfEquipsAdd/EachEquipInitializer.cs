@@ -60,7 +60,7 @@ namespace Items.Equip.EditIfEquipsAdd
             foreach (var kvp in FamRegistry.FamTypeToCatalystMap)
             {
                 FamType famType = kvp.Key;
-                // Error is not a summonable type and gets no equip.
+                // None is not a summonable type and gets no equip.
                 if (famType == FamType.None)
                 {
                     continue;

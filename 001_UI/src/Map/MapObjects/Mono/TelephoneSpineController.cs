@@ -42,7 +42,7 @@ namespace Map.MapObjects.Mono
             }
 
             _animationState = _skeletonAnimation.Actor;
-            _presentation = _animationState.Presentation.Bind(SpinePresentationChannel.Animation, 1);
+            _presentation = _animationState.Presentation.Bind(SpinePresentationChannel.Body, 1);
             _color = _animationState.Presentation.Bind(SpinePresentationChannel.Color, 0);
             _isSequenceRunning = false;
             _operation = null;
@@ -104,7 +104,7 @@ namespace Map.MapObjects.Mono
             // The track is snapped to the end of fall first, so the sequence always starts from
             // the resting pose.
             _presentation.SetState(Track, _fallEnd, SpineStateTransition.Immediate, false, false);
-            _presentation.TryPlay(Track, _execution, out _operation, SpineOperationPolicy.Default, 0L);
+            _presentation.TryPlay(Track, _execution, out _operation, SpineOperationPolicy.Replace, 0L);
             _isSequenceRunning = true;
             return _executionDuration;
         }
@@ -143,7 +143,7 @@ namespace Map.MapObjects.Mono
                     _presentation.Cancel(_operation, false);
                 }
 
-                _presentation.TryPlay(Track, _fall, out _operation, SpineOperationPolicy.Default, 0L);
+                _presentation.TryPlay(Track, _fall, out _operation, SpineOperationPolicy.Replace, 0L);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace Map.MapObjects.PureClass.FamObjects
         public FamDirectionPresentation(SkeletonAnimation animation)
         {
             _writer = animation
-                ? animation.Actor.Presentation.Bind(SpinePresentationChannel.Direction, 0)
+                ? animation.Actor.Presentation.Bind(SpinePresentationChannel.Appearance, 0)
                 : default;
             // A model counts as directional only if it has an "l/act_idle" animation; otherwise it
             // is mirrored by scale.

@@ -1,0 +1,643 @@
+// Tests: group E jobs (records, telemetry, platform services, presentation runtime): run history, run analytics queue,
+// error telemetry, installation identity, local error log, Steam stats, audio.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BaseSystem;
+using Cysharp.Threading.Tasks;
+using RunHistory;
+using Steamworks;
+using Telemetry;
+using UnityEngine;
+using Utility.SaveData;
+using Xunit;
+
+namespace Game.Tests
+{
+	public class RecordsJobTests : IDisposable
+	{
+		// A Steam session a test opened is closed (as on quit) and the engine reset, so later tests start from a plain launch.
+		public void Dispose()
+		{
+			if (SteamLaunchGuard.IsSteamInitialized) Application.Quit();
+			EngineLoop.Reset();
+		}
+
+		// The engine's part of a launch with the app owned: the subsystem-registration hooks (as the start runs them), then the game's Steam guard.
+		static void LaunchOwned(Action beforeLaunch = null)
+		{
+			// A guard an earlier test left open is closed the way the game closes it: on quit.
+			if (SteamLaunchGuard.IsSteamInitialized) Application.Quit();
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			foreach (var hook in typeof(SteamLaunchGuard).Assembly.GetTypes()
+				         .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				         .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == RuntimeInitializeLoadType.SubsystemRegistration))
+				hook.Invoke(null, null);
+			// The player declined telemetry: everything is kept locally and nothing is sent.
+			Assert.True(new TelemetryConsentStore(ApplicationStorageContext.PersistentDataRoot,
+				BuildDefinition.GetTelemetryDirectoryPath() + "/TelemetryConsent.json",
+				BuildDefinition.CurrentBuild.ToString()).TrySetEnabled(false, out _));
+			beforeLaunch?.Invoke();
+			SteamStandIn.SetOwnedForTests(true);
+			Assert.True(SteamLaunchGuard.TryInitializeForLaunch());
+		}
+
+		static string TelemetryDirectory =>
+			Path.Combine(ApplicationStorageContext.PersistentDataRoot, BuildDefinition.GetTelemetryDirectoryPath());
+
+		// The storage root resolves once a process; a test run alone gets a fresh temp folder for it.
+		static string UsePersistentFolder()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "records-tests-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH", dir);
+			return dir;
+		}
+
+		static T Run<T>(UniTask<T> task)
+		{
+			for (int i = 0; i < 600 && task.Status == UniTaskStatus.Pending; i++) { EngineLoop.Step(); Thread.Sleep(1); }
+			return task.GetAwaiter().GetResult();
+		}
+
+		sealed class FixedClock : IRunHistoryClock
+		{
+			public DateTimeOffset UtcNow { get; set; } = new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
+		}
+
+		sealed class SequentialIds : IRunIdGenerator
+		{
+			public Guid NewRunId() => Guid.NewGuid();
+		}
+
+		// The run history service as RunRecordingRuntime builds it (canonical Local/RunHistory layout, the progress
+		// generation and attempt numbers from the save data), over a folder of the test's own.
+		static RunRecordingService CreateRecordingService(string localDirectory, IRunHistoryClock clock)
+		{
+			ZalraliaSaveDataAccessor.Initialize();
+			RunHistoryGenerationSaveDataV2 generation = ZalraliaSaveDataAccessor.GetRunHistoryGenerationSnapshot();
+			var store = new RunHistoryFileStore(Path.Combine(localDirectory, "RunHistory"),
+				Path.Combine(localDirectory, "RunHistoryReset.intent.json"));
+			return new RunRecordingService(store, clock, new SequentialIds(),
+				new RunHistoryGenerationV1 { number = generation.number, id = generation.id },
+				BuildDefinition.CurrentBuild.ToString(), new RunProgressSaveDataAdapter());
+		}
+
+		static RunStartContext NormalRunContext() => new RunStartContext(
+			BuildDefinition.GetCurrentVersion(), BuildDefinition.CurrentBuild.ToString(),
+			"NormalGame", "Hell1", null, null, new[] { "Mammon" }, null, true);
+
+		// Job 38: a run is begun, ended and settled into one completed record; the progress statistics count it,
+		// so the next run of that mode and difficulty starts with the next attempt number.
+		[Fact]
+		public void RunHistoryRecordsAFinishedRunAndCountsItForTheNextAttempt()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			string local = Path.Combine(Path.GetTempPath(), "run-history-" + Guid.NewGuid().ToString("N"), "Local");
+			var clock = new FixedClock();
+			RunRecordingService service = CreateRecordingService(local, clock);
+
+			RunStartReceipt first = Run(service.BeginRunAsync(NormalRunContext(), CancellationToken.None));
+			Assert.True(service.HasActiveRun);
+			Assert.True(File.Exists(Path.Combine(local, "RunHistory", "CurrentRun.json")));
+			RunRecordV1 current = RunHistoryJsonCodec.ReadRun(Path.Combine(local, "RunHistory", "CurrentRun.json")).Value;
+			long firstAttempt = current.attemptNumberAtStart.Value;
+
+			clock.UtcNow = clock.UtcNow.AddMinutes(42);
+			var end = new GameEndContext(GameEndReason.Cleared, 2520.0, null, clock.UtcNow);
+			service.AnchorRunEnd(end);
+			RunFinalizeReceipt receipt = Run(service.FinalizeRunAsync(end, CancellationToken.None));
+
+			Assert.False(service.HasActiveRun);
+			Assert.Equal(first.RunId, receipt.RunId);
+			Assert.Equal("Counted", receipt.ProgressDisposition);
+			Assert.False(File.Exists(Path.Combine(local, "RunHistory", "CurrentRun.json")));
+			string completedPath = Path.Combine(local, "RunHistory", "Completed", receipt.CompletedFileName);
+			Assert.StartsWith(first.LocalSequenceNumber.ToString("D10") + "_" + first.RunId, receipt.CompletedFileName);
+			RunHistoryFileReadResult<RunRecordV1> completed = RunHistoryJsonCodec.ReadCompletedRun(completedPath);
+			Assert.Equal(RunHistoryFileReadStatus.ValidSupported, completed.Status);
+			Assert.Equal(receipt.CompletedSha256, completed.FileSha256);
+			Assert.Equal("Finalized", completed.Value.status);
+			Assert.Equal("Victory", completed.Value.result);
+			Assert.Equal(2520.0, completed.Value.elapsedGameplaySeconds);
+
+			RunStartReceipt second = Run(service.BeginRunAsync(NormalRunContext(), CancellationToken.None));
+			Assert.Equal(first.LocalSequenceNumber + 1, second.LocalSequenceNumber);
+			current = RunHistoryJsonCodec.ReadRun(Path.Combine(local, "RunHistory", "CurrentRun.json")).Value;
+			Assert.Equal(firstAttempt + 1, current.attemptNumberAtStart);
+		}
+
+		// Job 39: a run finalized through the game's recording runtime is projected to the analytics payload and
+		// queued in the telemetry outbox (one pending file for that run).
+		[Fact]
+		public void FinalizedRunIsQueuedForRunAnalyticsUpload()
+		{
+			LaunchOwned();
+			ZalraliaSaveDataAccessor.Initialize();
+			GameState.StaticStateHolders.CurrentGameMode.Set(GameState.GameMode.NormalGame);
+			GameState.StaticStateHolders.CurrentDifficulty.Set(GameState.Difficulty.Hell1);
+
+			RunRecordingSession session = Run(RunRecordingRuntime.PrepareCurrentGameSessionAsync(CancellationToken.None));
+			RunStartReceipt? start = Run(RunRecordingRuntime.BeginPreparedGameAsync(session, CancellationToken.None));
+			Assert.True(start.HasValue);
+			Assert.True(RunRecordingRuntime.HasActiveRun);
+			RunRecordingRuntime.FinalizeRequest end = RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.DefeatTimeUp, 900.0);
+			Assert.True(end.IsFirstRequest);
+			RunFinalizeReceipt? receipt = Run(end.Completion);
+
+			Assert.Equal(start.Value.RunId, receipt?.RunId);
+			string[] pending = Directory.GetFiles(Path.Combine(TelemetryDirectory, "RunOutbox", "Pending"), "*.run.analytics.outbox.json");
+			Assert.Single(pending, path => File.ReadAllText(path).Contains(start.Value.RunId));
+			// A second end request shares the first one's completion and queues nothing more.
+			RunRecordingRuntime.FinalizeRequest again = RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.Cleared, 1.0);
+			Assert.False(again.IsFirstRequest);
+			Assert.Equal(GameEndReason.DefeatTimeUp, again.AcceptedReason);
+			Assert.Equal(pending.Length, Directory.GetFiles(Path.Combine(TelemetryDirectory, "RunOutbox", "Pending")).Length);
+		}
+
+		// Job 40: an engine error logged after launch is captured with its diagnostics and stored in the error outbox.
+		[Fact]
+		public void LoggedErrorIsCapturedIntoTheErrorOutbox()
+		{
+			LaunchOwned();
+			string marker = "records-error-" + Guid.NewGuid().ToString("N");
+
+			Debug.LogError(marker);
+			for (int i = 0; i < 10; i++) EngineLoop.Step();
+
+			string[] stored = Directory.GetFiles(Path.Combine(TelemetryDirectory, "ErrorOutboxV2", "Pending"), "*.error.json")
+				.Where(path => File.ReadAllText(path).Contains(marker)).ToArray();
+			string json = File.ReadAllText(Assert.Single(stored));
+			Assert.Contains("\"logType\":\"Error\"", json);
+			Assert.Contains("\"buildVariant\":\"" + BuildDefinition.CurrentBuild + "\"", json);
+		}
+
+		// Job 41: the installation gets one random v4 id, saved once and read back the same on every later call.
+		[Fact]
+		public void InstallationIdentityIsCreatedOnceAndKept()
+		{
+			LaunchOwned();
+			Assert.True(InstallationIdentityProvider.TryInitializeInstallationId(out string id));
+			Assert.True(Guid.TryParseExact(id, "D", out Guid parsed));
+			Assert.Equal('4', id[14]);
+			Assert.True(InstallationIdentityProvider.TryInitializeInstallationId(out string again));
+			Assert.Equal(id, again);
+			Assert.True(InstallationIdentityProvider.TryGetInstallationId(out string read));
+			Assert.Equal(id, read);
+			Assert.Contains(id, File.ReadAllText(Path.Combine(TelemetryDirectory, "InstallationIdentity.json")));
+		}
+
+		// Job 43: stats recorded during play are written to Steam and stored at the flush; nothing is stored twice.
+		[Fact]
+		public void SteamStatsRecordedInPlayAreStoredAtFlush()
+		{
+			LaunchOwned();
+			SteamStatsRecorder.BeginGameplaySession();
+			SteamStatsRecorder.RecordMomokoFall();
+			SteamStatsRecorder.RecordMomokoFall();
+			SteamStatsRecorder.RecordLandScamCash(250);
+			SteamStatsRecorder.RecordLandScamCash(99);
+			SteamStatsRecorder.RecordEarlyLeaveWorkers(-3);
+			SteamStatsRecorder.RecordCraftCompleted("TornSlimeBrain", "TornSlimeBrain");   // not enabled this session
+			SteamStatsRecorder.MarkTornRecipeEnabled();
+			SteamStatsRecorder.RecordCraftCompleted("TornSlimeBrain", "TornSlimeBrain");
+
+			SteamStatsRecorder.Flush();
+			for (int i = 0; i < 3; i++) EngineLoop.Step();
+
+			Assert.True(SteamUserStats.GetStat(SteamStatNames.MomokoFalls, out int falls));
+			Assert.Equal(2, falls);
+			SteamUserStats.GetStat(SteamStatNames.LandScamCashHundreds, out int hundreds);
+			Assert.Equal(2, hundreds);
+			SteamUserStats.GetStat(SteamStatNames.EarlyLeaveWorkers, out int leavers);
+			Assert.Equal(0, leavers);
+			SteamUserStats.GetStat(SteamStatNames.TornSlimeBrains, out int brains);
+			Assert.Equal(1, brains);
+
+			// The stored batch is settled: a later flush adds only what was recorded since.
+			SteamStatsRecorder.RecordMomokoFall();
+			SteamStatsRecorder.Flush();
+			for (int i = 0; i < 3; i++) EngineLoop.Step();
+			SteamUserStats.GetStat(SteamStatNames.MomokoFalls, out falls);
+			Assert.Equal(3, falls);
+		}
+
+		static void SetField(object target, string name, object value) =>
+			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+
+		// Job 42: an error seen at run time is written to error_log.txt; at the next start the display shows it,
+		// copies it on request and deletes it on close.
+		[Fact]
+		public void ErrorLogIsWrittenThenShownAndDeletedOnClose()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			typeof(ObbeVo.GlobalErrorHandler).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+			// A handling left waiting on a scene load that an earlier test's engine reset dropped is released.
+			typeof(ObbeVo.GlobalErrorHandler).GetField("_isHandlingError", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+			ObbeVo.GlobalErrorHandler.ClearErrorLog();
+			string marker = "records-log-" + Guid.NewGuid().ToString("N");
+
+			Debug.LogError(marker);
+			for (int i = 0; i < 300 && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "Title"; i++)
+			{
+				EngineLoop.Step();
+				Thread.Sleep(1);
+			}
+
+			string log = ObbeVo.GlobalErrorHandler.LoadErrorLog();
+			Assert.NotNull(log);
+			Assert.Contains("[Exception] " + marker, log);
+			Assert.True(File.Exists(Path.Combine(ApplicationStorageContext.PersistentDataRoot, "error_log.txt")));
+			// The handler went back to the title scene after recording the error.
+			Assert.Equal("Title", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+			var go = new GameObject("ErrorLogDisplay");
+			var view = new GameObject("View");
+			var toast = new GameObject("Toast");
+			var close = new GameObject("Close").AddComponent<UnityEngine.UI.Button>();
+			var copy = new GameObject("Copy").AddComponent<UnityEngine.UI.Button>();
+			var message = new GameObject("Message").AddComponent<TMPro.TextMeshProUGUI>();
+			var display = go.AddComponent<ErrorLogDisplay>();
+			SetField(display, "_errorView", view);
+			SetField(display, "_headerText", new GameObject("Header").AddComponent<TMPro.TextMeshProUGUI>());
+			SetField(display, "_messageText", message);
+			SetField(display, "_closeButton", close);
+			SetField(display, "_copyLogButton", copy);
+			SetField(display, "_toastMessage", toast);
+			EngineLoop.Step();
+
+			Assert.True(view.activeSelf);
+			Assert.Equal(log, message.text);
+			Assert.False(toast.activeSelf);
+			copy.onClick.Invoke();
+			Assert.Equal(log, GUIUtility.systemCopyBuffer);
+			Assert.True(toast.activeSelf);
+			for (int i = 0; i < 150; i++) EngineLoop.Step();
+			Assert.False(toast.activeSelf);
+			close.onClick.Invoke();
+			Assert.False(view.activeSelf);
+			Assert.Null(ObbeVo.GlobalErrorHandler.LoadErrorLog());
+		}
+
+		// Job 44: a voice id is played from its Addressable address (lazyNNN); a newer request replaces an older one,
+		// and the end of the clip is published as stopped.
+		[Fact]
+		public void VoicePlayerPlaysTheAddressedClipAndReportsItsEnd()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("Voice");
+			go.AddComponent<AudioSource>();
+			var player = go.AddComponent<Sounds.VoicePlayer>();
+			var started = new System.Collections.Generic.List<string>();
+			int stopped = 0;
+			player.VoiceStarted += started.Add;
+			player.VoiceStopped += () => stopped++;
+
+			player.Play(7);
+			player.Play(12);
+			for (int i = 0; i < 5 && started.Count == 0; i++) EngineLoop.Step();
+
+			Assert.Equal(new[] { "lazy012" }, started);
+			Sounds.VoicePlaybackSnapshot playing = player.CurrentPlayback;
+			Assert.Equal("lazy012", playing.VoiceId);
+			Assert.Equal(1, playing.Session);
+			int stoppedBefore = stopped;
+			for (int i = 0; i < 5; i++) EngineLoop.Step();
+			Assert.False(player.CurrentPlayback.IsPlaying);
+			Assert.True(stopped > stoppedBefore);
+		}
+
+		// Job 38, crash recovery: a run whose end was anchored before the process died is settled with that end;
+		// a run left without an end is settled as Interrupted, both by the next session's recovery.
+		[Fact]
+		public void RunHistoryRecoveryKeepsAnAnchoredEndAndInterruptsAnUnendedRun()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			string local = Path.Combine(Path.GetTempPath(), "run-history-" + Guid.NewGuid().ToString("N"), "Local");
+			var clock = new FixedClock();
+
+			RunRecordingService crashed = CreateRecordingService(local, clock);
+			RunStartReceipt anchored = Run(crashed.BeginRunAsync(NormalRunContext(), CancellationToken.None));
+			crashed.AnchorRunEnd(new GameEndContext(GameEndReason.Cleared, 1800.0, null, clock.UtcNow.AddMinutes(30)));
+			RunFinalizeReceipt? recovered = Run(CreateRecordingService(local, clock).RecoverPendingRunAsync(CancellationToken.None));
+			Assert.Equal(anchored.RunId, recovered?.RunId);
+			RunRecordV1 record = RunHistoryJsonCodec.ReadCompletedRun(
+				Path.Combine(local, "RunHistory", "Completed", recovered.Value.CompletedFileName)).Value;
+			Assert.Equal("Victory", record.result);
+			Assert.Equal(1800.0, record.elapsedGameplaySeconds);
+
+			crashed = CreateRecordingService(local, clock);
+			RunStartReceipt unended = Run(crashed.BeginRunAsync(NormalRunContext(), CancellationToken.None));
+			RunRecordingService next = CreateRecordingService(local, clock);
+			recovered = Run(next.RecoverPendingRunAsync(CancellationToken.None));
+			Assert.Equal(unended.RunId, recovered?.RunId);
+			Assert.Equal("Interrupted", recovered.Value.EndReason);
+			record = RunHistoryJsonCodec.ReadCompletedRun(
+				Path.Combine(local, "RunHistory", "Completed", recovered.Value.CompletedFileName)).Value;
+			Assert.Equal("Defeat", record.result);
+			// A further recovery only confirms the settled run; no second record is written.
+			Assert.Equal(unended.RunId, Run(next.RecoverPendingRunAsync(CancellationToken.None))?.RunId);
+			Assert.Equal(2, Directory.GetFiles(Path.Combine(local, "RunHistory", "Completed"), "*.run.json").Length);
+		}
+
+		// Job 38: a pending history reset blocks a new run before any file is written.
+		[Fact]
+		public void RunHistoryRefusesToStartWhileAResetIsPending()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			string local = Path.Combine(Path.GetTempPath(), "run-history-" + Guid.NewGuid().ToString("N"), "Local");
+			Directory.CreateDirectory(local);
+			File.WriteAllText(Path.Combine(local, "RunHistoryReset.intent.json"), "{}");
+			RunRecordingService service = CreateRecordingService(local, new FixedClock());
+
+			var refused = Assert.Throws<RunHistoryStartException>(() =>
+				Run(service.BeginRunAsync(NormalRunContext(), CancellationToken.None)));
+
+			Assert.Equal(RunHistoryStartFailure.ResetInProgress, refused.Failure);
+			Assert.False(service.HasActiveRun);
+			Assert.False(File.Exists(Path.Combine(local, "RunHistory", "CurrentRun.json")));
+			Assert.False(File.Exists(Path.Combine(local, "RunHistory", "RunLifecycle.json")));
+		}
+
+		// Job 39: a run that does not count for statistics (difficulty below Hell1) is recorded but never queued for upload.
+		[Fact]
+		public void RunThatDoesNotCountIsNotQueuedForAnalytics()
+		{
+			LaunchOwned();
+			ZalraliaSaveDataAccessor.Initialize();
+			GameState.StaticStateHolders.CurrentGameMode.Set(GameState.GameMode.NormalGame);
+			GameState.StaticStateHolders.CurrentDifficulty.Set(GameState.Difficulty.Associate);
+
+			RunRecordingSession session = Run(RunRecordingRuntime.PrepareCurrentGameSessionAsync(CancellationToken.None));
+			RunStartReceipt? start = Run(RunRecordingRuntime.BeginPreparedGameAsync(session, CancellationToken.None));
+			RunFinalizeReceipt? receipt = Run(RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.Cleared, 60.0).Completion);
+
+			Assert.Equal(start?.RunId, receipt?.RunId);
+			Assert.Equal("NotEligible", receipt.Value.ProgressDisposition);
+			string pending = Path.Combine(TelemetryDirectory, "RunOutbox", "Pending");
+			Assert.DoesNotContain(Directory.Exists(pending) ? Directory.GetFiles(pending) : Array.Empty<string>(),
+				path => File.ReadAllText(path).Contains(start.Value.RunId));
+		}
+
+		// Job 41: a damaged identity file is neither trusted nor replaced.
+		[Fact]
+		public void DamagedInstallationIdentityIsLeftUntouched()
+		{
+			LaunchOwned();
+			string path = Path.Combine(TelemetryDirectory, "InstallationIdentity.json");
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllText(path, "{\"fileType\":\"LazyWitchFactory.InstallationIdentity\",\"schemaVersion\":1,\"installationId\":\"not-a-uuid\"}");
+			byte[] before = File.ReadAllBytes(path);
+
+			Assert.False(InstallationIdentityProvider.TryInitializeInstallationId(out string id));
+			Assert.Equal(string.Empty, id);
+			Assert.False(InstallationIdentityProvider.TryGetInstallationId(out _));
+			Assert.Equal(before, File.ReadAllBytes(path));
+			File.Delete(path);
+		}
+
+		// Job 38: retention keeps the newest 100 completed runs; the oldest record goes once the 101st is settled.
+		[Fact]
+		public void RunHistoryKeepsTheNewestHundredCompletedRuns()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			string local = Path.Combine(Path.GetTempPath(), "run-history-" + Guid.NewGuid().ToString("N"), "Local");
+			RunRecordingService service = CreateRecordingService(local, new FixedClock());
+			var uncounted = new RunStartContext(BuildDefinition.GetCurrentVersion(), BuildDefinition.CurrentBuild.ToString(),
+				"NormalGame", "Associate", null, null, null, null, false);
+			var end = new GameEndContext(GameEndReason.ReturnedToTitle, 10.0, null);
+			Run(service.BeginRunAsync(uncounted, CancellationToken.None));
+			string firstFile = Run(service.FinalizeRunAsync(end, CancellationToken.None)).CompletedFileName;
+			// Earlier runs 2..100 as the store publishes them (same record, own id and sequence), written directly for speed.
+			string completed = Path.Combine(local, "RunHistory", "Completed");
+			RunRecordV1 record = RunHistoryJsonCodec.ReadCompletedRun(Path.Combine(completed, firstFile)).Value;
+			for (long sequence = 2; sequence <= RunHistoryFileStore.CompletedRunRetentionLimit; sequence++)
+			{
+				record.runId = Guid.NewGuid().ToString("D");
+				record.localSequenceNumber = sequence;
+				File.WriteAllBytes(Path.Combine(completed, sequence.ToString("D10") + "_" + record.runId + ".run.json"),
+					RunHistoryJsonCodec.Serialize(record));
+			}
+			Assert.Equal(100, Directory.GetFiles(completed, "*.run.json").Length);
+
+			Run(service.BeginRunAsync(uncounted, CancellationToken.None));
+			string lastFile = Run(service.FinalizeRunAsync(end, CancellationToken.None)).CompletedFileName;
+
+			string[] kept = Directory.GetFiles(completed, "*.run.json");
+			Assert.Equal(100, kept.Length);
+			Assert.StartsWith("0000000101_", lastFile);
+			Assert.DoesNotContain(kept, path => Path.GetFileName(path) == firstFile);
+		}
+
+		sealed class RepliedTransport : ISteamCredentialExchangeTransport
+		{
+			public long Status;
+			public string Reply;
+			public byte[] Sent;
+
+			public UniTask<SteamCredentialExchangeHttpResponse> PostJsonAsync(byte[] requestBody, CancellationToken cancellationToken)
+			{
+				Sent = requestBody;
+				return UniTask.FromResult(new SteamCredentialExchangeHttpResponse(Status, System.Text.Encoding.UTF8.GetBytes(Reply ?? "")));
+			}
+		}
+
+		// Job 41: the Steam ticket exchange sends the installation's request and accepts only a reply that names the same
+		// installation and a future expiry; refusals, rate limits and server errors map to their own statuses.
+		[Fact]
+		public void CredentialExchangeAcceptsOnlyAMatchingUnexpiredCredential()
+		{
+			string installationId = "6f1c2a4e-8b3d-4c5e-9f70-a1b2c3d4e5f6";
+			var now = new DateTimeOffset(2026, 9, 1, 12, 0, 0, TimeSpan.Zero);
+			var transport = new RepliedTransport { Status = 200 };
+			var client = new CloudflareSteamCredentialExchangeClient(transport, () => now);
+			string Reply(string id, string expires) =>
+				"{\"accepted\":true,\"credentialVersion\":1,\"installationId\":\"" + id + "\",\"expiresAtUtc\":\"" + expires + "\",\"credential\":\"tok-123\"}";
+			SteamCredentialExchangeResult Exchange() =>
+				Run(client.ExchangeAsync(installationId, 0u, "0a1b2c", CancellationToken.None));
+
+			transport.Reply = Reply(installationId, "2026-09-02T12:00:00Z");
+			SteamCredentialExchangeResult accepted = Exchange();
+			Assert.Equal(SteamCredentialExchangeStatus.Success, accepted.Status);
+			Assert.Equal("tok-123", accepted.Credential);
+			Assert.Equal(now.AddDays(1), accepted.ExpiresAtUtc);
+			var sent = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(transport.Sent));
+			Assert.Equal(installationId, (string)sent["installationId"]);
+			Assert.Equal("0a1b2c", (string)sent["ticket"]);
+
+			transport.Reply = Reply("00000000-0000-4000-8000-000000000000", "2026-09-02T12:00:00Z");
+			Assert.Equal(SteamCredentialExchangeStatus.InvalidResponse, Exchange().Status);
+			transport.Reply = Reply(installationId, "2026-09-01T11:59:59Z");
+			Assert.Equal(SteamCredentialExchangeStatus.InvalidResponse, Exchange().Status);
+			transport.Status = 403;
+			Assert.Equal(SteamCredentialExchangeStatus.Rejected, Exchange().Status);
+			transport.Status = 429;
+			Assert.Equal(SteamCredentialExchangeStatus.RateLimited, Exchange().Status);
+			transport.Status = 503;
+			Assert.Equal(SteamCredentialExchangeStatus.TemporaryFailure, Exchange().Status);
+			// A malformed ticket is refused before anything is sent.
+			transport.Sent = null;
+			Assert.Equal(SteamCredentialExchangeStatus.InvalidRequest,
+				Run(client.ExchangeAsync(installationId, 0u, "0A1B", CancellationToken.None)).Status);
+			Assert.Null(transport.Sent);
+		}
+
+		// Job 41: the remote policy cached by an earlier refresh is read at launch; its kill switches and sampling apply
+		// once it is in effect, and the built-in policy applies before that.
+		[Fact]
+		public void CachedRemotePolicyTurnsUploadsOffOnceInEffect()
+		{
+			DateTimeOffset now = DateTimeOffset.UtcNow;
+			string Utc(DateTimeOffset value) => value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+			LaunchOwned(() =>
+			{
+				Directory.CreateDirectory(TelemetryDirectory);
+				File.WriteAllText(Path.Combine(TelemetryDirectory, "TelemetryPolicyCache.json"),
+					"{\"fileType\":\"LazyWitchFactory.TelemetryPolicy\",\"schemaVersion\":1,\"policyVersion\":7," +
+					"\"effectiveFromUtc\":\"" + Utc(now.AddDays(-1)) + "\",\"expiresAtUtc\":\"" + Utc(now.AddDays(30)) + "\"," +
+					"\"runUploadEnabled\":false,\"runSampleSeed\":\"panel-b\",\"runSamplePermille\":0,\"maxRunsPerBatch\":4," +
+					"\"maxBatchPayloadBytes\":65536,\"policyRefreshHours\":24,\"errorUploadEnabled\":false," +
+					"\"errorHotFromUtc\":\"" + Utc(now.AddDays(-1)) + "\",\"errorHotUntilUtc\":\"" + Utc(now.AddDays(1)) + "\"," +
+					"\"errorHotIntervalMinutes\":10,\"errorNormalIntervalMinutes\":1440}");
+			});
+
+			RunTelemetrySamplingDecision decision = TelemetryRemotePolicyProvider.GetRunSamplingDecision(
+				"6f1c2a4e-8b3d-4c5e-9f70-a1b2c3d4e5f6", now);
+			Assert.Equal(7, decision.PolicyVersion);
+			Assert.False(decision.UploadEnabled);
+			Assert.False(decision.IsSelected);
+			Assert.Equal(4, decision.MaximumRunsPerBatch);
+			Assert.False(TelemetryRemotePolicyProvider.IsErrorUploadEnabled(now));
+			Assert.Equal(TimeSpan.FromMinutes(10), TelemetryRemotePolicyProvider.GetErrorUploadInterval(now));
+
+			RunTelemetrySamplingDecision before = TelemetryRemotePolicyProvider.GetRunSamplingDecision(
+				"6f1c2a4e-8b3d-4c5e-9f70-a1b2c3d4e5f6", now.AddDays(-2));
+			Assert.Equal(1, before.PolicyVersion);
+			Assert.True(before.UploadEnabled);
+			Assert.True(before.IsSelected);
+			File.Delete(Path.Combine(TelemetryDirectory, "TelemetryPolicyCache.json"));
+		}
+
+		sealed class SoundingObject : Sounds.IAudioDistanceTarget
+		{
+			public int AudioPriority { get; set; }
+			public int AudioDirection { get; set; }
+			public Vector2Int GridAddress { get; set; }
+			public bool? Enabled;
+			public void SetAudioEnabled(bool enabled) => Enabled = enabled;
+		}
+
+		// Job 44, distance attenuation: only the nearest sounding objects (Manhattan distance on the grid, ties by
+		// priority) may play, up to the limit; the rest are switched off, and an object that moves away loses its slot.
+		[Fact]
+		public void OnlyTheNearestSoundingObjectsMayPlay()
+		{
+			EngineLoop.Reset();
+			var controller = new GameObject("AudioDistance").AddComponent<Sounds.AudioDistanceController>();
+			SetField(controller, "_maxPlayCount", 2);
+			var near = new SoundingObject { GridAddress = new Vector2Int(1, 1) };
+			var portal = new SoundingObject { GridAddress = new Vector2Int(0, 3), AudioPriority = (int)Sounds.AudioPlayPriority.Portal };
+			var standard = new SoundingObject { GridAddress = new Vector2Int(3, 0), AudioPriority = (int)Sounds.AudioPlayPriority.Standard };
+			var far = new SoundingObject { GridAddress = new Vector2Int(9, 9) };
+			foreach (var target in new[] { far, standard, portal, near, near }) controller.Register(target);
+
+			controller.Refresh(Vector2Int.zero);
+
+			Assert.True(near.Enabled);
+			Assert.True(portal.Enabled);
+			Assert.False(standard.Enabled);
+			Assert.False(far.Enabled);
+
+			near.GridAddress = new Vector2Int(20, 20);
+			controller.Refresh(Vector2Int.zero);
+			Assert.False(near.Enabled);
+			Assert.True(standard.Enabled);
+		}
+
+		// Job 44, scene BGM: a scene's track loops at its own volume; another clip plays at the default volume and
+		// PlayBGM() without a clip goes back to the scene's track; an unknown scene changes nothing.
+		[Fact]
+		public void SceneBgmPlaysItsTrackAndIsResumedAfterAnotherClip()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("BGMManager");
+			var manager = go.AddComponent<Sounds.BGMManager>();
+			var titleTrack = (AudioClip)ContentStore.LoadAsset("bgm_title", typeof(AudioClip));
+			var otherTrack = (AudioClip)ContentStore.LoadAsset("bgm_other", typeof(AudioClip));
+			Type entryType = typeof(Sounds.BGMManager).GetNestedType("SceneBgmEntry", BindingFlags.NonPublic);
+			object entry = Activator.CreateInstance(entryType, true);
+			entryType.GetField("sceneName").SetValue(entry, "Title");
+			entryType.GetField("bgm").SetValue(entry, titleTrack);
+			entryType.GetField("volume").SetValue(entry, 0.8f);
+			Array entries = Array.CreateInstance(entryType, 1);
+			entries.SetValue(entry, 0);
+			SetField(manager, "_sceneBgms", entries);
+			AudioSource source = go.GetComponentInChildren<AudioSource>();
+
+			manager.PlaySceneBGM("Title");
+			Assert.Same(titleTrack, source.clip);
+			Assert.Equal(0.8f, source.volume);
+			Assert.True(source.loop);
+			Assert.True(manager.IsBGMPlaying());
+
+			manager.PlaySceneBGM("NoSuchScene");
+			Assert.Same(titleTrack, source.clip);
+			manager.PlayBGM(otherTrack);
+			Assert.Same(otherTrack, source.clip);
+			Assert.Equal(0.35f, source.volume);
+			manager.PlayBGM();
+			Assert.Same(titleTrack, source.clip);
+			Assert.Equal(0.8f, source.volume);
+		}
+
+		// Job 40: the same error seen again in one launch is counted on the stored event instead of stored twice;
+		// warnings are never captured.
+		[Fact]
+		public void RepeatedErrorIsCountedOnOneStoredEventAndWarningsAreIgnored()
+		{
+			LaunchOwned();
+			string marker = "records-repeat-" + Guid.NewGuid().ToString("N");
+
+			for (int i = 0; i < 3; i++) Debug.LogError(marker);
+			Debug.LogWarning(marker + "-warning");
+			for (int i = 0; i < 10; i++) EngineLoop.Step();
+
+			string[] stored = Directory.GetFiles(Path.Combine(TelemetryDirectory, "ErrorOutboxV2", "Pending"), "*.error.json")
+				.Select(File.ReadAllText).Where(json => json.Contains(marker)).ToArray();
+			string json = Assert.Single(stored);
+			Assert.Contains("\"occurrenceCount\":3", json);
+			Assert.DoesNotContain("-warning", json);
+		}
+
+		// Job 44, mixer: each of the seven groups keeps its own decibel value and the saved user settings carry them.
+		[Fact]
+		public void MixerGroupVolumesAreKeptPerGroupAndSaved()
+		{
+			EngineLoop.Reset();
+			UsePersistentFolder();
+			ZalraliaSaveDataAccessor.Initialize();
+			string[] groups = { "MasterVolume", "SEVolume", "UIVolume", "MapObjectsVolume", "PlayerVolume", "BGMVolume", "VoiceVolume" };
+			float[] before = groups.Select(Scene.ZalraliaSceneManager.GetSoundDB).ToArray();
+			for (int i = 0; i < groups.Length; i++) Scene.ZalraliaSceneManager.SetSoundDB(groups[i], -3f * (i + 1));
+
+			for (int i = 0; i < groups.Length; i++) Assert.Equal(-3f * (i + 1), Scene.ZalraliaSceneManager.GetSoundDB(groups[i]));
+			ZalraliaSaveDataAccessor.SaveUserSettingsData();
+
+			// Read back from disk through the game's own user-settings repository.
+			var repository = (VersionedSaveRepository<UserSettingsSaveDataV3>)typeof(ZalraliaSaveDataAccessor)
+				.GetField("_userSettingsRepository", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			UserSettingsSaveDataV2 saved = repository.Load().Payload.userSettingsV2;
+			Assert.Equal(new[] { -3f, -6f, -9f, -12f, -15f, -18f, -21f },
+				new[] { saved.masterVolume, saved.seVolume, saved.uiVolume, saved.mapObjectsVolume, saved.playerVolume, saved.bgmVolume, saved.voiceVolume });
+			for (int i = 0; i < groups.Length; i++) Scene.ZalraliaSceneManager.SetSoundDB(groups[i], before[i]);
+			ZalraliaSaveDataAccessor.SaveUserSettingsData();
+		}
+	}
+}
