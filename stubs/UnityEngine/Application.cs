@@ -31,7 +31,6 @@ namespace UnityEngine
             }
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string version { get { var v = Environment.GetEnvironmentVariable("GAME_APP_VERSION"); return string.IsNullOrEmpty(v) ? "1.0.0" : v; } }
         public static string unityVersion => "6000.0.0f1";
         public static string buildGUID => (Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "Game") ?? Assembly.GetEntryAssembly() ?? typeof(Application).Assembly).ManifestModule.ModuleVersionId.ToString("N");

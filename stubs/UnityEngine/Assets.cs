@@ -9,12 +9,6 @@ namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
-        public static ScriptableObject CreateInstance(string className)
-        {
-            var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className, false)).FirstOrDefault(x => x != null)
-                    ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } }).FirstOrDefault(x => x.Name == className);
-            return t == null ? null : CreateInstance(t);
-        }
         public static ScriptableObject CreateInstance(Type type)
         {
             if (type == null || !typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAbstract) return null;
@@ -55,12 +49,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class ResourceRequest : AsyncOperation
-    {
-        internal Object _asset;
-        public Object asset => _asset;
-    }
-
     public static class Resources
     {
         static string Dir => ContentStore.Root == null ? null : Path.Combine(ContentStore.Root, "Resources");
@@ -75,8 +63,6 @@ namespace UnityEngine
             return Directory.EnumerateFiles(folder).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal)
                 .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == stem || Path.GetFileName(f) == stem);
         }
-
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -84,27 +70,7 @@ namespace UnityEngine
             if (f == null) return ContentStore.IsPlaceholder(systemTypeInstance ?? typeof(Object)) ? ContentStore.Placeholder(path, systemTypeInstance) : null;
             return ContentStore.LoadFile(f, path, systemTypeInstance ?? typeof(Object));
         }
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var req = new ResourceRequest();
-            var asset = Load(path, type);
-            EngineLoop.Defer(() => { req._asset = asset; req.Complete(); });
-            return req;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static Object[] LoadAll(string path, Type type)
-        {
-            var dir = Dir;
-            if (dir == null) return Array.Empty<Object>();
-            var folder = Path.Combine(dir, (path ?? "").Replace('\\', '/').Trim('/'));
-            return ContentStore.FilesIn(folder).Select(f => ContentStore.LoadFile(f, f, type)).Where(o => o != null).ToArray();
-        }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAll<T>(true).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAll<Object>(true, type).ToArray();
         public static AsyncOperation UnloadUnusedAssets()
         {
             var op = new AsyncOperation();

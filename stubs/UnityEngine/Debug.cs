@@ -15,14 +15,8 @@ namespace UnityEngine
     public interface ILogger : ILogHandler
     {
         ILogHandler logHandler { get; set; }
-        bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
-        bool IsLogTypeAllowed(LogType logType);
         void Log(LogType logType, object message);
         void Log(LogType logType, object message, Object context);
-        void Log(object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
         void LogException(Exception exception);
     }
 
@@ -66,13 +60,9 @@ namespace UnityEngine
         static string Str(object m) => m == null ? "Null" : m is IFormattable f ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : m.ToString();
         public void Log(LogType logType, object message) { if (IsLogTypeAllowed(logType)) logHandler?.LogFormat(logType, null, "{0}", Str(message)); }
         public void Log(LogType logType, object message, Object context) { if (IsLogTypeAllowed(logType)) logHandler?.LogFormat(logType, context, "{0}", Str(message)); }
-        public void Log(object message) => Log(LogType.Log, message);
-        public void LogWarning(string tag, object message) { if (IsLogTypeAllowed(LogType.Warning)) logHandler?.LogFormat(LogType.Warning, null, "{0}: {1}", tag, Str(message)); }
-        public void LogError(string tag, object message) { if (IsLogTypeAllowed(LogType.Error)) logHandler?.LogFormat(LogType.Error, null, "{0}: {1}", tag, Str(message)); }
         public void LogException(Exception exception) => LogException(exception, null);
         public void LogException(Exception exception, Object context) { if (logEnabled) logHandler?.LogException(exception, context); }
         public void LogFormat(LogType logType, Object context, string format, params object[] args) { if (IsLogTypeAllowed(logType)) logHandler?.LogFormat(logType, context, format, args); }
-        internal static string Format(object m) => Str(m);
     }
 
     public static class Debug
@@ -83,9 +73,6 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => s_Logger.Log(LogType.Log, message);
-        public static void Log(object message, Object context) => s_Logger.Log(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Log, null, format, args);
-        public static void LogFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Log, context, format, args);
         public static void LogWarning(object message) => s_Logger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => s_Logger.Log(LogType.Warning, message, context);
         public static void LogError(object message) => s_Logger.Log(LogType.Error, message);
@@ -94,9 +81,5 @@ namespace UnityEngine
         public static void LogErrorFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => s_Logger.LogException(exception);
         public static void LogException(Exception exception, Object context) => ((Logger)s_Logger).LogException(exception, context);
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition) { if (!condition) s_Logger.Log(LogType.Assert, "Assertion failed"); }
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition, object message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition, string message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition, object message, Object context) { if (!condition) s_Logger.Log(LogType.Assert, message, context); }
     }
 }

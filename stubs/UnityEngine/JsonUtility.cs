@@ -96,15 +96,6 @@ namespace UnityEngine
             MaxDepth = 64,
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            var t = obj.GetType();
-            if (t.IsPrimitive || obj is string || t.IsArray || t.IsEnum) return "{}";
-            return JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, Settings);
-        }
-
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type)
         {

@@ -54,13 +54,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && _destroyed);
         public override int GetHashCode() => _instanceId;
         public override string ToString() => _destroyed ? "null" : $"{NameCore} ({GetType().FullName})";
-
-        // ---- Instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
@@ -114,7 +107,6 @@ namespace UnityEngine
         }
         public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sort(FindAll<T>(false), sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Sort(FindAll<T>(findObjectsInactive == FindObjectsInactive.Include), sortMode);
         static T[] Sort<T>(IEnumerable<T> items, FindObjectsSortMode mode) where T : Object
             => mode == FindObjectsSortMode.InstanceID ? items.OrderBy(o => o.GetInstanceID()).ToArray() : items.ToArray();

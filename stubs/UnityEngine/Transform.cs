@@ -46,7 +46,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         static Quaternion Normalize(Quaternion q)
         {
@@ -69,7 +68,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t._parent) p = t.LocalPositionCore + t._localRotation * Vector3.Scale(t._localScale, p);
             return p;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (_parent != null) p = _parent.InverseTransformPoint(p);
@@ -80,7 +78,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t._parent) v = t._localRotation * Vector3.Scale(t._localScale, v);
             return v;
         }
-        Vector3 TransformDirection(Vector3 d) => rotation * d;
         static Vector3 InvScale(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
         public Matrix4x4 localToWorldMatrix
@@ -94,9 +91,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
@@ -110,8 +104,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
 
         public bool IsChildOf(Transform parent)
         {
@@ -146,7 +138,6 @@ namespace UnityEngine
             if (_parent != null) Lifecycle.ChildrenChanged(_parent);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         // ---- parenting ----
         public void SetParent(Transform p) => SetParent(p, true);

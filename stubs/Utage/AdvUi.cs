@@ -6,7 +6,7 @@ namespace Utage
 {
     public abstract class AdvUiManager : MonoBehaviour
     {
-        public enum UiStatus { Default, Backlog, Scenario}
+        public enum UiStatus { Default, Backlog, Scenario }
 
         public UnityEvent OnChangeStatus = new UnityEvent();
         private UiStatus status = UiStatus.Default;

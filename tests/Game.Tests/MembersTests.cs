@@ -42,8 +42,21 @@ namespace Game.Tests
         [Fact]
         public void EncyclopediaCatalogIsNotBuiltBeforeTheMastersLoad()
         {
-            Assert.False(EncyclopediaCatalogProvider.TryCreateActiveCatalog(out var catalog));
-            Assert.Null(catalog);
+            // The masters load once a process, so an earlier test may have loaded them: the pact master's
+            // flag is held off for this test and put back afterwards.
+            var flag = typeof(Pact.MasterData.PactMaster).GetField("_isInitialized",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var before = flag.GetValue(null);
+            try
+            {
+                flag.SetValue(null, false);
+                Assert.False(EncyclopediaCatalogProvider.TryCreateActiveCatalog(out var catalog));
+                Assert.Null(catalog);
+            }
+            finally
+            {
+                flag.SetValue(null, before);
+            }
         }
     }
 }

@@ -191,6 +191,28 @@ namespace Game.Tests
 			Assert.Equal(defaultPath, ZalraliaSaveDataAccessor.GetKeyConfigPath(GameActions.UpMoveAction, KeyConfigMode.Keyboard));
 		}
 
+		// Job 9 rules: the graphics page's frame cap and vsync accept only the listed values (others fall back
+		// to 60 FPS / vsync on) and are applied to the engine as they are saved.
+		[Fact]
+		public void FrameRateAndVSyncTakeOnlyListedValuesAndAreApplied()
+		{
+			FreshProgress();
+			ZalraliaSaveDataAccessor.SetTargetFrameRate(30);
+			ZalraliaSaveDataAccessor.SetVSyncCount(0);
+			Assert.Equal(30, Application.targetFrameRate);
+			Assert.Equal(0, QualitySettings.vSyncCount);
+
+			ZalraliaSaveDataAccessor.SetTargetFrameRate(45);
+			ZalraliaSaveDataAccessor.SetVSyncCount(2);
+
+			Assert.Equal(60, ZalraliaSaveDataAccessor.GetTargetFrameRate());
+			Assert.Equal(60, Application.targetFrameRate);
+			Assert.Equal(1, ZalraliaSaveDataAccessor.GetVSyncCount());
+			Assert.Equal(1, QualitySettings.vSyncCount);
+			ZalraliaSaveDataAccessor.SetTargetFrameRate(Utility.FrameRateSettings.UnlimitedTargetFrameRate);
+			Assert.Equal(-1, Application.targetFrameRate);
+		}
+
 		// Job 10: the credits page lists special thanks and library names from its data, in order.
 		[Fact]
 		public void CreditsListSpecialThanksAndLibraryNamesFromTheirData()
@@ -611,6 +633,35 @@ namespace Game.Tests
 			Assert.True(TitleGameStartButton.ShouldStartTutorial(BuildDefinition.BuildType.Exhibition, true));
 			Assert.Equal(OfficeEntryReason.InGameTutorialCompleted,
 				ZalraliaSceneManager.GetResultOfficeEntryReason(StaticStateHolders.CurrentGameMode.Get, true));
+		}
+
+		// Job 18 rules: the office's "play the tutorial once more" button goes back to the tutorial setup
+		// scene even after the tutorial is done.
+		[Fact]
+		public void OfficeHowToPlayReplaysTheTutorialSetup()
+		{
+			FreshProgress();
+			ZalraliaSaveDataAccessor.SetIsTutorialEnd(true);
+			CreateSceneManager();
+			var howToPlay = AddInactive<UI.OfficeUI.OfficeHowToPlayUIController>("PanelTutorial", out var go);
+			Button Make(string name, string field)
+			{
+				var button = new GameObject(name).AddComponent<Button>();
+				SetField(howToPlay, field, button);
+				return button;
+			}
+			Make("Open", "_buttonOpenHowToPlay");
+			Make("Close", "_buttonCloseHowToPlay");
+			Make("Background", "_buttonBgHowToPlay");
+			var replay = Make("PlayTutorialOnceMore", "_buttonPlayTutorialOnceMore");
+			go.SetActive(true);
+			EngineLoop.Step();
+
+			replay.onClick.Invoke();
+
+			Assert.True(StepUntil(() => SceneManager.GetActiveScene().name == "InGameTutorialSetup"));
+			FinishTransition();
+			Assert.True(ZalraliaSaveDataAccessor.GetIsTutorialEnd());
 		}
 
 		// Job 19: a won normal run clears its difficulty, unlocks and preselects the next one with a notice,

@@ -32,6 +32,13 @@ namespace Game.Tests
 				"ID,EnableRoll,ChoiceCount,IsRefillAfterPick,ExecuteType,ExecuteArg\nStarter,false,2,true,TakeN,2\n");
 			var previousContent = Environment.GetEnvironmentVariable("GAME_CONTENT_PATH");
 			Environment.SetEnvironmentVariable("GAME_CONTENT_PATH", content);
+			// The master and the loader's address cache hold for the process: this test loads its own tables
+			// and puts both back afterwards.
+			var initialized = typeof(PactMaster).GetField("_isInitialized", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+			var repository = typeof(PactMaster).GetField("_repository", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+			var before = (initialized.GetValue(null), repository.GetValue(null));
+			initialized.SetValue(null, false);
+			AddressableSystems.AddressablesLoader.ClearCache();
 			try
 			{
 				var load = PactMaster.InitializeAsync(CancellationToken.None);
@@ -49,6 +56,9 @@ namespace Game.Tests
 			finally
 			{
 				Environment.SetEnvironmentVariable("GAME_CONTENT_PATH", previousContent);
+				initialized.SetValue(null, before.Item1);
+				repository.SetValue(null, before.Item2);
+				AddressableSystems.AddressablesLoader.ClearCache();
 			}
 		}
 

@@ -270,6 +270,62 @@ namespace Game.Tests
 			}
 		}
 
+		[Fact]
+		public void SettingsAreWrittenToTheirOwnDomainFilesAndLeaveProgressAlone()
+		{
+			StorageRoot();
+			ZalraliaSaveDataAccessor.Initialize();
+			var build = (int)BuildDefinition.CurrentBuild;
+			var progressFile = new VersionedSaveRepository<ProgressSaveDataV7>(SaveDataDomain.Progress,
+				BuildDefinition.GetProgressSaveDataFilePath(), PlaceholderPassword, build, () => new ProgressSaveDataV7());
+			var progressBefore = File.Exists(progressFile.MainFilePath) ? File.ReadAllBytes(progressFile.MainFilePath) : null;
+			var voice = ZalraliaSaveDataAccessor.GetVolume("VoiceVolume");
+			var limit = ZalraliaSaveDataAccessor.GetFamTimeScaleLimit();
+			try
+			{
+				ZalraliaSaveDataAccessor.SetVolume("VoiceVolume", -13f);
+				ZalraliaSaveDataAccessor.SaveUserSettingsData();
+				ZalraliaSaveDataAccessor.SetFamTimeScaleLimit(limit == 7f ? 8f : 7f);
+
+				var user = new VersionedSaveRepository<UserSettingsSaveDataV3>(SaveDataDomain.UserSettings,
+					BuildDefinition.GetUserSettingsSaveDataFilePath(), PlaceholderPassword, build, () => new UserSettingsSaveDataV3()).Load();
+				Assert.Equal(-13f, user.Payload.userSettingsV2.voiceVolume);
+				var device = new VersionedSaveRepository<DeviceSettingsSaveDataV2>(SaveDataDomain.DeviceSettings,
+					BuildDefinition.GetDeviceSettingsSaveDataFilePath(), PlaceholderPassword, build, () => new DeviceSettingsSaveDataV2()).Load();
+				Assert.Equal(limit == 7f ? 8f : 7f, device.Payload.famTimeScaleLimit);
+				Assert.Contains(Path.Combine("Local", "ZalraliaDeviceSettings.es3"), BuildDefinition.GetDeviceSettingsSaveDataFilePath().Replace('/', Path.DirectorySeparatorChar));
+				Assert.Equal(progressBefore, File.Exists(progressFile.MainFilePath) ? File.ReadAllBytes(progressFile.MainFilePath) : null);
+			}
+			finally
+			{
+				ZalraliaSaveDataAccessor.SetVolume("VoiceVolume", voice);
+				ZalraliaSaveDataAccessor.SaveUserSettingsData();
+				ZalraliaSaveDataAccessor.SetFamTimeScaleLimit(limit);
+			}
+		}
+
+		[Fact]
+		public void ProgressResetClearsProgressButKeepsSettingsAndTheRunHistoryGeneration()
+		{
+			var current = new GameData();
+			current.SetIsTutorialEnd(true);
+			current.SetCurrencyBalance(CurrencyRecord.ToCurrencyID(Patron.Satan), 40);
+			current.SetVoiceVolume(-9f);
+			current.SetTargetFrameRate(30);
+			var generation = current.ExportProgressV7().runHistoryGeneration;
+
+			var reset = ZalraliaSaveDataAccessor.CreateTemporaryPlayerResetGameData(current, "ja");
+
+			Assert.False(reset.GetIsTutorialEnd());
+			Assert.Equal(0, reset.GetCurrencyBalance(CurrencyRecord.ToCurrencyID(Patron.Satan)));
+			Assert.Equal(-9f, reset.GetVoiceVolume());
+			Assert.Equal(30, reset.GetTargetFrameRate());
+			Assert.Equal("ja", reset.ExportUserSettingsV3("ja").userSettingsV2.localeCode);
+			Assert.Equal(generation.id, reset.ExportProgressV7().runHistoryGeneration.id);
+			// The current data is left as it was.
+			Assert.True(current.GetIsTutorialEnd());
+		}
+
 		private static VersionedSaveRepository<DeviceSettingsSaveDataV2> DeviceRepository(string path) =>
 			new VersionedSaveRepository<DeviceSettingsSaveDataV2>(SaveDataDomain.DeviceSettings, path, PlaceholderPassword,
 				(int)BuildDefinition.CurrentBuild, () => new DeviceSettingsSaveDataV2(), null,
@@ -579,6 +635,20 @@ namespace Game.Tests
 			Assert.True(read.QuitRequested);
 			Assert.False(read.CopyRequested);
 			Assert.Equal(0f, read.WheelDelta);
+
+			// Mouse positions count from the bottom: a click on the copy button drawn near the bottom, a wheel up over the report.
+			var mouse = UnityEngine.InputSystem.Mouse.current;
+			mouse.position.SetValue(new Vector2(layout.copy.center.x, 1080f - layout.copy.center.y));
+			mouse.leftButton.SetPressed(true);
+			EngineLoop.Step();
+			read = BootFailureControls.Read(layout, 1080f, mouse, null, null);
+			Assert.True(read.CopyRequested);
+			Assert.False(read.QuitRequested);
+			mouse.position.SetValue(new Vector2(layout.report.center.x, 1080f - layout.report.center.y));
+			mouse.scroll.SetValue(new Vector2(0f, 120f));
+			EngineLoop.Step();
+			read = BootFailureControls.Read(layout, 1080f, mouse, null, null);
+			Assert.Equal(-120f, read.WheelDelta);
 			EngineLoop.Reset();
 		}
 

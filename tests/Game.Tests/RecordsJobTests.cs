@@ -150,7 +150,16 @@ namespace Game.Tests
 
 			Assert.Equal(start.Value.RunId, receipt?.RunId);
 			string[] pending = Directory.GetFiles(Path.Combine(TelemetryDirectory, "RunOutbox", "Pending"), "*.run.analytics.outbox.json");
-			Assert.Single(pending, path => File.ReadAllText(path).Contains(start.Value.RunId));
+			string queued = File.ReadAllText(Assert.Single(pending, path => File.ReadAllText(path).Contains(start.Value.RunId)));
+			var item = Newtonsoft.Json.Linq.JObject.Parse(queued);
+			byte[] payloadBytes = Convert.FromBase64String((string)item["payloadBase64"]);
+			Assert.Equal(RunAnalyticsPayloadV2Codec.CalculateSha256(payloadBytes), (string)item["payloadSha256"]);
+			Assert.True(RunAnalyticsPayloadV5Codec.TryRead(payloadBytes, out RunAnalyticsPayloadV5 payload));
+			Assert.Equal(start.Value.RunId, payload.runId);
+			Assert.Equal(900L, payload.durationSeconds);
+			Assert.Equal("Defeat", payload.result);
+			Assert.Equal("DefeatTimeUp", payload.endReason);
+			Assert.Equal("Hell1", payload.difficultyId);
 			// A second end request shares the first one's completion and queues nothing more.
 			RunRecordingRuntime.FinalizeRequest again = RunRecordingRuntime.RequestFinalizeActiveRun(GameEndReason.Cleared, 1.0);
 			Assert.False(again.IsFirstRequest);
@@ -441,10 +450,12 @@ namespace Game.Tests
 			public long Status;
 			public string Reply;
 			public byte[] Sent;
+			public int Posts;
 
 			public UniTask<SteamCredentialExchangeHttpResponse> PostJsonAsync(byte[] requestBody, CancellationToken cancellationToken)
 			{
 				Sent = requestBody;
+				Posts++;
 				return UniTask.FromResult(new SteamCredentialExchangeHttpResponse(Status, System.Text.Encoding.UTF8.GetBytes(Reply ?? "")));
 			}
 		}
@@ -638,6 +649,75 @@ namespace Game.Tests
 				new[] { saved.masterVolume, saved.seVolume, saved.uiVolume, saved.mapObjectsVolume, saved.playerVolume, saved.bgmVolume, saved.voiceVolume });
 			for (int i = 0; i < groups.Length; i++) Scene.ZalraliaSceneManager.SetSoundDB(groups[i], before[i]);
 			ZalraliaSaveDataAccessor.SaveUserSettingsData();
+		}
+
+		// Job 41: the credential coordinator gets a Steam Web API ticket through Steamworks, exchanges it once and keeps
+		// the credential; while it is far from expiry, the next request uses the stored one without a new exchange.
+		// (The exchange's own transport accepts only https hosts, so the reply comes from a local seam.)
+		[Fact]
+		public void CredentialIsExchangedOnceFromASteamTicketAndThenReusedFromStorage()
+		{
+			LaunchOwned();
+			Assert.True(InstallationIdentityProvider.TryInitializeInstallationId(out string installationId));
+			var transport = new RepliedTransport
+			{
+				Status = 201,
+				Reply = "{\"accepted\":true,\"credentialVersion\":1,\"installationId\":\"" + installationId +
+				        "\",\"expiresAtUtc\":\"" + DateTimeOffset.UtcNow.AddDays(90).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture) +
+				        "\",\"credential\":\"bearer-abc\"}"
+			};
+			var store = new InstallationCredentialStore(ApplicationStorageContext.PersistentDataRoot,
+				BuildDefinition.GetTelemetryDirectoryPath() + "/InstallationCredential.json", BuildDefinition.CurrentBuild.ToString(), 0u);
+			store.TryDelete();
+			var coordinator = new SteamInstallationCredentialCoordinator(new SteamworksWebApiTicketSource(),
+				new CloudflareSteamCredentialExchangeClient(transport), store, SteamBranchTelemetryEnvironmentResolver.ProductionTicketIdentity);
+
+			SteamInstallationCredentialResult first = Run(coordinator.EnsureAsync(installationId, 0u, CancellationToken.None));
+
+			Assert.Equal(SteamInstallationCredentialStatus.Acquired, first.Status);
+			Assert.True(first.HasUsableCredential);
+			Assert.Equal(1, transport.Posts);
+			string ticket = (string)Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(transport.Sent))["ticket"];
+			Assert.Matches("^([0-9a-f]{2})+$", ticket);
+			Assert.True(store.TryReadValid(installationId, out var stored));
+			Assert.Equal("bearer-abc", stored.Credential);
+
+			SteamInstallationCredentialResult second = Run(coordinator.EnsureAsync(installationId, 0u, CancellationToken.None));
+			Assert.Equal(SteamInstallationCredentialStatus.Available, second.Status);
+			Assert.Equal(1, transport.Posts);
+			store.TryDelete();
+		}
+
+		// Job 45, budgets: a Spine execution budget caps elements and new bytes for its scope (nested scopes restore the
+		// outer one), a refused allocation charges nothing, and the graph's ledger is charged only for growth.
+		[Fact]
+		public void SpineExecutionBudgetCapsItsScopeAndChargesTheLedgerForGrowthOnly()
+		{
+			long before = Spine.SpineAllocationLedger.TotalReservedBytes;
+			using (var ledger = new Spine.SpineAllocationLedger(0, 10_000, long.MaxValue))
+			{
+				int[] array = new int[10];
+				using (new Spine.SpineExecutionBudget(100, 1000, ledger))
+				{
+					Spine.SpineExecutionBudget.Resize(ref array, 20);
+					Assert.Equal(20, array.Length);
+					Assert.Equal(before + 10 * sizeof(int), Spine.SpineAllocationLedger.TotalReservedBytes);
+
+					Assert.Throws<InvalidOperationException>(() => Spine.SpineExecutionBudget.CheckCount(101));
+					// 30 x 32 bytes is more than the 920 bytes left after the resize's 80.
+					Assert.Throws<InvalidOperationException>(() => Spine.SpineExecutionBudget.CheckAllocation(30, 32));
+					Assert.Equal(before + 10 * sizeof(int), Spine.SpineAllocationLedger.TotalReservedBytes);
+					Assert.True(Spine.SpineExecutionBudget.TryCheckAllocationBytes(920));
+					Assert.False(Spine.SpineExecutionBudget.TryCheckAllocationBytes(1));
+
+					using (new Spine.SpineExecutionBudget(5, 10))
+						Assert.False(Spine.SpineExecutionBudget.CanAllocateCount(6));
+					Assert.True(Spine.SpineExecutionBudget.CanAllocateCount(100));
+					Assert.False(Spine.SpineExecutionBudget.CanAllocateCount(101));
+				}
+				Assert.True(Spine.SpineExecutionBudget.CanAllocateCount(int.MaxValue));
+			}
+			Assert.Equal(before, Spine.SpineAllocationLedger.TotalReservedBytes);
 		}
 	}
 }

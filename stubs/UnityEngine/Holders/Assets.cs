@@ -17,7 +17,6 @@ namespace UnityEngine
                 return id;
             }
         }
-        public static Shader Find(string name) => string.IsNullOrEmpty(name) ? null : new Shader(name);
     }
 
     public class Material : Object
@@ -47,15 +46,8 @@ namespace UnityEngine
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
 
         public bool HasProperty(int nameID) => _props.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _props.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _props[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => _props.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => _props[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
     }
 
     public sealed class MaterialPropertyBlock
@@ -63,7 +55,6 @@ namespace UnityEngine
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         internal bool isEmpty => _values.Count == 0;
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _values.Clear();
@@ -110,16 +101,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-        {
-            if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit <= 0f ? 100f : pixelsPerUnit };
-        }
 
         // Local-space bounds: the rect in units, shifted so the pivot sits at the origin.
         public Bounds bounds

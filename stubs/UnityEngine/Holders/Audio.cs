@@ -5,9 +5,9 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
+    public enum AudioClipLoadType { DecompressOnLoad = 0 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2 }
+    public enum AudioSpeakerMode { Stereo = 2 }
 
     // A placeholder clip (missing audio data): it keeps a length but holds no samples.
     public sealed class AudioClip : Object

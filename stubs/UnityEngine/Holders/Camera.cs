@@ -114,8 +114,6 @@ namespace UnityEngine
             return new Vector3(p.width > 0f ? (position.x - p.x) / p.width : 0f, p.height > 0f ? (position.y - p.y) / p.height : 0f, position.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         // The ray starts on the near plane and goes through the screen point.
         public Ray ScreenPointToRay(Vector3 pos)
         {
@@ -129,7 +127,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
+    public enum CameraRenderType { Base = 0 }
 
     [DisallowMultipleComponent]
     [RequireComponent(typeof(Camera))]

@@ -6,11 +6,10 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerCenter = 7, LowerRight = 8 }
 
     public interface ICanvasRaycastFilter
     {
-        bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera);
     }
 
     [DisallowMultipleComponent]
@@ -120,7 +119,6 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
 
     [DisallowMultipleComponent]
@@ -183,8 +181,6 @@ namespace UnityEngine
             localPoint = new Vector2(local.x, local.y);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => RectangleContainsScreenPoint(rect, screenPoint, cam, Vector4.zero);
 
         // offset = padding (left, bottom, right, top); positive values shrink the hit area.
@@ -194,8 +190,6 @@ namespace UnityEngine
             Rect r = rect.rect;
             return p.x >= r.xMin + offset.x && p.x <= r.xMax - offset.z && p.y >= r.yMin + offset.y && p.y <= r.yMax - offset.w;
         }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
 
         // Bounds, in root's local space, of the corners of child and every active RectTransform under it.
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)

@@ -106,7 +106,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
 
     // Simulated by time only: emits for main.duration (forever when looping), particles live main.startLifetime.
     public sealed class ParticleSystem : Component
@@ -124,11 +124,9 @@ namespace UnityEngine
             readonly ParticleSystem _system;
             internal MainModule(ParticleSystem system) { _system = system; }
             public float duration { get => _system._duration; set => _system._duration = Mathf.Max(0.05f, value); }
-            public bool loop { get => _system._loop; set => _system._loop = value; }
         }
 
         public MainModule main => new MainModule(this);
-        public bool isPlaying => _alive && !_paused;
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
@@ -140,9 +138,6 @@ namespace UnityEngine
                 Track(ps);
             }
         }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
@@ -153,8 +148,6 @@ namespace UnityEngine
         }
 
         void Clear() { _alive = _emitting = _paused = false; _time = 0f; _stopAt = -1f; Running.Remove(this); }
-
-        public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren)
         {
             foreach (var ps in Systems(withChildren)) if (ps._alive) return true;

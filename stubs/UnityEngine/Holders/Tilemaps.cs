@@ -11,13 +11,13 @@ namespace UnityEngine
 namespace UnityEngine.Tilemaps
 {
     [Flags]
-    public enum TileFlags { None = 0, LockColor = 1, LockTransform = 2, InstantiateGameObjectRuntimeOnly = 4, LockAll = LockColor | LockTransform }
+    public enum TileFlags { None = 0, LockColor = 1 }
 
     public abstract class TileBase : ScriptableObject { }
 
     public class Tile : TileBase
     {
-        public enum ColliderType { None = 0, Sprite = 1, Grid = 2 }
+        public enum ColliderType { None = 0, Sprite = 1 }
         public Sprite sprite { get; set; }
         public TileFlags flags { get; set; } = TileFlags.LockColor;
         public ColliderType colliderType { get; set; } = ColliderType.Sprite;

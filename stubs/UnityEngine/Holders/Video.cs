@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Video
 {
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
+    public enum VideoRenderMode { CameraFarPlane = 0, APIOnly = 4 }
+    public enum VideoAudioOutputMode { None = 0, Direct = 2 }
 
     // A placeholder clip (missing video data): it keeps a length and a picture size.
     public sealed class VideoClip : Object
@@ -48,8 +48,6 @@ namespace UnityEngine.Video
         public Texture texture { get; private set; }
         public double time { get; set; }
         public double length => _clip != null ? _clip.length : 0d;
-        public bool isPrepared => _prepared;
-        public bool isPlaying => _playing;
 
         public void Prepare()
         {

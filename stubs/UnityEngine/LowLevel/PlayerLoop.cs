@@ -9,8 +9,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
         public delegate void UpdateFunction();
         public override string ToString() => type?.Name ?? "";
     }

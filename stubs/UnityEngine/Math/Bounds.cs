@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
 
         public static bool operator ==(Bounds l, Bounds r) => l.center == r.center && l.extents == r.extents;
         public static bool operator !=(Bounds l, Bounds r) => !(l == r);
@@ -49,23 +48,13 @@ namespace UnityEngine
             m_Position = new Vector3Int(xMin, yMin, zMin);
             m_Size = new Vector3Int(sizeX, sizeY, sizeZ);
         }
-        public BoundsInt(Vector3Int position, Vector3Int size) { m_Position = position; m_Size = size; }
-
-        public int x { get => m_Position.x; set => m_Position.x = value; }
-        public int y { get => m_Position.y; set => m_Position.y = value; }
-        public int z { get => m_Position.z; set => m_Position.z = value; }
-        public Vector3Int position { get => m_Position; set => m_Position = value; }
         public Vector3Int size { get => m_Size; set => m_Size = value; }
-        public Vector3Int min { get => new Vector3Int(xMin, yMin, zMin); set { xMin = value.x; yMin = value.y; zMin = value.z; } }
-        public Vector3Int max { get => new Vector3Int(xMax, yMax, zMax); set { xMax = value.x; yMax = value.y; zMax = value.z; } }
         public int xMin { get => Math.Min(m_Position.x, m_Position.x + m_Size.x); set { int old = xMax; m_Position.x = value; m_Size.x = old - value; } }
         public int yMin { get => Math.Min(m_Position.y, m_Position.y + m_Size.y); set { int old = yMax; m_Position.y = value; m_Size.y = old - value; } }
         public int zMin { get => Math.Min(m_Position.z, m_Position.z + m_Size.z); set { int old = zMax; m_Position.z = value; m_Size.z = old - value; } }
         public int xMax { get => Math.Max(m_Position.x, m_Position.x + m_Size.x); set => m_Size.x = value - m_Position.x; }
         public int yMax { get => Math.Max(m_Position.y, m_Position.y + m_Size.y); set => m_Size.y = value - m_Position.y; }
         public int zMax { get => Math.Max(m_Position.z, m_Position.z + m_Size.z); set => m_Size.z = value - m_Position.z; }
-
-        public void SetMinMax(Vector3Int minPosition, Vector3Int maxPosition) { m_Position = minPosition; m_Size = maxPosition - minPosition; }
 
         public static bool operator ==(BoundsInt l, BoundsInt r) => l.m_Position == r.m_Position && l.m_Size == r.m_Size;
         public static bool operator !=(BoundsInt l, BoundsInt r) => !(l == r);

@@ -40,12 +40,6 @@ namespace UnityEngine
 
         public static void InitState(int seed) { lock (Gate) s_State = Seeded(seed); }
 
-        public static State state
-        {
-            get { lock (Gate) return s_State; }
-            set { lock (Gate) s_State = value; }
-        }
-
         // A float in [0, 1], both ends included.
         public static float value => (NextUInt() & 0x7FFFFFu) / (float)0x7FFFFF;
 

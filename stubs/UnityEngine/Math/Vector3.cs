@@ -11,16 +11,9 @@ namespace UnityEngine
         public float y;
         public float z;
         public const float kEpsilon = 1E-05f;
-        public const float kEpsilonNormalSqrt = 1E-15f;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
-
-        public float this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
-        }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -40,7 +33,6 @@ namespace UnityEngine
             float m = Magnitude(value);
             return m > kEpsilon ? value / m : zero;
         }
-        public void Normalize() { this = Normalize(this); }
 
         public static float Magnitude(Vector3 v) => (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
         public static float SqrMagnitude(Vector3 v) => v.x * v.x + v.y * v.y + v.z * v.z;

@@ -12,21 +12,12 @@ namespace UnityEngine
 
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 
-        public int this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException($"Invalid Vector2Int index addressed: {index}!") };
-            set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException($"Invalid Vector2Int index addressed: {index}!"); }
-        }
-
         public static Vector2Int zero => new Vector2Int(0, 0);
         public static Vector2Int one => new Vector2Int(1, 1);
         public static Vector2Int up => new Vector2Int(0, 1);
         public static Vector2Int down => new Vector2Int(0, -1);
         public static Vector2Int left => new Vector2Int(-1, 0);
         public static Vector2Int right => new Vector2Int(1, 0);
-
-        public float magnitude => (float)Math.Sqrt(x * x + y * y);
-        public int sqrMagnitude => x * x + y * y;
 
         public static Vector2Int RoundToInt(Vector2 v) => new Vector2Int(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y));
 
@@ -62,23 +53,9 @@ namespace UnityEngine
         public int z;
 
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3Int(int x, int y) { this.x = x; this.y = y; z = 0; }
-
-        public int this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException($"Invalid Vector3Int index addressed: {index}!") };
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException($"Invalid Vector3Int index addressed: {index}!"); } }
-        }
 
         public static Vector3Int zero => new Vector3Int(0, 0, 0);
         public static Vector3Int one => new Vector3Int(1, 1, 1);
-        public static Vector3Int up => new Vector3Int(0, 1, 0);
-        public static Vector3Int down => new Vector3Int(0, -1, 0);
-        public static Vector3Int left => new Vector3Int(-1, 0, 0);
-        public static Vector3Int right => new Vector3Int(1, 0, 0);
-
-        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
-        public int sqrMagnitude => x * x + y * y + z * z;
 
         public static Vector3Int Min(Vector3Int a, Vector3Int b) => new Vector3Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3Int Max(Vector3Int a, Vector3Int b) => new Vector3Int(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));

@@ -13,21 +13,6 @@ namespace UnityEngine.Networking
 
         public bool isDone { get; private set; }
         public byte[] data { get { CheckDisposed(); return m_Data; } }
-        public string text
-        {
-            get
-            {
-                CheckDisposed();
-                if (m_Data == null) return null;
-                Encoding enc = Encoding.UTF8;
-                if (m_ContentType != null && MediaTypeHeaderValue.TryParse(m_ContentType, out var mt) && !string.IsNullOrEmpty(mt.CharSet))
-                {
-                    try { enc = Encoding.GetEncoding(mt.CharSet.Trim('"')); } catch (ArgumentException) { }
-                }
-                string s = enc.GetString(m_Data);
-                return s.Length > 0 && s[0] == '\uFEFF' ? s.Substring(1) : s;
-            }
-        }
 
         internal void Receive(byte[] body, string contentType)
         {

@@ -14,7 +14,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
@@ -54,8 +54,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
-
-        public string url { get => m_Url; set { CheckModifiable(); m_Url = value; } }
         public string method
         {
             get => m_Method;

@@ -6,11 +6,7 @@ namespace UnityEngine.Pool
 {
     public interface IObjectPool<T> where T : class
     {
-        int CountInactive { get; }
-        T Get();
-        PooledObject<T> Get(out T v);
         void Release(T element);
-        void Clear();
     }
 
     public struct PooledObject<T> : IDisposable where T : class
@@ -34,7 +30,6 @@ namespace UnityEngine.Pool
         readonly bool m_CollectionCheck;
 
         public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
         public int CountInactive => m_Stack.Count;
 
         public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null,

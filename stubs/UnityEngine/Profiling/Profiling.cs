@@ -9,9 +9,6 @@ namespace Unity.Profiling
 
         public ProfilerMarker(string name) { m_Name = name; }
 
-        public void Begin() { }
-        public void End() { }
-
         public AutoScope Auto() => new AutoScope(this);
 
         public readonly struct AutoScope : IDisposable
@@ -27,8 +24,6 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
         public static void EndThreadProfiling() { }
 
         // Managed-heap figures stand in for the engine's allocator totals.

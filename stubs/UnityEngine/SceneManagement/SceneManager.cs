@@ -6,7 +6,7 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
+    public enum UnloadSceneOptions { None = 0 }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -19,7 +19,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => Data != null && Data.Loaded;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => Roots == null ? Array.Empty<GameObject>() : Roots.Where(t => !t._destroyed).Select(t => t.gameObject).ToArray();
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
