@@ -1,5 +1,6 @@
-// Tests: group E jobs (records, telemetry, platform services, presentation runtime): run history, run analytics queue,
-// error telemetry, installation identity, local error log, Steam stats, audio.
+// Tests: group E jobs (records, telemetry, platform services, presentation runtime): run history and its observations,
+// run analytics queue, error telemetry, installation identity/credential/policy, local error log, Steam stats, audio,
+// Spine execution budgets.
 using System;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using Telemetry;
 using UnityEngine;
 using Utility.SaveData;
 using Xunit;
+using SpawnType = Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnType;
 
 namespace Game.Tests
 {
@@ -22,6 +24,7 @@ namespace Game.Tests
 		public void Dispose()
 		{
 			if (SteamLaunchGuard.IsSteamInitialized) Application.Quit();
+			GameErrorHandlerHooks.Remove();
 			EngineLoop.Reset();
 		}
 
@@ -67,7 +70,7 @@ namespace Game.Tests
 			public DateTimeOffset UtcNow { get; set; } = new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
 		}
 
-		sealed class SequentialIds : IRunIdGenerator
+		sealed class NewGuidRunIds : IRunIdGenerator
 		{
 			public Guid NewRunId() => Guid.NewGuid();
 		}
@@ -80,7 +83,7 @@ namespace Game.Tests
 			RunHistoryGenerationSaveDataV2 generation = ZalraliaSaveDataAccessor.GetRunHistoryGenerationSnapshot();
 			var store = new RunHistoryFileStore(Path.Combine(localDirectory, "RunHistory"),
 				Path.Combine(localDirectory, "RunHistoryReset.intent.json"));
-			return new RunRecordingService(store, clock, new SequentialIds(),
+			return new RunRecordingService(store, clock, new NewGuidRunIds(),
 				new RunHistoryGenerationV1 { number = generation.number, id = generation.id },
 				BuildDefinition.CurrentBuild.ToString(), new RunProgressSaveDataAdapter());
 		}
@@ -165,6 +168,61 @@ namespace Game.Tests
 			Assert.False(again.IsFirstRequest);
 			Assert.Equal(GameEndReason.DefeatTimeUp, again.AcceptedReason);
 			Assert.Equal(pending.Length, Directory.GetFiles(Path.Combine(TelemetryDirectory, "RunOutbox", "Pending")).Length);
+
+			// Once the upload is acknowledged (receipt written), the run leaves the outbox and is never queued again.
+			var outbox = new RunTelemetryOutboxStore(ApplicationStorageContext.PersistentDataRoot, BuildDefinition.GetTelemetryDirectoryPath());
+			RunTelemetryOutboxItem pendingItem = Assert.Single(outbox.ReadPending(), i => i.RunId == start.Value.RunId);
+			Assert.Equal(5, pendingItem.PayloadSchemaVersion);
+			Assert.Equal(payloadBytes, pendingItem.BodyBytes);
+			Assert.True(outbox.TryMarkSent(pendingItem, DateTimeOffset.UtcNow));
+			RunTelemetryCoordinator.TryQueueFinalizedRun(receipt.Value, false);
+			Assert.DoesNotContain(outbox.ReadPending(), i => i.RunId == start.Value.RunId);
+			Assert.True(outbox.Contains(start.Value.RunId));
+		}
+
+		// Job 39, batch reply: each run in an uploaded batch is settled by its own result (accepted or duplicate, rejected,
+		// temporary); a reply that leaves a run out or names another batch is invalid; refusals of the whole batch map to
+		// credential, rate-limit (with its wait) and retry statuses.
+		[Fact]
+		public void RunBatchReplySettlesEachRunByItsOwnResult()
+		{
+			var context = new TelemetryClientContext("6f1c2a4e-8b3d-4c5e-9f70-a1b2c3d4e5f6", false, 1, "Common", "Ver.0.29.3", 3971650u, false, 0);
+			RunTelemetryBatchUploadItem Item(char hash) => new RunTelemetryBatchUploadItem(
+				new RunTelemetryOutboxItem("p", Guid.NewGuid().ToString("D"), new string(hash, 64), DateTimeOffset.UtcNow, context, 5, new byte[] { 1 }), 1, 1000);
+			var items = new[] { Item('a'), Item('b'), Item('c'), Item('d') };
+			string batchId = Guid.NewGuid().ToString("D");
+			string Result(RunTelemetryBatchUploadItem item, string status, string tail) =>
+				"{\"payloadSha256\":\"" + item.Item.PayloadSha256 + "\",\"status\":\"" + status + "\"," + tail + "}";
+			string Reply(string id, params string[] results) =>
+				"{\"accepted\":true,\"batchId\":\"" + id + "\",\"results\":[" + string.Join(",", results) + "]}";
+			byte[] Bytes(string text) => System.Text.Encoding.UTF8.GetBytes(text);
+			string[] all =
+			{
+				Result(items[0], "accepted", "\"runId\":\"" + items[0].Item.RunId.ToUpperInvariant() + "\""),
+				Result(items[1], "duplicate", "\"runId\":\"" + items[1].Item.RunId + "\""),
+				Result(items[2], "rejected", "\"error\":\"schema_invalid\""),
+				Result(items[3], "temporary_failure", "\"error\":\"busy\"")
+			};
+
+			RunTelemetryBatchUploadResult settled = RunTelemetryTransport.ClassifyBatchResponse(200, Bytes(Reply(batchId, all)), batchId, items);
+			Assert.Equal(RunTelemetryUploadStatus.Accepted, settled.Status);
+			Assert.Equal(new[] { RunTelemetryUploadStatus.Accepted, RunTelemetryUploadStatus.Accepted,
+					RunTelemetryUploadStatus.PermanentlyRejected, RunTelemetryUploadStatus.TemporaryFailure },
+				settled.ItemResults.Select(r => r.Status));
+			Assert.Equal("schema_invalid", settled.ItemResults[2].Error);
+
+			Assert.Equal(RunTelemetryUploadStatus.InvalidResponse, RunTelemetryTransport.ClassifyBatchResponse(
+				200, Bytes(Reply(batchId, all.Take(3).ToArray())), batchId, items).Status);
+			Assert.Equal(RunTelemetryUploadStatus.InvalidResponse, RunTelemetryTransport.ClassifyBatchResponse(
+				200, Bytes(Reply(Guid.NewGuid().ToString("D"), all)), batchId, items).Status);
+			Assert.Equal(RunTelemetryUploadStatus.CredentialRejected,
+				RunTelemetryTransport.ClassifyBatchResponse(401, Array.Empty<byte>(), batchId, items).Status);
+			RunTelemetryBatchUploadResult limited = RunTelemetryTransport.ClassifyBatchResponse(429, Array.Empty<byte>(), batchId, items, TimeSpan.FromMinutes(5));
+			Assert.Equal(RunTelemetryUploadStatus.RateLimited, limited.Status);
+			Assert.Equal(TimeSpan.FromMinutes(5), limited.RetryAfter);
+			RunTelemetryBatchUploadResult unavailable = RunTelemetryTransport.ClassifyBatchResponse(503, Array.Empty<byte>(), batchId, items);
+			Assert.Equal(RunTelemetryUploadStatus.TemporaryFailure, unavailable.Status);
+			Assert.Equal("http_503", unavailable.Error);
 		}
 
 		// Job 40: an engine error logged after launch is captured with its diagnostics and stored in the error outbox.
@@ -184,13 +242,58 @@ namespace Game.Tests
 			Assert.Contains("\"buildVariant\":\"" + BuildDefinition.CurrentBuild + "\"", json);
 		}
 
+		// Job 40, upload side: the stored errors are gathered into one batch (as the uploader asks the outbox for it),
+		// the same batch is handed out again until it is acknowledged, the acknowledgement removes the sent events, and a
+		// refused batch is set aside.
+		[Fact]
+		public void StoredErrorsAreBatchedForUploadAndRemovedOnceAcknowledged()
+		{
+			LaunchOwned();
+			string marker = "records-batch-" + Guid.NewGuid().ToString("N");
+			Debug.LogError(marker + "-a");
+			Debug.LogError(marker + "-b");
+			for (int i = 0; i < 10; i++) EngineLoop.Step();
+			// The outbox as ErrorTelemetryRuntime opens it for its host and uploader.
+			var outbox = new ErrorTelemetryOutbox(ApplicationStorageContext.PersistentDataRoot,
+				Path.Combine(BuildDefinition.GetTelemetryDirectoryPath(), "ErrorOutboxV2"),
+				BuildDefinition.CurrentBuild.ToString(), 200, 5242880L, 2, false);
+
+			ErrorTelemetryBatchFile? batch = null;
+			// Earlier tests' stored errors may come first; batches are taken until this test's events are in one.
+			for (int i = 0; i < 20 && batch?.Batch.events.Any(e => e.message.StartsWith(marker)) != true; i++)
+			{
+				if (batch.HasValue) Assert.True(outbox.TryMarkBatchSucceeded(batch.Value.Batch.batchId));
+				Assert.True(outbox.TryGetOrCreateBatch(out batch));
+				Assert.True(batch.HasValue);
+			}
+
+			Assert.Equal(2, batch.Value.Batch.events.Count(e => e.message.StartsWith(marker)));
+			Assert.True(outbox.TryGetOrCreateBatch(out ErrorTelemetryBatchFile? again));
+			Assert.Equal(batch.Value.Batch.batchId, again.Value.Batch.batchId);
+			Assert.Equal(batch.Value.BodyBytes, again.Value.BodyBytes);
+			Assert.True(outbox.TryMarkBatchSucceeded(batch.Value.Batch.batchId));
+			Assert.DoesNotContain(Directory.GetFiles(Path.Combine(TelemetryDirectory, "ErrorOutboxV2", "Pending")),
+				path => File.ReadAllText(path).Contains(marker));
+
+			// A batch the server refuses for good is kept aside under Rejected and its events are never batched again.
+			Debug.LogError(marker + "-c");
+			for (int i = 0; i < 10; i++) EngineLoop.Step();
+			Assert.True(outbox.TryGetOrCreateBatch(out ErrorTelemetryBatchFile? refused));
+			Assert.Contains(refused.Value.Batch.events, e => e.message == marker + "-c");
+			Assert.True(outbox.TryMarkBatchRejected(refused.Value.Batch.batchId, "schema_invalid"));
+			Assert.True(File.Exists(Path.Combine(TelemetryDirectory, "ErrorOutboxV2", "Rejected",
+				refused.Value.Batch.batchId + ".schema_invalid.error-batch.json")));
+			Assert.True(outbox.TryGetOrCreateBatch(out ErrorTelemetryBatchFile? after));
+			Assert.False(after.HasValue && after.Value.Batch.events.Any(e => e.message.StartsWith(marker)));
+		}
+
 		// Job 41: the installation gets one random v4 id, saved once and read back the same on every later call.
 		[Fact]
 		public void InstallationIdentityIsCreatedOnceAndKept()
 		{
 			LaunchOwned();
 			Assert.True(InstallationIdentityProvider.TryInitializeInstallationId(out string id));
-			Assert.True(Guid.TryParseExact(id, "D", out Guid parsed));
+			Assert.True(Guid.TryParseExact(id, "D", out _));
 			Assert.Equal('4', id[14]);
 			Assert.True(InstallationIdentityProvider.TryInitializeInstallationId(out string again));
 			Assert.Equal(id, again);
@@ -298,8 +401,8 @@ namespace Game.Tests
 		public void VoicePlayerPlaysTheAddressedClipAndReportsItsEnd()
 		{
 			EngineLoop.Reset();
+			// Added the way ZalraliaSceneManager adds it: the player brings its own AudioSource.
 			var go = new GameObject("Voice");
-			go.AddComponent<AudioSource>();
 			var player = go.AddComponent<Sounds.VoicePlayer>();
 			var started = new System.Collections.Generic.List<string>();
 			int stopped = 0;
@@ -609,22 +712,27 @@ namespace Game.Tests
 		}
 
 		// Job 40: the same error seen again in one launch is counted on the stored event instead of stored twice;
-		// warnings are never captured.
+		// warnings are never captured; local paths are scrubbed before storing.
 		[Fact]
-		public void RepeatedErrorIsCountedOnOneStoredEventAndWarningsAreIgnored()
+		public void StoredErrorsAreCountedOnRepeatScrubbedOfLocalPathsAndSkipWarnings()
 		{
 			LaunchOwned();
 			string marker = "records-repeat-" + Guid.NewGuid().ToString("N");
 
 			for (int i = 0; i < 3; i++) Debug.LogError(marker);
 			Debug.LogWarning(marker + "-warning");
+			Debug.LogError(marker + "-path " + Path.Combine(ApplicationStorageContext.PersistentDataRoot, "SaveData", "x.es3"));
 			for (int i = 0; i < 10; i++) EngineLoop.Step();
 
 			string[] stored = Directory.GetFiles(Path.Combine(TelemetryDirectory, "ErrorOutboxV2", "Pending"), "*.error.json")
 				.Select(File.ReadAllText).Where(json => json.Contains(marker)).ToArray();
-			string json = Assert.Single(stored);
-			Assert.Contains("\"occurrenceCount\":3", json);
-			Assert.DoesNotContain("-warning", json);
+			Assert.Equal(2, stored.Length);
+			Assert.Contains(stored, json => json.Contains("\"message\":\"" + marker + "\"") && json.Contains("\"occurrenceCount\":3"));
+			Assert.DoesNotContain(stored, json => json.Contains("-warning"));
+			// The machine's own data path is scrubbed from what is stored.
+			string withPath = Assert.Single(stored, json => json.Contains(marker + "-path"));
+			Assert.Contains("<local-path>", withPath);
+			Assert.DoesNotContain(ApplicationStorageContext.PersistentDataRoot, withPath);
 		}
 
 		// Job 44, mixer: each of the seven groups keeps its own decibel value and the saved user settings carry them.
@@ -718,6 +826,42 @@ namespace Game.Tests
 				Assert.True(Spine.SpineExecutionBudget.CanAllocateCount(int.MaxValue));
 			}
 			Assert.Equal(before, Spine.SpineAllocationLedger.TotalReservedBytes);
+		}
+
+		// Job 38, observations: unique objects are recorded once per spawn, a trade completes once, portal cycles are
+		// numbered, resolutions of unspawned objects or with the wrong event are dropped, and recorded times never go back.
+		[Fact]
+		public void RunObservationsRecordSpawnsAndResolutionsInOrder()
+		{
+			double clock = 10.0;
+			var collector = new RunUniqueObjectObservationCollector(() => true, () => true, () => clock,
+				() => Array.Empty<RunRepaymentMilestoneV1>());
+			var demands = new[] { new UniqueObjectDemandTelemetrySnapshot("Tag", "Cash", 0, 100) };
+			var rewards = new[] { new UniqueObjectRewardTelemetrySnapshot("Pact", "PactA", 1) };
+			UniqueObjectTelemetrySnapshot Spawn(SpawnType type, string id) =>
+				new UniqueObjectTelemetrySnapshot(type, id, BaseSystem.Rarity.Rare, BaseSystem.Patron.Mammon, demands, rewards);
+			UniqueObjectResolutionTelemetrySnapshot Resolve(SpawnType type, string id, string eventType) =>
+				new UniqueObjectResolutionTelemetrySnapshot(type, id, eventType, demands, rewards);
+
+			collector.RecordSpawn(Spawn(SpawnType.TradePact, "trade-1"));
+			collector.RecordSpawn(Spawn(SpawnType.Portal, "portal-1"));
+			collector.RecordSpawn(Spawn(SpawnType.TradePact, "trade-1"));
+			clock = 5.0;
+			collector.RecordResolution(Resolve(SpawnType.TradePact, "trade-1", "TradeCompleted"));
+			collector.RecordResolution(Resolve(SpawnType.TradePact, "trade-1", "TradeCompleted"));
+			collector.RecordResolution(Resolve(SpawnType.Portal, "portal-1", "TradeCompleted"));
+			collector.RecordResolution(Resolve(SpawnType.Telephone, "phone-1", "TelephoneUsed"));
+			clock = 20.0;
+			collector.RecordResolution(Resolve(SpawnType.Portal, "portal-1", "PortalCycleCompleted"));
+			collector.RecordResolution(Resolve(SpawnType.Portal, "portal-1", "PortalCycleCompleted"));
+
+			Assert.Equal(new[] { 1, 2 }, collector.Instances.Select(i => i.spawnOrder));
+			Assert.Equal(new[] { ("trade-1", 1), ("portal-1", 1), ("portal-1", 2) },
+				collector.Events.Select(e => (e.objectId, e.cycleOrder)));
+			Assert.Equal(10.0, collector.Events[0].occurredAtElapsedGameplaySeconds);
+			Assert.Equal(20.0, collector.Events[2].occurredAtElapsedGameplaySeconds);
+			Assert.Equal("trade-1", Assert.Single(collector.CompletedTrades).tradeId);
+			Assert.Equal(20.0, collector.NormalizeEndElapsedGameplaySeconds(3.0));
 		}
 	}
 }

@@ -291,7 +291,7 @@ namespace Telemetry
 
             ErrorTelemetryBatchV1 batch = new ErrorTelemetryBatchV1
             {
-                fileType = "DorneNix.ErrorBatch",
+                fileType = ErrorTelemetrySchema.BatchFileType,
                 schemaVersion = _schemaVersion,
                 batchId = Guid.NewGuid().ToString("D"),
                 createdAtUtc = DateTimeOffset.UtcNow.ToString(
