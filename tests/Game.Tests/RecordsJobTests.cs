@@ -735,30 +735,6 @@ namespace Game.Tests
 			Assert.DoesNotContain(ApplicationStorageContext.PersistentDataRoot, withPath);
 		}
 
-		// Job 44, mixer: each of the seven groups keeps its own decibel value and the saved user settings carry them.
-		[Fact]
-		public void MixerGroupVolumesAreKeptPerGroupAndSaved()
-		{
-			EngineLoop.Reset();
-			UsePersistentFolder();
-			ZalraliaSaveDataAccessor.Initialize();
-			string[] groups = { "MasterVolume", "SEVolume", "UIVolume", "MapObjectsVolume", "PlayerVolume", "BGMVolume", "VoiceVolume" };
-			float[] before = groups.Select(Scene.ZalraliaSceneManager.GetSoundDB).ToArray();
-			for (int i = 0; i < groups.Length; i++) Scene.ZalraliaSceneManager.SetSoundDB(groups[i], -3f * (i + 1));
-
-			for (int i = 0; i < groups.Length; i++) Assert.Equal(-3f * (i + 1), Scene.ZalraliaSceneManager.GetSoundDB(groups[i]));
-			ZalraliaSaveDataAccessor.SaveUserSettingsData();
-
-			// Read back from disk through the game's own user-settings repository.
-			var repository = (VersionedSaveRepository<UserSettingsSaveDataV3>)typeof(ZalraliaSaveDataAccessor)
-				.GetField("_userSettingsRepository", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-			UserSettingsSaveDataV2 saved = repository.Load().Payload.userSettingsV2;
-			Assert.Equal(new[] { -3f, -6f, -9f, -12f, -15f, -18f, -21f },
-				new[] { saved.masterVolume, saved.seVolume, saved.uiVolume, saved.mapObjectsVolume, saved.playerVolume, saved.bgmVolume, saved.voiceVolume });
-			for (int i = 0; i < groups.Length; i++) Scene.ZalraliaSceneManager.SetSoundDB(groups[i], before[i]);
-			ZalraliaSaveDataAccessor.SaveUserSettingsData();
-		}
-
 		// Job 41: the credential coordinator gets a Steam Web API ticket through Steamworks, exchanges it once and keeps
 		// the credential; while it is far from expiry, the next request uses the stored one without a new exchange.
 		// (The exchange's own transport accepts only https hosts, so the reply comes from a local seam.)

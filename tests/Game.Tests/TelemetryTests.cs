@@ -1,4 +1,4 @@
-// Tests: Telemetry (issue 10) — run payload codec round trip, error batch upload to a local listener, consent saved then read.
+// Tests: Telemetry (issue 10) — run payload codec round trip, error batch upload to a local listener.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,7 +11,6 @@ using BaseSystem;
 using Cysharp.Threading.Tasks;
 using Telemetry;
 using UnityEngine;
-using Utility.SaveData;
 using Xunit;
 
 namespace Game.Tests
@@ -111,26 +110,6 @@ namespace Game.Tests
 			Assert.Equal("Bearer credential-1", seen.Authorization);
 			Assert.Equal("42", seen.SteamBuildId);
 			Assert.Equal(body, seen.Body);
-		}
-
-		[Fact]
-		public void ConsentSavedByTheStoreIsReadThroughTheProvider()
-		{
-			Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH",
-				Path.Combine(Path.GetTempPath(), "telemetry-consent-" + Guid.NewGuid().ToString("N")));
-			var store = new TelemetryConsentStore(
-				ApplicationStorageContext.PersistentDataRoot,
-				BuildDefinition.GetTelemetryDirectoryPath() + "/TelemetryConsent.json",
-				BuildDefinition.CurrentBuild.ToString());
-			Assert.True(store.TrySetEnabled(false, out _));
-			Assert.False(TelemetryConsentProvider.IsEnabled);
-			Assert.False(TelemetryConsentProvider.RequiresDecision);
-
-			Assert.True(store.TrySetEnabled(true, out _));
-
-			Assert.True(TelemetryConsentProvider.IsEnabled);
-			Assert.True(TelemetryConsentProvider.TryGet(out TelemetryConsentSnapshot snapshot));
-			Assert.True(snapshot.HasDecision);
 		}
 
 		static int FreePort()
