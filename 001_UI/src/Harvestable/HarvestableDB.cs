@@ -33,17 +33,17 @@ namespace Harvestable
         }
 
         /// <summary>
-        /// Plants are the values between Undefined and the CategoryPlant marker, rocks those
-        /// between the two category markers.
+        /// Each category marker heads its range: plants are the values between the CategoryPlant
+        /// and CategoryRock markers, rocks those between CategoryRock and CategoryUnique.
         /// </summary>
         public static bool IsTypePlant(HarvestableType type)
         {
-            return type > HarvestableType.Undefined && type < HarvestableType.CategoryPlant;
+            return type > HarvestableType.CategoryPlant && type < HarvestableType.CategoryRock;
         }
 
         public static bool IsTypeRock(HarvestableType type)
         {
-            return type > HarvestableType.CategoryPlant && type < HarvestableType.CategoryRock;
+            return type > HarvestableType.CategoryRock && type < HarvestableType.CategoryUnique;
         }
 
         public Sprite GetIcon(HarvestableType harvestableType)

@@ -1,0 +1,341 @@
+// Tests: jobs still without a test — in-game taxes (17), one-time in-game tips (34), the title's startup window presenter (8).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BaseSystem;
+using Cysharp.Threading.Tasks;
+using GameState;
+using Items.Delivery;
+using R3;
+using UnityEngine;
+using Utility.SaveData;
+using Xunit;
+
+namespace Game.Tests
+{
+	public class GapJobTests : IDisposable
+	{
+		public void Dispose() => EngineLoop.Reset();
+
+		private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+		private static void FreshProgress(string name)
+		{
+			EngineLoop.Reset();
+			GameErrorHandlerHooks.Remove();
+			Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH",
+				Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N")));
+			ZalraliaSaveDataAccessor.Initialize();
+			ZalraliaSaveDataAccessor.ResetProgressData();
+		}
+
+		private static T Await<T>(UniTask<T> task)
+		{
+			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
+			return task.GetAwaiter().GetResult();
+		}
+
+		private static void Await(UniTask task)
+		{
+			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
+			task.GetAwaiter().GetResult();
+		}
+
+		private static void SetField(object target, string name, object value)
+		{
+			for (var type = target.GetType(); type != null; type = type.BaseType)
+			{
+				var field = type.GetField(name, Instance | BindingFlags.DeclaredOnly);
+				if (field == null) continue;
+				field.SetValue(target, value);
+				return;
+			}
+			throw new MissingFieldException(target.GetType().Name, name);
+		}
+
+		// Wires a scene component's empty [SerializeField] engine references with fresh objects, as the scene asset would.
+		private static T Wire<T>(T component) where T : Component
+		{
+			for (var type = component.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+			{
+				foreach (var field in type.GetFields(Instance | BindingFlags.DeclaredOnly))
+				{
+					if (field.GetValue(component) != null) continue;
+					if (field.FieldType == typeof(GameObject))
+						field.SetValue(component, new GameObject(field.Name));
+					else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract &&
+					         field.FieldType.Assembly != typeof(GameStateManager).Assembly)
+					{
+						var child = new GameObject(field.Name);
+						child.transform.SetParent(component.transform);
+						field.SetValue(component, child.AddComponent(field.FieldType));
+					}
+				}
+			}
+			return component;
+		}
+
+		private sealed class OrderBoard : Items.Orders.IOrderGameEndHandler
+		{
+			public void StopAcceptingOrdersForGameEnd() { }
+			public void HideOrderUIForResult() { }
+		}
+
+		// The in-game scene's game state object at an Inferno difficulty, initialized as InGameSceneInitializer does it.
+		private static GameStateManager CreateGameState(Difficulty difficulty, GameMode mode = GameMode.NormalGame)
+		{
+			typeof(RunHistory.RunRecordingRuntime).GetMethod("ResetRuntimeService", BindingFlags.Static | BindingFlags.NonPublic)
+				.Invoke(null, null);
+			// The harvestable table is loaded at boot, before any run.
+			if (Harvestable.HarvestableDB.Instance == null) new Harvestable.HarvestableDB();
+			GameState.StaticStateHolders.CurrentGameMode.Set(mode);
+			GameState.StaticStateHolders.CurrentDifficulty.Set(difficulty);
+			var go = new GameObject("GameStateManager");
+			var manager = go.AddComponent<GameStateManager>();
+			Wire(go.GetComponent<UI.GameStateUIManager>());
+			var pactWindow = new GameObject("PactWindow");
+			pactWindow.SetActive(false);
+			SetField(go.GetComponent<UI.GameStateUIManager>(), "_pactUIManager",
+				pactWindow.AddComponent<UI.SelectableWindow.Managers.PactUIManager>());
+			var progress = Wire(new GameObject("ProgressIndicator").AddComponent<UI.ProgressIndicatorUIManager>());
+			var row = (Component)typeof(UI.ProgressIndicatorUIManager).GetField("_gridLayout", Instance).GetValue(progress);
+			new GameObject("Indicator").AddComponent<UnityEngine.UI.Image>().transform.SetParent(row.transform);
+			SetField(manager, "_progressIndicatorUI", progress);
+			var session = Await(RunHistory.RunRecordingRuntime.PrepareCurrentGameSessionAsync(CancellationToken.None));
+			manager.Initialize(session, new OrderBoard());
+			return manager;
+		}
+
+		// An Inferno run as InGameSceneInitializer joins the tax runtime: the controller on the game state object,
+		// initialized with the run's fam parameters, given the run's recorders, started with the timer.
+		private static (GameStateManager State, Tax.TaxRuntimeController Tax) StartTaxRun(
+			Difficulty difficulty, GameMode mode, params string[] slots)
+		{
+			FreshProgress("tax-runtime");
+			ZalraliaSaveDataAccessor.SetInfernoDifficultyUnlocked(Difficulty.Inferno1, true);
+			ZalraliaSaveDataAccessor.SetOfficeTaxSlots(slots, new[] { true, true, true });
+			var state = CreateGameState(difficulty, mode);
+			new Fams.EditIfFamAdd.FamMaster();
+			var fams = new Fams.ParamModification.FamParamInstanceCreator().CreateInstance();
+			var tax = state.gameObject.AddComponent<Tax.TaxRuntimeController>();
+			tax.Initialize(null, fams);
+			Await(Items.Tag.TagDB.InitializeAsync(CancellationToken.None));
+			var box = new GameObject("DeliveryBox").AddComponent<DeliveryDepositor>();
+			box.Initialize(default, true);
+			DeliveryDepositor.SetMainDepositor(box);
+			tax.SetRuntimeDependencies(box.GetRecorder(), null, null, null, null, null);
+			state.StartTimer();
+			tax.StartRuntime();
+			EngineLoop.Step();
+			return (state, tax);
+		}
+
+		private static void StepAt(GameStateManager state, float remainingTime)
+		{
+			state.DebugSetRemainingTime(remainingTime);
+			EngineLoop.Step();
+		}
+
+		private static int Rock() => Tax.TaxHarvestPenaltyService.GetEffectiveToughness(Harvestable.HarvestableType.IronRock, 10);
+		private static int Tree() => Tax.TaxHarvestPenaltyService.GetEffectiveToughness(Harvestable.HarvestableType.Tree, 10);
+		private static bool[] Executed() => Tax.TaxResultStatementStore.GetSnapshot().Select(slot => slot.WasExecuted).ToArray();
+
+		// Job 17 (in-game): in an Inferno run each office slot's effect is on only inside its time window
+		// (1500-900 s, 900-300 s, 300-0 s left); the result statement keeps the schedule and marks the slots that
+		// ran, and the run's end takes every effect off.
+		[Fact]
+		public void TaxSlotsApplyInsideTheirTimeWindowsAndComeOffAtTheEnd()
+		{
+			var (state, _) = StartTaxRun(Difficulty.Inferno1, GameMode.NormalGame,
+				"HarvestRockPenalty", "HarvestTreePenalty", "SlowConveyor");
+			Assert.Equal(new[] { "HarvestRockPenalty", "HarvestTreePenalty", "SlowConveyor" },
+				Tax.TaxResultStatementStore.GetSnapshot().Select(slot => slot.EffectID));
+			Assert.Equal(new[] { false, false, false }, Executed());
+			Assert.Equal((10, 10), (Rock(), Tree()));
+
+			StepAt(state, 1500.5f);
+			Assert.Equal((20, 10), (Rock(), Tree()));
+			Assert.Equal(new[] { true, false, false }, Executed());
+
+			StepAt(state, 899.5f);
+			Assert.Equal((10, 50), (Rock(), Tree()));
+			Assert.Equal(new[] { true, true, false }, Executed());
+
+			// Time runs out: the run ends and the running effect comes off.
+			StepAt(state, 0f);
+			EngineLoop.Step();
+			Assert.True(state.IsEndingGame());
+			Assert.Equal((10, 10), (Rock(), Tree()));
+			Assert.Equal(new[] { true, true, false }, Executed());
+		}
+
+		// Job 17 rules: in Reckoning every slot lasts until time runs out, so started slots stack; below Inferno
+		// the runtime stays off and keeps no statement.
+		[Fact]
+		public void ReckoningStacksStartedTaxSlots_AndRunsBelowInfernoHaveNoTaxes()
+		{
+			var (state, _) = StartTaxRun(Difficulty.Inferno1, GameMode.Reckoning,
+				"HarvestRockPenalty", "HarvestTreePenalty", "SlowConveyor");
+			StepAt(state, 1500.5f);
+			Assert.Equal((20, 10), (Rock(), Tree()));
+			StepAt(state, 899.5f);
+			Assert.Equal((20, 50), (Rock(), Tree()));
+			Assert.Equal(new[] { true, true, false }, Executed());
+
+			var (hell, _) = StartTaxRun(Difficulty.Hell3, GameMode.NormalGame,
+				"HarvestRockPenalty", "HarvestTreePenalty", "SlowConveyor");
+			Assert.Equal((10, 10), (Rock(), Tree()));
+			StepAt(hell, 1500.5f);
+			Assert.Equal((10, 10), (Rock(), Tree()));
+			Assert.Empty(Tax.TaxResultStatementStore.GetSnapshot());
+		}
+
+		// The in-game centre message panel with its references wired, as the InGame scene holds it.
+		private static UI.CenterMessageUI CreateCenterMessageUI()
+		{
+			var go = new GameObject("CenterMessageUI", typeof(RectTransform));
+			go.SetActive(false);
+			var ui = Wire(go.AddComponent<UI.CenterMessageUI>());
+			foreach (var name in new[] { "_tmpHeader", "_tmpBody" })
+			{
+				var text = new GameObject(name, typeof(RectTransform));
+				text.transform.SetParent(go.transform);
+				SetField(ui, name, text.AddComponent<TMPro.TextMeshProUGUI>());
+			}
+			go.SetActive(true);
+			return ui;
+		}
+
+		// Job 17 notices: one "soon" notice in the minute before a slot starts and one "executed" notice once it
+		// runs; a "soon" window that has already passed is skipped.
+		[Fact]
+		public void TaxNoticesComeOncePerSlotAndPassedSoonNoticesAreSkipped()
+		{
+			var (state, _) = StartTaxRun(Difficulty.Inferno1, GameMode.NormalGame,
+				"HarvestRockPenalty", "HarvestTreePenalty", "SlowConveyor");
+			var messages = CreateCenterMessageUI();
+			var events = new List<UI.CenterMessageDisplayEvent>();
+			messages.DisplayEvents.Subscribe(events.Add);
+			int Requests(UI.CenterMessageCategory category) =>
+				events.Where(e => e.Category == category).Select(e => e.RequestId).Distinct().Count();
+
+			StepAt(state, 1550.5f);
+			StepAt(state, 1530.5f);
+			StepAt(state, 1500.5f);
+			StepAt(state, 1490.5f);
+			StepAt(state, 850.5f);
+			// Every accepted notice reports once it is readable or replaced.
+			StepUntil(() => events.Select(e => e.RequestId).Distinct().Count() >= 3, 900);
+
+			Assert.Equal(1, Requests(UI.CenterMessageCategory.TaxSoon));
+			Assert.Equal(2, Requests(UI.CenterMessageCategory.TaxExecuted));
+		}
+
+		// The scene's UI input coordinator and a view bound to its router, as the scene's canvas holds them.
+		private static UI.Interaction.UIInputView CreateInputView(string name)
+		{
+			var coordinator = new GameObject("UIInputCoordinator").AddComponent<UI.Interaction.UIInputCoordinator>();
+			coordinator.Initialize(true);
+			var go = new GameObject(name);
+			var view = go.AddComponent<UI.Interaction.UIInputView>();
+			view.Initialize(coordinator.Router, go.AddComponent<Canvas>(), go.AddComponent<UnityEngine.UI.GraphicRaycaster>());
+			return view;
+		}
+
+		private static T AddWired<T>(Transform parent, string name) where T : Component
+		{
+			var go = new GameObject(name);
+			go.transform.SetParent(parent);
+			return Wire(go.AddComponent<T>());
+		}
+
+		private static bool StepUntil(Func<bool> condition, int frames = 600)
+		{
+			for (var i = 0; i < frames && !condition(); i++) EngineLoop.Step();
+			return condition();
+		}
+
+		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
+		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
+		[Fact]
+		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
+		{
+			FreshProgress("tips");
+			var state = CreateGameState(Difficulty.NewCustomer);
+			state.StartTimer();
+			var tips = new GameObject("Tips").AddComponent<UI.Tips.TipsUIController>();
+			var corner = AddWired<UI.Tips.TipsCorner>(tips.transform, "Corner");
+			var pause = AddWired<UI.Tips.TipsPause>(tips.transform, "Pause");
+			SetField(corner, "_contentView", AddWired<UI.Tips.TipsContentView>(corner.transform, "Content"));
+			SetField(pause, "_contentView", AddWired<UI.Tips.TipsContentView>(pause.transform, "Content"));
+			var acknowledge = AddWired<UI.SelectableWindow.Cell.CellComponents>(pause.transform, "Acknowledge");
+			SetField(pause, "_acknowledgeCell", acknowledge);
+			SetField(pause, "_inputView", CreateInputView("TipsInput"));
+			SetField(tips, "_corner", corner);
+			SetField(tips, "_pause", pause);
+			Await(tips.InitializeAsync(CancellationToken.None, state));
+			var wand = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.WandSkill);
+
+			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Pause));
+			Assert.False(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Pause));
+			Assert.True(StepUntil(() => UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.WandSkill)));
+			Assert.Equal(0f, Time.timeScale);
+			Assert.True(tips.BlocksBackgroundInput);
+			Assert.Equal(UI.Tips.InGameTipIDs.WandSkill, Assert.Single(tips.DisplayedTips).Id);
+
+			// The acknowledgement opens after its delay; the click closes the popup and the run goes on.
+			Assert.True(StepUntil(() => acknowledge.GetButton().interactable));
+			acknowledge.GetButton().onClick.Invoke();
+			EngineLoop.Step();
+			Assert.False(tips.BlocksBackgroundInput);
+			Assert.Equal(1f, Time.timeScale);
+			Assert.False(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Pause));
+
+			var sleep = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.SleepFastTravel);
+			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(sleep, UI.Tips.TipsPresentation.Pause));
+			tips.Hide();
+			EngineLoop.Step();
+			EngineLoop.Step();
+			Assert.False(UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.SleepFastTravel));
+			Assert.Equal(1f, Time.timeScale);
+			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(sleep, UI.Tips.TipsPresentation.Pause));
+		}
+
+		// Job 8 (title start): with the consent undecided the presenter loads the consent window prefab; that
+		// prefab is not written, so the game's failure path runs: the error is logged, nothing is left under the
+		// parent, the decision is still pending and the title goes on.
+		[Fact]
+		public void StartupPresenterLogsTheMissingConsentWindowAndGoesOn()
+		{
+			FreshProgress("startup-window");
+			var consentFile = Path.Combine(ApplicationStorageContext.PersistentDataRoot,
+				BuildDefinition.GetTelemetryDirectoryPath(), "TelemetryConsent.json");
+			if (File.Exists(consentFile)) File.Delete(consentFile);
+			Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
+			var view = CreateInputView("StartupInput");
+			var parent = new GameObject("StartupWindowParent").transform;
+			var errors = new List<string>();
+			Application.LogCallback log = (message, _, type) => { if (type == LogType.Error) errors.Add(message); };
+			Application.logMessageReceived += log;
+			try
+			{
+				Await(Scene.TitleScene.TitleStartupWindowPresenter.ShowRequiredWindowsAsync(
+					view.GenerationOwner, parent, CancellationToken.None));
+			}
+			finally
+			{
+				Application.logMessageReceived -= log;
+			}
+			EngineLoop.Step();
+
+			// The loader reports the unknown key as Addressables does, then the presenter logs its own failure.
+			Assert.Contains(errors, message => message.StartsWith("InvalidKeyException"));
+			Assert.Contains(errors, message => message.StartsWith("Failed to show a title startup window. Address=Title/AllowSendDataWindow"));
+			Assert.Equal(0, parent.childCount);
+			Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
+		}
+	}
+}
