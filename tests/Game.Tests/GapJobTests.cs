@@ -1,4 +1,4 @@
-// Tests: jobs still without a test — in-game taxes (17), one-time in-game tips (34), the title's startup window presenter (8).
+// Tests: jobs still without a test — in-game taxes (17), one-time in-game tips (34), the title scene's startup window presenter (8) and key-config page (9).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -234,14 +234,24 @@ namespace Game.Tests
 			Assert.Equal(2, Requests(UI.CenterMessageCategory.TaxExecuted));
 		}
 
-		// The scene's UI input coordinator and a view bound to its router, as the scene's canvas holds them.
+		// A view on its own canvas, as the scene holds it, and the scene's UI input coordinator that holds it;
+		// the coordinator is initialized as the scene initializer's Awake does it.
 		private static UI.Interaction.UIInputView CreateInputView(string name)
 		{
+			var view = CreateSceneView(name, null);
 			var coordinator = new GameObject("UIInputCoordinator").AddComponent<UI.Interaction.UIInputCoordinator>();
+			SetField(coordinator, "_sceneViews", new[] { view });
 			coordinator.Initialize(true);
+			return view;
+		}
+
+		private static UI.Interaction.UIInputView CreateSceneView(string name, Transform parent)
+		{
 			var go = new GameObject(name);
+			go.transform.SetParent(parent);
 			var view = go.AddComponent<UI.Interaction.UIInputView>();
-			view.Initialize(coordinator.Router, go.AddComponent<Canvas>(), go.AddComponent<UnityEngine.UI.GraphicRaycaster>());
+			SetField(view, "_canvas", go.AddComponent<Canvas>());
+			SetField(view, "_raycaster", go.AddComponent<UnityEngine.UI.GraphicRaycaster>());
 			return view;
 		}
 
@@ -304,38 +314,116 @@ namespace Game.Tests
 			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(sleep, UI.Tips.TipsPresentation.Pause));
 		}
 
-		// Job 8 (title start): with the consent undecided the presenter loads the consent window prefab; that
-		// prefab is not written, so the game's failure path runs: the error is logged, nothing is left under the
-		// parent, the decision is still pending and the title goes on.
+		// Job 8 (title start) and job 9 (key config), through the Title scene as it holds its objects: the initializer
+		// with its input gate and UI input coordinator, which initializes the scene's views. With the consent undecided
+		// the presenter loads the consent window prefab; that prefab is not written, so the game's failure path runs:
+		// the error is logged, nothing is left under the parent, the decision is still pending and the title goes on.
+		// The key-config page shows the rows of its mode, and a row rebinds its action to the next key pressed.
 		[Fact]
-		public void StartupPresenterLogsTheMissingConsentWindowAndGoesOn()
+		public void TitleSceneLogsTheMissingConsentWindowAndAKeyConfigRowRebindsAKey()
 		{
 			FreshProgress("startup-window");
 			var consentFile = Path.Combine(ApplicationStorageContext.PersistentDataRoot,
 				BuildDefinition.GetTelemetryDirectoryPath(), "TelemetryConsent.json");
 			if (File.Exists(consentFile)) File.Delete(consentFile);
 			Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
-			var view = CreateInputView("StartupInput");
+			// The title scene loads once the boot is done.
+			var booted = typeof(Scene.Initializer.OnBootLoader).GetField("_isInitialized", BindingFlags.Static | BindingFlags.NonPublic);
+			var wasBooted = booted.GetValue(null);
+			booted.SetValue(null, true);
+
+			var scene = new GameObject("Title");
+			scene.SetActive(false);
+			var eventSystem = scene.AddComponent<UnityEngine.EventSystems.EventSystem>();
+			var module = scene.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
+			module.actionsAsset = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+			var gate = scene.AddComponent<Input.SceneUIInputGate>();
+			SetField(gate, "_eventSystem", eventSystem);
+			SetField(gate, "_inputModule", module);
+			var startupView = CreateSceneView("StartupInputView", scene.transform);
+			// The settings window's view holds the key-config page's view as its child.
+			var settingsView = CreateSceneView("SettingsWindow", scene.transform);
+			var settings = settingsView.gameObject.AddComponent<UI.Settings.SettingsView>();
+			var open = new GameObject("Open").AddComponent<UnityEngine.UI.Button>();
+			SetField(settings, "_openButton", open);
+			SetField(settings, "_tabButtons", new[] { AddWired<UI.Settings.SettingsTabButton>(settings.transform, "Tab") });
+			var cancel = AddWired<UI.Interaction.UICancelTarget>(settings.transform, "Cancel");
+			SetField(cancel.Surface, "_graphic", cancel.gameObject.AddComponent<UnityEngine.UI.Image>());
+			SetField(settingsView, "_cancelTarget", cancel);
+			var keyConfigView = new GameObject("KeyConfigView").AddComponent<UI.Interaction.UIInputView>();
+			keyConfigView.transform.SetParent(settings.transform);
+			SetField(settingsView, "_children", new[] { keyConfigView });
+			var keyConfig = new GameObject("KeyConfigPage").AddComponent<Scene.TitleScene.KeyConfigViewUIController>();
+			keyConfig.transform.SetParent(keyConfigView.transform);
+			var page = new UI.Settings.SettingsPageEntry { root = keyConfig.gameObject };
+			SetField(page, "_pageController", keyConfig);
+			SetField(settings, "_pageEntries", new[] { page });
+			Wire(settings);
+			SetField(keyConfig, "_inputView", keyConfigView);
+			var rowTemplate = new GameObject("KeyConfigItem").AddComponent<UI.KeyConfigItem>();
+			rowTemplate.transform.SetParent(keyConfig.transform);
+			var rowButton = new GameObject("Button").AddComponent<UI.Interaction.UIOperationButton>();
+			rowButton.transform.SetParent(rowTemplate.transform);
+			rowButton.targetGraphic = rowButton.gameObject.AddComponent<UnityEngine.UI.Image>();
+			SetField(rowTemplate, "_button", rowButton);
+			SetField(keyConfig, "_targetKeyConfigItemPrefab", Wire(rowTemplate));
+			var keyboardRows = new GameObject("KeyboardScrollView").transform;
+			keyboardRows.SetParent(keyConfig.transform);
+			SetField(keyConfig, "_keyboardScrollView", keyboardRows.gameObject);
+			SetField(keyConfig, "_keyboardItemsRoot", keyboardRows);
+			Wire(keyConfig);
+			var coordinator = scene.AddComponent<UI.Interaction.UIInputCoordinator>();
+			SetField(coordinator, "_eventSystem", eventSystem);
+			SetField(coordinator, "_sceneViews", new[] { startupView, settingsView });
 			var parent = new GameObject("StartupWindowParent").transform;
+			var title = scene.AddComponent<Scene.Initializer.TitleSceneInitializer>();
+			SetField(title, "_sceneUIInputGate", gate);
+			SetField(title, "_uiInputCoordinator", coordinator);
+			SetField(title, "_startupWindowParent", parent);
+			SetField(title, "_startupInputView", startupView);
+			SetField(title, "_settingsView", settings);
+			SetField(title, "_titleGameStartButton", AddWired<Scene.TitleScene.TitleGameStartButton>(scene.transform, "Start"));
+			SetField(title, "_creditsViewUIController", AddWired<Scene.TitleScene.CreditsViewUIController>(scene.transform, "Credits"));
+			Wire(title);
 			var errors = new List<string>();
 			Application.LogCallback log = (message, _, type) => { if (type == LogType.Error) errors.Add(message); };
 			Application.logMessageReceived += log;
 			try
 			{
-				Await(Scene.TitleScene.TitleStartupWindowPresenter.ShowRequiredWindowsAsync(
-					view.GenerationOwner, parent, CancellationToken.None));
+				scene.SetActive(true);
+				// The loader reports the unknown key as Addressables does, then the presenter logs its own failure.
+				Assert.True(StepUntil(() => errors.Any(message => message.StartsWith("Failed to show a title startup window. Address=Title/AllowSendDataWindow")), 200));
+				Assert.Contains(errors, message => message.StartsWith("InvalidKeyException"));
+				EngineLoop.Step();
+				Assert.Equal(0, parent.childCount);
+				Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
+
+				// The settings window opens on the key-config page: the 49 keyboard rows show, and a click on the
+				// first row (MainAction) takes the next key pressed as its binding.
+				open.onClick.Invoke();
+				var rows = keyboardRows.GetComponentsInChildren<UI.KeyConfigItem>(false);
+				Assert.Equal(49, rows.Length);
+				var button = rows[0].GetComponentInChildren<UI.Interaction.UIOperationButton>();
+				var click = new UnityEngine.EventSystems.PointerEventData(eventSystem);
+				button.OnPointerDown(click);
+				button.OnPointerClick(click);
+				Assert.True(rows[0].IsSettingInput);
+				EngineLoop.Step();
+				UnityEngine.InputSystem.Keyboard.current.cKey.SetPressed(true);
+				EngineLoop.Step();
+				UnityEngine.InputSystem.Keyboard.current.cKey.SetPressed(false);
+				Assert.True(StepUntil(() => !rows[0].IsSettingInput, 10));
+				Assert.Equal("<Keyboard>/c", ZalraliaSaveDataAccessor.GetKeyConfigPath(Input.GameActions.MainAction, UI.KeyConfigMode.Keyboard));
 			}
 			finally
 			{
 				Application.logMessageReceived -= log;
+				booted.SetValue(null, wasBooted);
+				// The page's mode view limited the player's devices to the keyboard (closing the page lifts that), and
+				// the new binding is applied to the game's actions: both are put back.
+				Input.PlayerAction.PlayerActionMap.Instance.SetAllDevicesEnabled();
+				ZalraliaSaveDataAccessor.ResetKeyConfig(UI.KeyConfigMode.Keyboard);
 			}
-			EngineLoop.Step();
-
-			// The loader reports the unknown key as Addressables does, then the presenter logs its own failure.
-			Assert.Contains(errors, message => message.StartsWith("InvalidKeyException"));
-			Assert.Contains(errors, message => message.StartsWith("Failed to show a title startup window. Address=Title/AllowSendDataWindow"));
-			Assert.Equal(0, parent.childCount);
-			Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
 		}
 	}
 }

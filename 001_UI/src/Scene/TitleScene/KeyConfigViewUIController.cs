@@ -163,8 +163,7 @@ namespace Scene.TitleScene
                     {
                         item.ConfigureInput(_inputView);
                         item.Initialize(action, KeyConfigMode.Keyboard, _inputCaptureHost);
-                    },
-                    setActive: false);
+                    });
                 _keyboardItemList.Add(keyboardItem);
 
                 // --- Gamepad用 ---
@@ -176,8 +175,7 @@ namespace Scene.TitleScene
                     {
                         item.ConfigureInput(_inputView);
                         item.Initialize(action, KeyConfigMode.Gamepad, _inputCaptureHost);
-                    },
-                    setActive: false);
+                    });
                 _gamepadItemList.Add(gamepadItem);
             }
 

@@ -27,6 +27,10 @@ namespace UI.Interaction
         };
 
         [SerializeField] private EventSystem _eventSystem;
+        /// <summary>
+        /// The root input views the scene holds; each initializes its own children.
+        /// </summary>
+        [SerializeField] private UIInputView[] _sceneViews = Array.Empty<UIInputView>();
 
         /// <summary>
         /// One pressed action: its routed capture, the request the target last received, and where
@@ -83,7 +87,8 @@ namespace UI.Interaction
 
         /// <summary>
         /// Builds the router and hooks every configured action once; a second call does nothing.
-        /// makeCurrent publishes this coordinator as Current for the scene.
+        /// makeCurrent publishes this coordinator as Current for the scene. The scene's views are
+        /// then initialized with the router (again with the same router, a view does nothing).
         /// </summary>
         public void Initialize(bool makeCurrent)
         {
@@ -111,6 +116,7 @@ namespace UI.Interaction
             }
 
             if (makeCurrent) Current = this;
+            foreach (var view in _sceneViews) view.Initialize(Router);
         }
 
         public void RegisterRenderContext(Canvas canvas, GraphicRaycaster raycaster)
