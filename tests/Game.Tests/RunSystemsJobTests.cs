@@ -467,6 +467,7 @@ namespace Game.Tests
 			// Exactly one Stamp, whatever the start perks gave.
 			run.Resources.TryConsume(new TagCount("Stamp", Count(run.Resources, "Stamp")), StatsCashReason.Other);
 			run.Resources.AddRecord(new TagCount("Stamp", 1));
+			var (missionFreeLand, missionPurchase) = (SlotOf(mission, "BuffFreeLandPact"), SlotOf(mission, "OnPurchaseTag1Pact"));
 
 			StepSeconds(0.25f);
 			var taken = Await(main.TryExecutePactAsync(SlotOf(main, "BuffFreeLandPact")));
@@ -474,7 +475,7 @@ namespace Game.Tests
 			Assert.Equal(3, buffs.GetCount("FreeLand"));
 			Assert.Equal(0, Count(run.Resources, "Stamp"));
 			// A taken pact that is not reusable is gone from the mission pool's hand too.
-			Assert.Null(mission.GetChosenPact(1));
+			Assert.Null(mission.GetChosenPact(missionFreeLand));
 			Assert.Equal(Patron.Gehenna, pacts.PatronUsageTracker.MostUsedPatron);
 
 			// No Stamp left: the main pool refuses.
@@ -484,7 +485,7 @@ namespace Game.Tests
 
 			// The mission pool takes one pact free of cost, then its budget is spent.
 			StepSeconds(0.25f);
-			Assert.True(Await(mission.TryExecutePactAsync(0)).HasExecuted);
+			Assert.True(Await(mission.TryExecutePactAsync(missionPurchase)).HasExecuted);
 			Assert.Equal(1, buffs.GetCount("OnPurchaseTag1"));
 			Assert.False(mission.IsEnoughCost());
 			Assert.Equal(0, Count(run.Resources, "Stamp"));
@@ -539,6 +540,20 @@ namespace Game.Tests
 			Assert.True(Await(mission.TryExecutePactAsync(0)).HasExecuted);
 			Assert.Equal(6, buffs.GetCount("FreeLand"));
 			Assert.Equal(new string[] { null, null }, MainHand());
+		}
+
+		// A pool other than Main built from the master is rolled from its deck, not dealt in sheet order.
+		[Fact]
+		public void PoolFromTheMasterOtherThanMainIsRolledFromItsDeck()
+		{
+			var pacts = StartPactRun(TwoPactRepository(("Main", Pact.PactPoolHelpers.PactPoolExecuteType.Common, 0),
+				("Bonus", Pact.PactPoolHelpers.PactPoolExecuteType.TakeN, 1)), out _);
+			var bonus = pacts.CreatePoolFromMaster("Bonus");
+			UnityEngine.Random.InitState(3);
+			Await(bonus.InitializeAsync(CancellationToken.None));
+
+			// The sheet lists BuffFreeLandPact first; this seed's roll draws the other pact.
+			Assert.Equal("OnPurchaseTag1Pact", bonus.GetChosenPact(0)?.GetPactID());
 		}
 
 		// A reserved buff stack switches its buff off until the hold is rolled back; a committed hold spends it.

@@ -697,7 +697,7 @@ namespace Pact.MasterData
                 pactIDs: pactIDs,
                 masterRepository: repository,
                 usePatronFilter: isMainPool,
-                usePactIDOrder: !isMainPool);
+                usePactIDOrder: false);
         }
     }
 }
