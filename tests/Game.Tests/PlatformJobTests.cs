@@ -525,6 +525,15 @@ namespace Game.Tests
 				Assert.Equal(Cysharp.Threading.Tasks.UniTaskStatus.Succeeded, load.Status);
 				foreach (var step in new[] { "Localization", "Tags", "Items", "Recipes", "Pacts", "Grid creation", "Special missions", "Telephone", "Encyclopedia reconciliation" })
 					Assert.Contains($"  {step}: loaded", report);
+
+				// Pacts and special missions: a property for each pact the registry builds, the pools the code asks for, a mission for each type.
+				var pacts = Pact.MasterData.PactMaster.GetRepository();
+				var registered = (System.Collections.IDictionary)typeof(Pact.PactPoolHelpers.PactEffectFactoryRegistry)
+					.GetField("_factories", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Pact.PactPoolHelpers.PactEffectFactoryRegistry.CreateDefault());
+				Assert.All(registered.Keys.Cast<string>(), id => Assert.True(pacts.TryGetProperty(id, out _), id));
+				var missions = GameRule.SpecialMission.SpecialMissionMaster.GetAll();
+				Assert.All(new[] { "Main", "Tutorial" }.Concat(missions.Select(m => m.InitPactPool)), pool => Assert.NotEmpty(pacts.GetPoolContents(pool)));
+				Assert.Equal(Enumerable.Range(0, (int)GameRule.SpecialMission.MissionType.Num), missions.Select(m => (int)m.MissionType).OrderBy(t => t));
 			}
 			finally
 			{
