@@ -1,4 +1,4 @@
-// Stand-in for Utage (visual-novel engine): scenario data, commands and character settings, read from tab-separated scenario books in content/Utage.
+// Stand-in for Utage (visual-novel engine): scenario data, commands and character settings, read from tab-separated scenario books in content/Utage; a label no book names is not found.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -175,12 +175,7 @@ namespace Utage
             if (label[0] == '*') label = label.Substring(1);
             foreach (var scenario in scenarios.Values)
                 if (scenario.Labels.ContainsKey(label)) return scenario;
-            // The real scenarios live in the engine's assets: a label no book names is an empty scenario,
-            // so a jump to it records its label and ends.
-            var empty = new AdvScenarioData(label);
-            empty.Labels[label] = new AdvScenarioLabelData(label);
-            scenarios[label] = empty;
-            return empty;
+            return null;
         }
 
         public AdvScenarioLabelData FindScenarioLabelData(string label)

@@ -1,6 +1,10 @@
-// Test: the office episode catalogue (AdvEpisodeMaster data over the saved ADV progress) answering unlocks and the next meeting.
+// Test: the office episode catalogue (AdvEpisodeMaster data over the saved ADV progress) answering unlocks and the next meeting,
+// and ADV playback refusing a scenario label that no scenario book holds.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Adventure;
 using Adventure.EpisodeManagement;
 using BaseSystem;
@@ -40,6 +44,31 @@ namespace Game.Tests
 			Assert.True(runtime.TryGetState(second, out secondState) && secondState.IsUnlocked);
 			Assert.True(runtime.TryGetNextMeetingEpisode(Patron.Gehenna, out next));
 			Assert.Equal(second, next.Definition.episodeId);
+		}
+
+		[Fact]
+		public void PlaybackOfAnUnknownScenarioLabelFailsWithTheGamesOwnCheck()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("Adv");
+			go.SetActive(false);
+			var controller = go.AddComponent<Adventure.Engine.ZalraliaAdvEngineController>();
+			typeof(Adventure.Engine.ZalraliaAdvEngineController).GetField("advEngine", BindingFlags.Instance | BindingFlags.NonPublic)
+				.SetValue(controller, go.AddComponent<Utage.AdvEngine>());
+			using var context = OfficeAdvContext.CreateAdvContext();
+			var episode = new EpisodeDefinition(new EpisodeId(Patron.Gehenna, "no_such_episode"), Patron.Gehenna, 0, null, null);
+			var errors = new List<string>();
+			Application.LogCallback log = (message, _, type) => { if (type == LogType.Error) errors.Add(message); };
+			Application.logMessageReceived += log;
+			try
+			{
+				Assert.False(AdvEpisodePlaybackRunner.Play(controller, context, episode, go.AddComponent<OfficeAdvPresentation>(), CancellationToken.None));
+			}
+			finally
+			{
+				Application.logMessageReceived -= log;
+			}
+			Assert.Equal(new[] { "Gehenna_no_such_episode is not loaded or does not exist." }, errors);
 		}
 	}
 }

@@ -525,6 +525,9 @@ namespace Game.Tests
 				Assert.Equal(Cysharp.Threading.Tasks.UniTaskStatus.Succeeded, load.Status);
 				foreach (var step in new[] { "Localization", "Tags", "Items", "Recipes", "Pacts", "Grid creation", "Special missions", "Telephone", "Encyclopedia reconciliation" })
 					Assert.Contains($"  {step}: loaded", report);
+				// Grid creation: all 7 biomes can be generated (each has spawn rows, as the loader's validation requires).
+				Assert.Equal(Enumerable.Range(0, 7).Select(i => (Map.Biome.BiomeType)i),
+					Map.GridManagerHelpers.GridCreationMaster.BiomeSelections.Select(b => b.Biome).OrderBy(b => b));
 			}
 			finally
 			{
