@@ -534,6 +534,9 @@ namespace Game.Tests
 				var missions = GameRule.SpecialMission.SpecialMissionMaster.GetAll();
 				Assert.All(new[] { "Main", "Tutorial" }.Concat(missions.Select(m => m.InitPactPool)), pool => Assert.NotEmpty(pacts.GetPoolContents(pool)));
 				Assert.Equal(Enumerable.Range(0, (int)GameRule.SpecialMission.MissionType.Num), missions.Select(m => (int)m.MissionType).OrderBy(t => t));
+				// Grid creation: all 7 biomes can be generated (each has spawn rows, as the loader's validation requires).
+				Assert.Equal(Enumerable.Range(0, 7).Select(i => (Map.Biome.BiomeType)i),
+					Map.GridManagerHelpers.GridCreationMaster.BiomeSelections.Select(b => b.Biome).OrderBy(b => b));
 			}
 			finally
 			{
