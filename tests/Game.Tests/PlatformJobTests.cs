@@ -6,6 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BaseSystem;
+using Items.Orders.OrderManagerHelpers;
+using Items.Orders.OrderPoolHelpers;
 using Newtonsoft.Json;
 using Scene;
 using Scene.Initializer;
@@ -510,6 +512,7 @@ namespace Game.Tests
 					typeof(Map.MapObjects.PureClass.UniqueObjects.TelephoneMaster) }
 				.Select(t => t.GetField("_isInitialized", BindingFlags.Static | BindingFlags.NonPublic)).ToArray();
 			var before = flags.Select(f => f.GetValue(null)).ToArray();
+			var inventory = Items.Inventory.InventoryManager.playerInventory;
 			try
 			{
 				flags[0].SetValue(null, false);
@@ -525,12 +528,73 @@ namespace Game.Tests
 				Assert.Equal(Cysharp.Threading.Tasks.UniTaskStatus.Succeeded, load.Status);
 				foreach (var step in new[] { "Localization", "Tags", "Items", "Recipes", "Pacts", "Grid creation", "Special missions", "Telephone", "Encyclopedia reconciliation" })
 					Assert.Contains($"  {step}: loaded", report);
+
+				// Tags, items, orders and demand counts ship with rows: a run's buffs build on the tags (every buff the
+				// creator registers has its tag, the initial buffs record), and each contactable patron has an order at
+				// each level the order roll reaches, and the tutorial's fixed rewards at its level.
+				Assert.NotEmpty(Items.Tag.TagDB.GetAll());
+				Assert.NotEmpty(Items.ItemDB.GetAll());
+				Assert.NotEmpty(Map.MapObjects.PureClass.UniqueObjects.TradeObjectMasterCsvTable.Parse(
+					Loaded(AddressableSystems.AddressablesLoader.LoadAssetAsync<TextAsset>("DemandCounts")).text, "DemandCounts").Rows);
+				var (buffDict, buffs) = BuildRunBuffs();
+				var buffIDs = (System.Collections.Generic.List<string>)typeof(Buff.BuffManagerHelpers.BuffDict)
+					.GetField("_instanceCreatedIDs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(buffDict);
+				Assert.All(buffIDs, id => Assert.True(buffs.CanExchange(id), id));
+				var roller = new NewOrderRoller(Patrons.IMPLEMENTED_CONTACT_PATRONS.ToList(),
+					new OrderDict(buffs, Loaded(AddressableSystems.OrderCsvLoader.Load())));
+				foreach (var patron in Patrons.IMPLEMENTED_CONTACT_PATRONS)
+					for (var level = 0; level <= OrderLevelManager.CalculateMaxLevel(int.MaxValue); level++)
+						Assert.NotNull(roller.CreateRandomOrderClone(new OrderRollConfig(patron, new OrderLevel(level))));
+				var tutorial = new TutorialOrderRewardLayout();
+				for (var slot = 0; tutorial.TryGetRewardID(slot, out var reward); slot++)
+					Assert.NotNull(roller.CreateRandomOrderClone(new OrderRollConfig(Patron.Lucifer, new OrderLevel(1)), order => order.Reward.GetRewardID() == reward));
 			}
 			finally
 			{
 				for (var i = 0; i < flags.Length; i++) flags[i].SetValue(null, before[i]);
 				AddressableSystems.AddressablesLoader.ClearCache();
+				Items.Inventory.InventoryManager.playerInventory = inventory;
 			}
+		}
+
+		private static T Loaded<T>(Cysharp.Threading.Tasks.UniTask<T> task)
+		{
+			Assert.True(RunFrames(() => task.Status != Cysharp.Threading.Tasks.UniTaskStatus.Pending));
+			return task.GetAwaiter().GetResult();
+		}
+
+		// A run's buff creator and initial buffs, with what the InGame scene has built before them: the main delivery
+		// box, the game state's repayment executor, the player inventory, the grid's map objects and land purchase,
+		// the order manager's completion executor, the stats and harvest recorders and the buff counter.
+		private static (Buff.BuffManagerHelpers.BuffDict, Buff.BuffManagerHelpers.BuffTagsRecorder) BuildRunBuffs()
+		{
+			const BindingFlags instance = BindingFlags.Instance | BindingFlags.NonPublic;
+			var run = new GameObject("Run");
+			var box = run.AddComponent<Items.Delivery.DeliveryDepositor>();
+			box.Initialize(new Map.MapObjects.PureClass.UniqueObjects.DeliveryDepositorExecutors(run.AddComponent<Items.Delivery.OnDepositConvertTagExecutor>(),
+				run.AddComponent<Items.Delivery.OnDepositRecordExecutor>(), run.AddComponent<Items.Delivery.OnDepositLotteryExecutor>()), true);
+			Items.Delivery.DeliveryDepositor.SetMainDepositor(box);
+			var state = run.AddComponent<GameState.GameStateManager>();
+			typeof(GameState.GameStateManager).GetProperty(nameof(GameState.GameStateManager.Instance)).SetValue(null, state);
+			typeof(GameState.GameStateManager).GetField("_onRepaymentExecutor", instance).SetValue(state, new GameState.OnRepaymentExecutor());
+			Items.Inventory.InventoryManager.playerInventory = new Items.Inventory.InventoryManager("Player", 11, 99, false);
+			var grid = run.AddComponent<Map.GridManager>();
+			typeof(Map.GridManager).GetField("_mapObjectDictionary", instance)
+				.SetValue(grid, new Map.GridManagerHelpers.MapObjectDictionary(grid.GetComponent<Map.Tilemaps.TilemapManager>()));
+			typeof(Map.GridManager).GetProperty(nameof(Map.GridManager.LandPurchaseManager)).SetValue(grid, new Map.Ownership.LandPurchaseManager(grid));
+			var orders = run.AddComponent<Items.Orders.OrderManager>();
+			typeof(Items.Orders.OrderManager).GetProperty(nameof(Items.Orders.OrderManager.OnOrderCompleteExecutor))
+				.SetValue(orders, new Items.Orders.OnOrderCompleteExecutor());
+			run.AddComponent<Stats.StatsCollector>().CreateInstance();
+			Stats.StatsCollector.Instance.CreateOnCompleteCraftExecutor();
+			run.AddComponent<Stats.GlobalHarvestRecorder>().Initialize(grid.GetMapObjectDictionary());
+			run.AddComponent<Buff.BuffManagerHelpers.UpdateBuffCounter>().CreateInstance();
+			var dict = new Buff.BuffManagerHelpers.BuffDict();
+			var buffs = new Buff.BuffManagerHelpers.BuffTagsRecorder(dict, null);
+			run.AddComponent<Buff.BuffInstanceCreator>().CreateAllBuffInstance(dict, CancellationToken.None, buffs, grid, orders,
+				run.AddComponent<Buff.OnIntervalExecutor>());
+			buffs.AddInitialBuffs();
+			return (dict, buffs);
 		}
 
 		[Fact]
