@@ -507,7 +507,10 @@ namespace Game.Tests
 			// load their own tables (or expect none loaded) are not changed by this one.
 			var flags = new[] { typeof(OnBootAssetInitializer), typeof(Pact.MasterData.PactMaster), typeof(Map.GridManagerHelpers.GridCreationMaster),
 					typeof(GameRule.SpecialMission.SpecialMissionMaster), typeof(Map.MapObjects.PureClass.UniqueObjects.TradeObjectMaster),
-					typeof(Map.MapObjects.PureClass.UniqueObjects.TelephoneMaster) }
+					typeof(Map.MapObjects.PureClass.UniqueObjects.TelephoneMaster), typeof(Items.Craft.RecipeDatabase),
+					typeof(UI.InGameDialogue.InGameDialogueMaster), typeof(Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnTableMaster),
+					typeof(Map.MapObjects.PureClass.UniqueObjects.UniqueObjectRarityTableMaster),
+					typeof(Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnTypeTableMaster) }
 				.Select(t => t.GetField("_isInitialized", BindingFlags.Static | BindingFlags.NonPublic)).ToArray();
 			var before = flags.Select(f => f.GetValue(null)).ToArray();
 			try
@@ -525,6 +528,23 @@ namespace Game.Tests
 				Assert.Equal(Cysharp.Threading.Tasks.UniTaskStatus.Succeeded, load.Status);
 				foreach (var step in new[] { "Localization", "Tags", "Items", "Recipes", "Pacts", "Grid creation", "Special missions", "Telephone", "Encyclopedia reconciliation" })
 					Assert.Contains($"  {step}: loaded", report);
+
+				// Recipes, trades, telephone, unique objects and patron remarks ship rows the run can use.
+				var recipes = Items.Craft.RecipeDatabase.GetAll();
+				foreach (Items.Craft.CrafterKind kind in new[] { Items.Craft.CrafterKind.Crafter, Items.Craft.CrafterKind.Summoner,
+						Items.Craft.CrafterKind.Smelter, Items.Craft.CrafterKind.Caretaker, Items.Craft.CrafterKind.Farmer })
+					Assert.Contains(recipes, r => r.Crafter == kind && r.IsInitial && r.Result.Key != "None" && r.Ingredients.Count > 0);
+				var trades = Map.MapObjects.PureClass.UniqueObjects.TradeObjectMaster.GetRepository();
+				Assert.Equal(4, trades.Properties.Select(t => t.TradeType).Distinct().Count());
+				Assert.All(trades.Properties, t => Assert.True(trades.HasReward(t.TradeID) && trades.GetDemands(t.TradeID).Count > 0));
+				Assert.True(trades.TryGetRecipeReward("TradeRecipe1", out var recipeReward) && Items.Craft.RecipeDatabase.TryGetDefinition(recipeReward.RecipeID, out _));
+				Assert.NotEmpty(Map.MapObjects.PureClass.UniqueObjects.TelephoneMaster.GetRepository().Properties);
+				Assert.Equal(7, Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnTypeTableMaster.GetRepository().Definitions.Count(d => d.Weight > 0f));
+				Assert.True(Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnTableMaster.GetSpawnChancePercent(0) > 0f);
+				Assert.True(Map.MapObjects.PureClass.UniqueObjects.UniqueObjectRarityTableMaster.GetRepository().GetDefinition(0).Weights.Sum() > 0f);
+				foreach (var patron in new[] { Patron.Lucifer, Patron.Beelzebub, Patron.Mammon, Patron.Asmodeus, Patron.Leviathan, Patron.Belphegor, Patron.Satan })
+					Assert.True(UI.InGameDialogue.InGameDialogueMaster.TryGetByUsage("LockRandomPatronComment", patron, out _)
+						&& UI.InGameDialogue.InGameDialogueMaster.TryGetByUsage("NoTagRandomPatronComment", patron, out _));
 			}
 			finally
 			{
