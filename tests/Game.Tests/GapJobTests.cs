@@ -327,7 +327,10 @@ namespace Game.Tests
 				BuildDefinition.GetTelemetryDirectoryPath(), "TelemetryConsent.json");
 			if (File.Exists(consentFile)) File.Delete(consentFile);
 			Assert.True(Telemetry.TelemetryConsentProvider.RequiresDecision);
-			// The title scene loads once the boot is done.
+			// The title scene loads once the boot, behind the Steam launch guard, is done; the boot's load waits for the
+			// SceneManager scene, which is not written, so its done flag stands in for it.
+			Steamworks.SteamStandIn.SetOwnedForTests(true);
+			Assert.True(SteamLaunchGuard.TryInitializeForLaunch());
 			var booted = typeof(Scene.Initializer.OnBootLoader).GetField("_isInitialized", BindingFlags.Static | BindingFlags.NonPublic);
 			var wasBooted = booted.GetValue(null);
 			booted.SetValue(null, true);
