@@ -422,6 +422,8 @@ namespace Game.Tests
 			{
 				Application.logMessageReceived -= log;
 				booted.SetValue(null, wasBooted);
+				// Quitting shuts Steam down as the game does on exit, so no later test sees it initialized.
+				Application.Quit();
 				// The page's mode view limited the player's devices to the keyboard (closing the page lifts that), and
 				// the new binding is applied to the game's actions: both are put back.
 				Input.PlayerAction.PlayerActionMap.Instance.SetAllDevicesEnabled();
