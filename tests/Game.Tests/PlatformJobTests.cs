@@ -534,14 +534,15 @@ namespace Game.Tests
 
 				// Pacts and special missions: a property for each pact the registry builds, the pools the code asks for, a mission for each type.
 				var pacts = Pact.MasterData.PactMaster.GetRepository();
+				var registry = Pact.PactPoolHelpers.PactEffectFactoryRegistry.CreateDefault();
 				var registered = (System.Collections.IDictionary)typeof(Pact.PactPoolHelpers.PactEffectFactoryRegistry)
-					.GetField("_factories", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Pact.PactPoolHelpers.PactEffectFactoryRegistry.CreateDefault());
+					.GetField("_factories", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(registry);
 				Assert.All(registered.Keys.Cast<string>(), id => Assert.True(pacts.TryGetProperty(id, out _), id));
 				var missions = GameRule.SpecialMission.SpecialMissionMaster.GetAll();
 				Assert.All(new[] { "Main", "Tutorial" }.Concat(missions.Select(m => m.InitPactPool)), pool => Assert.NotEmpty(pacts.GetPoolContents(pool)));
 				// Each pact of the Main pool builds as its deck builds it (an add-recipe pact throws when its recipe is missing).
 				var context = new Pact.PactPoolHelpers.PactEffectFactoryContext(null, null, Pact.MasterData.PactPoolConfigFactory.Create(pacts, "Main"), null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-				Assert.All(pacts.GetPoolContents("Main"), c => Assert.True(Pact.PactPoolHelpers.PactEffectFactoryRegistry.CreateDefault().TryCreate(c.PactID, context, out _), c.PactID));
+				Assert.All(pacts.GetPoolContents("Main"), c => Assert.True(registry.TryCreate(c.PactID, context, out _), c.PactID));
 				Assert.Equal(Enumerable.Range(0, (int)GameRule.SpecialMission.MissionType.Num), missions.Select(m => (int)m.MissionType).OrderBy(t => t));
 				// Grid creation: all 7 biomes can be generated (each has spawn rows, as the loader's validation requires).
 				Assert.Equal(Enumerable.Range(0, 7).Select(i => (Map.Biome.BiomeType)i),
