@@ -686,5 +686,33 @@ namespace Game.Tests
             Assert.Equal(0, recorder.GetCount("Cash"));
             Assert.Equal(1, inventory.GetDB().GetCount("Summon-Transporter"));
         }
+
+        // Delivery on the shipped content: what the harvestables drop sells in the main box for every tag the
+        // orders, land prices and win condition ask for, and the tags earned complete an order from OrderMaster.
+        [Fact]
+        public void Delivery_HarvestableDropsEarnEveryAskedTag_AndPayAShippedOrder()
+        {
+            FreshRun();
+            CreateGameState(new OrderBoard());
+            Await(Items.ItemDB.InitializeAsync(CancellationToken.None));
+            var box = CreateMainDeliveryBox();
+            InventoryManager.playerInventory = new InventoryManager("Player", 11, 99, false);
+            var recorder = box.GetRecorder();
+            var asked = RecordableTags.COMMON.Append("Cash").ToDictionary(tag => tag, recorder.GetCount);
+
+            foreach (var parameters in new Harvestable.HarvestableDB().Configs.Values.Select(config => config.HarvestableParameters))
+                foreach (var drop in new[] { parameters.CommonDropTable, parameters.RareDropTable }.Where(drop => drop.GetItemID != "None"))
+                    box.Deposit(new ItemCount(drop.GetItemID, 1));
+            Assert.All(asked, tag => Assert.True(recorder.GetCount(tag.Key) > tag.Value, tag.Key));
+
+            var orderers = new List<Patron> { Patron.Lucifer };
+            var roller = new NewOrderRoller(orderers, new OrderDict(
+                new Buff.BuffManagerHelpers.BuffTagsRecorder(new Buff.BuffManagerHelpers.BuffDict(), null), Await(OrderCsvLoader.Load())));
+            var order = new OrderSlot(roller, new OrderLevelManager(), orderers, () => ("None", 0)).SetNewOrder(Patron.Lucifer);
+            var construction = recorder.GetCount("Construction");
+            Assert.Equal(Items.Orders.OrderState.Achievable, order.UpdateStatus());
+            Assert.True(new OrderCompleter().CompleteOrder(order));
+            Assert.Equal(construction - 1, recorder.GetCount("Construction"));
+        }
     }
 }
