@@ -13,6 +13,7 @@ using R3;
 using UnityEngine;
 using Utility.SaveData;
 using Xunit;
+using static Game.Tests.TestFrames;
 
 namespace Game.Tests
 {
@@ -32,18 +33,6 @@ namespace Game.Tests
 			ZalraliaSaveDataAccessor.ResetProgressData();
 		}
 
-		private static T Await<T>(UniTask<T> task)
-		{
-			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-			return task.GetAwaiter().GetResult();
-		}
-
-		private static void Await(UniTask task)
-		{
-			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-			task.GetAwaiter().GetResult();
-		}
-
 		private static void SetField(object target, string name, object value)
 		{
 			for (var type = target.GetType(); type != null; type = type.BaseType)
@@ -54,28 +43,6 @@ namespace Game.Tests
 				return;
 			}
 			throw new MissingFieldException(target.GetType().Name, name);
-		}
-
-		// Wires a scene component's empty [SerializeField] engine references with fresh objects, as the scene asset would.
-		private static T Wire<T>(T component) where T : Component
-		{
-			for (var type = component.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-			{
-				foreach (var field in type.GetFields(Instance | BindingFlags.DeclaredOnly))
-				{
-					if (field.GetValue(component) != null) continue;
-					if (field.FieldType == typeof(GameObject))
-						field.SetValue(component, new GameObject(field.Name));
-					else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract &&
-					         field.FieldType.Assembly != typeof(GameStateManager).Assembly)
-					{
-						var child = new GameObject(field.Name);
-						child.transform.SetParent(component.transform);
-						field.SetValue(component, child.AddComponent(field.FieldType));
-					}
-				}
-			}
-			return component;
 		}
 
 		private sealed class OrderBoard : Items.Orders.IOrderGameEndHandler

@@ -18,6 +18,7 @@ using R3;
 using UnityEngine;
 using Utility.SaveData;
 using Xunit;
+using static Game.Tests.TestFrames;
 
 namespace Game.Tests
 {
@@ -32,18 +33,6 @@ namespace Game.Tests
             // The run recorder's static reset that the engine runs at the start of each play session.
             typeof(RunHistory.RunRecordingRuntime).GetMethod("ResetRuntimeService",
                 System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-        }
-
-        private static T Await<T>(UniTask<T> task)
-        {
-            for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-            return task.GetAwaiter().GetResult();
-        }
-
-        private static void Await(UniTask task)
-        {
-            for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-            task.GetAwaiter().GetResult();
         }
 
         // The main delivery box of a run: its recorder holds the run's tags (Cash, Roller, ...).
@@ -65,31 +54,6 @@ namespace Game.Tests
             public bool Stopped;
             public void StopAcceptingOrdersForGameEnd() => Stopped = true;
             public void HideOrderUIForResult() { }
-        }
-
-        // Wires a scene component's empty [SerializeField] engine references (texts, images, canvas groups,
-        // layout groups, game objects) with fresh objects, as the scene asset would.
-        private static T Wire<T>(T component) where T : Component
-        {
-            for (var type = component.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-            {
-                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance |
-                             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public |
-                             System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (field.GetValue(component) != null) continue;
-                    if (field.FieldType == typeof(GameObject))
-                        field.SetValue(component, new GameObject(field.Name));
-                    else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract &&
-                             field.FieldType.Assembly != typeof(GameStateManager).Assembly)
-                    {
-                        var child = new GameObject(field.Name);
-                        child.transform.SetParent(component.transform);
-                        field.SetValue(component, child.AddComponent(field.FieldType));
-                    }
-                }
-            }
-            return component;
         }
 
         private static void SetField(object target, string name, object value) =>

@@ -34,6 +34,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility.SaveData;
 using Xunit;
+using static Game.Tests.TestFrames;
 
 namespace Game.Tests
 {
@@ -69,18 +70,6 @@ namespace Game.Tests
 				dictionary[id] = tag;
 			}
 			typeof(TagDB).GetField("_isInitialized", flags).SetValue(null, true);
-		}
-
-		private static T Await<T>(UniTask<T> task)
-		{
-			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-			return task.GetAwaiter().GetResult();
-		}
-
-		private static void Await(UniTask task)
-		{
-			for (var i = 0; i < 200 && task.Status == UniTaskStatus.Pending; i++) EngineLoop.Step();
-			task.GetAwaiter().GetResult();
 		}
 
 		private sealed class RunFixture
