@@ -266,6 +266,69 @@ namespace Game.Tests
             Assert.Equal("None", destroyer.PickUpAndGetItemID(inventory.GetDepositor(), conveyors));
         }
 
+        // Issue 25: the grid connects the objects put beside each other on its map-object dictionary, so a worker
+        // facing a tree strikes it on its own and gets its drops; removing the worker disconnects the tree's side.
+        [Fact]
+        public void Grid_ConnectsAWorkerBesideAHarvestable_AndDisconnectsItOnRemoval()
+        {
+            // xunit waits for each async void begun under its context; R3's sequential SubscribeAwait (the IO
+            // connection subscriptions) runs one for the grid's life, as Unity's player loop would.
+            SynchronizationContext.SetSynchronizationContext(null);
+            FreshRun();
+            var state = CreateGameState(new OrderBoard());
+            Await(Items.ItemDB.InitializeAsync(CancellationToken.None));
+            if (Harvestable.HarvestableDB.Instance == null) new Harvestable.HarvestableDB();
+            new Fams.EditIfFamAdd.FamMaster();
+            new Fams.ParamModification.FamParamInstanceCreator().CreateInstance();
+            new InventoryManager(new UI.SelectableWindow.ISelectableWindows.InventoryWindow(null,
+                new GameObject("Cells").AddComponent<UnityEngine.UI.VerticalLayoutGroup>(), 11, (UI.SelectableWindow.Cell.CellComponents)null));
+            // The InGame scene's grid objects and the serialized fields it sets.
+            var switcher = new GameObject("WindowSwitcher").AddComponent<UI.SelectableWindow.WindowSwitcher>();
+            switcher.Initialize();
+            var inventoryUI = Wire(new GameObject("InventoryUI").AddComponent<UI.SelectableWindow.Managers.InventoryUIManager>());
+            SetField(inventoryUI, "_layoutGroup", new GameObject("Cells").AddComponent<UnityEngine.UI.VerticalLayoutGroup>());
+            inventoryUI.SetSwitcher(switcher);
+            var gridObject = new GameObject("GridManager");
+            gridObject.AddComponent<Map.Tilemaps.TilemapManager>();
+            var grid = Wire(gridObject.AddComponent<Map.GridManager>());
+            SetField(grid, "_previewManager", Wire(new GameObject("Preview").AddComponent<UI.Cursor.Preview.PutPreviewManager>()));
+            SetField(grid, "_transporterExitRangeView", Wire(new GameObject("ExitRange").AddComponent<Map.MapObjects.Mono.Fam.CarryingRangeMono>()));
+            SetField(grid, "_invUIManager", inventoryUI);
+            SetField(grid, "_globalHarvestRecorder", Wire(new GameObject("Harvests").AddComponent<Stats.GlobalHarvestRecorder>()));
+            // GridManager.Initialize runs; the prefab loads after it find no prefabs (editor data).
+            Assert.Throws<InvalidOperationException>(() => Await(grid.InitializeAsync(CancellationToken.None, GameMode.NormalGame, state)));
+            var land = Await(grid.CreateParentGrid(Vector2Int.zero, Map.Biome.BiomeType.Forest, CancellationToken.None,
+                Wire(new GameObject("ChildGridCube").AddComponent<Map.MapObjects.Mono.ChildGridCubeMono>()).gameObject));
+
+            // The prefabs' pivots: an IO effect child, and the parts the tree and the worker read.
+            GameObject Pivot<T>(string name) where T : Component
+            {
+                var pivot = Wire(new GameObject(name).AddComponent<T>()).gameObject;
+                Wire(new GameObject("IOEffect").AddComponent<Map.MapObjects.Mono.Port.IOEffectMono>()).transform.SetParent(pivot.transform);
+                return pivot;
+            }
+            var workerPivot = Pivot<Map.MapObjects.Mono.Fam.InOutArrowMono>("Worker");
+            Wire(new GameObject("Progress").AddComponent<Map.MapObjects.Mono.Fam.WorkingProgressUI>()).transform.SetParent(workerPivot.transform);
+            var tree = new Harvestable.HarvestableObjectFactory(Harvestable.HarvestableType.Tree, null, grid.ConveyorTransportManager)
+                .Create(Pivot<Sounds.HarvestableSEPlayer>("Tree"));
+            var worker = (Map.MapObjects.PureClass.FamObjects.WorkerObject)Map.MapObjects.PureClass.FamObjects.Factories.FamFactoryRegistry
+                .Create(Fams.EditIfFamAdd.FamType.Worker, workerPivot, inventoryUI, Map.Directions.Direction4.East);
+            tree.MoveToGrid(land.GetChildGrid(new Vector2Int(12, 12)));
+            grid.GetMapObjectDictionary().AddNew(tree);
+            worker.MoveToGrid(land.GetChildGrid(new Vector2Int(11, 12)));
+            grid.GetMapObjectDictionary().AddNew(worker);
+            for (var frame = 0; frame < 600; frame++) EngineLoop.Step();
+
+            Assert.True(worker.GetInventory().GetDB().GetCount("Wood") > 0);
+            var connections = typeof(Map.MapObjects.PureClass.ConnectableObject).GetField("connections",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var treeWest = () => ((ValueTuple<Map.MapObjects.PureClass.ConnectableObject, Map.MapObjects.IOPort.IOType>[])connections.GetValue(tree))[0];
+            Assert.Same(worker, treeWest().Item1);
+            UnityEngine.Object.Destroy(worker.pivot);
+            EngineLoop.Step();
+            Assert.Null(treeWest().Item1);
+        }
+
         // Job 24: a harvestable hit from its output side. Damage below the toughness is stored; each full
         // toughness produces one common drop into the drop queue, and the carry-over starts the next one.
         [Fact]

@@ -118,6 +118,7 @@ namespace Map
             gameObject.AddComponent<ConveyorFlowOverlayController>().Initialize(ConveyorTransportManager);
             gameObject.AddComponent<ConveyorFlowHintController>().Initialize(ConveyorTransportManager);
             _mapObjectDictionary = new MapObjectDictionary(TilemapManager);
+            new MapObjects.IOPort.IOConnectionManager(_mapObjectDictionary);
             _globalHarvestRecorder.Initialize(_mapObjectDictionary);
             _biomeSelector = new BiomeSelector(null);
             MapObjectPlacer = new MapObjectPlacer(this, _mapObjectDictionary,
