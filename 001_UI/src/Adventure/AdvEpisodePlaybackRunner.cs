@@ -36,7 +36,7 @@ namespace Adventure
             // Checks that the label exists before jumping, so the engine is never sent to a
             // missing scenario.
             if (advEngineController.AdvEngine == null ||
-                advEngineController.AdvEngine.DataManager.FindScenarioData(definition.ScenarioLabel) == null)
+                advEngineController.AdvEngine.DataManager.FindScenarioData(definition.ScenarioLabel?.TrimStart('*')) == null)
             {
                 Debug.LogErrorFormat("{0} is not loaded or does not exist.", definition.ScenarioLabel);
                 return false;
