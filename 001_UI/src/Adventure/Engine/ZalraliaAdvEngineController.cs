@@ -416,6 +416,17 @@ namespace Adventure.Engine
                     _meetingInput.EndPlayback(_activePlaybackId);
                 if (defaultBackground)
                     defaultBackground.SetActive(false);
+                foreach (var snapshot in _soundGroupVolumeSnapshots)
+                {
+                    try
+                    {
+                        snapshot.Restore();
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e, this);
+                    }
+                }
                 _soundGroupVolumeSnapshots = Array.Empty<SoundGroupVolumeSnapshot>();
                 _activePlaybackId = 0;
                 _playbackCts = null;
