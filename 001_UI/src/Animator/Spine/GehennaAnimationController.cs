@@ -24,7 +24,7 @@ namespace Animator.Spine
         {
             // Target is local, so the yoyo loop swings between the start position and 1.5 units
             // above it, 3 seconds each way.
-            var loopVertical = Vector3.up * MoveRange;
+            var loopVertical = gameObject.transform.localPosition + Vector3.up * MoveRange;
 
             // SetLink kills the endless tween when this object is destroyed, so it never drives a
             // dead transform.
