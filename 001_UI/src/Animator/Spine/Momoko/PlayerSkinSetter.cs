@@ -44,7 +44,10 @@ namespace Animator.Spine.Momoko
                 SetSkinByDirection(rawX, _zMoveDir);
             }
 
-            _xMoveDir = rawX;
+            if (rawX != 0)
+            {
+                _xMoveDir = rawX;
+            }
 
             // The input y is used as the z direction; y > 0 counts as facing back.
             var rowY = Mathf.RoundToInt(inputValue.y);
@@ -53,7 +56,10 @@ namespace Animator.Spine.Momoko
                 SetSkinByDirection(_xMoveDir, rowY);
             }
 
-            _zMoveDir = rowY;
+            if (rowY != 0)
+            {
+                _zMoveDir = rowY;
+            }
         }
 
         private void SetSkinByDirection(int x, int z)
