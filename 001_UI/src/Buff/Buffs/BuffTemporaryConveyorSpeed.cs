@@ -33,7 +33,7 @@ namespace Buff.Buffs
 
         /// <summary>
         /// The manager may not exist yet when this is constructed, and then the params stay null.
-        /// Activate would then fail on them.
+        /// Activate fetches them again and skips any that are still missing.
         /// </summary>
         private void GetParams() //取れないのは自身よりも読み込み順が前であるため
         {
@@ -53,6 +53,12 @@ namespace Buff.Buffs
             for (var i = 0; i < _targetParams.Length; i++)
             {
                 var runtimeParam = _targetParams[i];
+                if (runtimeParam == null)
+                {
+                    GetParams();
+                    runtimeParam = _targetParams[i];
+                }
+                if (runtimeParam == null) continue;
 
                 var targetParamValue =
                     FamSpeedModifierUtility.CreateBaseRateAdd(runtimeParam, FamParamName.TransportCountPerSec,
@@ -70,7 +76,8 @@ namespace Buff.Buffs
         {
             for (var i = 0; i < _targetParams.Length; i++)
             {
-                _targetParams[i].RemoveTemporaryModifier(_paramModificationIDs[i]);
+                if (_targetParams[i] != null)
+                    _targetParams[i].RemoveTemporaryModifier(_paramModificationIDs[i]);
                 _paramModificationIDs[i] = int.MinValue; // intの最小値なら - になることはない　つまり最小値 - で有効になることはない
             }
         }
