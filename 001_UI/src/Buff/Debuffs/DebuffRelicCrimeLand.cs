@@ -37,6 +37,7 @@ namespace Buff.Debuffs
             _resourceTagsRecorder = tagsRecorder;
             executor.RegisterBuff(this);
             _rewardTagCount = new TagCount(rewardTagID, default);
+            _rewardRateByPrice = Rate;
         }
 
         /// <summary>
