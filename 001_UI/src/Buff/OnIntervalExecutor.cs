@@ -14,6 +14,7 @@ namespace Buff
     public class OnIntervalExecutor : MonoBehaviour
     {
         private bool _isRunning = false;
+        private int _runId = 0;
 
         public void StartTimer()
         {
@@ -21,6 +22,7 @@ namespace Buff
             if (_isRunning) { return; }
 
             _isRunning = true;
+            _runId++;
             ExecuteLoopAsync(this.GetCancellationTokenOnDestroy()).Forget();
         }
         private void OnDestroy()
@@ -43,9 +45,11 @@ namespace Buff
         {
             try
             {
-                while (_isRunning)
+                int runId = _runId;
+                while (_isRunning && runId == _runId)
                 {
                     await UniTask.Yield(PlayerLoopTiming.Update, cancellationToken);
+                    if (!_isRunning || runId != _runId) { break; }
                     Tick(Time.deltaTime);
                 }
             }
