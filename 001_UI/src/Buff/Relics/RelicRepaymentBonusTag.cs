@@ -81,8 +81,8 @@ namespace Buff.Relics
                 GetTagRecorder().AddRecord(new TagCount(GetTagID(), possessionIncreaseValue));
             }
 
-            // The reward equals the relic count read again here, clamped to 0 to RECORD_MAX.
-            int rewardValue = ZALRALIAParamLimits.ClampInt(GetCurrentBuffCount(), 0, ZALRALIAParamLimits.RECORD_MAX);
+            // The reward equals the relic count read before the self-increase, clamped to 0 to RECORD_MAX.
+            int rewardValue = ZALRALIAParamLimits.ClampInt(buffCount, 0, ZALRALIAParamLimits.RECORD_MAX);
 
             ////報酬国への返済報酬数の記録を増加する
             _rewardRecorder.AddRecord(new TagCount(_rewardTagID, rewardValue));
