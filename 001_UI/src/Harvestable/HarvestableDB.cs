@@ -80,8 +80,9 @@ namespace Harvestable
         }
 
         /// <summary>
-        /// The end is exclusive: All covers everything below All, CategoryUnique runs from itself
-        /// to All, and any other single type gives just itself.
+        /// The end is exclusive: All covers everything below All, CategoryPlant and CategoryRock
+        /// cover the plant and rock ranges, CategoryUnique runs from itself to All, and any other
+        /// single type gives just itself.
         /// </summary>
         private static (int loopStart, int loopEnd) GetLoopRange(HarvestableType searchKey)
         {
@@ -89,8 +90,8 @@ namespace Harvestable
             int loopEnd = searchKey switch
             {
                 HarvestableType.All => (int)HarvestableType.All,
-                HarvestableType.CategoryPlant => (int)HarvestableType.CategoryPlant,
-                HarvestableType.CategoryRock => (int)HarvestableType.CategoryRock,
+                HarvestableType.CategoryPlant => (int)HarvestableType.CategoryRock,
+                HarvestableType.CategoryRock => (int)HarvestableType.CategoryUnique,
                 HarvestableType.CategoryUnique => (int)HarvestableType.All,
                 _ => (int)searchKey + 1
             };
