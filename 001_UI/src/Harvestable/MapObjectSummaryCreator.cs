@@ -233,6 +233,8 @@ namespace Harvestable
 				_dict.OnMapObjectChanged.Subscribe(OnMapObjectChanged);
 			_runtimeTagParamsChangedSubscription =
 				ItemDB.OnRuntimeTagParamsChanged.Subscribe(_ => RefreshRuntimeTagParams());
+			ClearCells();
+			_pool?.Clear();
 			_summaryCells = new Dictionary<HarvestableType, HarvestableSummaryCell>();
 
 			_questInfoParent.SetActive(false);
