@@ -36,9 +36,9 @@ namespace Input
         {
             // Effects appear under the mouse pointer; in gamepad mode they appear at the parent's
             // position instead.
-            var pos = Mouse.current.position.ReadValue();
-            if (ZalraliaSceneManager.GetNowOperateType() == ZalraliaSceneManager.OperateType.Gamepad)
-                pos = _effectParent.position;
+            var pos = ZalraliaSceneManager.GetNowOperateType() == ZalraliaSceneManager.OperateType.Gamepad
+                ? (Vector2)_effectParent.position
+                : Mouse.current.position.ReadValue();
 
             SpawnInternal(pos, effect);
         }
