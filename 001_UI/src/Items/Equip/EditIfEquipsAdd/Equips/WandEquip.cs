@@ -471,8 +471,8 @@ namespace Items.Equip.EditIfEquipsAdd.Equips
 
             // 販売中かつ未開拓地はワンド範囲選択可。購入候補外の他人地では従来通り使えない。
             ParentGrid hitGrid = _cursorHitChecker?.HitChildGrid?.ParentGrid;
-            // Land that is for sale, unexplored and unlocked by the perk may also be targeted, as
-            // well as owned land.
+            // Land that is for sale and not yet owned may also be targeted once the perk is
+            // unlocked, but only at an object already found there; owned land always can be.
             bool canSelectTargetLand = hitGrid?.CanPurchase == true
                                        && _cursorHitChecker?.HitMapObjectClass?.IsFound() == true
                                        && PerkEffectService.IsFeatureEnabled("UnlockTargetLandCanPurchase");
