@@ -106,11 +106,13 @@ namespace Items.IDemands
 
         public IDemand Clone()
         {
-            return new ItemCountDemand(
+            var clone = new ItemCountDemand(
                 _depositor,
                 new ItemCount(_requireItemCount.ItemID, _requireItemCount.Count),
                 _descriptionKey,
                 _portalTargetName);
+            clone._currentCount = _currentCount;
+            return clone;
         }
 
         public string GetDemandedID()
