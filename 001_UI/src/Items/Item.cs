@@ -126,27 +126,27 @@ namespace Items
                     // Empty slots are left as they are, so multiplying cannot give a count to a
                     // slot with no tag.
                     if (tag1Runtime != "None")
-                        tag1CountRuntime = Player.ZALRALIAParamLimits.MultiplyAndClampInt(
+                        SetTagCount(1, Player.ZALRALIAParamLimits.MultiplyAndClampInt(
                             tag1CountRuntime,
                             multiplier,
                             Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MIN,
-                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX);
+                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX));
                     return;
                 case 2:
                     if (tag2Runtime != "None")
-                        tag2CountRuntime = Player.ZALRALIAParamLimits.MultiplyAndClampInt(
+                        SetTagCount(2, Player.ZALRALIAParamLimits.MultiplyAndClampInt(
                             tag2CountRuntime,
                             multiplier,
                             Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MIN,
-                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX);
+                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX));
                     return;
                 case 3:
                     if (tag3Runtime != "None")
-                        tag3CountRuntime = Player.ZALRALIAParamLimits.MultiplyAndClampInt(
+                        SetTagCount(3, Player.ZALRALIAParamLimits.MultiplyAndClampInt(
                             tag3CountRuntime,
                             multiplier,
                             Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MIN,
-                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX);
+                            Player.ZALRALIAParamLimits.ITEM_TAG_COUNT_MAX));
                     return;
             }
         }
