@@ -67,17 +67,26 @@ namespace Items
             }
 
             _scriptableDictionary = new Dictionary<string, Item>();
-            // An exception or cancellation here leaves the dictionary non-null but not
-            // initialized, so later calls return without loading and lookups stay null.
-            var items = await BootAssetOperation.LoadGroupAsync<Item>("Item", ct);
-
-            foreach (var item in items)
+            // An exception or cancellation here resets the catalogue so a later call can load again.
+            try
             {
-                var id = item.itemID;
-                LISTS.Add(item);
-                // Dictionary.Add throws on a duplicate itemID, so each asset ID must be unique.
-                _scriptableDictionary.Add(id, item);
-                ALL_ID.Add(id);
+                var items = await BootAssetOperation.LoadGroupAsync<Item>("Item", ct);
+
+                foreach (var item in items)
+                {
+                    var id = item.itemID;
+                    LISTS.Add(item);
+                    // Dictionary.Add throws on a duplicate itemID, so each asset ID must be unique.
+                    _scriptableDictionary.Add(id, item);
+                    ALL_ID.Add(id);
+                }
+            }
+            catch
+            {
+                _scriptableDictionary = null;
+                LISTS.Clear();
+                ALL_ID.Clear();
+                throw;
             }
             _isInitialized = true;
         }
