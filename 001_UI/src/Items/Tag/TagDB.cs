@@ -43,17 +43,27 @@ namespace Items.Tag
             }
 
             _scriptableDictionary = new Dictionary<string, ItemTag>();
-            var assets = await AddressableSystems.BootAssetOperation.LoadGroupAsync<ItemTag>(
-                "Tag", ct);
-
-            foreach (var asset in assets)
+            try
             {
-                var tagID = asset.GetTagID();
-                LISTS.Add(asset);
-                // If two assets have the same tag ID, Add throws and loading stops partway, with
-                // _isInitialized left false.
-                _scriptableDictionary.Add(tagID, asset);
-                ALL_ID.Add(tagID);
+                var assets = await AddressableSystems.BootAssetOperation.LoadGroupAsync<ItemTag>(
+                    "Tag", ct);
+
+                foreach (var asset in assets)
+                {
+                    var tagID = asset.GetTagID();
+                    LISTS.Add(asset);
+                    // If two assets have the same tag ID, Add throws and loading stops partway, with
+                    // _isInitialized left false.
+                    _scriptableDictionary.Add(tagID, asset);
+                    ALL_ID.Add(tagID);
+                }
+            }
+            catch
+            {
+                _scriptableDictionary = null;
+                LISTS.Clear();
+                ALL_ID.Clear();
+                throw;
             }
 
             // This is set only after every asset has been added, so GetTagByID never sees a
