@@ -47,7 +47,7 @@ namespace Items.Tag
                 [TagIDs.FamExpense] = (new[] { "<depreciate_amount>" }, new[] { "3" }),
                 [TagIDs.RelicCobalt] = (new[] { "<buff_percent>" }, new[] { "10" }),
                 [TagIDs.RelicRuby] = (new[] { "<buff_percent>" }, new[] { "10" }),
-                [TagIDs.RelicJade] = (new[] { "<percent>" }, new[] { 3.ToString("P0", CultureInfo.InvariantCulture) }),
+                [TagIDs.RelicJade] = (new[] { "<percent>" }, new[] { 0.03.ToString("P0", CultureInfo.InvariantCulture) }),
                 [TagIDs.BuffGemMagic] = (new[] { "<consume_count>", "<magic_count>" }, new[] { "1", "2" }),
                 [TagIDs.ReduceSkillCost] = (new[] { "<skill_buff_cost>" }, new[] { "-1" }),
                 [TagIDs.CancelGetFam] = (new[] { "<interval_sec>" }, new[] { "30" }),
