@@ -216,10 +216,9 @@ namespace Map.Biome
         public static Sprite GetBgSprite(BiomeType biomeType) => _biomeBgSprites[biomeType];
         private static async UniTask LoadSpriteBg(CancellationToken ct)
         {
-            // Background loading runs once; a second call returns at once even if the first is
-            // still in progress.
+            // Background loading runs once; a call after a completed load returns at once.
             if (_biomeBgSprites != null) return;
-            _biomeBgSprites = new Dictionary<BiomeType, Sprite>(7);
+            var bgSprites = new Dictionary<BiomeType, Sprite>(7);
 
             ct.ThrowIfCancellationRequested();
             int count = 7;
@@ -237,8 +236,9 @@ namespace Map.Biome
             {
                 // Unlike icons, null sprites are stored here, so GetBgSprite can return null
                 // instead of throwing.
-                _biomeBgSprites[bt] = s;
+                bgSprites[bt] = s;
             }
+            _biomeBgSprites = bgSprites;
         }
         private static async UniTask<(BiomeType, Sprite)> LoadBgSpriteAsync(BiomeType biomeType, CancellationToken ct)
         {
