@@ -606,6 +606,7 @@ namespace Map.Effect
                 return;
             }
 
+            List<GameObject> rentedLines = new();
             for (int i = 0; i < count; i++)
             {
                 GameObject lineObject = await RentLine(parent);
@@ -614,6 +615,11 @@ namespace Map.Effect
                     return;
                 }
 
+                rentedLines.Add(lineObject);
+            }
+
+            foreach (GameObject lineObject in rentedLines)
+            {
                 ReturnLine(lineObject);
             }
         }
