@@ -28,6 +28,7 @@ namespace Map.MapObjects.IOPort.ConnectionManagerHelpers
             mapObjects.ConnectableDic.ObserveDictionaryReplace().SubscribeAwait(async (replaceEvent, ct) =>
             {
                 var globalAddress = replaceEvent.Key;
+                connectionUpdater.DisconnectAll(replaceEvent.OldValue);
                 await connectionUpdater.UpdateLocalConnections(globalAddress, ct);
             }, AwaitOperation.Sequential, true);
 

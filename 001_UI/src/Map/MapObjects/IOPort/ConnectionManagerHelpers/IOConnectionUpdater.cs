@@ -46,6 +46,11 @@ namespace Map.MapObjects.IOPort.ConnectionManagerHelpers
         }
 
         /// <summary>
+        ///     objの接続をすべて切り、相手側の記録も消す。
+        /// </summary>
+        public void DisconnectAll(ConnectableObject obj) => _executor.DisconnectAll(obj);
+
+        /// <summary>
         ///     centerAddressの周囲4方向のオブジェクトの接続情報を更新する。
         /// </summary>
         public async UniTask UpdateConnectionsAround(Vector2Int centerAddress, CancellationToken ct)
