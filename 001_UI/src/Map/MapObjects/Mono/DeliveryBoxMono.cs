@@ -13,9 +13,8 @@ namespace Map.MapObjects.Mono
             // with the lowered conveyor meshes.
             Vector3 targetPos = new(0f, -size / 2 + ChildGridCubeMono.ConveyorCubesHeightOffset, 0f);
             
-            // A world position, not a local one, so the box lands near the world origin regardless
-            // of the parent.
-            _cube.transform.position = targetPos;
+            // A local position, so the box is placed relative to its parent.
+            _cube.transform.localPosition = targetPos;
             _cube.transform.localScale = new Vector3(size, size, size);
         }
     }
