@@ -23,7 +23,7 @@ namespace Map.MapObjects.Mono.Port
         [SerializeField] private GameObject _westIn;
 
         //HarvestOut
-        [SerializeField] private bool _hasHarvestOut;
+        [SerializeField] private bool _hasHarvestOut = true;
         [SerializeField] private GameObject _northHarvestOut;
         [SerializeField] private GameObject _eastHarvestOut;
         [SerializeField] private GameObject _southHarvestOut;
@@ -37,7 +37,7 @@ namespace Map.MapObjects.Mono.Port
         [SerializeField] private GameObject _westHarvestIn;
 
         //None
-        [SerializeField] private bool _hasNone;
+        [SerializeField] private bool _hasNone = true;
         [SerializeField] private GameObject _northNone;
         [SerializeField] private GameObject _eastNone;
         [SerializeField] private GameObject _southNone;
@@ -71,8 +71,7 @@ namespace Map.MapObjects.Mono.Port
                 _westIn?.SetActive(false);
             }
 
-            // Off by default, so harvest-output markers are left as placed in the scene unless the
-            // flag is set.
+            // On by default, so harvest-output markers are hidden unless the flag is cleared.
             if (_hasHarvestOut)
             {
                 _northHarvestOut?.SetActive(false);
@@ -89,8 +88,7 @@ namespace Map.MapObjects.Mono.Port
                 _westHarvestIn?.SetActive(false);
             }
 
-            // Off by default, so None markers are not hidden by HideAll either and may stay
-            // visible after a later SetEffects.
+            // On by default, so None markers are hidden by HideAll before a later SetEffects.
             if (_hasNone)
             {
                 _northNone?.SetActive(false);
