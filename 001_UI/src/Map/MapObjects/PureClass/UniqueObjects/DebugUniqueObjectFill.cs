@@ -132,11 +132,12 @@ namespace Map.MapObjects.PureClass.UniqueObjects
             for (var y = 1; y < height - 1; y++)
             {
                 var center = new Vector2Int(x, y);
-                // Only a chosen center's own block is marked occupied, so neighboring blocks can
-                // share no cell with it, while a candidate's outer ring is checked only against
-                // unavailable cells.
+                // A chosen center's whole block is marked occupied, and every cell of a
+                // candidate's block is checked against both occupied and unavailable cells,
+                // so chosen blocks never share a cell.
                 if (occupied.Contains(center) ||
-                    !IsAreaAvailable(center, unavailable))
+                    !IsAreaAvailable(center, unavailable) ||
+                    !IsAreaAvailable(center, occupied))
                     continue;
 
                 targets.Add(center);
