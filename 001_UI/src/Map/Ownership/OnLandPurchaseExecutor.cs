@@ -42,13 +42,12 @@ namespace Map.Ownership
 
         public bool IsActiveSetLandPriceFree()
         {
-            // Only the first ISetLandPriceFree found decides the result; any later ones are not
-            // consulted.
+            // Any active ISetLandPriceFree found makes the result true.
             foreach (var buff in _buffsFree)
             {
-                if (buff is ISetLandPriceFree setLandPriceFree)
+                if (buff is ISetLandPriceFree setLandPriceFree && setLandPriceFree.IsActive())
                 {
-                    return setLandPriceFree.IsActive();
+                    return true;
                 }
             }
             
