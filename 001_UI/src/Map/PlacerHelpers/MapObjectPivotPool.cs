@@ -348,7 +348,7 @@ namespace Map.PlacerHelpers
 
         /// <summary>
         /// Only pooled instances are released or destroyed; currently rented ones stay alive, lose
-        /// their pose and origin records, and are later destroyed by Return.
+        /// their pose records but keep their origin records, and are later destroyed by Return.
         /// </summary>
         public void Clear()
         {
@@ -398,7 +398,19 @@ namespace Map.PlacerHelpers
                 // _addressByInstance is not cleared, so rented instances can still be returned,
                 // which pools them under their address.
                 _poolByAddress.Clear();
-                _isAddressablesInstanceByInstance.Clear();
+                var untrackedInstances = new List<GameObject>();
+                foreach (var trackedInstance in _isAddressablesInstanceByInstance.Keys)
+                {
+                    if (!_addressByInstance.ContainsKey(trackedInstance))
+                    {
+                        untrackedInstances.Add(trackedInstance);
+                    }
+                }
+
+                foreach (var untrackedInstance in untrackedInstances)
+                {
+                    _isAddressablesInstanceByInstance.Remove(untrackedInstance);
+                }
                 _initialChildPosesByInstance.Clear();
             }
             catch (Exception exception)
