@@ -12,12 +12,13 @@ namespace Map.PlacerHelpers
 {
     /// <summary>
     /// Places the unique objects of a stage. LoadObjectsAsync must finish before
-    /// InitializeWithGameMode, because placement needs the delivery box it creates.
+    /// InitializeWithGameMode, because placement needs the delivery box pivot it loads.
     /// </summary>
     public class UniqueObjectPlacerOnInit
     {
         private const string DeliveryBoxPivotAddress = "Assets/Prefab/MapObjects/DeliveryBoxPivot.prefab";
         private DeliveryBox _deliveryBoxClass;
+        private GameObject _deliveryBoxPivot;
         private bool _isLoadedDeliveryBox = false;
         private readonly DeliveryDepositorExecutors _executors;
         
@@ -37,6 +38,15 @@ namespace Map.PlacerHelpers
             // Stored before any placement so a delivery box created later is handed the same
             // transport manager as the grid.
             _conveyorTransportManager = gridManager.ConveyorTransportManager;
+            if (_isLoadedDeliveryBox && _deliveryBoxClass == null)
+            {
+                _deliveryBoxClass = new DeliveryBox(
+                    "DeliveryBox", 
+                    _deliveryBoxPivot, 
+                    _executors,
+                    _conveyorTransportManager
+                );
+            }
             
             switch (mode)
             {
@@ -86,13 +96,9 @@ namespace Map.PlacerHelpers
             // the delivery box keeps.
             var pivot = UnityEngine.Object.Instantiate(await AddressablesLoader.LoadAssetAsync<GameObject>(DeliveryBoxPivotAddress));
             AddressablesLoader.Release(DeliveryBoxPivotAddress);
-            var deliveryBoxClass = new DeliveryBox(
-                "DeliveryBox", 
-                pivot, 
-                _executors,
-                _conveyorTransportManager
-            );
-            // Set only after the box exists, so a cancelled or failed load leaves placement
+            // The box itself is built in InitializeWithGameMode, once the transport manager is known.
+            DeliveryBox deliveryBoxClass = null;
+            // Set only after the pivot exists, so a cancelled or failed load leaves placement
             // blocked.
             _isLoadedDeliveryBox = true;
             return (pivot, deliveryBoxClass);
@@ -103,10 +109,10 @@ namespace Map.PlacerHelpers
             // Cancellation is checked only before loading starts; once the load has begun it runs
             // to completion.
             ct.ThrowIfCancellationRequested();
-            (_, _deliveryBoxClass) = await CreateDeliveryBoxAsync();
+            (_deliveryBoxPivot, _deliveryBoxClass) = await CreateDeliveryBoxAsync();
 
             // The mode only selects which extra objects to load; every known mode needs just the
-            // delivery box, and an unknown mode throws after the box is already created.
+            // delivery box, and an unknown mode throws after its pivot is already loaded.
             switch (mode)
             {
                 case GameState.GameMode.NormalGame:
