@@ -46,6 +46,8 @@ namespace Map.Tilemaps
             // A new size drops all earlier placer references; the old instances are not destroyed
             // here.
             PlacerInstances = new TilemapPlacer[rows, cols];
+            _tileDisplayManager = null;
+            _tileMaskDisplayManager = null;
         }
 
         /// <summary>
@@ -74,9 +76,11 @@ namespace Map.Tilemaps
             }
             else if (PlacerInstances.GetLength(0) != parentRows || PlacerInstances.GetLength(1) != parentCols)
             {
-                // Display and mask managers made earlier keep the old array, since they are only
-                // created when null.
+                // Display and mask managers made earlier are dropped so they are created again
+                // with the new array.
                 PlacerInstances = new TilemapPlacer[parentRows, parentCols];
+                _tileDisplayManager = null;
+                _tileMaskDisplayManager = null;
             }
 
             _initializedPlacers.Clear();
