@@ -83,8 +83,8 @@ namespace Map.Tilemaps
         /// <summary>
         /// Repeated biome patterns share immutable initial floor data.
         /// </summary>
-        private static readonly Dictionary<(BiomeType Biome, int Width, int Height), TileBase[]>
-            INITIAL_TILES_CACHE = new Dictionary<(BiomeType Biome, int Width, int Height), TileBase[]>();
+        private static readonly Dictionary<(BiomeType Biome, TileBase Tile, int Width, int Height), TileBase[]>
+            INITIAL_TILES_CACHE = new Dictionary<(BiomeType Biome, TileBase Tile, int Width, int Height), TileBase[]>();
 
         // 프리뷰(hover) 타일 변경용 상태
         private TileBase _previewSavedTile;
@@ -316,10 +316,9 @@ namespace Map.Tilemaps
         /// </summary>
         private TileBase[] GetInitialTiles(BiomeType biome, int width, int height)
         {
-            (BiomeType Biome, int Width, int Height) key = (biome, width, height);
-            // Keyed by biome and size only; every entry holds this instance's _blockTile, so
-            // placers with different block tiles in the same biome share whichever filled it
-            // first.
+            (BiomeType Biome, TileBase Tile, int Width, int Height) key = (biome, _blockTile, width, height);
+            // Keyed by biome, block tile and size, so placers with different block tiles in the
+            // same biome keep separate entries.
             if (!INITIAL_TILES_CACHE.TryGetValue(key, out TileBase[] tiles))
             {
                 tiles = new TileBase[width * height];
