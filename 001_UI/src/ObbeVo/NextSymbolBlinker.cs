@@ -28,14 +28,15 @@ namespace ObbeVo
             // The loop ends once the object is inactive, but only after the current delay
             // finishes; disabling and enabling again within one interval can leave two loops
             // running.
+            var token = this.GetCancellationTokenOnDestroy();
             while (gameObject.activeInHierarchy)
             {
                 _textMeshProUGUI.enabled = true;
                 // At the default 0.8 s the text is shown for 0.8 s and hidden for 0.8 s, a 1.6 s
                 // cycle.
-                await UniTask.Delay(TimeSpan.FromSeconds(_blinkInterval));
+                if (await UniTask.Delay(TimeSpan.FromSeconds(_blinkInterval), cancellationToken: token).SuppressCancellationThrow()) return;
                 _textMeshProUGUI.enabled = false;
-                await UniTask.Delay(TimeSpan.FromSeconds(_blinkInterval));
+                if (await UniTask.Delay(TimeSpan.FromSeconds(_blinkInterval), cancellationToken: token).SuppressCancellationThrow()) return;
             }
         }
     }
