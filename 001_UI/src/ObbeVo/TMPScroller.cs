@@ -41,7 +41,7 @@ namespace ObbeVo
             _text.gameObject.SetActive(true);
             await ShowAsync(_text, _textEn);
             _next.gameObject.SetActive(true);
-            await UniTask.Delay(TimeSpan.FromSeconds(_pageSendDuration));
+            await UniTask.Delay(TimeSpan.FromSeconds(_pageSendDuration), cancellationToken: this.GetCancellationTokenOnDestroy());
             _text.gameObject.SetActive(false);
             _next.gameObject.SetActive(false);
             _sprite.gameObject.SetActive(false);
@@ -58,6 +58,7 @@ namespace ObbeVo
             int length = tmpText.text.Length;
 
             int lengthEn = tmpTextEn.text.Length;
+            var token = this.GetCancellationTokenOnDestroy();
 
             // English gets three characters per Japanese character step. For example, 10 Japanese
             // and 45 English characters give max(10, 15) = 15 steps of _delayDuration each.
@@ -66,11 +67,11 @@ namespace ObbeVo
                 tmpText.maxVisibleCharacters = i;
                 // When i is 0 this is -2; the value is negative only during the first step.
                 tmpTextEn.maxVisibleCharacters = i * 3 - 2;
-                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3));
+                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3), cancellationToken: token);
                 tmpTextEn.maxVisibleCharacters = i * 3 - 1;
-                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3));
+                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3), cancellationToken: token);
                 tmpTextEn.maxVisibleCharacters = i * 3;
-                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3));
+                await UniTask.Delay(TimeSpan.FromSeconds(_delayDuration / 3), cancellationToken: token);
             }
 
             // The loop stops one step short and may not reach the full English length, so both
