@@ -81,6 +81,8 @@ namespace Player
             if (!GameState.GameStateManager.Instance || !GameState.GameStateManager.Instance.HasTimerStarted) return;
             // Throttled to once per 0.1 s, and skipped entirely until the game timer has started.
             if (!IntervalUtil.IsReady(ref _lastExecutionTime, Interval)) return;
+            if (PlayerPositionChecker.Instance == null) return;
+            if (_playerPositionChecker == null) _playerPositionChecker = PlayerPositionChecker.Instance;
 
             //ポーズ中
             if (GameState.ZALRALIATimeScale.IsPausing())
@@ -140,7 +142,7 @@ namespace Player
         private bool CanEnter(Vector3 position)
         {
             // Movement is refused until the position checker exists. Its reference is resolved
-            // lazily here because nothing else assigns it.
+            // lazily because nothing assigns it up front.
             if (PlayerPositionChecker.Instance == null) return false;
             if (_playerPositionChecker == null) _playerPositionChecker = PlayerPositionChecker.Instance;
             return _playerPositionChecker.CanEnter(position);
