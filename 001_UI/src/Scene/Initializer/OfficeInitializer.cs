@@ -91,6 +91,7 @@ namespace Scene.Initializer
         StoryDebugService _storyDebugService;
         bool _isOfficeEntryMessagePauseActive;
         bool _isPerkNotificationPauseActive;
+        float _pausedPreviousTimeScale = 1f;
         bool _isOfficeInputEnabled;
         bool _isFromCompletedTutorial;
         bool _isFromCompletedGame;
@@ -520,7 +521,10 @@ namespace Scene.Initializer
                 return false;
             }
 
-            var previousTimeScale = Time.timeScale;
+            if (!_isPerkNotificationPauseActive)
+            {
+                _pausedPreviousTimeScale = Time.timeScale;
+            }
             Time.timeScale = 0f;
             _isOfficeEntryMessagePauseActive = true;
             try
@@ -534,7 +538,10 @@ namespace Scene.Initializer
                 if (_isOfficeEntryMessagePauseActive)
                 {
                     _isOfficeEntryMessagePauseActive = false;
-                    Time.timeScale = previousTimeScale;
+                    if (!_isPerkNotificationPauseActive)
+                    {
+                        Time.timeScale = _pausedPreviousTimeScale;
+                    }
                 }
             }
         }
@@ -656,7 +663,10 @@ namespace Scene.Initializer
             // Input is enabled so the player can dismiss the notification while the game is
             // paused.
             SetOfficeInputEnabled(true);
-            var previousTimeScale = Time.timeScale;
+            if (!_isOfficeEntryMessagePauseActive)
+            {
+                _pausedPreviousTimeScale = Time.timeScale;
+            }
             Time.timeScale = 0f;
             _isPerkNotificationPauseActive = true;
             try
@@ -671,7 +681,10 @@ namespace Scene.Initializer
             finally
             {
                 _isPerkNotificationPauseActive = false;
-                Time.timeScale = previousTimeScale;
+                if (!_isOfficeEntryMessagePauseActive)
+                {
+                    Time.timeScale = _pausedPreviousTimeScale;
+                }
             }
         }
 
