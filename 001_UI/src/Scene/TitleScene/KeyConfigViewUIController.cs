@@ -120,6 +120,7 @@ namespace Scene.TitleScene
             // Runs while the flag is still false, so hiding here skips the device and action-tag
             // reset that later closes perform.
             EnableKeyConfigView(false);
+            PlayerActionMap.Instance.SetAllDevicesEnabled();
 
             _bIsInitialized = true;
             return;
@@ -134,6 +135,7 @@ namespace Scene.TitleScene
 
         public void OnPageOpen()
         {
+            ApplyModeView();
             EnableKeyConfigView(true);
         }
 
