@@ -48,7 +48,7 @@ namespace Stats
         /// <summary>
         /// Resets the running totals to 0, so the first loop tick forwards every harvest already
         /// stored on the map as one delta. Each call adds another OnHarvestExecutor component and
-        /// starts another loop.
+        /// restarts the loop, cancelling the previous one.
         /// </summary>
         public void Initialize(MapObjectDictionary mapObjectDictionary)
         {
@@ -64,8 +64,17 @@ namespace Stats
                 _recentMinedItemCounter = new RecentMinedItemCounter(RecentMinedItemWindowSeconds, GetCurrentGameSecond);
             }
             _recentMinedItemCounter.Reset();
+            _ctx?.Cancel();
+            _ctx?.Dispose();
             _ctx = new CancellationTokenSource();
             LoopCount(_ctx.Token).Forget();
+        }
+
+        void OnDestroy()
+        {
+            _ctx?.Cancel();
+            _ctx?.Dispose();
+            _ctx = null;
         }
 
         static int GetCurrentGameSecond()
