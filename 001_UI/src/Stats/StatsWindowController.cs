@@ -209,6 +209,7 @@ namespace Stats
                 throw new ArgumentNullException(nameof(mountPoint));
             }
 
+            RegisterInput(false);
             _isCommonOverlayManaged = true;
             // Any pause taken by this window is ended before the handle is replaced, or it could
             // never be exited.
@@ -3512,7 +3513,7 @@ namespace Stats
                 return;
             }
 
-            if (_isCommonOverlayManaged)
+            if (canInput && _isCommonOverlayManaged)
             {
                 return;
             }
