@@ -63,14 +63,18 @@ namespace Telemetry {
 				// Updates the entry that already has this id, otherwise takes the first empty
 				// entry; with all 64 entries in use the load goes untracked and the capacity flag
 				// stays set.
+				int empty = -1;
 				for(int i = 0; i < _activeContent.Length; i++) {
 					if(_activeContent[i].id == operation.id) {
 						_activeContent[i] = operation;
 						return;
-					} else if(_activeContent[i].id == 0) {
-						_activeContent[i] = operation;
-						return;
+					} else if(empty < 0 && _activeContent[i].id == 0) {
+						empty = i;
 					}
+				}
+				if(empty >= 0) {
+					_activeContent[empty] = operation;
+					return;
 				}
 				_contentCapacityExceeded = true;
 			}
