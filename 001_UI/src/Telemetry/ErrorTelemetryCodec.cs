@@ -202,11 +202,11 @@ namespace Telemetry
                 return Fail("InvalidTimeline", out reason);
             if (!IsSupportedLogType(errorEvent.logType)) return Fail("InvalidLogType", out reason);
             if (errorEvent.message == null
-                || StrictUtf8.GetByteCount(errorEvent.message) > ErrorTelemetrySchema.MaximumMessageBytes
+                || ExceedsUtf8Bytes(errorEvent.message, ErrorTelemetrySchema.MaximumMessageBytes)
                 || HasUnsupportedControlCharacters(errorEvent.message))
                 return Fail("InvalidMessage", out reason);
             if (errorEvent.stackTrace == null
-                || StrictUtf8.GetByteCount(errorEvent.stackTrace) > ErrorTelemetrySchema.MaximumStackTraceBytes
+                || ExceedsUtf8Bytes(errorEvent.stackTrace, ErrorTelemetrySchema.MaximumStackTraceBytes)
                 || HasUnsupportedControlCharacters(errorEvent.stackTrace))
                 return Fail("InvalidStackTrace", out reason);
             if (!IsLowerHexSha256(errorEvent.fingerprint)) return Fail("InvalidFingerprint", out reason);
@@ -364,7 +364,7 @@ namespace Telemetry
 
         private static bool IsBounded(string value, int maximumBytes)
             => !string.IsNullOrWhiteSpace(value) && !HasUnsupportedControlCharacters(value)
-                && StrictUtf8.GetByteCount(value) <= maximumBytes;
+                && !ExceedsUtf8Bytes(value, maximumBytes);
 
         /// <summary>
         /// CR, LF and tab are allowed; every other control character fails.
@@ -388,6 +388,18 @@ namespace Telemetry
                 parsed.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
                 value,
                 StringComparison.Ordinal);
+        }
+
+        private static bool ExceedsUtf8Bytes(string value, int maximumBytes)
+        {
+            try
+            {
+                return StrictUtf8.GetByteCount(value) > maximumBytes;
+            }
+            catch (EncoderFallbackException)
+            {
+                return true;
+            }
         }
 
         private static bool Fail(string failure, out string reason)
