@@ -78,18 +78,22 @@ namespace Tutorial.InGameTutorial
             // This load takes no token; cancellation is checked only after it, so the finally
             // still releases the address.
             var hintImage = await AddressableSystems.AddressablesLoader.LoadAssetAsync<Sprite>(address);
+            var keepHandle = false;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // The sprite is instantiated as a copy before the handle is released, so the page
-                // keeps a usable image.
+                // The sprite copy still uses the loaded texture, so the handle is held until this
+                // object is destroyed and the page keeps a usable image.
                 var instance = UnityEngine.Object.Instantiate(hintImage, transform);
                 pageView.SetImage(instance);
+                this.GetCancellationTokenOnDestroy().Register(() => AddressableSystems.AddressablesLoader.Release(address));
+                keepHandle = true;
             }
             finally
             {
-                AddressableSystems.AddressablesLoader.Release(address);
+                if (!keepHandle)
+                    AddressableSystems.AddressablesLoader.Release(address);
             }
         }
 
