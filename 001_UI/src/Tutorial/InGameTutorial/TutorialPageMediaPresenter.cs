@@ -98,6 +98,12 @@ namespace Tutorial.InGameTutorial
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
+                // A cancellation from the caller, with no newer request, still falls back to the image.
+                if (requestVersion == _requestVersion)
+                {
+                    StopAndShowImage();
+                    pageView.ShowImage();
+                }
             }
             catch (Exception exception)
             {
