@@ -24,7 +24,7 @@ namespace UI
                     {
                         // The first call hides (_activated starts false), and the next call shows
                         // them again; canvases in _noHideCanvas are never changed.
-                        canvas.enabled = !_activated;
+                        canvas.enabled = _activated;
                     }
                 }
             }
