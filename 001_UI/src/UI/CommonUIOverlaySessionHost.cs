@@ -62,7 +62,7 @@ namespace UI
 
             _entered = true;
             _commonUIOverlayCanvasGroup.ignoreParentGroups = true;
-            _inputShield.raycastTarget = false;
+            _inputShield.raycastTarget = true;
             EventSystem.current?.SetSelectedGameObject(null);
 
             // The open-action block is taken only in game and only when no override owner handles
