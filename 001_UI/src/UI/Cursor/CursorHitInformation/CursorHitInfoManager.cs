@@ -322,6 +322,12 @@ namespace UI.Cursor.CursorHitInformation
                 _tradeInfo?.Clear();
                 _telephoneInfo?.Clear();
                 _recipeInfo?.Clear();
+                _baseInfo.gameObject.SetActive(false);
+                _descActionTextBinding?.Clear();
+                _descInfo.gameObject.SetActive(false);
+                _questInfo.gameObject.SetActive(false);
+                _tagInfo.gameObject.SetActive(false);
+                _harvestableInfo.gameObject.SetActive(false);
                 return;
             }
             else if (_baseInfo)
