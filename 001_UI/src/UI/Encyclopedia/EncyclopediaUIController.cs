@@ -200,9 +200,10 @@ namespace UI.Encyclopedia
             }
             else
             {
-                // On failure only this page's root is hidden; the index is not brought back, so
-                // the caller decides what follows.
+                // On failure this page's root is hidden and the index is brought back, so
+                // something stays visible and Back still works.
                 HidePageRoot(request.Page);
+                ShowIndex();
             }
             return result;
         }
