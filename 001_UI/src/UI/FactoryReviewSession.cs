@@ -104,6 +104,7 @@ namespace UI
             _abandonPresentation.Invoke();
             if (wasOpen)
             {
+                _setVisible.Invoke(false);
                 _setEditActionsEnabled.Invoke(true);
             }
         }
