@@ -104,24 +104,24 @@ namespace UI
                 return;
             }
 
-            // is null checks only a truly unassigned field, not a destroyed Unity object, so the
-            // lookup runs only for empty references.
-            if (_button is null)
+            // The implicit bool check also treats the editor's placeholder for an unassigned
+            // field as missing, so the lookup runs for every empty reference.
+            if (!_button)
             {
                 _button = GetComponent<Button>();
             }
 
-            if (_canvasGroup is null)
+            if (!_canvasGroup)
             {
                 _canvasGroup = GetComponent<CanvasGroup>();
             }
 
-            if (_destroyTarget is null)
+            if (!_destroyTarget)
             {
                 _destroyTarget = gameObject;
             }
 
-            if (_buttonClickAudioSource is null)
+            if (!_buttonClickAudioSource)
             {
                 _buttonClickAudioSource = _button ? _button.GetComponent<AudioSource>() : null;
             }
