@@ -205,9 +205,9 @@ namespace UI.Information.Hover
 
             if (Enum.TryParse(infoID, out BaseSystem.Patron patronID))
             {
-                // In this branch the patron panel is not switched active here, unlike the typed
-                // path.
+                // As in the typed path, the patron panel is switched active here.
                 _famPatronInfo.SetPatron(patronID);
+                _famPatronInfo.gameObject.SetActive(true);
                 return;
             }
 
