@@ -64,6 +64,12 @@ namespace UI.Information
 
             gameObject.SetActive(true);
 
+            // The first activation runs Awake, which hides the panel again; Awake does not run twice.
+            if (!gameObject.activeSelf)
+            {
+                gameObject.SetActive(true);
+            }
+
             // Same telephone: only the cost is refreshed, keeping the existing subscription.
             if (ReferenceEquals(_telephoneObject, telephoneObject))
             {
