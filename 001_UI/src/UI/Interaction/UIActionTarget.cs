@@ -115,9 +115,6 @@ namespace UI.Interaction
             Func<UIOperationRequest, UIOperationRequest, Input.GameActions?> resolver)
         {
             _startedConflictResolver = resolver;
-            // A fresh context object is assigned here and in Unbind. Anything compared against the
-            // old context no longer matches.
-            _context = new object();
         }
 
         public Input.GameActions? ResolveStartedConflict(
@@ -159,7 +156,6 @@ namespace UI.Interaction
         public void Unbind(Input.GameActions action)
         {
             _commands.RemoveAll(command => command.Action == action);
-            _context = new object();
         }
 
         public void ClearCommands()
