@@ -56,7 +56,8 @@ namespace UI.Interaction
             foreach (var registration in _targets)
             {
                 var target = registration.Target;
-                if (!target.IsPresented || !target.Surface.IsVisibleForOperation || !target.IsCandidate(action)) continue;
+                if (!target.IsPresented || !target.Surface.IsVisibleForOperation || !target.IsCandidate(action) ||
+                    IsBlocked(target.Surface)) continue;
                 candidates.Add(new UIOperationCapture(target, registration.Generation, target.Session, false, action));
             }
             // A dedicated close/cancel target owns every hardware cancel action it publishes. The menu
