@@ -80,9 +80,10 @@ namespace UI.Interaction
             if (layer != 0) return Order(layer);
             var sortingOrder = canvasA.sortingOrder.CompareTo(canvasB.sortingOrder);
             if (sortingOrder != 0) return Order(sortingOrder);
-            // A negative depth means the graphic has not been rendered yet, so the order is
-            // PendingRender and the caller should retry.
-            if (candidate.Graphic.depth < 0 || current.Graphic.depth < 0) return UIVisualComparison.PendingRender;
+            // A negative depth means the graphic has not been rendered yet, so under one root the
+            // order is PendingRender and the caller should retry.
+            if (a.rootRaycaster == b.rootRaycaster
+                && (candidate.Graphic.depth < 0 || current.Graphic.depth < 0)) return UIVisualComparison.PendingRender;
             if (a.rootRaycaster == b.rootRaycaster
                 && candidate.Graphic.depth >= 0 && current.Graphic.depth >= 0)
             {
