@@ -50,13 +50,13 @@ namespace UI.LandPurchaseUI
         public HoldIndicatorUI Signature => _signature;
 
         /// <summary>
-        /// Clearing the hide flag re-runs the grid handler right away. Otherwise the view would
-        /// stay faded out until the cursor next moved.
+        /// Changing the hide flag re-runs the grid handler right away. Otherwise the view would
+        /// keep its previous state until the cursor next moved.
         /// </summary>
         public void SetHideUI(bool isHide)
         {
             _isHideUI = isHide;
-            if (!isHide && _gridManager is not null && _gridIndex != null)
+            if (_gridManager is not null && _gridIndex != null)
             {
                 GridOnMove(_gridIndex.GetCurrent(), _gridManager);
             }
