@@ -179,7 +179,7 @@ namespace UI.ManualUI
             {
                 // When no skill presentation exists, the equip name stays the item's name and the
                 // null manual stays selected.
-                if (_wandSkillExecutor.TryCreateActivePresentation(
+                if (_wandSkillExecutor != null && _wandSkillExecutor.TryCreateActivePresentation(
                         out var skillPresentation))
                 {
                     itemName = skillPresentation.SkillName;
