@@ -291,7 +291,7 @@ namespace UI.OfficeUI.Cards
             int diff = toIndex - fromIndex;
             int count = ALL_PATRONS.Length;
 
-            if (diff < -count / 2)
+            if (diff * 2 <= -count)
             {
                 diff += count;
             }
