@@ -268,6 +268,13 @@ namespace UI.PositionTrackerUIs
             // 対象位置と配置位置を追跡面の座標で比べ、対象がどちら側にあるかを決める
             // Overlay CanvasのカメラはnullでよいためScreenPointToLocalPointInRectangleへ渡せる
             Vector3 anchorScreenPosition = worldCamera.WorldToScreenPoint(targetWorldPosition);
+            // カメラ後方の対象は画面座標が中央を挟んで反転するため、中央を基準に戻す
+            if (anchorScreenPosition.z < 0f)
+            {
+                Vector2 screenCenter = worldCamera.pixelRect.center;
+                anchorScreenPosition.x = screenCenter.x * 2f - anchorScreenPosition.x;
+                anchorScreenPosition.y = screenCenter.y * 2f - anchorScreenPosition.y;
+            }
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
                 trackingArea,
                 anchorScreenPosition,
