@@ -27,7 +27,7 @@ namespace UI.SelectableWindow.Cell
         /// Adding the count before the modulo keeps the result non-negative: from 0 with 5 cells,
         /// left gives 4.
         /// </summary>
-        public void MoveLeft() { _current.Value = (_current.Value - 1 + _cellCount) % _cellCount; }
-        public void MoveRight() { _current.Value = (_current.Value + 1) % _cellCount; }
+        public void MoveLeft() { if (_cellCount == 0) { return; } _current.Value = (_current.Value - 1 + _cellCount) % _cellCount; }
+        public void MoveRight() { if (_cellCount == 0) { return; } _current.Value = (_current.Value + 1) % _cellCount; }
     }
 }
