@@ -56,6 +56,9 @@ namespace UI.SelectableWindow.Cell.Order
         // 依頼情報
         IOrder _order = null;
 
+        // 決定ボタンに登録した処理
+        private UnityAction _tryCompleteListener;
+
 
         /// <summary>
         /// 対象者セルのコンポーネント
@@ -128,10 +131,13 @@ namespace UI.SelectableWindow.Cell.Order
 
 
             // 決定ボタン設定
-            GetButton().onClick.AddListener(() =>
+            if (_tryCompleteListener != null)
+                GetButton().onClick.RemoveListener(_tryCompleteListener);
+            _tryCompleteListener = () =>
             {
                 tryCompleteOrder();
-            });
+            };
+            GetButton().onClick.AddListener(_tryCompleteListener);
         }
 
 
