@@ -45,13 +45,14 @@ namespace UI.SelectableWindow.Managers
         }
 
         /// <summary>
-        /// Input is wired before the base check and the window is opened even when the base refused
-        /// to activate the GameObject.
+        /// Input is wired and the window is opened only while the GameObject is active after the
+        /// base check; an already open window is opened again so it shows the new content.
         /// </summary>
         public override void OpenWindow(int cellCount)
         {
-            ConnectWindowInput();
             base.OpenWindow(cellCount);
+            if (!gameObject.activeSelf) return;
+            ConnectWindowInput();
             window?.Open(cellCount);
         }
 
