@@ -33,7 +33,9 @@ namespace UI.SelectableWindow
         /// </summary>
         public bool UnregisterWindow(ISelectableWindow window, ref int currentIndex)
         {
+            int removedIndex = _windows.IndexOf(window);
             _windows.Remove(window);
+            if (removedIndex >= 0 && removedIndex < currentIndex) currentIndex--;
 
             if (_windows.Count > 0)
             {
