@@ -189,7 +189,7 @@ namespace UI.Tips
                 // exists and no re-initialize happened meanwhile.
                 if (await request.Presented.Task && this && generation == _generation)
                 {
-                    if (presentation == TipsPresentation.Pause) RegisterHistory(request.Content);
+                    RegisterHistory(request.Content);
                     if (saveId != null) InGameTipNotifier.TryMarkShown(saveId);
                 }
             }
