@@ -65,9 +65,9 @@ namespace Unlocks.Perks
         public bool IsExclusive => ExclusivePatron != Patron.Undefined;
 
         /// <summary>
-        /// Unlike the members below, this does not guard a null UnlockCondition.
+        /// Like the members below, a null UnlockCondition yields false.
         /// </summary>
-        public bool IsUpdateOnly => UnlockCondition.ContainsUpdateCondition();
+        public bool IsUpdateOnly => UnlockCondition?.ContainsUpdateCondition() ?? false;
 
         /// <summary>
         /// A perk with no unlock condition counts as unlocked.
