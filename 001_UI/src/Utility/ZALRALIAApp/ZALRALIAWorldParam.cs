@@ -26,9 +26,9 @@ namespace Utility.ZALRALIAApp
 		{
 			var originQuaternion = t.rotation;
 
-			// The quaternion's y and z are its raw components rather than Euler angles, and they
+			// The quaternion's Euler angles for y and z are kept, and they
 			// are passed to Quaternion.Euler as degrees.
-			t.rotation = Quaternion.Euler(WorldEuler, originQuaternion.y, originQuaternion.z);  // ワールド空間上での回転を表す
+			t.rotation = Quaternion.Euler(WorldEuler, originQuaternion.eulerAngles.y, originQuaternion.eulerAngles.z);  // ワールド空間上での回転を表す
 		}
 
 		/// <summary>
