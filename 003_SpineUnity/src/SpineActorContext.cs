@@ -350,7 +350,8 @@ namespace Spine.Unity
             long id; if (!entryIds.TryGetValue(entry, out id)) return;
             // Only positive, command-issued ids report Cancelled. Presentation entries with
             // negative ids are only unregistered.
-            if (id > 0) { AddChange(id, SpinePlaybackStatus.Cancelled); entries.Remove(id); }
+            TrackEntry mapped;
+            if (id > 0 && entries.TryGetValue(id, out mapped) && mapped == entry) { AddChange(id, SpinePlaybackStatus.Cancelled); entries.Remove(id); }
             entryIds.Remove(entry);
         }
         private void OnComplete(TrackEntry entry)
@@ -494,7 +495,7 @@ namespace Spine.Unity
             else
                 for (int i = 0; i < traversal.Count; i++) if (variantAnimations[i] != null) state.SetPresentationVariant(traversal[i], variantAnimations[i]);
             if ((skeleton.Skin == null ? presentation.Skin != null : skeleton.Skin.Name != presentation.Skin))
-            { skeleton.SetSkin(presentation.Skin); skeleton.SetupPoseSlots(); }
+            { skeleton.SetSkin(presentation.Skin == null ? null : skeleton.Data.FindSkin(presentation.Skin)); skeleton.SetupPoseSlots(); }
             if (presentation.SetupPose || presentation.Reset) skeleton.SetupPose();
             skeleton.ScaleX = presentation.ScaleX; skeleton.ScaleY = presentation.ScaleY; skeleton.SetColor(presentation.Color);
             state.TimeScale = presentation.TimeScale;
@@ -633,7 +634,7 @@ namespace Spine.Unity
                 if (clock.Revision != operation) clock = presentation.ActiveClocks[track];
                 TrackEntry terminal = operationTerminals[track];
                 // The clock is applied only while the operation's terminal entry is still playing.
-                if (clock.Revision == operation && state.GetTrack(track) == terminal) terminal.TrackTime = clock.Seconds;
+                if (clock.Revision == operation && terminal != null && state.GetTrack(track) == terminal) terminal.TrackTime = clock.Seconds;
             }
         }
         private void PublishPresentation() {
