@@ -245,6 +245,40 @@ namespace Game.Tests
 			Assert.Equal(construction - 50 - 250, Count(run.Resources, "Construction"));
 		}
 
+		// The crime land relic takes the land's price out of Cash on each purchase while a stack is held.
+		[Fact]
+		public void CrimeLandRelicTakesThePriceOutOfCashOnAPurchase()
+		{
+			var run = StartRun(Difficulty.Takeover);
+			var land = CreateLand((new Vector2Int(1, 0), BiomeType.Forest));
+			var crime = new Buff.Debuffs.DebuffRelicCrimeLand(run.Resources, land.Purchase.OnLandPurchaseExecutor, "Cash", land.Buffs);
+			land.BuffDict.AddInstance("CrimeLand", crime);
+			run.Resources.AddRecord(new TagCount("Construction", 1000));
+			run.Resources.AddRecord(new TagCount("Cash", 100));
+			var cashBefore = Count(run.Resources, "Cash");
+
+			land.Buffs.AddRecord(new TagCount("CrimeLand", 1));
+			Assert.True(crime.IsActive());
+			land.Purchase.PurchaseGrid(new Vector2Int(1, 0));
+			Assert.True(land.Purchase.IsOwn(new Vector2Int(1, 0)));
+			Assert.Equal(cashBefore - 50, Count(run.Resources, "Cash"));
+		}
+
+		// A repayment relic grows by a tenth of its count and records the count it held before that as the reward.
+		[Fact]
+		public void RepaymentRelicRecordsTheCountHeldBeforeItGrows()
+		{
+			var run = StartRun(Difficulty.Associate);
+			var buffs = new BuffTagsRecorder(new BuffDict(), null);
+			var relic = new Buff.Relics.RelicRepaymentBonusTag(run.Resources, "Luxury", "RelicRepaymentTag4", buffs);
+			buffs.AddRecord(new TagCount("RelicRepaymentTag4", 20));
+			var luxuryBefore = Count(run.Resources, "Luxury");
+
+			relic.Execute();
+			Assert.Equal(22, buffs.GetCount("RelicRepaymentTag4"));
+			Assert.Equal(luxuryBefore + 20, Count(run.Resources, "Luxury"));
+		}
+
 		// Job 35: the stats window counts the run's cash by reason and source, and stops counting once the final snapshot is taken.
 		[Fact]
 		public void StatsWindowGroupsCashFlowsAndFreezesAtTheFinalSnapshot()

@@ -79,5 +79,46 @@ namespace Game.Tests
 			EngineLoop.Step();
 			Assert.False(actor.IsActive);
 		}
+
+		static SkeletonDataAsset TestAsset()
+		{
+			var asset = ScriptableObject.CreateInstance<SkeletonDataAsset>();
+			asset.skeletonJSON = new TextAsset(SkeletonJson) { name = "test.json" };
+			return asset;
+		}
+
+		// The player's skin keeps the last nonzero direction of each axis: walking right, then up, faces back right.
+		[Fact]
+		public void PlayerWalkingRightThenUpFacesBackRight()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("Player");
+			go.AddComponent<SkeletonRenderer>();
+			go.AddComponent<SkeletonAnimation>().skeletonDataAsset = TestAsset();
+			go.AddComponent<global::Animator.Spine.Momoko.PlayerAnimationController>().enabled = false;
+			var skins = go.AddComponent<global::Animator.Spine.Momoko.PlayerSkinSetter>();
+			EngineLoop.Step();
+
+			skins.ReceiveInput(new Vector2(1f, 0f));
+			Assert.Equal("f_r", skins.CurrentSkin);
+			skins.ReceiveInput(new Vector2(0f, 1f));
+			Assert.Equal("b_r", skins.CurrentSkin);
+		}
+
+		// Gehenna bobs between where it stands and 1.5 units above it, without leaving its spot.
+		[Fact]
+		public void GehennaBobsAboveWhereItStands()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("Gehenna");
+			go.transform.localPosition = new Vector3(2f, 1f, 0f);
+			go.AddComponent<SkeletonRenderer>();
+			go.AddComponent<SkeletonAnimation>().skeletonDataAsset = TestAsset();
+			go.AddComponent<global::Animator.Spine.GehennaAnimationController>();
+
+			for (int i = 0; i < 60; i++) EngineLoop.Step();
+			Assert.Equal(2f, go.transform.localPosition.x, 3);
+			Assert.InRange(go.transform.localPosition.y, 1f, 2.5f);
+		}
 	}
 }
