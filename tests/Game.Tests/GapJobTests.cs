@@ -397,5 +397,52 @@ namespace Game.Tests
 				ZalraliaSaveDataAccessor.ResetKeyConfig(UI.KeyConfigMode.Keyboard);
 			}
 		}
+
+		// The two-page text reveal with its blinking "next" prompt: when its object goes (the scene is left)
+		// while a page is still showing, the reveal and the blink stop quietly; no exception reaches the log,
+		// where the game's error handler would take it for a failure.
+		[Fact]
+		public void TextPagesStopQuietlyWhenTheirObjectIsDestroyedMidPage()
+		{
+			EngineLoop.Reset();
+			GameErrorHandlerHooks.Remove();
+			var go = new GameObject("Pages");
+			go.SetActive(false);
+			var pages = go.AddComponent<ObbeVo.TMPScroller>();
+			TMPro.TextMeshProUGUI Text(string field, string text)
+			{
+				var child = new GameObject(field);
+				child.transform.SetParent(go.transform);
+				var tmp = child.AddComponent<TMPro.TextMeshProUGUI>();
+				tmp.text = text;
+				SetField(pages, field, tmp);
+				return tmp;
+			}
+			Text("_text", "ab");
+			Text("_textEn", "abcdef");
+			Text("_text2", "cd");
+			Text("_text2En", "ghijkl");
+			var next = new GameObject("_next");
+			next.transform.SetParent(go.transform);
+			next.AddComponent<TMPro.TextMeshProUGUI>();
+			SetField(pages, "_next", next.AddComponent<ObbeVo.NextSymbolBlinker>());
+			Wire(pages);
+			var exceptions = new List<string>();
+			Application.LogCallback log = (message, _, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+			Application.logMessageReceived += log;
+			try
+			{
+				go.SetActive(true);
+				// The first page is revealed and the prompt blinks while the page waits to turn.
+				Assert.True(StepUntil(() => next.activeSelf, 60));
+				UnityEngine.Object.Destroy(go);
+				for (var i = 0; i < 300; i++) EngineLoop.Step();
+				Assert.Empty(exceptions);
+			}
+			finally
+			{
+				Application.logMessageReceived -= log;
+			}
+		}
 	}
 }

@@ -76,6 +76,59 @@ namespace Game.Tests
             Assert.All(changes, change => Assert.Same(parentGrid, change.ParentGrid));
         }
 
+        // A map rendered again at a new size (placer array re-sized before rendering, as the in-game initializer
+        // does): placing an object afterwards hides the floor tile of the newly drawn placer, not of the old one.
+        [Fact]
+        public void TilemapRenderedAgainAtANewSize_PlacingHidesTheTileOfTheNewPlacer()
+        {
+            EngineLoop.Reset();
+            var prefab = new GameObject(BiomeTypes.GetTilemapPrefabName(BiomeType.Forest));
+            prefab.SetActive(false);
+            var accent = new GameObject("Accent");
+            accent.transform.SetParent(prefab.transform);
+            var placerPrefab = prefab.AddComponent<TilemapPlacer>();
+            foreach (var (field, value) in new (string, object)[]
+                     {
+                         ("_tilemap", prefab.GetComponent<UnityEngine.Tilemaps.Tilemap>()),
+                         ("_tilemapRenderer", prefab.AddComponent<UnityEngine.Tilemaps.TilemapRenderer>()),
+                         ("_accentTilemap", accent.AddComponent<UnityEngine.Tilemaps.Tilemap>()),
+                         ("_accentTilemapRenderer", accent.AddComponent<UnityEngine.Tilemaps.TilemapRenderer>()),
+                         ("_accentOptions", new Sprite[0]),
+                         ("_blockTile", ScriptableObject.CreateInstance<UnityEngine.Tilemaps.Tile>()),
+                         ("_biome", BiomeType.Forest),
+                     })
+                typeof(TilemapPlacer).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(placerPrefab, value);
+            var manager = new GameObject("Tilemaps").AddComponent<TilemapManager>();
+            typeof(TilemapManager).GetField("_placerPrefabs", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(manager, new[] { prefab });
+
+            TilemapPlacer Render(int size)
+            {
+                var parentGrid = new ParentGrid(Vector2Int.zero, BiomeType.Forest, GridManager.ParentGridSize, 2, null);
+                var children = new ChildGrid[2, 2];
+                for (var x = 0; x < 2; x++)
+                    for (var y = 0; y < 2; y++)
+                        children[x, y] = CreateChildGrid(parentGrid, new Vector2Int(x, y));
+                parentGrid.RegisterChildGrid(children);
+                var parentGrids = new ParentGrid[size, size];
+                // Parent address (0,0) sits at index 5 of the placer array.
+                parentGrids[5, 5] = parentGrid;
+                manager.InitializePlacerInstances(size, size);
+                TestFrames.Await(manager.RenderTilesAsync(parentGrids, manager.transform, default));
+                return manager.PlacerInstances[5, 5];
+            }
+
+            var first = Render(11);
+            var second = Render(12);
+            Assert.NotSame(first, second);
+
+            manager.TileDisplayManager.EnableTile(false, new Vector2Int(1, 1));
+
+            // Global (1,1) is local cell (2,2): the window starts one cell before child (0,0).
+            Assert.Null(second.GetComponent<UnityEngine.Tilemaps.Tilemap>().GetTile(new Vector3Int(2, 2, 0)));
+            Assert.NotNull(second.GetComponent<UnityEngine.Tilemaps.Tilemap>().GetTile(new Vector3Int(1, 1, 0)));
+        }
+
         private static UniqueObjectSpawnSelector CreateSelector(
             UniqueObjectSpawnCandidateProvider provider, params UniqueObjectRarityDefinition[] rarityRows)
         {
