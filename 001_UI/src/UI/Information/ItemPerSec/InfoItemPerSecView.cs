@@ -29,6 +29,9 @@ namespace UI.Information.ItemPerSec
         
         private void Awake()
         {
+            // SetProvider or Clear may already have initialized before the first activation runs
+            // Awake; returning here keeps Awake from hiding a view that was just filled.
+            if (_isInitialized) return;
             Initialize();
             Clear();
         }
