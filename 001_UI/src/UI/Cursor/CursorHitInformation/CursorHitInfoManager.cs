@@ -117,17 +117,17 @@ namespace UI.Cursor.CursorHitInformation
                 switch (view.gameObject.name)
                 {
                     case "InfoItemPerSecConsume":
-                        if (_consumePerSecView is null)
+                        if (!_consumePerSecView)
                         { _consumePerSecView = view; }
                         break;
 
                     case "InfoItemPerSecProduce":
-                        if (_producePerSecView is null)
+                        if (!_producePerSecView)
                         { _producePerSecView = view; }
                         break;
 
                     case "InfoItemPerSecTransport":
-                        if (_transportPerSecView is null)
+                        if (!_transportPerSecView)
                         { _transportPerSecView = view; }
                         break;
                 }
