@@ -93,10 +93,10 @@ namespace UI.Settings
         /// </summary>
         void CacheReferences()
         {
-            if (_displayPullDown is null) _displayPullDown = FindPullDownCell("UsingDisplay");
-            if (_screenModePullDown is null) _screenModePullDown = FindPullDownCell("ScreenMode");
-            if (_resolutionPullDown is null) _resolutionPullDown = FindPullDownCell("Resolution");
-            if (_aspectRatioPullDown is null) _aspectRatioPullDown = FindPullDownCell("AspectRatio");
+            if (!_displayPullDown) _displayPullDown = FindPullDownCell("UsingDisplay");
+            if (!_screenModePullDown) _screenModePullDown = FindPullDownCell("ScreenMode");
+            if (!_resolutionPullDown) _resolutionPullDown = FindPullDownCell("Resolution");
+            if (!_aspectRatioPullDown) _aspectRatioPullDown = FindPullDownCell("AspectRatio");
         }
 
         void InitializeDisplayPullDown()
