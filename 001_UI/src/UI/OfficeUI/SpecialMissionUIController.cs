@@ -1212,29 +1212,29 @@ namespace UI.OfficeUI
 
         private void ResolveSpecialMissionViewReferences()
         {
-            // Here "is null" is a plain reference check, unlike Unity's overloaded "!". A
-            // serialized reference to a destroyed object is therefore not searched for again.
-            if (_patronHotbarController is null)
+            // Unity's overloaded "!" also treats the editor's placeholder for an unassigned field as
+            // missing, so the lookup runs for every empty reference.
+            if (!_patronHotbarController)
             {
                 _patronHotbarController = GetComponentInChildren<PerkPatronHotbarController>(true);
             }
 
-            if (_tmpMissionInitialPact is null)
+            if (!_tmpMissionInitialPact)
             {
                 _tmpMissionInitialPact = FindInitialPactText();
             }
 
-            if (_bodyUIs is null)
+            if (!_bodyUIs)
             {
                 _bodyUIs = FindDirectChild(transform, "BodyUIs")?.gameObject;
             }
 
-            if (_bodyUINothingToDisplay is null)
+            if (!_bodyUINothingToDisplay)
             {
                 _bodyUINothingToDisplay = FindDirectChild(transform, "BodyUINothingToDisplay")?.gameObject;
             }
 
-            if (_checkLandBiomeIcon is null)
+            if (!_checkLandBiomeIcon)
             {
                 _checkLandBiomeIcon = _buttonCheckLandUI
                     ? _buttonCheckLandUI.GetComponentInChildren<UI.OfficeUI.Cell.BiomeIcon>(true)
@@ -1276,7 +1276,7 @@ namespace UI.OfficeUI
                     _missionButtonTemplateRoot = FindDeepChild(scrollView, "ButtonSquareText");
                 }
 
-                if (_missionButtonTemplate is null)
+                if (!_missionButtonTemplate)
                 {
                     _missionButtonTemplate = _missionButtonTemplateRoot
                         ? _missionButtonTemplateRoot.GetComponent<CellComponents>()
