@@ -226,6 +226,24 @@ namespace Game.Tests
             Input.ActionMapSwitcher.Instance.DisableAllMaps();
         }
 
+        // The hide-UI key: the first press hides the game's canvases (except those kept), the next shows them again.
+        [Fact]
+        public void CanvasHider_FirstPressHidesTheCanvases_AndTheNextShowsThem()
+        {
+            EngineLoop.Reset();
+            var hider = new GameObject("HUD").AddComponent<UI.CanvasHider>();
+            var hud = hider.GetComponent<Canvas>();
+            var kept = new GameObject("Kept").AddComponent<Canvas>();
+            kept.transform.SetParent(hider.transform);
+            SetField(hider, "_noHideCanvas", new List<Canvas> { kept });
+
+            hider.SwitchCanvasActivation(default);
+            Assert.False(hud.enabled);
+            Assert.True(kept.enabled);
+            hider.SwitchCanvasActivation(default);
+            Assert.True(hud.enabled);
+        }
+
         private sealed class PlacedFam : Map.MapObjects.PureClass.MapObject
         {
             public PlacedFam(GameObject pivot) : base(new Map.MapObjects.MapObjectParameters("Worker", pivot)) { }

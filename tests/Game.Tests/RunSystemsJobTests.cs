@@ -446,6 +446,23 @@ namespace Game.Tests
 			Assert.False(global::Input.PlayerAction.GameplayWorldInputPolicy.IsBlocked);
 		}
 
+		// While the common menu is open its input shield takes the clicks, so the run behind it gets none.
+		[Fact]
+		public void CommonMenuShieldTakesTheClicksOnlyWhileTheMenuIsOpen()
+		{
+			StartRun(Difficulty.Associate);
+			CanvasGroup Group(string name) => new GameObject(name).AddComponent<CanvasGroup>();
+			var shield = new GameObject("Shield").AddComponent<Image>();
+			var menu = new CommonUIOverlayCoordinator(new CommonUIOverlaySessionHost(Group("Background"), Group("Overlay"),
+				shield, EncyclopediaSceneContext.InGame, null, null, null));
+
+			Assert.True(menu.TryBeginOpen(CommonUIOverlayContent.GameMenu, CommonUIOverlayOrigin.Common, false, out _, out _));
+			var shieldedWhileOpen = shield.raycastTarget;
+			Assert.True(menu.TryClose(CommonUIOverlayContent.GameMenu, out _));
+			Assert.True(shieldedWhileOpen);
+			Assert.False(shield.raycastTarget);
+		}
+
 		private static void StepSeconds(float seconds)
 		{
 			for (var elapsed = 0f; elapsed < seconds; elapsed += EngineLoop.FrameSeconds) EngineLoop.Step();
@@ -634,6 +651,38 @@ namespace Game.Tests
 			Assert.False(menu.IsCurrent(ticket));
 			Assert.False(ZALRALIATimeScale.IsPausing());
 			Assert.False(global::Input.PlayerAction.GameplayWorldInputPolicy.IsBlocked);
+		}
+
+		// Hiding the land purchase view (as the tutorial does) fades it out at once and takes the purchase action away,
+		// without waiting for the cursor to move.
+		[Fact]
+		public void HiddenLandPurchaseViewFadesOutAndStopsOfferingThePurchaseAtOnce()
+		{
+			StartRun(Difficulty.Associate);
+			var land = CreateLand((new Vector2Int(1, 0), BiomeType.Forest));
+			typeof(ParentGrid).GetProperty(nameof(ParentGrid.CanPurchase))
+				.SetValue(land.Grid.GetParentGrid(new Vector2Int(1, 0)), true);
+			var view = Wire(new GameObject("LandPurchaseUI").AddComponent<UI.LandPurchaseUI.LandPurchaseUIManager>());
+			var input = new GameObject("LandPurchaseInput").AddComponent<global::Input.PlayerAction.LandPurchaseInputManager>();
+			void Set(object target, string name, object value) =>
+				target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+			Set(view, "_landPurchaseInputManager", input);
+			Set(view, "_gridManager", land.Grid);
+			Set(view, "_gridIndex", new GridIndex(new Vector2Int(1, 0), land.Grid));
+			bool Offered() => (bool)typeof(global::Input.PlayerAction.LandPurchaseInputManager)
+				.GetField("_actionsRegistered", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
+			var canvas = (CanvasGroup)typeof(UI.LandPurchaseUI.LandPurchaseUIManager)
+				.GetField("_canvasPurchaseView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+
+			view.SetHideUI(false);
+			StepSeconds(1f);
+			Assert.Equal(1f, canvas.alpha);
+			Assert.True(Offered());
+
+			view.SetHideUI(true);
+			StepSeconds(1f);
+			Assert.Equal(0f, canvas.alpha);
+			Assert.False(Offered());
 		}
 	}
 }
