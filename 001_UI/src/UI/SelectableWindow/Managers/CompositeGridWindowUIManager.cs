@@ -18,6 +18,7 @@ namespace UI.SelectableWindow.Managers
         public override void OpenWindow(int cellCount)
         {
             base.OpenWindow(cellCount);
+            if (!gameObject.activeSelf) return;
             compositeWindow?.Open(cellCount);
         }
 
