@@ -235,12 +235,10 @@ namespace Game.Tests
 			return condition();
 		}
 
-		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
-		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
-		[Fact]
-		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
+		// The in-game tips controller as its scene holds it: corner and pause views, the pause view's acknowledgement.
+		private static (UI.Tips.TipsUIController Tips, UI.SelectableWindow.Cell.CellComponents Acknowledge) CreateTips(string progress)
 		{
-			FreshProgress("tips");
+			FreshProgress(progress);
 			var state = CreateGameState(Difficulty.NewCustomer);
 			state.StartTimer();
 			var tips = new GameObject("Tips").AddComponent<UI.Tips.TipsUIController>();
@@ -254,6 +252,15 @@ namespace Game.Tests
 			SetField(tips, "_corner", corner);
 			SetField(tips, "_pause", pause);
 			Await(tips.InitializeAsync(CancellationToken.None, state));
+			return (tips, acknowledge);
+		}
+
+		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
+		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
+		[Fact]
+		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
+		{
+			var (tips, acknowledge) = CreateTips("tips");
 			var wand = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.WandSkill);
 
 			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Pause));
@@ -279,6 +286,18 @@ namespace Game.Tests
 			Assert.False(UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.SleepFastTravel));
 			Assert.Equal(1f, Time.timeScale);
 			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(sleep, UI.Tips.TipsPresentation.Pause));
+		}
+
+		// A one-time tip shown in the corner is saved as shown and, once presented, is in the tips history too.
+		[Fact]
+		public void OneTimeCornerTipIsRecordedInTheTipsHistoryOncePresented()
+		{
+			var (tips, _) = CreateTips("tips-corner");
+			var wand = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.WandSkill);
+
+			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Corner));
+			Assert.True(StepUntil(() => UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.WandSkill)));
+			Assert.Equal(UI.Tips.InGameTipIDs.WandSkill, Assert.Single(tips.DisplayedTips).Id);
 		}
 
 		// Job 8 (title start) and job 9 (key config), through the Title scene as it holds its objects: the initializer

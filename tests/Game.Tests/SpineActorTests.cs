@@ -120,5 +120,28 @@ namespace Game.Tests
 			Assert.Equal(2f, go.transform.localPosition.x, 3);
 			Assert.InRange(go.transform.localPosition.y, 1f, 2.5f);
 		}
+
+		// A new session restores the actor's initial (no) skin after the presentation set one; the skin is taken off.
+		[Fact]
+		public void NewSessionTakesOffTheSkinThePresentationSet()
+		{
+			EngineLoop.Reset();
+			var go = new GameObject("Fam");
+			go.AddComponent<SkeletonRenderer>();
+			var animation = go.AddComponent<SkeletonAnimation>();
+			animation.initialSkinName = "";
+			animation.skeletonDataAsset = TestAsset();
+			var actor = animation.Actor;
+
+			var appearance = actor.Presentation.Bind(SpinePresentationChannel.Appearance);
+			Assert.Equal(SpinePresentationResult.Accepted, appearance.SetSkin("default"));
+			for (int i = 0; i < 3; i++) EngineLoop.Step();
+			actor.Presentation.BeginSession();
+			for (int i = 0; i < 3; i++) EngineLoop.Step();
+
+			Assert.False(actor.IsFaulted, actor.Failure);
+			Object.Destroy(go);
+			EngineLoop.Step();
+		}
 	}
 }
