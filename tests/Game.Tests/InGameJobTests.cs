@@ -664,6 +664,27 @@ namespace Game.Tests
             Assert.Equal("Wand", tutorial.GetDB().ItemID(0));
         }
 
+        // The BlackMonday mission zeroes the non-Cash tags of the resource items, which empties those slots.
+        [Fact]
+        public void BlackMonday_ZeroedTagsAreNoLongerListedOnTheItems()
+        {
+            FreshRun();
+            Await(Items.ItemDB.InitializeAsync(CancellationToken.None));
+            var wood = Items.ItemDB.GetItemByID("Wood");
+            Assert.Contains("Construction", wood.GetItemTags());
+            try
+            {
+                new GameRule.SpecialMission.MissionInstance.MissionRuleBlackMonday().ExecuteBeforeInitialResources();
+
+                Assert.Equal(0, wood.GetTagCount(1));
+                Assert.DoesNotContain("Construction", wood.GetItemTags());
+            }
+            finally
+            {
+                Items.ItemDB.ResetItemParams();
+            }
+        }
+
         // Job 28: orders from the OrderMaster table; a slot picks one, and completing it spends the demand from
         // the inventory and pays the reward into the delivery box's tags.
         [Fact]

@@ -7,7 +7,9 @@ using Map;
 using Map.Biome;
 using Map.GridManagerHelpers;
 using Map.MapObjects;
+using Map.MapObjects.IOPort;
 using Map.MapObjects.Mono;
+using Map.MapObjects.Mono.Port;
 using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.UniqueObjects;
 using Map.Tilemaps;
@@ -127,6 +129,42 @@ namespace Game.Tests
             // Global (1,1) is local cell (2,2): the window starts one cell before child (0,0).
             Assert.Null(second.GetComponent<UnityEngine.Tilemaps.Tilemap>().GetTile(new Vector3Int(2, 2, 0)));
             Assert.NotNull(second.GetComponent<UnityEngine.Tilemaps.Tilemap>().GetTile(new Vector3Int(1, 1, 0)));
+        }
+
+        // The delivery box's cube sits under its pivot wherever the box is placed.
+        [Fact]
+        public void DeliveryBox_CubeSitsUnderItsPivot()
+        {
+            EngineLoop.Reset();
+            var pivot = new GameObject("DeliveryBoxPivot");
+            pivot.transform.position = new Vector3(12f, 0f, 7f);
+            var cube = new GameObject("Cube");
+            cube.transform.SetParent(pivot.transform, false);
+            var box = pivot.AddComponent<DeliveryBoxMono>();
+            typeof(DeliveryBoxMono).GetField("_cube", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(box, cube);
+            EngineLoop.Step();
+
+            Assert.Equal(12f, cube.transform.position.x, 3);
+            Assert.Equal(7f, cube.transform.position.z, 3);
+        }
+
+        // A port's side shows only the marker of its current IO type.
+        [Fact]
+        public void IOEffect_ShowsOneMarkerPerSide()
+        {
+            EngineLoop.Reset();
+            var effect = TestFrames.Wire(new GameObject("IOEffect").AddComponent<IOEffectMono>());
+            GameObject Marker(string name) =>
+                (GameObject)typeof(IOEffectMono).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(effect);
+
+            effect.SetEffects(new IOPorts { north = IOType.HarvestableOutput });
+            effect.SetEffects(new IOPorts { north = IOType.Input });
+
+            Assert.True(Marker("_northIn").activeSelf);
+            Assert.False(Marker("_northHarvestOut").activeSelf);
+            Assert.False(Marker("_eastHarvestOut").activeSelf);
+            Assert.True(Marker("_eastNone").activeSelf);
+            Assert.False(Marker("_northNone").activeSelf);
         }
 
         private static UniqueObjectSpawnSelector CreateSelector(
