@@ -235,12 +235,10 @@ namespace Game.Tests
 			return condition();
 		}
 
-		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
-		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
-		[Fact]
-		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
+		// The in-game tips controller as its scene holds it: corner and pause views, the pause view's acknowledgement.
+		private static (UI.Tips.TipsUIController Tips, UI.SelectableWindow.Cell.CellComponents Acknowledge) CreateTips(string progress)
 		{
-			FreshProgress("tips");
+			FreshProgress(progress);
 			var state = CreateGameState(Difficulty.NewCustomer);
 			state.StartTimer();
 			var tips = new GameObject("Tips").AddComponent<UI.Tips.TipsUIController>();
@@ -254,6 +252,15 @@ namespace Game.Tests
 			SetField(tips, "_corner", corner);
 			SetField(tips, "_pause", pause);
 			Await(tips.InitializeAsync(CancellationToken.None, state));
+			return (tips, acknowledge);
+		}
+
+		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
+		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
+		[Fact]
+		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
+		{
+			var (tips, acknowledge) = CreateTips("tips");
 			var wand = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.WandSkill);
 
 			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Pause));
@@ -279,6 +286,18 @@ namespace Game.Tests
 			Assert.False(UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.SleepFastTravel));
 			Assert.Equal(1f, Time.timeScale);
 			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(sleep, UI.Tips.TipsPresentation.Pause));
+		}
+
+		// A one-time tip shown in the corner is saved as shown and, once presented, is in the tips history too.
+		[Fact]
+		public void OneTimeCornerTipIsRecordedInTheTipsHistoryOncePresented()
+		{
+			var (tips, _) = CreateTips("tips-corner");
+			var wand = UI.Tips.InGameTipRequest.FromTipsId(UI.Tips.InGameTipIDs.WandSkill);
+
+			Assert.True(UI.Tips.InGameTipNotifier.TryShowOnce(wand, UI.Tips.TipsPresentation.Corner));
+			Assert.True(StepUntil(() => UI.Tips.InGameTipNotifier.HasShown(UI.Tips.InGameTipIDs.WandSkill)));
+			Assert.Equal(UI.Tips.InGameTipIDs.WandSkill, Assert.Single(tips.DisplayedTips).Id);
 		}
 
 		// Job 8 (title start) and job 9 (key config), through the Title scene as it holds its objects: the initializer
@@ -395,6 +414,53 @@ namespace Game.Tests
 				// the new binding is applied to the game's actions: both are put back.
 				Input.PlayerAction.PlayerActionMap.Instance.SetAllDevicesEnabled();
 				ZalraliaSaveDataAccessor.ResetKeyConfig(UI.KeyConfigMode.Keyboard);
+			}
+		}
+
+		// The two-page text reveal with its blinking "next" prompt: when its object goes (the scene is left)
+		// while a page is still showing, the reveal and the blink stop quietly; no exception reaches the log,
+		// where the game's error handler would take it for a failure.
+		[Fact]
+		public void TextPagesStopQuietlyWhenTheirObjectIsDestroyedMidPage()
+		{
+			EngineLoop.Reset();
+			GameErrorHandlerHooks.Remove();
+			var go = new GameObject("Pages");
+			go.SetActive(false);
+			var pages = go.AddComponent<ObbeVo.TMPScroller>();
+			TMPro.TextMeshProUGUI Text(string field, string text)
+			{
+				var child = new GameObject(field);
+				child.transform.SetParent(go.transform);
+				var tmp = child.AddComponent<TMPro.TextMeshProUGUI>();
+				tmp.text = text;
+				SetField(pages, field, tmp);
+				return tmp;
+			}
+			Text("_text", "ab");
+			Text("_textEn", "abcdef");
+			Text("_text2", "cd");
+			Text("_text2En", "ghijkl");
+			var next = new GameObject("_next");
+			next.transform.SetParent(go.transform);
+			next.AddComponent<TMPro.TextMeshProUGUI>();
+			SetField(pages, "_next", next.AddComponent<ObbeVo.NextSymbolBlinker>());
+			Wire(pages);
+			var exceptions = new List<string>();
+			Application.LogCallback log = (message, _, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+			Application.logMessageReceived += log;
+			try
+			{
+				go.SetActive(true);
+				// The first page is revealed and the prompt blinks while the page waits to turn.
+				Assert.True(StepUntil(() => next.activeSelf, 60));
+				UnityEngine.Object.Destroy(go);
+				for (var i = 0; i < 300; i++) EngineLoop.Step();
+				Assert.Empty(exceptions);
+			}
+			finally
+			{
+				Application.logMessageReceived -= log;
 			}
 		}
 	}

@@ -226,6 +226,24 @@ namespace Game.Tests
             Input.ActionMapSwitcher.Instance.DisableAllMaps();
         }
 
+        // The hide-UI key: the first press hides the game's canvases (except those kept), the next shows them again.
+        [Fact]
+        public void CanvasHider_FirstPressHidesTheCanvases_AndTheNextShowsThem()
+        {
+            EngineLoop.Reset();
+            var hider = new GameObject("HUD").AddComponent<UI.CanvasHider>();
+            var hud = hider.GetComponent<Canvas>();
+            var kept = new GameObject("Kept").AddComponent<Canvas>();
+            kept.transform.SetParent(hider.transform);
+            SetField(hider, "_noHideCanvas", new List<Canvas> { kept });
+
+            hider.SwitchCanvasActivation(default);
+            Assert.False(hud.enabled);
+            Assert.True(kept.enabled);
+            hider.SwitchCanvasActivation(default);
+            Assert.True(hud.enabled);
+        }
+
         private sealed class PlacedFam : Map.MapObjects.PureClass.MapObject
         {
             public PlacedFam(GameObject pivot) : base(new Map.MapObjects.MapObjectParameters("Worker", pivot)) { }
@@ -644,6 +662,27 @@ namespace Game.Tests
             new InitialItems(tutorial, new[] { Patron.Lucifer }, GameMode.TutorialGame);
             Assert.Equal(new[] { 0 }, tutorial.GetDB().GetKeys().Where(cell => tutorial.GetDB().ItemCount(cell) > 0));
             Assert.Equal("Wand", tutorial.GetDB().ItemID(0));
+        }
+
+        // The BlackMonday mission zeroes the non-Cash tags of the resource items, which empties those slots.
+        [Fact]
+        public void BlackMonday_ZeroedTagsAreNoLongerListedOnTheItems()
+        {
+            FreshRun();
+            Await(Items.ItemDB.InitializeAsync(CancellationToken.None));
+            var wood = Items.ItemDB.GetItemByID("Wood");
+            Assert.Contains("Construction", wood.GetItemTags());
+            try
+            {
+                new GameRule.SpecialMission.MissionInstance.MissionRuleBlackMonday().ExecuteBeforeInitialResources();
+
+                Assert.Equal(0, wood.GetTagCount(1));
+                Assert.DoesNotContain("Construction", wood.GetItemTags());
+            }
+            finally
+            {
+                Items.ItemDB.ResetItemParams();
+            }
         }
 
         // Job 28: orders from the OrderMaster table; a slot picks one, and completing it spends the demand from

@@ -245,6 +245,40 @@ namespace Game.Tests
 			Assert.Equal(construction - 50 - 250, Count(run.Resources, "Construction"));
 		}
 
+		// The crime land relic takes the land's price out of Cash on each purchase while a stack is held.
+		[Fact]
+		public void CrimeLandRelicTakesThePriceOutOfCashOnAPurchase()
+		{
+			var run = StartRun(Difficulty.Takeover);
+			var land = CreateLand((new Vector2Int(1, 0), BiomeType.Forest));
+			var crime = new Buff.Debuffs.DebuffRelicCrimeLand(run.Resources, land.Purchase.OnLandPurchaseExecutor, "Cash", land.Buffs);
+			land.BuffDict.AddInstance("CrimeLand", crime);
+			run.Resources.AddRecord(new TagCount("Construction", 1000));
+			run.Resources.AddRecord(new TagCount("Cash", 100));
+			var cashBefore = Count(run.Resources, "Cash");
+
+			land.Buffs.AddRecord(new TagCount("CrimeLand", 1));
+			Assert.True(crime.IsActive());
+			land.Purchase.PurchaseGrid(new Vector2Int(1, 0));
+			Assert.True(land.Purchase.IsOwn(new Vector2Int(1, 0)));
+			Assert.Equal(cashBefore - 50, Count(run.Resources, "Cash"));
+		}
+
+		// A repayment relic grows by a tenth of its count and records the count it held before that as the reward.
+		[Fact]
+		public void RepaymentRelicRecordsTheCountHeldBeforeItGrows()
+		{
+			var run = StartRun(Difficulty.Associate);
+			var buffs = new BuffTagsRecorder(new BuffDict(), null);
+			var relic = new Buff.Relics.RelicRepaymentBonusTag(run.Resources, "Luxury", "RelicRepaymentTag4", buffs);
+			buffs.AddRecord(new TagCount("RelicRepaymentTag4", 20));
+			var luxuryBefore = Count(run.Resources, "Luxury");
+
+			relic.Execute();
+			Assert.Equal(22, buffs.GetCount("RelicRepaymentTag4"));
+			Assert.Equal(luxuryBefore + 20, Count(run.Resources, "Luxury"));
+		}
+
 		// Job 35: the stats window counts the run's cash by reason and source, and stops counting once the final snapshot is taken.
 		[Fact]
 		public void StatsWindowGroupsCashFlowsAndFreezesAtTheFinalSnapshot()
@@ -410,6 +444,23 @@ namespace Game.Tests
 			Assert.Equal(UniTaskStatus.Succeeded, session.Status);
 			Assert.False(ZALRALIATimeScale.IsPausing());
 			Assert.False(global::Input.PlayerAction.GameplayWorldInputPolicy.IsBlocked);
+		}
+
+		// While the common menu is open its input shield takes the clicks, so the run behind it gets none.
+		[Fact]
+		public void CommonMenuShieldTakesTheClicksOnlyWhileTheMenuIsOpen()
+		{
+			StartRun(Difficulty.Associate);
+			CanvasGroup Group(string name) => new GameObject(name).AddComponent<CanvasGroup>();
+			var shield = new GameObject("Shield").AddComponent<Image>();
+			var menu = new CommonUIOverlayCoordinator(new CommonUIOverlaySessionHost(Group("Background"), Group("Overlay"),
+				shield, EncyclopediaSceneContext.InGame, null, null, null));
+
+			Assert.True(menu.TryBeginOpen(CommonUIOverlayContent.GameMenu, CommonUIOverlayOrigin.Common, false, out _, out _));
+			var shieldedWhileOpen = shield.raycastTarget;
+			Assert.True(menu.TryClose(CommonUIOverlayContent.GameMenu, out _));
+			Assert.True(shieldedWhileOpen);
+			Assert.False(shield.raycastTarget);
 		}
 
 		private static void StepSeconds(float seconds)
@@ -600,6 +651,38 @@ namespace Game.Tests
 			Assert.False(menu.IsCurrent(ticket));
 			Assert.False(ZALRALIATimeScale.IsPausing());
 			Assert.False(global::Input.PlayerAction.GameplayWorldInputPolicy.IsBlocked);
+		}
+
+		// Hiding the land purchase view (as the tutorial does) fades it out at once and takes the purchase action away,
+		// without waiting for the cursor to move.
+		[Fact]
+		public void HiddenLandPurchaseViewFadesOutAndStopsOfferingThePurchaseAtOnce()
+		{
+			StartRun(Difficulty.Associate);
+			var land = CreateLand((new Vector2Int(1, 0), BiomeType.Forest));
+			typeof(ParentGrid).GetProperty(nameof(ParentGrid.CanPurchase))
+				.SetValue(land.Grid.GetParentGrid(new Vector2Int(1, 0)), true);
+			var view = Wire(new GameObject("LandPurchaseUI").AddComponent<UI.LandPurchaseUI.LandPurchaseUIManager>());
+			var input = new GameObject("LandPurchaseInput").AddComponent<global::Input.PlayerAction.LandPurchaseInputManager>();
+			void Set(object target, string name, object value) =>
+				target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+			Set(view, "_landPurchaseInputManager", input);
+			Set(view, "_gridManager", land.Grid);
+			Set(view, "_gridIndex", new GridIndex(new Vector2Int(1, 0), land.Grid));
+			bool Offered() => (bool)typeof(global::Input.PlayerAction.LandPurchaseInputManager)
+				.GetField("_actionsRegistered", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
+			var canvas = (CanvasGroup)typeof(UI.LandPurchaseUI.LandPurchaseUIManager)
+				.GetField("_canvasPurchaseView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+
+			view.SetHideUI(false);
+			StepSeconds(1f);
+			Assert.Equal(1f, canvas.alpha);
+			Assert.True(Offered());
+
+			view.SetHideUI(true);
+			StepSeconds(1f);
+			Assert.Equal(0f, canvas.alpha);
+			Assert.False(Offered());
 		}
 	}
 }

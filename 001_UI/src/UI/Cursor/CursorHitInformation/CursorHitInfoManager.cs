@@ -117,17 +117,17 @@ namespace UI.Cursor.CursorHitInformation
                 switch (view.gameObject.name)
                 {
                     case "InfoItemPerSecConsume":
-                        if (_consumePerSecView is null)
+                        if (!_consumePerSecView)
                         { _consumePerSecView = view; }
                         break;
 
                     case "InfoItemPerSecProduce":
-                        if (_producePerSecView is null)
+                        if (!_producePerSecView)
                         { _producePerSecView = view; }
                         break;
 
                     case "InfoItemPerSecTransport":
-                        if (_transportPerSecView is null)
+                        if (!_transportPerSecView)
                         { _transportPerSecView = view; }
                         break;
                 }
@@ -322,6 +322,12 @@ namespace UI.Cursor.CursorHitInformation
                 _tradeInfo?.Clear();
                 _telephoneInfo?.Clear();
                 _recipeInfo?.Clear();
+                _baseInfo.gameObject.SetActive(false);
+                _descActionTextBinding?.Clear();
+                _descInfo.gameObject.SetActive(false);
+                _questInfo.gameObject.SetActive(false);
+                _tagInfo.gameObject.SetActive(false);
+                _harvestableInfo.gameObject.SetActive(false);
                 return;
             }
             else if (_baseInfo)
