@@ -142,9 +142,9 @@ namespace Items.Delivery
 
             // Initial Income of Tags.
             var initialTags = new InitialTags();
-            foreach (var ownedRos in initialTags.GetDict())
+            foreach (var initialTag in initialTags.GetDict())
             {
-                var tagCount = new TagCount(ownedRos.Key, ownedRos.Value);
+                var tagCount = new TagCount(initialTag.Key, initialTag.Value);
                 AddRecord(tagCount, 1, StatsCashReason.InitialIncome);
             }
         }

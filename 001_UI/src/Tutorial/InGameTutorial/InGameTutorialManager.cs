@@ -70,9 +70,9 @@ namespace Tutorial.InGameTutorial
 
         private bool _isPlayInGameTutorial = false;
         private bool _isCompleteInitialize = false;
-        private TutorialSequence _ts = TutorialSequence.None;
-        private TaskClearAnimState _tca = TaskClearAnimState.None;
-        private AddInitItemState _aiis = AddInitItemState.None;
+        private TutorialSequence _tutorialSequence = TutorialSequence.None;
+        private TaskClearAnimState _taskClearAnimState = TaskClearAnimState.None;
+        private AddInitItemState _addInitItemState = AddInitItemState.None;
         private float _elapsedTime = 0;
 
         int _distributionsCount = 0;
@@ -98,10 +98,10 @@ namespace Tutorial.InGameTutorial
 
         public void SetPlayInGameTutorialFlag(bool flag) => _isPlayInGameTutorial = flag;
         public bool GetPlayInGameTutorialFlag() => _isPlayInGameTutorial;
-        public bool IsTutorialEnd => _ts is TutorialSequence.None or TutorialSequence.End;
+        public bool IsTutorialEnd => _tutorialSequence is TutorialSequence.None or TutorialSequence.End;
         public bool IsTimerStart => _isTimerStart;
-        public bool IsMission3Active => _ts == TutorialSequence.Mission_3;
-        public bool IsMission4Active => _ts == TutorialSequence.Mission_4;
+        public bool IsMission3Active => _tutorialSequence == TutorialSequence.Mission_3;
+        public bool IsMission4Active => _tutorialSequence == TutorialSequence.Mission_4;
         public bool ShouldProgressGameTimer => !_usesDeferredTimer && _isTimerStart;
         public bool CanProgressGameProgress => IsTutorialEnd;
         public void ClearTimeAccelTask() => _isClearTimeAcceleration = true;
@@ -166,7 +166,7 @@ namespace Tutorial.InGameTutorial
         /// </summary>
         public void ClearWorkerSpeedByPortal()
         {
-            if(_ts != TutorialSequence.Mission_3)
+            if(_tutorialSequence != TutorialSequence.Mission_3)
             {
                 return;
             }
@@ -182,7 +182,7 @@ namespace Tutorial.InGameTutorial
         /// </summary>
         public void AddMission4ResourceSale(bool containsChemical, bool containsFuel, int delta)
         {
-            if (_ts != TutorialSequence.Mission_4)
+            if (_tutorialSequence != TutorialSequence.Mission_4)
             {
                 return;
             }
@@ -253,7 +253,7 @@ namespace Tutorial.InGameTutorial
             // None means the tutorial was never started (TutorialStart sets Standby), and End
             // means it is finished. In both cases the mission logic, clear animation handling and
             // item distribution stop, but feature tips keep updating.
-            if (_ts is TutorialSequence.None or TutorialSequence.End)
+            if (_tutorialSequence is TutorialSequence.None or TutorialSequence.End)
             {
                 return;
             }
@@ -262,30 +262,30 @@ namespace Tutorial.InGameTutorial
             // running while the game is paused or time-scaled.
             _elapsedTime += Time.unscaledDeltaTime;
             // The return value is unused here. Completion is signalled through TaskClearCheck and
-            // OnCompleteAllMission, and the sequence advances only when _tca reaches Complete or
+            // OnCompleteAllMission, and the sequence advances only when _taskClearAnimState reaches Complete or
             // Skip.
             IsClear();
 
-            if (_tca == TaskClearAnimState.Complete)
+            if (_taskClearAnimState == TaskClearAnimState.Complete)
             {
                 // アニメーション終了後の待機
                 if (_elapsedTime > StampAnimationAfterglow)
                 {
                     Input.ActionMapSwitcher.Instance.EnablePlayerMap();
-                    // Advancing by _ts + 1 relies on the TutorialSequence enum values being
+                    // Advancing by _tutorialSequence + 1 relies on the TutorialSequence enum values being
                     // declared in play order. Inserting or reordering members changes which
                     // mission follows which.
-                    ChangeSequence(_ts + 1);
-                    _tca = TaskClearAnimState.None;
+                    ChangeSequence(_tutorialSequence + 1);
+                    _taskClearAnimState = TaskClearAnimState.None;
                     _taskClearStampImage.gameObject.SetActive(false);
                 }
 
             }
-            else if (_tca == TaskClearAnimState.Skip)
+            else if (_taskClearAnimState == TaskClearAnimState.Skip)
             {
                 // アニメーションを再生せず、シーケンス遷移させる
-                ChangeSequence(_ts + 1);
-                _tca = TaskClearAnimState.None;
+                ChangeSequence(_tutorialSequence + 1);
+                _taskClearAnimState = TaskClearAnimState.None;
             }
 
             UpdateAddInitItems();
@@ -328,7 +328,7 @@ namespace Tutorial.InGameTutorial
 
         bool IsClear()
         {
-            switch (_ts)
+            switch (_tutorialSequence)
             {
                 case TutorialSequence.Standby:
                     if (_welcomeUIController.IsFinish)
@@ -350,7 +350,7 @@ namespace Tutorial.InGameTutorial
                     }
                     break;
                 case TutorialSequence.Mission_0:
-                    if (_ts == TutorialSequence.Mission_0 && !_isClearMove)
+                    if (_tutorialSequence == TutorialSequence.Mission_0 && !_isClearMove)
                     {
                         _isClearMove = IsMoveTaskClear();
                     }
@@ -416,7 +416,7 @@ namespace Tutorial.InGameTutorial
         {
             bool missionCompleteChanged = false;
 
-            switch (_ts)
+            switch (_tutorialSequence)
             {
                 case TutorialSequence.Mission_0:
                     if (UsesPauseTutorialTask())
@@ -560,20 +560,20 @@ namespace Tutorial.InGameTutorial
         /// </summary>
         void ChangeSequence(TutorialSequence sequence)
         {
-            if (_ts == sequence)
+            if (_tutorialSequence == sequence)
             {
                 return;
             }
 
             UnregisterTutorialTrackers();
 
-            _ts = sequence;
+            _tutorialSequence = sequence;
             // The copy-paste operation counter is captured as a baseline, so copy-paste actions
             // performed before this mission do not count toward it.
             CraftMission.Enter(TutorialCraftMissionProgress.Stage.None, _copyPasteInputManager?.OperationSequence ?? 0);
             _elapsedTime = 0;
 
-            switch (_ts)
+            switch (_tutorialSequence)
             {
                 case TutorialSequence.Standby:
                     Input.ActionMapSwitcher.Instance.DisableAllMaps();
@@ -594,7 +594,7 @@ namespace Tutorial.InGameTutorial
                     _putWorkerCount = 0;
                     // Mission_1 hands out four workers one at a time, at least
                     // ItemDistributionInterval apart, through UpdateAddInitItems.
-                    _aiis = AddInitItemState.Worker;
+                    _addInitItemState = AddInitItemState.Worker;
                     _distributionsCount = 0;
                     RegisterIronRockTrackers();
                     break;
@@ -603,7 +603,7 @@ namespace Tutorial.InGameTutorial
                     Input.ActionMapSwitcher.Instance.EnablePlayerMap();
                     CreateTaskFlags(1);
                     _collectedIronOreCount = 0;
-                    _aiis = AddInitItemState.FirstConveyor;
+                    _addInitItemState = AddInitItemState.FirstConveyor;
                     _distributionsCount = 0;
                     RegisterDeliveryBoxTracker();
                     RegisterIronRockTrackers();
@@ -618,7 +618,7 @@ namespace Tutorial.InGameTutorial
                     _landPurchaseUIManager.SetHideUI(false);
                     // SecondConveyor hands out 100 conveyors at once and then chains into
                     // FastConveyor, which gives 20 fast conveyors one per interval.
-                    _aiis = AddInitItemState.SecondConveyor;
+                    _addInitItemState = AddInitItemState.SecondConveyor;
                     _distributionsCount = 0;
                     RegisterMission3Trackers();
                     // The land the player stands on when Mission_3 starts is passed as the unlock
@@ -628,7 +628,7 @@ namespace Tutorial.InGameTutorial
                     break;
                 case TutorialSequence.Mission_4:
                     PrepareInteractiveMission();
-                    _aiis = AddInitItemState.FastConveyorReward;
+                    _addInitItemState = AddInitItemState.FastConveyorReward;
                     _distributionsCount = 0;
                     CreateTaskFlags(2);
                     _resourceSaleCounter.Reset();
@@ -775,7 +775,7 @@ namespace Tutorial.InGameTutorial
             _taskClearStampImage.gameObject.SetActive(true);
             _taskClearStampImage.transform.localScale = _defaultStampScale;
             Animator.ConfirmationStampAnimator.Animate(_taskClearStampImage, _taskClearStampTarget, ClearStampAnimationComplete);
-            _tca = TaskClearAnimState.Playing;
+            _taskClearAnimState = TaskClearAnimState.Playing;
 
             // InputMapを無効化
             Input.PlayerAction.PlayerActionMap.Instance.Disable();
@@ -787,7 +787,7 @@ namespace Tutorial.InGameTutorial
         /// </summary>
         void ClearStampAnimationComplete()
         {
-            _tca = TaskClearAnimState.Complete;
+            _taskClearAnimState = TaskClearAnimState.Complete;
             _elapsedTime = 0;
             _taskClearStampTarget.localScale = _defaultTargetScale;
         }
@@ -801,7 +801,7 @@ namespace Tutorial.InGameTutorial
         {
             if (_elapsedTime < ItemDistributionInterval) { return; }
 
-            switch (_aiis)
+            switch (_addInitItemState)
             {
                 case AddInitItemState.Worker:
                     // Summon-Workerを配布
@@ -812,7 +812,7 @@ namespace Tutorial.InGameTutorial
                     // switching to Wait.
                     if (_distributionsCount >= WorkerDistributionNum)
                     {
-                        _aiis = AddInitItemState.Wait;
+                        _addInitItemState = AddInitItemState.Wait;
                         _distributionsCount = 0;
                     }
                     _elapsedTime = 0;
@@ -821,14 +821,14 @@ namespace Tutorial.InGameTutorial
                     // SummonConveyorを配布
                     Items.Inventory.InventoryManager.playerInventory.GetDepositor().Deposit(
                         "Summon-Conveyor", FirstConveyorDistributionNum);
-                    _aiis = AddInitItemState.Wait;
+                    _addInitItemState = AddInitItemState.Wait;
                     _distributionsCount = 0;
                     _elapsedTime = 0;
                     break;
                 case AddInitItemState.SecondConveyor:
                     // SummonConveyorを配布
                     Items.Inventory.InventoryManager.playerInventory.GetDepositor().Deposit("Summon-Conveyor", SecondConveyorDistributionNum);
-                    _aiis = AddInitItemState.FastConveyor;
+                    _addInitItemState = AddInitItemState.FastConveyor;
                     _distributionsCount = 0;
                     _elapsedTime = 0;
                     break;
@@ -839,7 +839,7 @@ namespace Tutorial.InGameTutorial
                     _distributionsCount++;
                     if (_distributionsCount >= FastConveyorDistributionNum)
                     {
-                        _aiis = AddInitItemState.Wait;
+                        _addInitItemState = AddInitItemState.Wait;
                         _distributionsCount = 0;
                     }
                     _elapsedTime = 0;
@@ -851,7 +851,7 @@ namespace Tutorial.InGameTutorial
                     // Thirty single deposits take about 1.5 s at one per 0.05 s.
                     if (_distributionsCount >= FastConveyorRewardNum)
                     {
-                        _aiis = AddInitItemState.Wait;
+                        _addInitItemState = AddInitItemState.Wait;
                         _distributionsCount = 0;
                     }
                     _elapsedTime = 0;
@@ -860,7 +860,7 @@ namespace Tutorial.InGameTutorial
                     // クリア演出再生後、すぐに遷移しないように待機させる
                     if (_elapsedTime > AfterItemDistributionTime)
                     {
-                        _aiis = AddInitItemState.End;
+                        _addInitItemState = AddInitItemState.End;
                     }
                     break;
             }

@@ -34,14 +34,14 @@ namespace Pact.Pacts.AllFamPact
         {
             // The builder is a field that is cleared and reused each time a description is built.
             _descBuilder.Clear();
-            var summ = GetRuntimeDescriptionValue("<sum_percent>", () =>
+            var sumPercent = GetRuntimeDescriptionValue("<sum_percent>", () =>
             {
                 return ((float)GetCount() * EffectPercent / 100f).ToString("0.#%",
                     CultureInfo.InvariantCulture);
             });
             return _descBuilder.Append(Utility.Localization.LocalizedTextGetter.GetPactData("AllWorkerToParamPactD"))
                 .Replace("<effect_percent>", (EffectPercent / 100f).ToString("0.#%", CultureInfo.InvariantCulture))
-                .Replace("<sum_percent>", summ)
+                .Replace("<sum_percent>", sumPercent)
                 .ToString();
         }    
 

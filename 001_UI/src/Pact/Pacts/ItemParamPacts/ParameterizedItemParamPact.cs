@@ -56,10 +56,10 @@ namespace Pact.Pacts.ItemParamPacts
         /// </summary>
         internal static ParameterizedItemParamPact CreateAddTag2(PactProperty property)
         {
-            var hoge = new ParameterizedItemParamPact(
+            var pact = new ParameterizedItemParamPact(
                 CreateAddCountEffect("Construction", ADD_TAG2_ADD_COUNT), property,
                 "AddTag2D", (ADD_COUNT_PLACE_HOLDER, ADD_TAG2_ADD_COUNT));
-            return hoge;
+            return pact;
         }
         
         /// <summary>

@@ -36,13 +36,13 @@ namespace UI.Cursor.CursorHitInformation
             // order: a title row, then global address, parent and child address, ownership,
             // occupancy and map object.
             TextMeshProUGUI template = _layoutGroup.GetComponentInChildren<TextMeshProUGUI>();
-            var crl = _layoutGroup.transform;
-            UIInputFactory.CreateDisplay(template, crl, false).text = "HitGridInfo";
-            _globalAddress = UIInputFactory.CreateDisplay(template, crl, false);
-            _gridAddresses = UIInputFactory.CreateDisplay(template, crl, false);
-            _ownership = UIInputFactory.CreateDisplay(template, crl, false);
-            _occupancy = UIInputFactory.CreateDisplay(template, crl, false);
-            _mapObject = UIInputFactory.CreateDisplay(template, crl, false);
+            var layoutTransform = _layoutGroup.transform;
+            UIInputFactory.CreateDisplay(template, layoutTransform, false).text = "HitGridInfo";
+            _globalAddress = UIInputFactory.CreateDisplay(template, layoutTransform, false);
+            _gridAddresses = UIInputFactory.CreateDisplay(template, layoutTransform, false);
+            _ownership = UIInputFactory.CreateDisplay(template, layoutTransform, false);
+            _occupancy = UIInputFactory.CreateDisplay(template, layoutTransform, false);
+            _mapObject = UIInputFactory.CreateDisplay(template, layoutTransform, false);
             Open(true);
         }
 

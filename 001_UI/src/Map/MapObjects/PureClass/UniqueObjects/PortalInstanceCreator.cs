@@ -177,7 +177,7 @@ namespace Map.MapObjects.PureClass.UniqueObjects
                             definition.PortalID,
                             pivot,
                             definition.Patron,
-                            () => bdc(definition.PortalID + "D"),
+                            () => GetLocalizedMapObjectData(definition.PortalID + "D"),
                             presentation),
                         executors, conveyorTransportManager);
                     createdPortals.Add(portal);
@@ -205,7 +205,7 @@ namespace Map.MapObjects.PureClass.UniqueObjects
             }
         }
 
-        internal static string bdc(string key) =>
+        internal static string GetLocalizedMapObjectData(string key) =>
             Utility.Localization.LocalizedTextGetter.GetMapObjectData(key);
     }
 }
