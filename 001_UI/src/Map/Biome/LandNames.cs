@@ -46,12 +46,12 @@ namespace Map.Biome
                 // Throws KeyNotFoundException if the biome is missing from PATRON or
                 // FACTORY_COMPANIES.
                 var patron = Map.Biome.BiomeTypes.PATRON[biome];
-                string ghetto = Utility.Localization.LocalizedTextGetter.GetPatronCorp(BaseSystem.Patron.Gehenna);
+                string gehennaCorporation = Utility.Localization.LocalizedTextGetter.GetPatronCorp(BaseSystem.Patron.Gehenna);
                 string corporation = Utility.Localization.LocalizedTextGetter.GetPatronCorp(patron);
                 string factory = Utility.Localization.LocalizedTextGetter.GetCharacterData(BiomeTypes.FACTORY_COMPANIES[biome]);
                 // Each biome has three candidate owners: Gehenna's company, the biome patron's
                 // company and the biome's factory company.
-                companyNames.Add(ghetto);
+                companyNames.Add(gehennaCorporation);
                 companyNames.Add(corporation);
                 companyNames.Add(factory);
                 _ownerNames.Add(biome, companyNames);

@@ -2227,11 +2227,11 @@ namespace Utility.SaveData
             return _gameData.GetIsTutorialEnd();
         }
 
-        public static void SetIsTutorialEnd(bool inbIsTutorialEnd)
+        public static void SetIsTutorialEnd(bool isTutorialEnd)
         {
             InvokeSave(() =>
             {
-                _gameData.SetIsTutorialEnd(inbIsTutorialEnd);
+                _gameData.SetIsTutorialEnd(isTutorialEnd);
             });
         }
 

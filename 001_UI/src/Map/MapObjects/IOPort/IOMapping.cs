@@ -13,11 +13,11 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
+                var side = (Direction4)i;
                 // The side one step after main in Direction4 order is also an input. For example,
                 // if main is 0, sides 0 and 1 are inputs and sides 2 and 3 are outputs.
-                result[dickDirection] =
-                    dickDirection == mainDirection || dickDirection == (Direction4)(((int)mainDirection + 1) % 4)
+                result[side] =
+                    side == mainDirection || side == (Direction4)(((int)mainDirection + 1) % 4)
                         ? IOType.Input
                         : IOType.Output;
             }
@@ -34,13 +34,13 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                if (dickDirection == mainDirection)
-                    result[dickDirection] = IOType.HarvestableInput;
-                else if (dickDirection == DirectionCalc.GetOpposite(mainDirection))
-                    result[dickDirection] = IOType.Output;
+                var side = (Direction4)i;
+                if (side == mainDirection)
+                    result[side] = IOType.HarvestableInput;
+                else if (side == DirectionCalc.GetOpposite(mainDirection))
+                    result[side] = IOType.Output;
                 else
-                    result[dickDirection] = IOType.None;
+                    result[side] = IOType.None;
             }
 
             return result;
@@ -54,8 +54,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = dickDirection == mainDirection
+                var side = (Direction4)i;
+                result[side] = side == mainDirection
                     ? IOType.HarvestableInput
                     : IOType.Output;
             }
@@ -71,13 +71,13 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                if (dickDirection == mainDirection)
-                    result[dickDirection] = IOType.Input;
-                else if (dickDirection == DirectionCalc.GetOpposite(mainDirection))
-                    result[dickDirection] = IOType.Output;
+                var side = (Direction4)i;
+                if (side == mainDirection)
+                    result[side] = IOType.Input;
+                else if (side == DirectionCalc.GetOpposite(mainDirection))
+                    result[side] = IOType.Output;
                 else
-                    result[dickDirection] = IOType.None;
+                    result[side] = IOType.None;
             }
 
             return result;
@@ -91,8 +91,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = dickDirection == mainDirection ? IOType.Output : IOType.Input;
+                var side = (Direction4)i;
+                result[side] = side == mainDirection ? IOType.Output : IOType.Input;
             }
 
             return result;
@@ -106,8 +106,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = DirectionCalc.GetOpposite(mainDirection) == dickDirection
+                var side = (Direction4)i;
+                result[side] = DirectionCalc.GetOpposite(mainDirection) == side
                     ? IOType.Input
                     : IOType.Output;
             }
@@ -123,8 +123,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = DirectionCalc.GetOpposite(mainDirection) == dickDirection
+                var side = (Direction4)i;
+                result[side] = DirectionCalc.GetOpposite(mainDirection) == side
                     ? IOType.Output
                     : IOType.Input;
             }
@@ -137,8 +137,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = dickDirection == mainDirection
+                var side = (Direction4)i;
+                result[side] = side == mainDirection
                     ? IOType.Input
                     : IOType.Output;
             }
@@ -154,8 +154,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = dickDirection == mainDirection
+                var side = (Direction4)i;
+                result[side] = side == mainDirection
                     ? IOType.Input
                     : IOType.None;
             }
@@ -171,8 +171,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = DirectionCalc.GetOpposite(mainDirection) == dickDirection
+                var side = (Direction4)i;
+                result[side] = DirectionCalc.GetOpposite(mainDirection) == side
                     ? IOType.Output
                     : IOType.None;
             }
@@ -188,8 +188,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = dickDirection == mainDirection
+                var side = (Direction4)i;
+                result[side] = side == mainDirection
                     ? IOType.Output
                     : IOType.None;
             }
@@ -205,8 +205,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = IOType.HarvestableOutput;
+                var side = (Direction4)i;
+                result[side] = IOType.HarvestableOutput;
             }
 
             return result;
@@ -217,8 +217,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = IOType.Input;
+                var side = (Direction4)i;
+                result[side] = IOType.Input;
             }
 
             return result;
@@ -229,8 +229,8 @@ namespace Map.MapObjects.IOPort
             var result = new IOPorts();
             for (var i = 0; i < 4; i++)
             {
-                var dickDirection = (Direction4)i;
-                result[dickDirection] = IOType.Output;
+                var side = (Direction4)i;
+                result[side] = IOType.Output;
             }
 
             return result;

@@ -159,12 +159,12 @@ namespace UI.Cursor.Preview
             if (_getEquip() is not SummonCatalystEquip equip)
                 return false;
             var famType = equip.GetFamType();
-            var mapObtObj = _getMapObject();
+            var mapObject = _getMapObject();
             return ConveyorReplacementPolicy.CanReplaceForPlacement(
                 famType,
-                mapObtObj,
+                mapObject,
                 PlacementModifierInput.IsSameTypeConveyorOverwriteAllowed()) ||
-                   mapObtObj switch
+                   mapObject switch
                    {
                        HarvestableObject => false,
                        FamObject => false,
