@@ -509,7 +509,7 @@ namespace RunHistory
         {
             JArray offers = root["pactOfferEvents"] as JArray;
             if (offers == null) return null;
-            for (int i = 0; i < ((JContainer)offers).Count; i++)
+            for (int i = 0; i < offers.Count; i++)
             {
                 JObject offer = offers[i] as JObject;
                 if (offer == null) continue;
@@ -519,7 +519,7 @@ namespace RunHistory
                 if (missing != null) return string.Format("pactOfferEvents[{0}].{1}", i, missing);
                 JArray options = offer["options"] as JArray;
                 if (options == null) continue;
-                for (int j = 0; j < ((JContainer)options).Count; j++)
+                for (int j = 0; j < options.Count; j++)
                 {
                     JObject option = options[j] as JObject;
                     if (option == null) continue;
@@ -537,7 +537,7 @@ namespace RunHistory
         {
             JArray rows = root[collectionName] as JArray;
             if (rows == null) return null;
-            for (int i = 0; i < ((JContainer)rows).Count; i++)
+            for (int i = 0; i < rows.Count; i++)
             {
                 JObject row = rows[i] as JObject;
                 if (row == null) continue;
@@ -573,7 +573,7 @@ namespace RunHistory
                 return null;
             }
 
-            for (int index = 0; index < ((JContainer)array).Count; index++)
+            for (int index = 0; index < array.Count; index++)
             {
                 JObject element = array[index] as JObject;
                 if (element == null)

@@ -115,7 +115,7 @@ namespace Tax
         {
             var initialPointData = StaticStateHolders.CurrentInitialPointData.Get(gameMode);
             // A missing initial point yields Undefined, which maps to "None".
-            var biomeType = (BiomeType)(initialPointData?.biomeType ?? BiomeType.Undefined);
+            var biomeType = initialPointData?.biomeType ?? BiomeType.Undefined;
             // Num is the enum count marker, not a real biome, so it is treated like Undefined.
             return biomeType is BiomeType.Undefined or BiomeType.Num
                 ? "None"

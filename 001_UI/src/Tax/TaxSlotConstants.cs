@@ -53,7 +53,7 @@ namespace Tax
             }
             // 表示上のスロット開始は同じゲームプレイ秒数内で最初に表示される秒である。
             // 書き込み境界はその1秒前に置き、小数の消費終了秒をまたいでも表示開始時に一致するようにする。
-            var strictFloorStartSeconds = global::System.Math.Floor((double)StartSeconds[slotIndex]) + 1.0;
+            var strictFloorStartSeconds = global::System.Math.Floor(StartSeconds[slotIndex]) + 1.0;
             return global::System.Math.Max(0.0, timeLimitSeconds - strictFloorStartSeconds);
         }
 

@@ -36,7 +36,7 @@ namespace Pact.Pacts.AllFamPact
             _descBuilder.Clear();
             var sumPercent = GetRuntimeDescriptionValue("<sum_percent>", () =>
             {
-                return ((float)GetCount() * EffectPercent / 100f).ToString("0.#%",
+                return (GetCount() * EffectPercent / 100f).ToString("0.#%",
                     CultureInfo.InvariantCulture);
             });
             return _descBuilder.Append(Utility.Localization.LocalizedTextGetter.GetPactData("AllWorkerToParamPactD"))
@@ -70,7 +70,7 @@ namespace Pact.Pacts.AllFamPact
                 manager,
                 FamType.Worker,
                 FamParamName.WorkSpeed,
-                (float)count * EffectPercent / 100f);
+                count * EffectPercent / 100f);
 
             SteamStatsRecorder.RecordEarlyLeaveWorkers(count);
 

@@ -253,7 +253,7 @@ namespace Map.MapObjects.PureClass.FamObjects
                 return false;
             }
 
-            return ItemTransferHelper.TryOutputAny((InventoryManager)GetResultInv(), outPutTo);
+            return ItemTransferHelper.TryOutputAny(GetResultInv(), outPutTo);
         }
 
         public bool TryOutputByID(IIoPortIn outPutTo, string itemID)
