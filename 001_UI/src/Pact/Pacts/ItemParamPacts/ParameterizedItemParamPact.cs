@@ -56,10 +56,9 @@ namespace Pact.Pacts.ItemParamPacts
         /// </summary>
         internal static ParameterizedItemParamPact CreateAddTag2(PactProperty property)
         {
-            var pact = new ParameterizedItemParamPact(
+            return new ParameterizedItemParamPact(
                 CreateAddCountEffect("Construction", ADD_TAG2_ADD_COUNT), property,
                 "AddTag2D", (ADD_COUNT_PLACE_HOLDER, ADD_TAG2_ADD_COUNT));
-            return pact;
         }
         
         /// <summary>
