@@ -150,16 +150,16 @@ namespace AddressableSystems
             }
 
             // Reward1 (col 5〜7) : Type / Key / Count
-            if (cols.Length > 5)
+            if (cols.Length > REWARD_BASE_COL)
             {
                 // Same layout as demand, starting at REWARD_BASE_COL; e.g. sample row gives Item,
                 // key 1, count 3.
-                string typeStr = cols[5].Trim();
+                string typeStr = cols[REWARD_BASE_COL].Trim();
 
                 if (!string.IsNullOrEmpty(typeStr))
                 {
-                    string key      = GetSafe(cols, 6);
-                    string countStr = GetSafe(cols, 7);
+                    string key      = GetSafe(cols, REWARD_BASE_COL + 1);
+                    string countStr = GetSafe(cols, REWARD_BASE_COL + 2);
                     template.reward = ParseValueCount(typeStr, key, countStr, "Reward1");
                 }
             }
