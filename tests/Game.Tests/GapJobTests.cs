@@ -1,4 +1,4 @@
-// Tests: jobs still without a test — in-game taxes (17), one-time in-game tips (34), the title scene's startup window presenter (8) and key-config page (9).
+// Tests: in-game taxes, one-time in-game tips, the title scene's startup window presenter and key-config page.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -110,7 +110,7 @@ namespace Game.Tests
 		private static int Tree() => Tax.TaxHarvestPenaltyService.GetEffectiveToughness(Harvestable.HarvestableType.Tree, 10);
 		private static bool[] Executed() => Tax.TaxResultStatementStore.GetSnapshot().Select(slot => slot.WasExecuted).ToArray();
 
-		// Job 17 (in-game): in an Inferno run each office slot's effect is on only inside its time window
+		// In-game taxes: in an Inferno run each office slot's effect is on only inside its time window
 		// (1500-900 s, 900-300 s, 300-0 s left); the result statement keeps the schedule and marks the slots that
 		// ran, and the run's end takes every effect off.
 		[Fact]
@@ -139,7 +139,7 @@ namespace Game.Tests
 			Assert.Equal(new[] { true, true, false }, Executed());
 		}
 
-		// Job 17 rules: in Reckoning every slot lasts until time runs out, so started slots stack; below Inferno
+		// Rules: in Reckoning every slot lasts until time runs out, so started slots stack; below Inferno
 		// the runtime stays off and keeps no statement.
 		[Fact]
 		public void ReckoningStacksStartedTaxSlots_AndRunsBelowInfernoHaveNoTaxes()
@@ -176,7 +176,7 @@ namespace Game.Tests
 			return ui;
 		}
 
-		// Job 17 notices: one "soon" notice in the minute before a slot starts and one "executed" notice once it
+		// Notices: one "soon" notice in the minute before a slot starts and one "executed" notice once it
 		// runs; a "soon" window that has already passed is skipped.
 		[Fact]
 		public void TaxNoticesComeOncePerSlotAndPassedSoonNoticesAreSkipped()
@@ -255,7 +255,7 @@ namespace Game.Tests
 			return (tips, acknowledge);
 		}
 
-		// Job 34: a one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
+		// A one-time tip pauses the run in the tips popup, is saved as shown once presented and is never
 		// offered again; a tip taken down before it was presented stays unshown and can be offered later.
 		[Fact]
 		public void OneTimeTipPausesTheRunIsSavedAsShownAndIsNotOfferedAgain()
@@ -300,7 +300,7 @@ namespace Game.Tests
 			Assert.Equal(UI.Tips.InGameTipIDs.WandSkill, Assert.Single(tips.DisplayedTips).Id);
 		}
 
-		// Job 8 (title start) and job 9 (key config), through the Title scene as it holds its objects: the initializer
+		// Title start and key config, through the Title scene as it holds its objects: the initializer
 		// with its input gate and UI input coordinator, which initializes the scene's views. With the consent undecided
 		// the presenter loads the consent window prefab; that prefab is not written, so the game's failure path runs:
 		// the error is logged, nothing is left under the parent, the decision is still pending and the title goes on.

@@ -116,7 +116,7 @@ namespace Game.Tests
             Assert.True(win.IsTimeOver());
         }
 
-        // Job 20: the run's game state. Cash delivered into the main delivery box repays the loan step by step
+        // The run's game state. Cash delivered into the main delivery box repays the loan step by step
         // in one check; the last repayment clears the run and orders stop for the end.
         [Fact]
         public void GameState_DeliveredCashRepaysEveryStep_AndClearsTheRun()
@@ -147,7 +147,7 @@ namespace Game.Tests
             Assert.True(board.Stopped);
         }
 
-        // Job 21: world generation from the grid creation tables. The start block takes an initial-land biome and
+        // World generation from the grid creation tables. The start block takes an initial-land biome and
         // only the harvestable stages active at distance 0; far blocks roll the far stage, and an expansion rule
         // that always follows the neighbour copies its biome.
         [Fact]
@@ -184,7 +184,7 @@ namespace Game.Tests
                 Array.Empty<Map.Biome.BiomeType>(), repository));
         }
 
-        // Job 22: the action maps. One map is active at a time; a key reaches the player map only while it is the
+        // The action maps. One map is active at a time; a key reaches the player map only while it is the
         // active one and no operation block holds it off.
         [Fact]
         public void ActionMaps_OnlyTheActiveUnblockedMapTakesInput()
@@ -249,7 +249,7 @@ namespace Game.Tests
             public PlacedFam(GameObject pivot) : base(new Map.MapObjects.MapObjectParameters("Worker", pivot)) { }
         }
 
-        // Job 23: vacuuming a placed fam. It leaves the map and its summon catalyst goes back into the inventory,
+        // Vacuuming a placed fam. It leaves the map and its summon catalyst goes back into the inventory,
         // but only on the player's own land and only when the inventory has room.
         [Fact]
         public void Vacuum_ReturnsTheSummonCatalyst_OnlyFromOwnLandWithRoom()
@@ -284,7 +284,7 @@ namespace Game.Tests
             Assert.Equal("None", destroyer.PickUpAndGetItemID(inventory.GetDepositor(), conveyors));
         }
 
-        // Issue 25: the grid connects the objects put beside each other on its map-object dictionary, so a worker
+        // The grid connects the objects put beside each other on its map-object dictionary, so a worker
         // facing a tree strikes it on its own and gets its drops; removing the worker disconnects the tree's side.
         [Fact]
         public void Grid_ConnectsAWorkerBesideAHarvestable_AndDisconnectsItOnRemoval()
@@ -347,7 +347,7 @@ namespace Game.Tests
             Assert.Null(treeWest().Item1);
         }
 
-        // Job 24: a harvestable hit from its output side. Damage below the toughness is stored; each full
+        // A harvestable hit from its output side. Damage below the toughness is stored; each full
         // toughness produces one common drop into the drop queue, and the carry-over starts the next one.
         [Fact]
         public void Harvestable_DamageAccumulatesIntoDropsOnItsOutputSide()
@@ -371,7 +371,7 @@ namespace Game.Tests
             Assert.Equal(0, tree.GetPropertyKeeper().GetCritHarvestedCount());
         }
 
-        // Job 25: recipes from the RecipeDefinition table. Initial recipes go to their crafter's list, the rest
+        // Recipes from the RecipeDefinition table. Initial recipes go to their crafter's list, the rest
         // wait until unlocked; a crafter takes a recipe ID only once, and a replacement keeps the slot.
         [Fact]
         public void Recipes_FromTheMasterTable_FillEachCraftersList()
@@ -430,7 +430,7 @@ namespace Game.Tests
                 Map.FieldItem.ConveyorSlotPushUtil.PushFromInventory(isPullerEmpty, Inventory);
         }
 
-        // Job 26: two conveyor cells in a row. Items taken from the feeding output travel through both cells'
+        // Two conveyor cells in a row. Items taken from the feeding output travel through both cells'
         // slots at the conveyor speed and wait at the last cell's terminal slot until something takes them.
         [Fact]
         public void Conveyors_CarryItemsCellToCellAtTheirSpeed()
@@ -627,7 +627,7 @@ namespace Game.Tests
             Assert.Throws<ArgumentException>(() => new Items.Orders.OrderList(new List<Items.Orders.IOrder> { Make(0) }));
         }
 
-        // Job 27: the player's inventory at the start of a run, then withdrawals from the highest cells first.
+        // The player's inventory at the start of a run, then withdrawals from the highest cells first.
         [Fact]
         public void InitialItems_FillTheInventoryFromModeAndPatrons_AndWithdrawEmptiesCells()
         {
@@ -685,7 +685,7 @@ namespace Game.Tests
             }
         }
 
-        // Job 28: orders from the OrderMaster table; a slot picks one, and completing it spends the demand from
+        // Orders from the OrderMaster table; a slot picks one, and completing it spends the demand from
         // the inventory and pays the reward into the delivery box's tags.
         [Fact]
         public void Orders_FromTheMasterTable_CompleteOnlyWhenTheDemandIsHeld()

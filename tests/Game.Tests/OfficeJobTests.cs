@@ -1,4 +1,4 @@
-// Job tests, group B (title scene) and C (office scene): jobs 7-19 through the game's own classes.
+// Job tests of the title scene and the office scene through the game's own classes.
 using System;
 using System.IO;
 using System.Linq;
@@ -95,7 +95,7 @@ namespace Game.Tests
 
 		// ---- B. Title scene ------------------------------------------------------------------
 
-		// Job 7: Start goes to the tutorial setup scene until the tutorial is done, then to the office.
+		// Start goes to the tutorial setup scene until the tutorial is done, then to the office.
 		[Fact]
 		public void TitleStartLoadsTutorialSetupUntilTheTutorialIsDoneThenTheOffice()
 		{
@@ -120,7 +120,7 @@ namespace Game.Tests
 			FinishTransition();
 		}
 
-		// Job 7 rules: Exit locks the button and quits only after the 2 s quit-voice window (the run
+		// Rules: Exit locks the button and quits only after the 2 s quit-voice window (the run
 		// telemetry flush shares that budget); a second click starts nothing more.
 		[Fact]
 		public void TitleExitQuitsAfterTheTwoSecondVoiceWindow()
@@ -143,7 +143,7 @@ namespace Game.Tests
 			Assert.Equal(0, EngineLoop.ExitCode);
 		}
 
-		// Job 8: the consent window saves the player's choice and closes.
+		// The consent window saves the player's choice and closes.
 		[Fact]
 		public void ConsentWindowDeclineIsSavedAndClosesTheWindow()
 		{
@@ -170,7 +170,7 @@ namespace Game.Tests
 			Assert.False(allow.interactable);
 		}
 
-		// Job 9: key rebinding is saved; a binding the rules refuse falls back to the default; reset restores it.
+		// Key rebinding is saved; a binding the rules refuse falls back to the default; reset restores it.
 		[Fact]
 		public void KeyRebindingIsSavedAndAnInvalidBindingFallsBackToTheDefault()
 		{
@@ -191,7 +191,7 @@ namespace Game.Tests
 			Assert.Equal(defaultPath, ZalraliaSaveDataAccessor.GetKeyConfigPath(GameActions.UpMoveAction, KeyConfigMode.Keyboard));
 		}
 
-		// Job 9 rules: the graphics page's frame cap and vsync accept only the listed values (others fall back
+		// Rules: the graphics page's frame cap and vsync accept only the listed values (others fall back
 		// to 60 FPS / vsync on) and are applied to the engine as they are saved.
 		[Fact]
 		public void FrameRateAndVSyncTakeOnlyListedValuesAndAreApplied()
@@ -213,7 +213,7 @@ namespace Game.Tests
 			Assert.Equal(-1, Application.targetFrameRate);
 		}
 
-		// Job 10: the credits page lists special thanks and library names from its data, in order.
+		// The credits page lists special thanks and library names from its data, in order.
 		[Fact]
 		public void CreditsListSpecialThanksAndLibraryNamesFromTheirData()
 		{
@@ -251,7 +251,7 @@ namespace Game.Tests
 			Assert.Contains("Expected: 2", error);
 		}
 
-		// Job 11: this build (Common) keeps the debug menus off: the template hides itself and no menu is built.
+		// This build (Common) keeps the debug menus off: the template hides itself and no menu is built.
 		[Fact]
 		public void DebugMenuIsNotBuiltOutsideExhibitionAndPlaytestBuilds()
 		{
@@ -275,7 +275,7 @@ namespace Game.Tests
 
 		// ---- C. Office scene -----------------------------------------------------------------
 
-		// Job 12: a cleared run enters the office with its reason, read once; the end-of-version notice
+		// A cleared run enters the office with its reason, read once; the end-of-version notice
 		// is pending once Inferno 1 is cleared and stays shown after it is confirmed.
 		[Fact]
 		public void ClearedRunEntersTheOfficeWithTheEndOfVersionNoticeShownOnce()
@@ -303,7 +303,7 @@ namespace Game.Tests
 				ZalraliaSceneManager.GetResultOfficeEntryReason(GameMode.TutorialGame, false));
 		}
 
-		// Job 13: the difficulty panel's picker stays within the unlocked range, and Start commits the
+		// The difficulty panel's picker stays within the unlocked range, and Start commits the
 		// choice and loads the run with that mode, difficulty and the saved patrons.
 		[Fact]
 		public void DifficultyPanelStartLoadsTheRunWithThePickedDifficultyAndSavedPatrons()
@@ -355,7 +355,7 @@ namespace Game.Tests
 			Assert.Equal(1, ZalraliaSaveDataAccessor.GetOfficeSelectedInitialPointIndex());
 		}
 
-		// Job 13 rules: a saved selection that breaks the rules is replaced whole by the default trio, so a
+		// Rules: a saved selection that breaks the rules is replaced whole by the default trio, so a
 		// start never sees it; a start with an unknown mode or difficulty is refused and changes nothing.
 		[Fact]
 		public void GameStartRefusesUnknownModesAndDifficultiesAndNeverSeesABrokenPatronSelection()
@@ -379,7 +379,7 @@ namespace Game.Tests
 				BuildContentPolicy.ThrowIfPatronSelectionUnavailable(new[] { Patron.Satan, Patron.Lucifer }));
 		}
 
-		// Job 13 rules: the office's initial points take the perks' fixed biomes first (cheapest level) and
+		// Rules: the office's initial points take the perks' fixed biomes first (cheapest level) and
 		// fill the rest from the candidates, all distinct.
 		[Fact]
 		public void InitialPointsTakeFixedBiomesFirstAndFillTheRestWithoutRepeats()
@@ -433,7 +433,7 @@ namespace Game.Tests
 			return notifier;
 		}
 
-		// Job 14: a lost run counts one defeat (however often it is reported), which opens the hidden
+		// A lost run counts one defeat (however often it is reported), which opens the hidden
 		// "failed" meeting; tutorial losses do not count.
 		[Fact]
 		public void LostRunCountsOneDefeatAndOpensTheFailedMeeting()
@@ -458,7 +458,7 @@ namespace Game.Tests
 			Assert.Equal(2, ZalraliaSaveDataAccessor.GetAdvDefeatCount());
 		}
 
-		// Job 15: a perk unlocks when its patron's balance reaches its cost and turns its feature on; the
+		// A perk unlocks when its patron's balance reaches its cost and turns its feature on; the
 		// player may switch a disableable perk off, which turns the feature off and raises the run-end
 		// currency base for that patron by 2.
 		[Fact]
@@ -517,7 +517,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 16: the mission tables load into missions in play order, with their patrons, biomes and the
+		// The mission tables load into missions in play order, with their patrons, biomes and the
 		// missions each host offers once unlocked.
 		[Fact]
 		public void SpecialMissionTablesLoadIntoOrderedMissionsWithPatronsAndBiomes()
@@ -546,7 +546,7 @@ namespace Game.Tests
 			Assert.Throws<ArgumentOutOfRangeException>(() => missions.CreateMissionSettings(GameRule.SpecialMission.MissionType.SoManyFams));
 		}
 
-		// Job 16 rules: tables whose unlock chain loops, or a mission without a start biome at (0,0), are refused.
+		// Rules: tables whose unlock chain loops, or a mission without a start biome at (0,0), are refused.
 		[Fact]
 		public void SpecialMissionTablesWithAnUnlockCycleOrNoStartBiomeAreRefused()
 		{
@@ -562,7 +562,7 @@ namespace Game.Tests
 			Assert.Contains("(0,0) is missing", Assert.Throws<InvalidOperationException>(() => noStart.GetAwaiter().GetResult()).Message);
 		}
 
-		// Job 16 rules: a mission's reward marker lists its unclaimed perk until the mission is cleared; the
+		// Rules: a mission's reward marker lists its unclaimed perk until the mission is cleared; the
 		// mission menu falls back to the first host with an unlocked mission.
 		[Fact]
 		public void MissionRewardsStayListedUntilTheMissionIsCleared()
@@ -581,7 +581,7 @@ namespace Game.Tests
 			Assert.False(UI.OfficeUI.SpecialMissionPatronSelectionPolicy.TryResolve(Patron.Satan, Array.Empty<Patron>(), out _));
 		}
 
-		// Job 17: office tax slots are drawn once Inferno 1 is unlocked (three distinct effects, kept), can be
+		// Office tax slots are drawn once Inferno 1 is unlocked (three distinct effects, kept), can be
 		// rearranged in the office, and in a run a slot that has started can no longer move.
 		[Fact]
 		public void TaxSlotsAreDrawnOnceUnlockedAndStartedSlotsCannotMove()
@@ -611,7 +611,7 @@ namespace Game.Tests
 			Assert.False(Tax.TaxUnlockPolicy.CanShowWindow(GameMode.TutorialGame, Difficulty.Inferno1));
 		}
 
-		// Job 18: winning the tutorial game records the tutorial as done (and nothing of a normal run), so the
+		// Winning the tutorial game records the tutorial as done (and nothing of a normal run), so the
 		// title's Start now goes to the office; the exhibition build always starts the tutorial.
 		[Fact]
 		public void WinningTheTutorialMarksItDoneAndTheNextStartSkipsIt()
@@ -635,7 +635,7 @@ namespace Game.Tests
 				ZalraliaSceneManager.GetResultOfficeEntryReason(StaticStateHolders.CurrentGameMode.Get, true));
 		}
 
-		// Job 18 rules: the office's "play the tutorial once more" button goes back to the tutorial setup
+		// Rules: the office's "play the tutorial once more" button goes back to the tutorial setup
 		// scene even after the tutorial is done.
 		[Fact]
 		public void OfficeHowToPlayReplaysTheTutorialSetup()
@@ -664,7 +664,7 @@ namespace Game.Tests
 			Assert.True(ZalraliaSaveDataAccessor.GetIsTutorialEnd());
 		}
 
-		// Job 19: a won normal run clears its difficulty, unlocks and preselects the next one with a notice,
+		// A won normal run clears its difficulty, unlocks and preselects the next one with a notice,
 		// clears the start biome and the patrons' ADV difficulty, and rerolls office points and taxes.
 		[Fact]
 		public void WonNormalRunUnlocksTheNextDifficultyAndRerollsTheOffice()
@@ -696,7 +696,7 @@ namespace Game.Tests
 			Assert.False(ZalraliaSaveDataAccessor.TryGetPendingDifficultyUnlockNotice(out _));
 		}
 
-		// Job 12 rules: the mode-unlock notice follows the perks (special missions after ProceedRepayment1),
+		// Rules: the mode-unlock notice follows the perks (special missions after ProceedRepayment1),
 		// is offered until marked shown, the special-mission notice wins over Inferno 1, and only a notice
 		// tied to a difficulty fills the difficulty name.
 		[Fact]
@@ -721,7 +721,7 @@ namespace Game.Tests
 			Assert.Equal("Now <difficulty_name>!", UI.OfficeUI.OfficeEntryModeUnlockNoticePolicy.BuildContent(first, message, d => "Inferno 1").Body);
 		}
 
-		// Job 15 rules: entering the office turns enabled patron perks into lasting patron unlocks (Mammon
+		// Rules: entering the office turns enabled patron perks into lasting patron unlocks (Mammon
 		// after UnlockPatron4), which stay even when the balance later falls; update-only perks stay locked.
 		[Fact]
 		public void OfficeEntrySynchronizesPatronPerksIntoLastingUnlocks()
@@ -753,7 +753,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 9 rules: volumes are kept in decibels and shown as 0-1; the scene manager applies the saved
+		// Rules: volumes are kept in decibels and shown as 0-1; the scene manager applies the saved
 		// values to the mixer's groups and routes voices to the Voice group; unknown groups are ignored.
 		[Fact]
 		public void SavedVolumesAreAppliedToTheMixerAndShownAsLinearValues()
@@ -777,7 +777,7 @@ namespace Game.Tests
 			Assert.Equal("Voice", manager.GetComponent<AudioSource>().outputAudioMixerGroup.name);
 		}
 
-		// Job 19 rules: clears alone unlock no further than Hell 3; Inferno 1 opens only through the
+		// Rules: clears alone unlock no further than Hell 3; Inferno 1 opens only through the
 		// ProceedRepayment3 perk, synchronized on office entry, and then becomes selectable.
 		[Fact]
 		public void ClearsStopAtHell3AndInfernoOpensOnlyThroughItsPerk()

@@ -1,4 +1,4 @@
-// Tests: group A jobs (platform, boot, persistence): storage root and process guards, boot loader, scene transitions,
+// Tests: platform, boot and persistence jobs: storage root and process guards, boot loader, scene transitions,
 // localization and startup locale, versioned saves.
 using System;
 using System.IO;
@@ -42,7 +42,7 @@ namespace Game.Tests
 		private static string OwnSavePath(string name) =>
 			Path.Combine("PlatformJobTests", Guid.NewGuid().ToString("N"), name);
 
-		// ---- Job 1: process guards & storage root ----
+		// ---- Process guards & storage root ----
 
 		private static string WriteDescriptor(string operations, string nativeRoot, Action<DiagnosticOperationRequest> change = null)
 		{
@@ -239,7 +239,7 @@ namespace Game.Tests
 			BetaSaveDataSession.Acquire(folder).Dispose();
 		}
 
-		// ---- Job 6: save / load / migrate ----
+		// ---- Save / load / migrate ----
 
 		[Fact]
 		public void ProgressChangedThroughTheAccessorIsInTheEncryptedProgressFile()
@@ -455,7 +455,7 @@ namespace Game.Tests
 			return done();
 		}
 
-		// ---- Job 2 (launch covered by StartTests): the owned launch's language and the quit-time shutdown ----
+		// ---- Launch (covered by StartTests): the owned launch's language and the quit-time shutdown ----
 
 		[Fact]
 		public void OwnedLaunchKeepsTheStoreLanguageAndQuitShutsSteamDownAfterNotifyingListeners()
@@ -497,7 +497,7 @@ namespace Game.Tests
 			}
 		}
 
-		// ---- Job 3: boot loader, master-data load & failure screen ----
+		// ---- Boot loader, master-data load & failure screen ----
 
 		[Fact]
 		public void StartupMastersLoadFromContentThroughTheBootSession()
@@ -750,7 +750,7 @@ namespace Game.Tests
 			EngineLoop.Reset();
 		}
 
-		// ---- Job 4: scene transitions, wipes, audio hand-off ----
+		// ---- Scene transitions, wipes, audio hand-off ----
 
 		private static ZalraliaSceneManager CreateSceneManager(out GameObject wipe)
 		{
@@ -837,7 +837,7 @@ namespace Game.Tests
 			Assert.Equal(OfficeEntryReason.InGameCleared, ZalraliaSceneManager.GetResultOfficeEntryReason(GameState.GameMode.NormalGame, true));
 		}
 
-		// ---- Job 5: localization & locale choice ----
+		// ---- Localization & locale choice ----
 
 		[Fact]
 		public void StringTablesLoadIntoTheTextGetterAndNameTheLands()

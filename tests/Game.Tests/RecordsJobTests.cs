@@ -1,4 +1,4 @@
-// Tests: group E jobs (records, telemetry, platform services, presentation runtime): run history and its observations,
+// Tests: records, telemetry, platform services and presentation runtime jobs: run history and its observations,
 // run analytics queue, error telemetry, installation identity/credential/policy, local error log, Steam stats, audio,
 // Spine execution budgets.
 using System;
@@ -92,7 +92,7 @@ namespace Game.Tests
 			BuildDefinition.GetCurrentVersion(), BuildDefinition.CurrentBuild.ToString(),
 			"NormalGame", "Hell1", null, null, new[] { "Mammon" }, null, true);
 
-		// Job 38: a run is begun, ended and settled into one completed record; the progress statistics count it,
+		// A run is begun, ended and settled into one completed record; the progress statistics count it,
 		// so the next run of that mode and difficulty starts with the next attempt number.
 		[Fact]
 		public void RunHistoryRecordsAFinishedRunAndCountsItForTheNextAttempt()
@@ -133,7 +133,7 @@ namespace Game.Tests
 			Assert.Equal(firstAttempt + 1, current.attemptNumberAtStart);
 		}
 
-		// Job 39: a run finalized through the game's recording runtime is projected to the analytics payload and
+		// A run finalized through the game's recording runtime is projected to the analytics payload and
 		// queued in the telemetry outbox (one pending file for that run).
 		[Fact]
 		public void FinalizedRunIsQueuedForRunAnalyticsUpload()
@@ -180,7 +180,7 @@ namespace Game.Tests
 			Assert.True(outbox.Contains(start.Value.RunId));
 		}
 
-		// Job 39, batch reply: each run in an uploaded batch is settled by its own result (accepted or duplicate, rejected,
+		// Batch reply: each run in an uploaded batch is settled by its own result (accepted or duplicate, rejected,
 		// temporary); a reply that leaves a run out or names another batch is invalid; refusals of the whole batch map to
 		// credential, rate-limit (with its wait) and retry statuses.
 		[Fact]
@@ -225,7 +225,7 @@ namespace Game.Tests
 			Assert.Equal("http_503", unavailable.Error);
 		}
 
-		// Job 40: an engine error logged after launch is captured with its diagnostics and stored in the error outbox.
+		// An engine error logged after launch is captured with its diagnostics and stored in the error outbox.
 		[Fact]
 		public void LoggedErrorIsCapturedIntoTheErrorOutbox()
 		{
@@ -242,7 +242,7 @@ namespace Game.Tests
 			Assert.Contains("\"buildVariant\":\"" + BuildDefinition.CurrentBuild + "\"", json);
 		}
 
-		// Job 40, upload side: the stored errors are gathered into one batch (as the uploader asks the outbox for it),
+		// Upload side: the stored errors are gathered into one batch (as the uploader asks the outbox for it),
 		// the same batch is handed out again until it is acknowledged, the acknowledgement removes the sent events, and a
 		// refused batch is set aside.
 		[Fact]
@@ -287,7 +287,7 @@ namespace Game.Tests
 			Assert.False(after.HasValue && after.Value.Batch.events.Any(e => e.message.StartsWith(marker)));
 		}
 
-		// Job 41: the installation gets one random v4 id, saved once and read back the same on every later call.
+		// The installation gets one random v4 id, saved once and read back the same on every later call.
 		[Fact]
 		public void InstallationIdentityIsCreatedOnceAndKept()
 		{
@@ -302,7 +302,7 @@ namespace Game.Tests
 			Assert.Contains(id, File.ReadAllText(Path.Combine(TelemetryDirectory, "InstallationIdentity.json")));
 		}
 
-		// Job 43: stats recorded during play are written to Steam and stored at the flush; nothing is stored twice.
+		// Stats recorded during play are written to Steam and stored at the flush; nothing is stored twice.
 		[Fact]
 		public void SteamStatsRecordedInPlayAreStoredAtFlush()
 		{
@@ -340,7 +340,7 @@ namespace Game.Tests
 		static void SetField(object target, string name, object value) =>
 			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
-		// Job 42: an error seen at run time is written to error_log.txt; at the next start the display shows it,
+		// An error seen at run time is written to error_log.txt; at the next start the display shows it,
 		// copies it on request and deletes it on close.
 		[Fact]
 		public void ErrorLogIsWrittenThenShownAndDeletedOnClose()
@@ -395,7 +395,7 @@ namespace Game.Tests
 			Assert.Null(ObbeVo.GlobalErrorHandler.LoadErrorLog());
 		}
 
-		// Job 44: a voice id is played from its Addressable address (lazyNNN); a newer request replaces an older one,
+		// A voice id is played from its Addressable address (lazyNNN); a newer request replaces an older one,
 		// and the end of the clip is published as stopped.
 		[Fact]
 		public void VoicePlayerPlaysTheAddressedClipAndReportsItsEnd()
@@ -423,7 +423,7 @@ namespace Game.Tests
 			Assert.True(stopped > stoppedBefore);
 		}
 
-		// Job 38, crash recovery: a run whose end was anchored before the process died is settled with that end;
+		// Crash recovery: a run whose end was anchored before the process died is settled with that end;
 		// a run left without an end is settled as Interrupted, both by the next session's recovery.
 		[Fact]
 		public void RunHistoryRecoveryKeepsAnAnchoredEndAndInterruptsAnUnendedRun()
@@ -457,7 +457,7 @@ namespace Game.Tests
 			Assert.Equal(2, Directory.GetFiles(Path.Combine(local, "RunHistory", "Completed"), "*.run.json").Length);
 		}
 
-		// Job 38: a pending history reset blocks a new run before any file is written.
+		// A pending history reset blocks a new run before any file is written.
 		[Fact]
 		public void RunHistoryRefusesToStartWhileAResetIsPending()
 		{
@@ -477,7 +477,7 @@ namespace Game.Tests
 			Assert.False(File.Exists(Path.Combine(local, "RunHistory", "RunLifecycle.json")));
 		}
 
-		// Job 39: a run that does not count for statistics (difficulty below Hell1) is recorded but never queued for upload.
+		// A run that does not count for statistics (difficulty below Hell1) is recorded but never queued for upload.
 		[Fact]
 		public void RunThatDoesNotCountIsNotQueuedForAnalytics()
 		{
@@ -497,7 +497,7 @@ namespace Game.Tests
 				path => File.ReadAllText(path).Contains(start.Value.RunId));
 		}
 
-		// Job 41: a damaged identity file is neither trusted nor replaced.
+		// A damaged identity file is neither trusted nor replaced.
 		[Fact]
 		public void DamagedInstallationIdentityIsLeftUntouched()
 		{
@@ -514,7 +514,7 @@ namespace Game.Tests
 			File.Delete(path);
 		}
 
-		// Job 38: retention keeps the newest 100 completed runs; the oldest record goes once the 101st is settled.
+		// Retention keeps the newest 100 completed runs; the oldest record goes once the 101st is settled.
 		[Fact]
 		public void RunHistoryKeepsTheNewestHundredCompletedRuns()
 		{
@@ -563,7 +563,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 41: the Steam ticket exchange sends the installation's request and accepts only a reply that names the same
+		// The Steam ticket exchange sends the installation's request and accepts only a reply that names the same
 		// installation and a future expiry; refusals, rate limits and server errors map to their own statuses.
 		[Fact]
 		public void CredentialExchangeAcceptsOnlyAMatchingUnexpiredCredential()
@@ -603,7 +603,7 @@ namespace Game.Tests
 			Assert.Null(transport.Sent);
 		}
 
-		// Job 41: the remote policy cached by an earlier refresh is read at launch; its kill switches and sampling apply
+		// The remote policy cached by an earlier refresh is read at launch; its kill switches and sampling apply
 		// once it is in effect, and the built-in policy applies before that.
 		[Fact]
 		public void CachedRemotePolicyTurnsUploadsOffOnceInEffect()
@@ -648,7 +648,7 @@ namespace Game.Tests
 			public void SetAudioEnabled(bool enabled) => Enabled = enabled;
 		}
 
-		// Job 44, distance attenuation: only the nearest sounding objects (Manhattan distance on the grid, ties by
+		// Distance attenuation: only the nearest sounding objects (Manhattan distance on the grid, ties by
 		// priority) may play, up to the limit; the rest are switched off, and an object that moves away loses its slot.
 		[Fact]
 		public void OnlyTheNearestSoundingObjectsMayPlay()
@@ -675,7 +675,7 @@ namespace Game.Tests
 			Assert.True(standard.Enabled);
 		}
 
-		// Job 44, scene BGM: a scene's track loops at its own volume; another clip plays at the default volume and
+		// Scene BGM: a scene's track loops at its own volume; another clip plays at the default volume and
 		// PlayBGM() without a clip goes back to the scene's track; an unknown scene changes nothing.
 		[Fact]
 		public void SceneBgmPlaysItsTrackAndIsResumedAfterAnotherClip()
@@ -711,7 +711,7 @@ namespace Game.Tests
 			Assert.Equal(0.8f, source.volume);
 		}
 
-		// Job 40: the same error seen again in one launch is counted on the stored event instead of stored twice;
+		// The same error seen again in one launch is counted on the stored event instead of stored twice;
 		// warnings are never captured; local paths are scrubbed before storing.
 		[Fact]
 		public void StoredErrorsAreCountedOnRepeatScrubbedOfLocalPathsAndSkipWarnings()
@@ -735,7 +735,7 @@ namespace Game.Tests
 			Assert.DoesNotContain(ApplicationStorageContext.PersistentDataRoot, withPath);
 		}
 
-		// Job 41: the credential coordinator gets a Steam Web API ticket through Steamworks, exchanges it once and keeps
+		// The credential coordinator gets a Steam Web API ticket through Steamworks, exchanges it once and keeps
 		// the credential; while it is far from expiry, the next request uses the stored one without a new exchange.
 		// (The exchange's own transport accepts only https hosts, so the reply comes from a local seam.)
 		[Fact]
@@ -772,7 +772,7 @@ namespace Game.Tests
 			store.TryDelete();
 		}
 
-		// Job 45, budgets: a Spine execution budget caps elements and new bytes for its scope (nested scopes restore the
+		// Budgets: a Spine execution budget caps elements and new bytes for its scope (nested scopes restore the
 		// outer one), a refused allocation charges nothing, and the graph's ledger is charged only for growth.
 		[Fact]
 		public void SpineExecutionBudgetCapsItsScopeAndChargesTheLedgerForGrowthOnly()
@@ -804,7 +804,7 @@ namespace Game.Tests
 			Assert.Equal(before, Spine.SpineAllocationLedger.TotalReservedBytes);
 		}
 
-		// Job 38, observations: unique objects are recorded once per spawn, a trade completes once, portal cycles are
+		// Observations: unique objects are recorded once per spawn, a trade completes once, portal cycles are
 		// numbered, resolutions of unspawned objects or with the wrong event are dropped, and recorded times never go back.
 		[Fact]
 		public void RunObservationsRecordSpawnsAndResolutionsInOrder()

@@ -1,4 +1,4 @@
-// Tests: in-game run systems (jobs 29-37): pacts, buffs, land purchase, leases, unique objects, dialogue/tips, stats, encyclopedia, common menu.
+// Tests: in-game run systems: pacts, buffs, land purchase, leases, unique objects, dialogue/tips, stats, encyclopedia, common menu.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,7 +99,7 @@ namespace Game.Tests
 
 		private static int Count(ResourceTagsRecorder recorder, string tagID) => recorder.GetCount(tagID);
 
-		// Job 32: a lease raises the goal once, grants its reward and leaves the offer.
+		// A lease raises the goal once, grants its reward and leaves the offer.
 		[Fact]
 		public void LeaseRunsOnceRaisingTheGoalGrantingItsRewardAndRerollsWithoutIt()
 		{
@@ -168,7 +168,7 @@ namespace Game.Tests
 			};
 		}
 
-		// Job 31: land is paid in the biome's tag, each paid purchase multiplies the price, and a FreeLand buff makes one purchase free.
+		// Land is paid in the biome's tag, each paid purchase multiplies the price, and a FreeLand buff makes one purchase free.
 		[Fact]
 		public void LandIsPaidInTheBiomeTagAndGetsDearer_AFreeLandBuffPaysForOne()
 		{
@@ -213,7 +213,7 @@ namespace Game.Tests
 			Assert.Equal(new[] { new Vector2Int(1, 0), new Vector2Int(2, 0) }, purchased.Select(grid => grid.Address));
 		}
 
-		// Job 30: a land-purchase buff is switched on by its stacks, pays a share of the price per purchase and spends one stack each time.
+		// A land-purchase buff is switched on by its stacks, pays a share of the price per purchase and spends one stack each time.
 		[Fact]
 		public void LandPurchaseBonusBuffPaysAShareOfThePricePerStack()
 		{
@@ -279,7 +279,7 @@ namespace Game.Tests
 			Assert.Equal(luxuryBefore + 20, Count(run.Resources, "Luxury"));
 		}
 
-		// Job 35: the stats window counts the run's cash by reason and source, and stops counting once the final snapshot is taken.
+		// The stats window counts the run's cash by reason and source, and stops counting once the final snapshot is taken.
 		[Fact]
 		public void StatsWindowGroupsCashFlowsAndFreezesAtTheFinalSnapshot()
 		{
@@ -306,7 +306,7 @@ namespace Game.Tests
 			Assert.Equal(expected, Flows());
 		}
 
-		// Job 33: a telephone charges its rising cash price for the reward and refuses a call it cannot be paid for.
+		// A telephone charges its rising cash price for the reward and refuses a call it cannot be paid for.
 		[Fact]
 		public void TelephoneChargesARisingCashPriceAndRefusesAnUnpaidCall()
 		{
@@ -337,7 +337,7 @@ namespace Game.Tests
 			Assert.Equal((1, 30), (committed, cost.CurrentCostCount));
 		}
 
-		// Job 34: a dialogue row read from its CSV is found by usage and patron and published with the patron's face icon.
+		// A dialogue row read from its CSV is found by usage and patron and published with the patron's face icon.
 		[Fact]
 		public void DialogueRowIsFoundByUsageAndPatronAndPublished()
 		{
@@ -383,7 +383,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 36: discoveries made in play (a buff granted, land owned) are recorded once, and only for entries of the active catalog.
+		// Discoveries made in play (a buff granted, land owned) are recorded once, and only for entries of the active catalog.
 		[Fact]
 		public void EncyclopediaRecordsPlayDiscoveriesOfTheActiveCatalogOnce()
 		{
@@ -414,7 +414,7 @@ namespace Game.Tests
 			public void EndGameMenuInputOverride(bool restoreGameplayInput) => Calls.Add("end:" + restoreGameplayInput);
 		}
 
-		// Job 37: the common menu pauses the run while open, switches pages within one session and resumes on close; stale tickets lose.
+		// The common menu pauses the run while open, switches pages within one session and resumes on close; stale tickets lose.
 		[Fact]
 		public void CommonMenuPausesTheRunForOneSessionAcrossPagesAndResumesOnClose()
 		{
@@ -471,7 +471,7 @@ namespace Game.Tests
 		private static int SlotOf(Pact.PactPool pool, string pactID) =>
 			Enumerable.Range(0, pool.ChoiceCount).Single(i => pool.GetChosenPact(i)?.GetPactID() == pactID);
 
-		// Job 29: a main-pool pact is paid with a Stamp, runs its effect and leaves every pool; a take-N pool runs free within its budget.
+		// A main-pool pact is paid with a Stamp, runs its effect and leaves every pool; a take-N pool runs free within its budget.
 		[Fact]
 		public void PactIsPaidRunsItsEffectAndLeavesEveryPool_TakeNPoolsRunWithinTheirBudget()
 		{

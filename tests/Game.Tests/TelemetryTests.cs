@@ -1,4 +1,4 @@
-// Tests: Telemetry (issue 10) — run payload codec round trip, error batch upload to a local listener.
+// Tests: Telemetry — run payload codec round trip, error batch upload to a local listener.
 using System;
 using System.Collections.Generic;
 using System.IO;
