@@ -17,7 +17,7 @@ using static Game.Tests.TestFrames;
 
 namespace Game.Tests
 {
-	public class GapJobTests : IDisposable
+	public class TaxTipsAndTitleJobTests : IDisposable
 	{
 		public void Dispose() => EngineLoop.Reset();
 
