@@ -6,7 +6,6 @@ using Map.FieldItem;
 using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.UniqueObjects;
 using UnityEngine;
-using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.ChildGrid>>;
 
 namespace Map.PlacerHelpers
 {

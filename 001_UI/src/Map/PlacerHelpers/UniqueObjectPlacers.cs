@@ -7,7 +7,6 @@ using Map.MapObjects.PureClass;
 using Map.MapObjects.PureClass.UniqueObjects;
 using Unity.VisualScripting;
 using UnityEngine;
-using UintGrid = System.Collections.Generic.List<System.Collections.Generic.List<Map.ChildGrid>>;
 
 namespace Map.PlacerHelpers
 {

@@ -7,9 +7,7 @@ using Items;
 using Items.Inventory;
 using Items.ValueCountSettings;
 using Item = Items.Item;
-using TagIDManager = Items.Tag.TagIDs;
 using TagParamGetter = Items.Tag.TagParamGetter;
-using CharacterTableCSVManager = Utility.Localization.LocalizedTextGetter;
 using LocalizedTextGetter = Utility.Localization.LocalizedTextGetter;
 
 namespace Pact.Pacts.AllFamPact
