@@ -757,8 +757,8 @@ namespace RunHistory
             }
             if (explicitEndContext.LeaseHistory != null)
             {
-                // The more specific record types are tested first: V3 derives from V2 in this
-                // code, since V4 is matched as V3 below.
+                // V2 and V3 both derive from V1 only, and V4 derives from V3, so V4 is matched as
+                // V3 below.
                 switch (finalized)
                 {
                     case RunRecordV2 runV2:
@@ -1882,8 +1882,8 @@ namespace RunHistory
                 completedAtElapsedGameplaySeconds = item.completedAtElapsedGameplaySeconds
             }).ToArray();
             clone.statsSnapshot = CloneStats(value.statsSnapshot);
-            // A V3 or V4 source is also a V2, so this first branch handles them too. The V3 and V4
-            // fields are then not copied, and the clone keeps its own defaults for them.
+            // V3 and V4 do not derive from V2, so a V3 or V4 source takes the V3 branch below,
+            // which copies the V3 and V4 fields.
             if (value is RunRecordV2 sourceV2 && clone is RunRecordV2 cloneV2)
             {
                 cloneV2.activePerkIdsAtStart = (string[])sourceV2.activePerkIdsAtStart.Clone();

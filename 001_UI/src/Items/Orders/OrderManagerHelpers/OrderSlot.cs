@@ -66,8 +66,8 @@ public class OrderSlot
 			if (newOrder != null)
 			{
 				var demand = newOrder.Demand;
-				// Rejects an order that asks for the item already in progress with a goal no
-				// larger than the current count.
+				// Takes an order for the item already in progress only when its goal is below the
+				// current count.
 				if (demand.GetDemandedID() != itemID || demand.GetGoalCount() < itemCount)
 				{
 					var orderName = CrowdfundingCompanyNameSelector.SelectOrdererName(newOrder.Orderer);
