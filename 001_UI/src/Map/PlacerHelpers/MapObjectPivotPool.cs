@@ -397,20 +397,8 @@ namespace Map.PlacerHelpers
 
                 // _addressByInstance is not cleared, so rented instances can still be returned,
                 // which pools them under their address.
+                // Their Addressables flags stay too, so they are later released, not destroyed.
                 _poolByAddress.Clear();
-                var untrackedInstances = new List<GameObject>();
-                foreach (var trackedInstance in _isAddressablesInstanceByInstance.Keys)
-                {
-                    if (!_addressByInstance.ContainsKey(trackedInstance))
-                    {
-                        untrackedInstances.Add(trackedInstance);
-                    }
-                }
-
-                foreach (var untrackedInstance in untrackedInstances)
-                {
-                    _isAddressablesInstanceByInstance.Remove(untrackedInstance);
-                }
                 _initialChildPosesByInstance.Clear();
             }
             catch (Exception exception)
