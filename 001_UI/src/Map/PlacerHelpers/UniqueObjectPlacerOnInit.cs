@@ -95,12 +95,11 @@ namespace Map.PlacerHelpers
             // the delivery box keeps.
             var pivot = UnityEngine.Object.Instantiate(await AddressablesLoader.LoadAssetAsync<GameObject>(DeliveryBoxPivotAddress));
             AddressablesLoader.Release(DeliveryBoxPivotAddress);
-            // The box itself is built in InitializeWithGameMode, once the transport manager is known.
-            DeliveryBox deliveryBoxClass = null;
             // Set only after the pivot exists, so a cancelled or failed load leaves placement
             // blocked.
             _isLoadedDeliveryBox = true;
-            return (pivot, deliveryBoxClass);
+            // The box itself is built in InitializeWithGameMode, once the transport manager is known.
+            return (pivot, null);
         }
 
         public async UniTask LoadObjectsAsync(GameState.GameMode mode, CancellationToken ct)
