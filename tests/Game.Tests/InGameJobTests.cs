@@ -56,10 +56,6 @@ namespace Game.Tests
             public void HideOrderUIForResult() { }
         }
 
-        private static void SetField(object target, string name, object value) =>
-            target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(target, value);
-
         // The in-game scene's game state object, initialized as InGameSceneInitializer does it.
         private static GameStateManager CreateGameState(OrderBoard board, GameMode mode = GameMode.NormalGame)
         {

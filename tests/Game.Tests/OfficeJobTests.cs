@@ -17,6 +17,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Utility.SaveData;
 using Xunit;
+using static Game.Tests.TestFrames;
 using GameActions = Input.GameActions;
 using KeyConfigMode = UI.KeyConfigMode;
 using StaticStateHolders = GameState.StaticStateHolders;
@@ -34,18 +35,6 @@ namespace Game.Tests
 				Path.Combine(Path.GetTempPath(), "office-jobs-" + Guid.NewGuid().ToString("N")));
 			ZalraliaSaveDataAccessor.Initialize();
 			ZalraliaSaveDataAccessor.ResetProgressData();
-		}
-
-		static void SetField(object target, string name, object value)
-		{
-			for (var type = target.GetType(); type != null; type = type.BaseType)
-			{
-				var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (field == null) continue;
-				field.SetValue(target, value);
-				return;
-			}
-			throw new MissingFieldException(target.GetType().Name, name);
 		}
 
 		static T AddInactive<T>(string name, out GameObject go) where T : Component

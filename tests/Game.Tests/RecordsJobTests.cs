@@ -14,6 +14,7 @@ using Telemetry;
 using UnityEngine;
 using Utility.SaveData;
 using Xunit;
+using static Game.Tests.TestFrames;
 using SpawnType = Map.MapObjects.PureClass.UniqueObjects.UniqueObjectSpawnType;
 
 namespace Game.Tests
@@ -336,9 +337,6 @@ namespace Game.Tests
 			SteamUserStats.GetStat(SteamStatNames.MomokoFalls, out falls);
 			Assert.Equal(3, falls);
 		}
-
-		static void SetField(object target, string name, object value) =>
-			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
 		// An error seen at run time is written to error_log.txt; at the next start the display shows it,
 		// copies it on request and deletes it on close.

@@ -664,11 +664,9 @@ namespace Game.Tests
 				.SetValue(land.Grid.GetParentGrid(new Vector2Int(1, 0)), true);
 			var view = Wire(new GameObject("LandPurchaseUI").AddComponent<UI.LandPurchaseUI.LandPurchaseUIManager>());
 			var input = new GameObject("LandPurchaseInput").AddComponent<global::Input.PlayerAction.LandPurchaseInputManager>();
-			void Set(object target, string name, object value) =>
-				target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-			Set(view, "_landPurchaseInputManager", input);
-			Set(view, "_gridManager", land.Grid);
-			Set(view, "_gridIndex", new GridIndex(new Vector2Int(1, 0), land.Grid));
+			SetField(view, "_landPurchaseInputManager", input);
+			SetField(view, "_gridManager", land.Grid);
+			SetField(view, "_gridIndex", new GridIndex(new Vector2Int(1, 0), land.Grid));
 			bool Offered() => (bool)typeof(global::Input.PlayerAction.LandPurchaseInputManager)
 				.GetField("_actionsRegistered", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
 			var canvas = (CanvasGroup)typeof(UI.LandPurchaseUI.LandPurchaseUIManager)

@@ -33,18 +33,6 @@ namespace Game.Tests
 			ZalraliaSaveDataAccessor.ResetProgressData();
 		}
 
-		private static void SetField(object target, string name, object value)
-		{
-			for (var type = target.GetType(); type != null; type = type.BaseType)
-			{
-				var field = type.GetField(name, Instance | BindingFlags.DeclaredOnly);
-				if (field == null) continue;
-				field.SetValue(target, value);
-				return;
-			}
-			throw new MissingFieldException(target.GetType().Name, name);
-		}
-
 		private sealed class OrderBoard : Items.Orders.IOrderGameEndHandler
 		{
 			public void StopAcceptingOrdersForGameEnd() { }

@@ -1,5 +1,5 @@
-// Test helpers shared by the job tests: awaiting a UniTask by stepping the frame loop, and wiring a scene
-// component's empty serialized engine references as the scene asset would.
+// Test helpers shared by the job tests: awaiting a UniTask by stepping the frame loop, wiring a scene
+// component's empty serialized engine references as the scene asset would, and setting a serialized field.
 using System.Reflection;
 using Cysharp.Threading.Tasks;
 using GameState;
@@ -43,6 +43,20 @@ namespace Game.Tests
                 }
             }
             return component;
+        }
+
+        // Sets a field the scene would set, declared on the object's type or one of its base types.
+        internal static void SetField(object target, string name, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public |
+                                                BindingFlags.DeclaredOnly);
+                if (field == null) continue;
+                field.SetValue(target, value);
+                return;
+            }
+            throw new System.MissingFieldException(target.GetType().Name, name);
         }
     }
 }
