@@ -776,5 +776,22 @@ namespace Game.Tests
             Assert.True(new OrderCompleter().CompleteOrder(order));
             Assert.Equal(construction - 1, recorder.GetCount("Construction"));
         }
+
+        // A footstep plays at a random pitch, and that pitch stays on the source while the one-shot plays.
+        [Fact]
+        public void Footstep_KeepsItsRandomPitchWhileItPlays()
+        {
+            EngineLoop.Reset();
+            var player = new GameObject("Player");
+            var source = player.AddComponent<AudioSource>();
+            var footsteps = player.AddComponent<Sounds.FootstepSEPlayer>();
+            SetField(footsteps, "_clips", new AudioClip[1]);
+            UnityEngine.Random.InitState(3);
+
+            footsteps.Play();
+
+            Assert.NotEqual(1f, source.pitch);
+            Assert.InRange(source.pitch, 0.8f, 1.8f);
+        }
     }
 }

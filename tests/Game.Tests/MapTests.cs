@@ -248,6 +248,19 @@ namespace Game.Tests
             Assert.Empty(repository.GetSpawnCandidates(TradeObjectType.TradePact, Rarity.Common));
         }
 
+        // A copy of a tribute demand (a quest takes one of its template) raises its own goal only.
+        [Fact]
+        public void TributeDemandCopy_RaisesItsOwnGoalAndNotTheTemplates()
+        {
+            var template = new Items.IDemands.TributeDemand(null, new Items.ValueCountSettings.TagCount("Cash", 3));
+            var copy = template.Clone();
+
+            copy.SetGoalCount(6);
+
+            Assert.Equal(3, template.GetGoalCount());
+            Assert.Equal(6, copy.GetGoalCount());
+        }
+
         [Fact]
         public void UniqueObjectIDs_MapSafeIDsToTheirHarvestableAndPatron()
         {

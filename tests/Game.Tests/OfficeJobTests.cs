@@ -798,5 +798,14 @@ namespace Game.Tests
 				Unlocks.DifficultyUnlockManager.GetMaxSelectableIndex(), out var selectable));
 			Assert.Equal(Difficulty.Inferno1, selectable);
 		}
+
+		// The Inferno tiers, harder than Hell3, get Hell3's difficulty multiplier, not the first tier's.
+		[Fact]
+		public void InfernoTiersGetTheDifficultyMultiplierOfHell3()
+		{
+			var hell3 = DifficultyMultiplierGetter.GetDifficultyMultiplier(Difficulty.Hell3);
+			foreach (var inferno in new[] { Difficulty.Inferno1, Difficulty.Inferno2, Difficulty.Inferno3 })
+				Assert.Equal(hell3, DifficultyMultiplierGetter.GetDifficultyMultiplier(inferno));
+		}
 	}
 }

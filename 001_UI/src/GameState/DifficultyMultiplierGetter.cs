@@ -18,8 +18,7 @@ namespace GameState
 
             float value = 1.0f;     // 補正値
 
-            // Tiers with no case, including every Inferno tier, keep the default of 1.0. So an
-            // Inferno tier gets the same multiplier as NewCustomer unless a case is added.
+            // The Inferno tiers take the value of Hell3, the closest tier with its own value.
             switch (inDifficulty)
             {
                 case Difficulty.NewCustomer:
@@ -44,6 +43,9 @@ namespace GameState
                     value = 7.0f;
                     break;
                 case Difficulty.Hell3:
+                case Difficulty.Inferno1:
+                case Difficulty.Inferno2:
+                case Difficulty.Inferno3:
                     value = 8.0f;
                     break;
             }

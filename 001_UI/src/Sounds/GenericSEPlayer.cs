@@ -42,13 +42,13 @@ namespace Sounds
 
         /// <summary>
         /// Uses PlayOneShot, so repeated calls overlap instead of cutting each other off. The
-        /// source pitch is set back to pitchDefault afterwards.
+        /// random pitch stays on the source, since the source's pitch also governs one-shots
+        /// still playing.
         /// </summary>
         public static void PlaySEFromListWithRandomize(Audio audio)
         {
             audio.source.pitch = RandomizePitch(audio.pitchDefault, audio.pitchRange, audio.pitchOffset);
             audio.source.PlayOneShot(audio.clips[Random.Range(0, audio.clips.Length)]);
-            audio.source.pitch = audio.pitchDefault;
         }
     }
 }

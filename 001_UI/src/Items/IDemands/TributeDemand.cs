@@ -85,9 +85,8 @@ namespace Items.IDemands
 
         public IDemand Clone()
         {
-            // Clone shares the same ValueCount instance, so SetGoalCount on either copy changes
-            // both.
-            return new TributeDemand(_targetRecorder, DemandValueCount, _descriptionKey);
+            // Clone copies the ValueCount, so SetGoalCount on either copy leaves the other alone.
+            return new TributeDemand(_targetRecorder, DemandValueCount.Clone(), _descriptionKey);
         }
 
         public string GetDemandedID()

@@ -67,7 +67,7 @@ namespace Unlocks.Perks
                 return false;
             }
 
-            // Released or Waiting depends only on the single biome-clear condition, not on the
+            // Released or Active depends only on the single biome-clear condition, not on the
             // other children of the compound.
             bool isReleased = definition.ReleaseCondition.IsUnlocked();
             PerkUnlockCandidateBiomeEffectState state = isReleased
