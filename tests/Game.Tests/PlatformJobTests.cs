@@ -709,6 +709,29 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ReleaseFromAnOwnerOfAClearedLoadKeepsTheNewLoadOfTheAddress()
+		{
+			EngineLoop.Reset();
+			var released = 0;
+			var cache = new AddressableSystems.AssetLoadCache(handle => released++);
+			Func<UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle> start =
+				() => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<TextAsset>("DemandCounts");
+			Loaded(cache.LoadAsync<TextAsset>("DemandCounts", start, null));
+			cache.Clear();
+			Assert.Equal(1, released);
+			Loaded(cache.LoadAsync<TextAsset>("DemandCounts", start, null));
+
+			// The owner of the cleared load releases; the new load keeps its handle.
+			cache.Release("DemandCounts");
+			Assert.True(cache.Contains("DemandCounts"));
+			Assert.Equal(1, released);
+			cache.Release("DemandCounts");
+			Assert.False(cache.Contains("DemandCounts"));
+			Assert.Equal(2, released);
+			EngineLoop.Reset();
+		}
+
+		[Fact]
 		public void FailureScreenReadsQuitCopyAndPageKeysFromDevices()
 		{
 			EngineLoop.Reset();

@@ -382,6 +382,8 @@ namespace AddressableSystems {
         private readonly System.Action<AsyncOperationHandle> _release;
         private readonly Dictionary<string, Entry> _entries = new Dictionary<string, Entry>(
             StringComparer.Ordinal);
+        // Cleared entries whose owners have not released yet; an entry leaves when its count reaches zero.
+        private readonly List<Entry> _retired = new List<Entry>();
 
         internal AssetLoadCache(System.Action<AsyncOperationHandle> release) {
             _release = release;
@@ -573,7 +575,11 @@ namespace AddressableSystems {
         }
 
         internal void Release(string address) {
-            if (address == null || !_entries.TryGetValue(address, out Entry entry)) return;
+            if (address == null) return;
+            // Owners hold only the address, so a cleared entry that still has owners takes the claim
+            // back first; a stale owner's release then never reaches a newer load of the address.
+            Entry entry = _retired.Find(retired => retired.address == address);
+            if (entry == null && !_entries.TryGetValue(address, out entry)) return;
             ReleaseClaim(entry);
         }
 
@@ -581,6 +587,7 @@ namespace AddressableSystems {
             // Extra releases never push the count below zero.
             if (entry.references > 0) entry.references--;
             if (entry.references != 0) return;
+            _retired.Remove(entry);
 
             // At zero the entry is retired so that waiters still on it get a cancellation; a
             // handle still loading is released later by Settle's failure path.
@@ -600,6 +607,8 @@ namespace AddressableSystems {
                 // Clearing detaches ownership from future loads. Settled handles are released now;
                 // in-flight handles are released by their continuation after Addressables settles.
                 if (entry.settled) ReleaseHandle(entry);
+                // The entry is kept until its owners release it, so their releases reach it.
+                if (entry.references > 0) _retired.Add(entry);
             }
         }
 
