@@ -451,5 +451,25 @@ namespace Game.Tests
 				Application.logMessageReceived -= log;
 			}
 		}
+
+		// The flow layout resizes the item holding the layout controller, so the controller's layout request
+		// comes while the rebuild runs: it is kept for the next LateUpdate, and the layout runs again on the
+		// following frame (here picking up a first-line inset set after the first layout).
+		[Fact]
+		public void LayoutRequestDuringRebuildRunsTheLayoutAfterTheNextLateUpdate()
+		{
+			EngineLoop.Reset();
+			var root = new GameObject("Flow", typeof(RectTransform));
+			((RectTransform)root.transform).sizeDelta = new Vector2(200f, 100f);
+			var flow = root.AddComponent<UI.ManualUI.ManualFlowLayoutGroup>();
+			var item = new GameObject("Item", typeof(RectTransform));
+			item.transform.SetParent(root.transform);
+			SetField(item.AddComponent<UI.ManualUI.ManualLayoutController>(), "_root", root.transform);
+			EngineLoop.Step();
+			Assert.Equal(0f, ((RectTransform)item.transform).anchoredPosition.x);
+			flow.SetFirstLine(30f, 0f);
+			EngineLoop.Step();
+			Assert.Equal(30f, ((RectTransform)item.transform).anchoredPosition.x);
+		}
 	}
 }

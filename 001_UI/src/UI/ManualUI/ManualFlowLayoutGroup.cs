@@ -223,7 +223,8 @@ namespace UI.ManualUI
         {
             if (CanvasUpdateRegistry.IsRebuildingLayout())
             {
-                // Unity の rebuild 中に再マークするとループするため、ここでは何もしない。
+                // Unity の rebuild 中に再マークするとループするため、次の LateUpdate まで遅らせる。
+                _pending = true;
                 return;
             }
 
