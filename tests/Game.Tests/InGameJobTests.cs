@@ -681,6 +681,45 @@ namespace Game.Tests
             }
         }
 
+        // The SpreadingWasteland mission, started by the rule executor at game start, destroys the centre grid's
+        // harvestables once the run's elapsed time passes the first wave's deadline (300 s).
+        [Fact]
+        public void SpreadingWasteland_StartedWithTheGame_DestroysTheCentreHarvestablesAtTheFirstDeadline()
+        {
+            FreshRun();
+            var state = CreateGameState(new OrderBoard(), GameMode.SpecialMission);
+            if (Harvestable.HarvestableDB.Instance == null) new Harvestable.HarvestableDB();
+            InventoryManager.playerInventory = new InventoryManager("Player", 11, 99, false);
+            var centre = new Map.ParentGrid(Vector2Int.zero, Map.Biome.BiomeType.Forest, Map.GridManager.ParentGridSize, 2, null);
+            var parentGrids = new Map.ParentGrid[11, 11];
+            parentGrids[Map.GridManager.ParentGridsIndexOffset, Map.GridManager.ParentGridsIndexOffset] = centre;
+            var map = new Map.GridManagerHelpers.MapObjectDictionary(new GameObject("Tilemaps").AddComponent<Map.Tilemaps.TilemapManager>());
+            var grid = new GameObject("GridManager").AddComponent<Map.GridManager>();
+            SetField(grid, "_mapObjectDictionary", map);
+            SetField(grid, "<ParentGrids>k__BackingField", parentGrids);
+            // The tree prefab's pivot with its IO effect child.
+            var pivot = new GameObject("Tree");
+            Wire(new GameObject("IOEffect").AddComponent<Map.MapObjects.Mono.Port.IOEffectMono>()).transform.SetParent(pivot.transform);
+            var tree = new Harvestable.HarvestableObjectFactory(Harvestable.HarvestableType.Tree, null, null).Create(pivot);
+            tree.MoveToGrid(MapTests.CreateChildGrid(centre, new Vector2Int(1, 1)));
+            map.AddNew(tree);
+            var executor = new GameRule.GameRuleExecutor();
+            executor.AddGameRules(new GameRule.SpecialMission.MissionRuleInstanceCreator().CreateInstance(
+                GameRule.SpecialMission.MissionType.SpreadingWasteland,
+                new GameRule.SpecialMission.MissionRuleContext(state, grid, null, null, null, null, null, null)));
+            executor.OnStartGame();
+
+            state.GetWinCondition().UpdateElapsedTime(299f);
+            for (var frame = 0; frame < 10; frame++) EngineLoop.Step();
+            Assert.Same(tree, Assert.Single(map.GetHarvestableObjectsOnParentGrid(centre)));
+
+            state.GetWinCondition().UpdateElapsedTime(1f);
+            for (var frame = 0; frame < 10; frame++) EngineLoop.Step();
+            // The pivot is destroyed (engine null) and the tree has left the map.
+            Assert.True(tree.pivot == null);
+            Assert.Empty(map.GetHarvestableObjectsOnParentGrid(centre));
+        }
+
         // Orders from the OrderMaster table; a slot picks one, and completing it spends the demand from
         // the inventory and pays the reward into the delivery box's tags.
         [Fact]

@@ -30,7 +30,7 @@ namespace Game.Tests
             public string ID => "UniqueTest";
         }
 
-        private static ChildGrid CreateChildGrid(ParentGrid parentGrid, Vector2Int localAddress)
+        internal static ChildGrid CreateChildGrid(ParentGrid parentGrid, Vector2Int localAddress)
         {
             // A child-grid cube prefab with its meshes wired, as the scene asset would have it.
             var cubePrefab = new GameObject("ChildGridCubePrefab");

@@ -14,7 +14,7 @@ namespace GameRule.SpecialMission.MissionInstance
     /// Mission rule that destroys harvestable objects in diamond-shaped waves around the map
     /// centre, one ring per step, each wave due later in elapsed play time.
     /// </summary>
-    public sealed class MissionRuleSpreadingWasteland : IMissionRule
+    public sealed class MissionRuleSpreadingWasteland : IMissionRule, IOnStartGame
     {
         public MissionType Type => MissionType.SpreadingWasteland;
 
