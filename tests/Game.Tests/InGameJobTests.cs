@@ -466,6 +466,55 @@ namespace Game.Tests
             Assert.Equal(0, last.Push(false, 1f).Count);
         }
 
+        // A device at a belt end that takes each item the belt hands it while open.
+        private sealed class TerminalInput : Map.FieldItem.IConveyorSlotPullerIOConnection
+        {
+            public bool IsOpen;
+            public int Received;
+            public bool[] PullDirections => null;
+            public void SetPullDirections() { }
+            public void Pull(Map.FieldItem.IConveyorSlotPusher pullSource, float pullDistance = 1f) =>
+                Received += pullSource.Push(IsOpen, pullDistance).Count;
+        }
+
+        // A belt faster than one slot a frame moves in passes of one slot, the terminal taking an item before
+        // each pass, so a full belt at 23 items a second (1.9 slots a frame) hands over two items a frame.
+        [Fact]
+        public void Conveyors_FastBeltHandsItsTerminalAnItemEveryPass()
+        {
+            FreshRun();
+            CreateGameState(new OrderBoard());
+            new Fams.EditIfFamAdd.FamMaster();
+            new Fams.ParamModification.FamParamInstanceCreator().CreateInstance();
+            Fams.ParamModification.FamParamsManager.Instance.TryGetParam(Fams.EditIfFamAdd.FamType.Conveyor2,
+                Fams.ParamModification.FamParamName.TransportCountPerSec, out var speed);
+            speed.ApplyPermanentAdd(15f);
+            var source = new InventoryOutput();
+            source.Inventory.GetDepositor().Deposit("Wood", 20);
+            var cell = new Map.FieldItem.ConveyorRouteCell(new Vector2Int(0, 0), Map.Directions.Direction4.East,
+                Fams.EditIfFamAdd.FamType.Conveyor2, Vector3.zero, null);
+            var viewPrefab = new GameObject("SlotView");
+            viewPrefab.AddComponent<SpriteRenderer>();
+            viewPrefab.AddComponent<Map.FieldItem.ConveyorSlotView>();
+            SetField(new GameObject("SlotViewPool").AddComponent<Map.FieldItem.ConveyorSlotViewPool>(),
+                "_conveyorSlotViewPreviewPrefab", viewPrefab.GetComponent<Map.FieldItem.ConveyorSlotView>());
+            cell.SetPullSource(source, Map.Directions.RelativeDirection.Back);
+            var terminal = new TerminalInput();
+            var plan = new Map.FieldItem.ConveyorTransportPlan();
+            plan.Rebuild(new[] { cell }, new Map.FieldItem.ConveyorTransportConnection[0],
+                new[] { new Map.FieldItem.ConveyorTerminalConnection(cell, cell, terminal) });
+            var updater = new GameObject("Conveyors").AddComponent<Map.FieldItem.ConveyorTransportUpdater>();
+            updater.Initialize();
+            updater.SetRoute(plan);
+
+            // The terminal stays closed until the belt is full.
+            for (var i = 0; i < 30; i++) EngineLoop.Step();
+            terminal.IsOpen = true;
+            EngineLoop.Step();
+            EngineLoop.Step();
+            Assert.Equal(4, terminal.Received);
+        }
+
         // Rules of the run: the clock only runs out in play. Time left at zero during loading ends nothing; once the
         // timer starts, the next frame's check loses the run and orders stop.
         [Fact]

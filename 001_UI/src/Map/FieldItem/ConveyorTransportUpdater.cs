@@ -141,12 +141,6 @@ namespace Map.FieldItem
                 for (int i = 0; i < routeCells.Count; i++)
                 {
                     ConveyorRouteCell cell = routeCells[i];
-                    // On the first pass each cell consumes its budget twice, one extra time
-                    // compared with the later passes.
-                    if (stepIndex == 0)
-                    {
-                        cell.ConsumeMovementBudget();
-                    }
                     cell.ConsumeMovementBudget();
                     // Views are refreshed only once, after the final pass.
                     if (stepIndex == moveStepCount - 1)
