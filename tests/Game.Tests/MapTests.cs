@@ -1,8 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using BaseSystem;
 using Harvestable;
+using Items.Craft;
+using Items.ValueCountSettings;
 using Map;
 using Map.Biome;
 using Map.GridManagerHelpers;
@@ -11,12 +15,17 @@ using Map.MapObjects.IOPort;
 using Map.MapObjects.Mono;
 using Map.MapObjects.Mono.Port;
 using Map.MapObjects.PureClass;
+using Map.MapObjects.PureClass.FamObjects;
+using Map.MapObjects.PureClass.FamObjects.CrafterHelpers;
 using Map.MapObjects.PureClass.UniqueObjects;
 using Map.Tilemaps;
 using R3;
+using UI.Information;
+using UI.Information.FamInfo;
 using UnityEngine;
 using VolumetricFogAndMist2;
 using Xunit;
+using static Game.Tests.TestFrames;
 
 namespace Game.Tests
 {
@@ -267,6 +276,37 @@ namespace Game.Tests
             Assert.Equal(HarvestableType.Safe3, UniqueObjectIDs.TryGetHarvestableType(Patrons.SAFE[Patron.Beelzebub]));
             Assert.Equal(HarvestableType.Undefined, UniqueObjectIDs.TryGetHarvestableType("PortalOnPurchaseTag1"));
             Assert.Equal((int)Patron.Beelzebub, UniqueObjectIDs.GetSafeIndex("Safe3"));
+        }
+
+        // Hovering one crafter and then another leaves only the second crafter's result item on show.
+        [Fact]
+        public void FamInfo_SetForAnotherCrafter_ShowsOnlyThatCraftersResultItem()
+        {
+            EngineLoop.Reset();
+            Await(Items.ItemDB.InitializeAsync(CancellationToken.None));
+            var tags = new GameObject("ItemOwnTags");
+            tags.SetActive(false);
+            var creator = tags.AddComponent<ItemOwnTagViewCreator>();
+            SetField(creator, "_itemInfo", Wire(new GameObject("ItemInfo").AddComponent<ItemInfo>()));
+            tags.SetActive(true);
+            var famInfo = new GameObject("FamInfo").AddComponent<FamInfo>();
+            SetField(famInfo, "_itemOwnTagViewCreator", creator);
+            // Crafters left unconstructed (a real one needs the run's delivery box, buffs and save data), holding
+            // only the recipe they are working on, which is all FamInfo reads.
+            CrafterObject Crafter(string resultID)
+            {
+                var crafter = (CrafterObject)RuntimeHelpers.GetUninitializedObject(typeof(CrafterObject));
+                var switcher = new CraftRecipeSwitcher(null);
+                SetField(switcher, "<OnGoingRecipe>k__BackingField", new Recipe(resultID, new ItemCount(resultID, 1), new List<ValueCount>()));
+                SetField(crafter, "_craftRecipeSwitcher", switcher);
+                return crafter;
+            }
+
+            famInfo.SetFam(Crafter("Summon-Conveyor"));
+            famInfo.SetFam(Crafter("Summon-Worker"));
+            EngineLoop.Step();
+
+            Assert.Equal(1, creator.transform.childCount);
         }
     }
 }

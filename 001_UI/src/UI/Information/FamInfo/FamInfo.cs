@@ -15,6 +15,8 @@ namespace UI.Information.FamInfo
 
         public void SetFam(FamObject famObject)
         {
+            _itemOwnTagViewCreator.CloseInfoViews();
+
             // A non-craftable fam leaves the previous recipe in place.
             if (famObject is ICraftAble craftAble)
                 _recipe = craftAble.OnGoingRecipe;
