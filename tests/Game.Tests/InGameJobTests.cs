@@ -426,6 +426,16 @@ namespace Game.Tests
                 Map.FieldItem.ConveyorSlotPushUtil.PushFromInventory(isPullerEmpty, Inventory);
         }
 
+        // The scene's pool of item views on belts.
+        private static void CreateSlotViewPool()
+        {
+            var viewPrefab = new GameObject("SlotView");
+            viewPrefab.AddComponent<SpriteRenderer>();
+            viewPrefab.AddComponent<Map.FieldItem.ConveyorSlotView>();
+            SetField(new GameObject("SlotViewPool").AddComponent<Map.FieldItem.ConveyorSlotViewPool>(),
+                "_conveyorSlotViewPreviewPrefab", viewPrefab.GetComponent<Map.FieldItem.ConveyorSlotView>());
+        }
+
         // Two conveyor cells in a row. Items taken from the feeding output travel through both cells'
         // slots at the conveyor speed and wait at the last cell's terminal slot until something takes them.
         [Fact]
@@ -439,12 +449,7 @@ namespace Game.Tests
                 Fams.EditIfFamAdd.FamType.Conveyor, Vector3.zero, null);
             var last = new Map.FieldItem.ConveyorRouteCell(new Vector2Int(1, 0), Map.Directions.Direction4.East,
                 Fams.EditIfFamAdd.FamType.Conveyor, Vector3.right, null);
-            // The scene's pool of item views on belts.
-            var viewPrefab = new GameObject("SlotView");
-            viewPrefab.AddComponent<SpriteRenderer>();
-            viewPrefab.AddComponent<Map.FieldItem.ConveyorSlotView>();
-            SetField(new GameObject("SlotViewPool").AddComponent<Map.FieldItem.ConveyorSlotViewPool>(),
-                "_conveyorSlotViewPreviewPrefab", viewPrefab.GetComponent<Map.FieldItem.ConveyorSlotView>());
+            CreateSlotViewPool();
             first.SetPullSource(source, Map.Directions.RelativeDirection.Back);
             last.SetPullSource(first, Map.Directions.RelativeDirection.Back);
 
@@ -493,11 +498,7 @@ namespace Game.Tests
             source.Inventory.GetDepositor().Deposit("Wood", 20);
             var cell = new Map.FieldItem.ConveyorRouteCell(new Vector2Int(0, 0), Map.Directions.Direction4.East,
                 Fams.EditIfFamAdd.FamType.Conveyor2, Vector3.zero, null);
-            var viewPrefab = new GameObject("SlotView");
-            viewPrefab.AddComponent<SpriteRenderer>();
-            viewPrefab.AddComponent<Map.FieldItem.ConveyorSlotView>();
-            SetField(new GameObject("SlotViewPool").AddComponent<Map.FieldItem.ConveyorSlotViewPool>(),
-                "_conveyorSlotViewPreviewPrefab", viewPrefab.GetComponent<Map.FieldItem.ConveyorSlotView>());
+            CreateSlotViewPool();
             cell.SetPullSource(source, Map.Directions.RelativeDirection.Back);
             var terminal = new TerminalInput();
             var plan = new Map.FieldItem.ConveyorTransportPlan();
